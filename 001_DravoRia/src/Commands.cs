@@ -30,7 +30,7 @@ public static class Commands
         // The formula text is printed, not computed, so it must stay in step with ResultSet.Score.
         // For example, 2 danger and 3 warning read 100 - 30 - 15 = 55.
         w($"건강 점수 {score}점 ({ResultSet.Grade(score)})   " +
-          $"계산: 100 - 15 x 위험 {outcome.Results.Count(Status.Danger)} - 5 x 주의 {outcome.Results.Count(Status.Warning)}");
+          $"계산: 100 - 15 x 위험 {outcome.Results.Count(Status.Danger)} - 5 x 주의 {outcome.Results.Count(Status.Warn)}");
         if (outcome.Comparison is { } c)
             w($"지난 점검({c.PrevTime}) {c.PrevScore}점 → 이번 {score}점 ({(c.Diff > 0 ? "+" : "")}{c.Diff})");
         w($"보고서: {outcome.ReportFile}");

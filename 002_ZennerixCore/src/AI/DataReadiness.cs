@@ -1,4 +1,3 @@
-using Zennerix.Core.Util;
 namespace Zennerix.Core.AI;
 
 /// <summary>Pre-copy readiness of the four security data sources (ref

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using Zennerix.Core.Modules;
 using Zennerix.Core.Security;
 namespace Zennerix.Core.AI;
 

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
-using Zennerix.Core.Netwatch;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Repair;
 
 namespace Zennerix.Core.Changes;
 

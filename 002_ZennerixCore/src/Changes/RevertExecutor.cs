@@ -38,7 +38,7 @@ public sealed class RevertExecutor
             bool rpOk = true;
             // One restore point covers all high-risk items and is attempted only when at least one
             // is chosen.
-            if (opts.Values.Any(o => o.Risk is Risk.HighRisk or Risk.HighRiskAdmin))
+            if (opts.Values.Any(o => o.Risk is Risk.High))
                 rpOk = await _restore.CreateAsync($"Zennerix 되돌리기 전 {_clock.Now:yyyy-MM-dd HH:mm}", ct).ConfigureAwait(false);
 
             foreach (var c in chosen)
@@ -50,7 +50,7 @@ public sealed class RevertExecutor
                 // run.
                 if (o.Grade is RevertGrade.NotRevertible or RevertGrade.ManualRevert || o.Way is RevertWay.None or RevertWay.UserAction)
                     msg = $"건너뜀: 자동으로 되돌릴 수 없는 변경 ({o.Title})";
-                else if (o.Risk is Risk.HighRisk or Risk.HighRiskAdmin && !rpOk)
+                else if (o.Risk is Risk.High && !rpOk)
                     msg = "건너뜀: 복원 지점을 만들지 못해 실행하지 않음";
                 else
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zennerix.Core.Tasks;
 
 namespace Zennerix.Core.Insight
 {

@@ -80,7 +80,7 @@ public static class MonitorRules
 {
     /// <summary>샘플 하나를 반영하고 새로 생긴 경고를 낸다(상태 갱신 포함). 보낸 경고는 반환값으로 준다.</summary>
     public static List<MonitorAlert> Evaluate(
-        MonitorState st, MonitorSample s, Safety.CriticalEvents ev, bool? defenderOffWithoutOtherAv,
+        MonitorState st, MonitorSample s, CriticalEvents ev, bool? defenderOffWithoutOtherAv,
         MonitorOptions o, string systemDrive, Func<string, string> topConsumers)   // metric: "Cpu"|"Mem"
     {
         st.Tick++;
@@ -134,7 +134,7 @@ public static class MonitorRules
     }
 
     /// <summary>디스크 오류 경고 본문 — 이벤트의 디스크별 건수와 현재 연결 여부로 판정. (key, per, title, text).</summary>
-    public static (string Key, double Per, string Title, string Text) DiskErrorAlert(Safety.CriticalEvents ev)
+    public static (string Key, double Per, string Title, string Text) DiskErrorAlert(CriticalEvents ev)
     {
         // Count per disk number, keyed in ascending order. Dnp and goneNote index this map, so
         // they may only be passed its keys.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Zennerix.Core.Runners;
 
 namespace Zennerix.Core.Planning;
 

@@ -83,7 +83,7 @@ public static class FollowUp
 
     /// <summary>아직 할 조치 — 위험한 것 먼저 → 자동 조치 → 설정 보조 → 수동 조치</summary>
     public static List<RemedyItem> Todo(RemedySession s) =>
-        s.Items.Where(IsTodo).OrderBy(i => i.Before != Status.Critical ? 1 : 0).ThenBy(i => i.Kind == RemedyKind.Auto ? 0 : (i.Helper ? 1 : 2)).ToList();
+        s.Items.Where(IsTodo).OrderBy(i => i.Before != Status.Danger ? 1 : 0).ThenBy(i => i.Kind == RemedyKind.Auto ? 0 : (i.Helper ? 1 : 2)).ToList();
 
     /// <summary>줄을 한 줄로 (말풍선·보고서 공용)</summary>
     public static string Line(RemedyItem i) =>

@@ -1,4 +1,3 @@
-using Zennerix.Core.History;
 
 namespace Zennerix.Core.Remediation;
 

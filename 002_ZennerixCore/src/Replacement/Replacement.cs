@@ -37,13 +37,13 @@ public static class Replacements
             {
                 "하드웨어|배터리" => "배터리",
                 "하드웨어|메모리 진단" => "메모리(RAM)",
-                "하드웨어|하드웨어 오류 기록 (30일)" when status == Status.Error => "CPU·메인보드 (점검 후)",
+                "하드웨어|하드웨어 오류 기록 (30일)" when status == Status.Danger => "CPU·메인보드 (점검 후)",
                 "하드웨어|CPU 온도" or "하드웨어|과열·전원 제한 (30일)" => "냉각팬·방열 (점검 후)",
                 "장치|그래픽 드라이버 멈춤 (30일)" => "그래픽카드 (드라이버 확인 후)",
                 "장치|유선 랜 연결 속도" => "랜선·랜 포트",
                 "장치|오류 장치" => "오류 장치 (드라이버 확인 후)",
                 _ when r.Key.StartsWith("디스크|디스크 상태", StringComparison.Ordinal) => "디스크",
-                _ when r.Key.StartsWith("디스크|", StringComparison.Ordinal) && r.Key.Contains("오류 기록", StringComparison.Ordinal) && status == Status.Error => "디스크",
+                _ when r.Key.StartsWith("디스크|", StringComparison.Ordinal) && r.Key.Contains("오류 기록", StringComparison.Ordinal) && status == Status.Danger => "디스크",
                 _ => null,
             };
             if (comp != null) list.Add(new ReplacementCandidate(comp, r.Key, StatusText.Korean(r.Status), r.Value, r.Action));
