@@ -34,9 +34,9 @@ public sealed class AiSecurityInputs
 
     public List<ProcessEvent> Processes { get; init; } = new();
 
-    public List<(DateTime, string)> LogClears { get; init; } = new();
+    public List<(DateTime Utc, string Summary)> LogClears { get; init; } = new();
 
-    public List<(DateTime, string)> DefenderChanges { get; init; } = new();
+    public List<(DateTime Utc, string Detail)> DefenderChanges { get; init; } = new();
 
-    public List<(DateTime, string, string)> AccountsCreated { get; init; } = new();
+    public List<(DateTime Utc, string Account, string Creator)> AccountsCreated { get; init; } = new();
 }

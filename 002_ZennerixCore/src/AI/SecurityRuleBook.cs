@@ -140,7 +140,7 @@ public static class SecurityRuleBook
     /// yielding 감지 신호. Pure, surface-specific (win262) — the acting tool (win263)
     /// composes a 사건 by calling this with whatever threat/risk surface it collected.</summary>
     public static List<SecuritySignal> Evaluate(AiSecurityInputs x,
-        SecurityBaseline? baseline, IReadOnlyDictionary<string, RuleStat>? stats,
+        SecurityBaseline? baseline, IReadOnlyDictionary<string, RuleStat>? stats = null,
         int failedLogonLimit = 10, ContentPack? pack = null)
     {
         var res = new List<SecuritySignal>();
