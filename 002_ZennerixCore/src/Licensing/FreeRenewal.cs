@@ -68,7 +68,7 @@ public static class FreeRenewal
     public static RenewalReport Build(IncidentFile f, FreeState st, FreeStatus status, DateTime nowUtc, string agentVersion, string windows, bool shareStats = false)
     {
         // With nothing sent yet, the period starts at midnight UTC on the first-start day.
-        var from = st.LastSent ?? new DateTime(st.FirstStart, TimeOnly.MinValue, DateTimeKind.Utc);
+        var from = st.LastSent ?? st.FirstStart.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
         var types = new List<TypeStat>();
         var fixes = new List<FixStat>();
         if (shareStats)
