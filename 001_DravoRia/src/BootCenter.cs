@@ -57,8 +57,8 @@ public sealed class BootCenter
     /// <summary>추천 표시 꼬리표.</summary>
     public static string Label(BootAdvice a) => a switch
     {
-        BootAdvice.DisableMaybe => "끄기 추천",
-        BootAdvice.LockedOff => "잠금·그대로",
+        BootAdvice.Off => "끄기 추천",
+        BootAdvice.Keep => "잠금·그대로",
         _ => "선택",
     };
 
@@ -80,7 +80,7 @@ public sealed class BootCenter
             state.BeforeSeconds = BootTimes().Select(b => b.Sec).ToList();
         int n = 0;
         // Locked items are skipped even when picked by number, and they count toward nothing.
-        foreach (var c in picked.Where(c => c.Advice != BootAdvice.LockedOff))
+        foreach (var c in picked.Where(c => c.Advice != BootAdvice.Keep))
         {
             // The approval value must be read before disabling, because disabling overwrites it
             // and revert writes this copy back.

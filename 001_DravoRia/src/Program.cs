@@ -866,7 +866,7 @@ internal class Program
                         var rows = await SettingCenter.LoadCandidatesAsync(CancellationToken.None, null);
                         Console.WriteLine("CPU·메모리 상위 프로그램 (1초 측정, 읽기만) — 번호 · 추천 · 이름 · 사용량");
                         foreach (var c in rows)
-                            Console.WriteLine($"  {c.No,2}. [{(c.Advice == Zennerix.Core.Changes.LoadAdvice.Close ? "닫기 추천" : c.Advice == Zennerix.Core.Changes.LoadAdvice.Locked ? "잠금·그대로" : "선택")}] {c.Proc.Name} — {c.Reason}");
+                            Console.WriteLine($"  {c.No,2}. [{(c.Advice == Zennerix.Core.Changes.LoadAdvice.Close ? "닫기 추천" : c.Advice == Zennerix.Core.Changes.LoadAdvice.Keep ? "잠금·그대로" : "선택")}] {c.Proc.Name} — {c.Reason}");
                         Console.WriteLine("닫기: helper load close 추천 --approve 이름  또는  helper load close 1,3 --approve 이름   (창 닫기 요청만, 강제 종료 없음)");
                         return 0;
                     }
@@ -941,26 +941,26 @@ internal class Program
                             {
                                 var advice = Zennerix.Core.Changes.AsrHelper.Advise(rules[i2], center.AsrAuditDays(rules[i2].Rule.Id));
                                 // Explicit numbers pick rules by their 1-based list position
-                                // whatever the advice says. Without numbers, only rules advised On
-                                // or Audit are picked.
+                                // whatever the advice says. Without numbers, only rules advised BlockNow
+                                // or StartAudit are picked.
                                 bool pick = tokens is not null ? tokens.Contains(i2 + 1)
-                                    : advice is Zennerix.Core.Changes.AsrAdvice.On or Zennerix.Core.Changes.AsrAdvice.Audit;
+                                    : advice is Zennerix.Core.Changes.AsrAdvice.BlockNow or Zennerix.Core.Changes.AsrAdvice.StartAudit;
                                 if (!pick) continue;
-                                // "추천" and any unknown mode follow the advice: On becomes Block
+                                // "추천" and any unknown mode follow the advice: BlockNow becomes Block
                                 // and everything else becomes Audit. Only "audit" and "block"
                                 // override it.
                                 var desired = amode switch
                                 {
                                     "audit" => Zennerix.Core.Changes.AsrMode.Audit,
                                     "block" => Zennerix.Core.Changes.AsrMode.Block,
-                                    _ => advice == Zennerix.Core.Changes.AsrAdvice.On ? Zennerix.Core.Changes.AsrMode.Block : Zennerix.Core.Changes.AsrMode.Audit
+                                    _ => advice == Zennerix.Core.Changes.AsrAdvice.BlockNow ? Zennerix.Core.Changes.AsrMode.Block : Zennerix.Core.Changes.AsrMode.Audit
                                 };
-                                // A rule whose advice is Released is never switched to Block, even
+                                // A rule whose advice is KeepAudit is never switched to Block, even
                                 // when it was picked by number or "block" was asked for. Such a
                                 // rule is still added when the wanted mode is Audit. With "block",
-                                // a Released rule is skipped and the printed count is lower by
+                                // a KeepAudit rule is skipped and the printed count is lower by
                                 // one.
-                                if (advice != Zennerix.Core.Changes.AsrAdvice.Released || desired != Zennerix.Core.Changes.AsrMode.Block)
+                                if (advice != Zennerix.Core.Changes.AsrAdvice.KeepAudit || desired != Zennerix.Core.Changes.AsrMode.Block)
                                     chosen.Add((rules[i2].Rule, desired));
                             }
                             Console.WriteLine($"바꿀 규칙 {chosen.Count}개");
@@ -1008,7 +1008,7 @@ internal class Program
                             // are matched against the list numbers below.
                             var close = (await SettingCenter.LoadCandidatesAsync(CancellationToken.None,
                                 pick?.Where(t => !int.TryParse(t, out _))))
-                                .Where(c => c.Advice != Zennerix.Core.Changes.LoadAdvice.Locked &&
+                                .Where(c => c.Advice != Zennerix.Core.Changes.LoadAdvice.Keep &&
                                     (pick is not null ? pick.Any(t => (int.TryParse(t, out var n) && n == c.No) || string.Equals(t, c.Proc.Name, StringComparison.OrdinalIgnoreCase)) : c.Advice == Zennerix.Core.Changes.LoadAdvice.Close)).ToList();
                             Console.WriteLine($"닫기 요청할 프로그램 {close.Count}개: " + string.Join(", ", close.Select(p => p.Proc.Name)));
                             // When the user named programs and none can be closed, this prints a

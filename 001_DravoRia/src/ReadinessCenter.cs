@@ -43,13 +43,13 @@ public static class ReadinessCenter
         bool? systemEnc = null;
         // 실패와 None 은 다르다. 상태를 못 읽었는데 '암호화 없음' 으로 단정하면
         // 사이버보험 준비도에 틀린 '미충족' 을 실어 보험사에 제출하게 된다.
-        try { var b = BackupOps.BitLocker(paths.SystemLetter[0]); systemEnc = b == BitLockerState.None ? null : b.Protects(); }
+        try { var b = BackupOps.BitLocker(paths.SystemLetter[0]); systemEnc = b == BitLockerState.Unknown ? null : b.Protects(); }
         catch (Exception ex) when (ex is System.Management.ManagementException or UnauthorizedAccessException or InvalidOperationException) { }
         // Stays null when there is no backup config or no matching volume, so the drive's
         // encryption is reported as unknown, not unencrypted.
         bool? driveEnc = null;
         if (volume is not null)
-            try { var b = BackupOps.BitLocker(volume.Letter); driveEnc = b == BitLockerState.None ? null : b.Protects(); }
+            try { var b = BackupOps.BitLocker(volume.Letter); driveEnc = b == BitLockerState.Unknown ? null : b.Protects(); }
             catch (Exception ex) when (ex is System.Management.ManagementException or UnauthorizedAccessException or InvalidOperationException) { }
         bool agentUp;
         // Only Running counts. A missing service throws InvalidOperationException and is treated
@@ -126,7 +126,7 @@ public static class ReadinessCenter
         var (score, _) = InsuranceReadiness.Score(items);
         // Only weighted items count as unmet. Weight 0 items are the ones listed for manual
         // checking.
-        int miss = items.Count(i => i.Weight > 0 && i.Level == ReadyLevel.Missing);
+        int miss = items.Count(i => i.Weight > 0 && i.Level == ReadyLevel.미충족);
         return $"{(score is null ? "-" : score.Value.ToString("0"))}/100 · 미충족 {miss}개";
     }
 

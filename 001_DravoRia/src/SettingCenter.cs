@@ -366,9 +366,9 @@ public sealed partial class SettingCenter
         foreach (var (app, count) in hits.Apps.Take(8)) _w($"  - {app}: {count}번");
         _w(CfaHelper.Advise(mode, hits.WouldBlock, days) switch
         {
-            CfaAdvice.Locked => "이미 켜져 있습니다. 필요한 앱이 막히면 Windows 보안 > 랜섬웨어 방지 > 앱 허용에서 그 앱만 허용하세요.",
-            CfaAdvice.Enable => $"기록만 {days}일 동안 막힐 뻔한 앱이 없습니다 → 켜기 추천: helper cfa on --approve 이름",
-            CfaAdvice.KeepAuditing => hits.WouldBlock > 0
+            CfaAdvice.Done => "이미 켜져 있습니다. 필요한 앱이 막히면 Windows 보안 > 랜섬웨어 방지 > 앱 허용에서 그 앱만 허용하세요.",
+            CfaAdvice.TurnOn => $"기록만 {days}일 동안 막힐 뻔한 앱이 없습니다 → 켜기 추천: helper cfa on --approve 이름",
+            CfaAdvice.KeepAudit => hits.WouldBlock > 0
                 ? "막힐 뻔한 앱이 있습니다. 아는 앱이면 Windows 보안 > 랜섬웨어 방지 > 앱 허용에서 허용한 뒤 켜세요."
                 : $"기록만 {days}일째 — 7일 지나면 판단합니다.",
             _ => "기록만으로 켜기 추천 (어떤 앱이 막힐지 먼저 봄): helper cfa audit --approve 이름",
@@ -389,7 +389,7 @@ public sealed partial class SettingCenter
         if (!done || _dryRun) return done;
         // Stored as an invariant integer. RevertAsrAsync parses it back with int.TryParse.
         Record("cfa", "ControlledFolderAccess", ((int)prev.Value).ToString(System.Globalization.CultureInfo.InvariantCulture), "랜섬웨어 방지 → " + CfaHelper.ModeText(mode), by);
-        _w(mode == CfaMode.AuditOnly
+        _w(mode == CfaMode.Audit
             ? "기록만으로 켰습니다. 막지는 않고 어떤 앱이 보호 폴더를 바꾸려 했는지만 남깁니다. 7일쯤 뒤 [랜섬웨어 방지]에서 다시 확인하세요."
             : "켰습니다. 이제 믿을 수 없는 앱은 문서·사진·바탕 화면 등을 바꿀 수 없습니다. 필요한 앱이 막히면 Windows 보안 > 랜섬웨어 방지 > 앱 허용에서 그 앱만 허용하세요.");
         return true;
@@ -568,12 +568,12 @@ public sealed partial class SettingCenter
     {
         if (!DefenderIsActiveAv()) { _w("Microsoft Defender 가 지금 백신이 아니라 공격 차단 규칙을 쓸 수 없습니다."); return 0; }
         if (AsrPolicyManaged()) { _w("회사 정책으로 관리되는 PC 라 공격 차단 규칙을 바꾸지 않습니다."); return 0; }
-        // Only Standard advice becomes Block and Checked becomes Audit. Every other advice is left
+        // Only BlockNow advice becomes Block and StartAudit becomes Audit. Every other advice is left
         // unchanged.
         var picks = AsrList()
             .Select(s => (S: s, A: AsrHelper.Advise(s, AsrAuditDays(s.Rule.Id))))
-            .Where(x => x.A is AsrAdvice.Standard or AsrAdvice.Checked)
-            .Select(x => (x.S.Rule, x.A == AsrAdvice.Standard ? AsrMode.Block : AsrMode.Audit))
+            .Where(x => x.A is AsrAdvice.BlockNow or AsrAdvice.StartAudit)
+            .Select(x => (x.S.Rule, x.A == AsrAdvice.BlockNow ? AsrMode.Block : AsrMode.Audit))
             .ToList();
         if (picks.Count == 0) { _w("공격 차단 규칙: 바꿀 것이 없습니다."); return 0; }
         return await AsrApplyAsync(picks, by, ct).ConfigureAwait(false);
@@ -781,8 +781,8 @@ public sealed partial class SettingCenter
     public async Task<int> LoadCloseAsync(IReadOnlyList<LoadCandidate> picked, string by, CancellationToken ct)
     {
         var n = 0;
-        // Candidates advised Avoid are never closed, even if the user picked them.
-        foreach (var c in picked.Where(x => x.Advice != LoadAdvice.Avoid))
+        // Candidates advised Keep are never closed, even if the user picked them.
+        foreach (var c in picked.Where(x => x.Advice != LoadAdvice.Keep))
         {
             Process p;
             // ArgumentException means the PID no longer exists.
@@ -1116,8 +1116,8 @@ public sealed partial class SettingCenter
     /// <summary>큰 파일을 다른 드라이브로 옮김 — 이동뿐(복사·삭제 없음), 각각 승인·기록·원복 가능. 대상 폴더는 "Zennerix_옮긴파일".</summary>
     public async Task<int> MoveAsync(IReadOnlyList<BigFileCandidate> picked, char? target, string by, CancellationToken ct)
     {
-        // Critical 은 애초에 옮김 목록에 오지 않지만, 여기서도 다시 막는다.
-        var moving = picked.Where(p => p.Advice != MoveAdvice.Critical && File.Exists(p.File.Path)).ToList();
+        // Keep 은 애초에 옮김 목록에 오지 않지만, 여기서도 다시 막는다.
+        var moving = picked.Where(p => p.Advice != MoveAdvice.Keep && File.Exists(p.File.Path)).ToList();
         if (moving.Count == 0) { _w("옮길 파일이 없습니다."); return 0; }
         var need = moving.Sum(f => f.File.Bytes);
         var drives = Drives();

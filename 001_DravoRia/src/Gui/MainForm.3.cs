@@ -27,8 +27,8 @@ public sealed partial class MainForm : Form
         // The token only cancels a read that has not started yet. Once Candidates is running, it
         // finishes.
         var all = await Task.Run(center.Candidates, c.Ct);
-        var locked = all.Where(x => x.Advice == BootAdvice.Locked).ToList();
-        var pick = all.Where(x => x.Advice != BootAdvice.Locked).ToList();
+        var locked = all.Where(x => x.Advice == BootAdvice.Keep).ToList();
+        var pick = all.Where(x => x.Advice != BootAdvice.Keep).ToList();
         if (locked.Count > 0)
             c.Echo("그대로 두는 항목 (잠금): " + string.Join(" · ", locked.Select(x => $"{x.Entry.Name} ({x.Reason})")));
         if (pick.Count == 0)
@@ -187,7 +187,7 @@ public sealed partial class MainForm : Form
         // the dictionary build cannot hit a duplicate key.
         var sus = Zennerix.Core.Changes.ChangeAnalysis.AnalyzeAll(cf, inc, DateTime.UtcNow).GroupBy(x => x.Item1.Id).ToDictionary(g => g.Key, g => g.First().Item2);
         var list = cf.Changes.Where(x => x.IsOpen && !x.Safer).Select(x => (Change: x, Revert: RevertCatalog.For(x, cf.Baseline)))
-            .Where(x => x.Revert.Grade is RevertGrade.Automatic or RevertGrade.Conditional)
+            .Where(x => x.Revert.Grade is RevertGrade.Auto or RevertGrade.Conditional)
             .OrderByDescending(x => sus.TryGetValue(x.Change.Id, out var s) ? s.Confidence : -1).ThenByDescending(x => x.Change.When).ToList();
         if (list.Count == 0) { c.Echo("자동·조건부로 되돌릴 수 있는 열린 변경이 없습니다. (사용자 조치 항목은 '변경 확인'의 안내를 따르세요)"); return; }
         var items = list.Select(x => $"[{x.Revert.GradeText} · 위험도 {FixCatalog.Korean(x.Revert.Risk)}] {x.Change.KindText}: {x.Change.Title}   {Arrow(x.Change)}" +

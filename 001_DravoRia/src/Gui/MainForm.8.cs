@@ -46,10 +46,10 @@ public sealed partial class MainForm : Form
     {
         c.Echo("CPU·메모리를 많이 쓰는 프로그램을 1초 동안 재는 중 (바꾸지 않음)...");
         var found = await SettingCenter.LoadCandidatesAsync(c.Ct);
-        var locked = found.Where(x => x.Advice == LoadAdvice.Locked).ToList();
+        var locked = found.Where(x => x.Advice == LoadAdvice.Keep).ToList();
         // Locked programs are shown only as text; the checklist holds only pick, so the selected
         // indices map into pick.
-        var pick = found.Where(x => x.Advice != LoadAdvice.Locked).ToList();
+        var pick = found.Where(x => x.Advice != LoadAdvice.Keep).ToList();
         if (locked.Count > 0) c.Echo("닫지 않는 프로그램 (잠금): "
             + string.Join(" · ", locked.Select(x => $"{x.Proc.Name} ({x.Reason})")));
         if (pick.Count == 0)
@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form
             + " [되돌리기]로 닫은 프로그램을 다시 열 수 있습니다.";
         var sel = Invoke(() => ChecklistDialog.Show(this, LoadTitle, help,
             pick.Select(x => $"[{PriorityGuide.Tier(PriorityGuide.Of(x.Advice), "load")}] {x.Proc.Name} — {x.Reason}").ToList(),
-            preCheck: pick.Select(x => x.Advice == LoadAdvice.Safe).ToList(), okText: "체크한 것 닫기"));
+            preCheck: pick.Select(x => x.Advice == LoadAdvice.Close).ToList(), okText: "체크한 것 닫기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
         var done = await sc.LoadCloseAsync(sel.Select(k => pick[k]).ToList(), approve, c.Ct);
@@ -77,8 +77,8 @@ public sealed partial class MainForm : Form
     {
         c.Echo("다운로드·바탕 화면·동영상 폴더의 큰 파일(500MB 이상)을 찾는 중 (바꾸지 않음)...");
         var found = await Task.Run(() => SettingCenter.BigFiles(DateTime.UtcNow), c.Ct);
-        // NeverOpened files are never offered.
-        var pick = found.Where(x => x.Advice != MoveAdvice.NeverOpened).ToList();
+        // Keep files are never offered.
+        var pick = found.Where(x => x.Advice != MoveAdvice.Keep).ToList();
         if (pick.Count == 0)
         {
             c.Echo("옮길 만한 큰 파일이 없습니다. [빠른 정리]나 [저장소 센스 켜기]를 써 보세요.");
@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form
             + " 메일·가상 디스크 파일은 목록에 없습니다. [되돌리기]로 제자리로.";
         var sel = Invoke(() => ChecklistDialog.Show(this, MoveTitle, help,
             pick.Select(x => $"[{PriorityGuide.Tier(PriorityGuide.Of(x.Advice), "move")}] {Path.GetFileName(x.File.Path)} — {x.Reason}").ToList(),
-            preCheck: pick.Select(x => x.Advice == MoveAdvice.NeverUsed).ToList(), okText: "체크한 것 옮기기"));
+            preCheck: pick.Select(x => x.Advice == MoveAdvice.Move).ToList(), okText: "체크한 것 옮기기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
         return await sc.MoveAsync(sel.Select(k => pick[k]).ToList(), null, approve, c.Ct);
@@ -155,10 +155,10 @@ public sealed partial class MainForm : Form
         }
         c.Echo("공격 차단 규칙 상태와 최근 30일 기록을 읽는 중 (바꾸지 않음)...");
         var all = await Task.Run(sc.AsrList, c.Ct);
-        // Rows advised AlreadyShield are dropped here, so the dialog indices map into rows and not
+        // Rows advised Done are dropped here, so the dialog indices map into rows and not
         // into all.
         var rows = all.Select(s => (s, days: sc.AsrAuditDays(s.Rule.Id))).Select(x => (x.s, x.days, advice: AsrHelper.Advise(x.s, x.days)))
-            .Where(x => x.advice != AsrAdvice.AlreadyShield).ToList();
+            .Where(x => x.advice != AsrAdvice.Done).ToList();
         if (rows.Count == 0) { c.Echo("모든 규칙이 이미 차단 중입니다."); return 0; }
         const string help = "Microsoft Defender 에 들어 있는 '공격 표면 축소' 규칙입니다."
             + " 체크한 것을 [ ] 안의 방법으로 바꿉니다."
@@ -166,12 +166,12 @@ public sealed partial class MainForm : Form
             + " 걸린 것이 있는 규칙은 아는 프로그램인지 확인하세요. 언제든 [되돌리기].";
         var sel = Invoke(() => ChecklistDialog.Show(this, AsrTitle, help,
             rows.Select(x => $"[{AdviceTag(x.advice)}] {x.s.Rule.Name}{(x.s.Rule.Standard ? " (표준)" : "")} — 지금 {AsrHelper.ModeText(x.s.Mode)} · {AsrHelper.AdviceText(x.advice, x.s, x.days)}").ToList(),
-            preCheck: rows.Select(x => x.advice is AsrAdvice.TurnBlock or AsrAdvice.TurnWarn).ToList(), okText: "체크한 것 바꾸기"));
+            preCheck: rows.Select(x => x.advice is AsrAdvice.BlockNow or AsrAdvice.StartAudit).ToList(), okText: "체크한 것 바꾸기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
-        // Only TurnBlock is applied as Block; every other checked row, TurnWarn included, is
-        // applied as AuditOnly.
-        var chosen = sel.Select(k => rows[k]).Select(x => (x.s.Rule, x.advice == AsrAdvice.TurnBlock ? AsrMode.Block : AsrMode.AuditOnly)).ToList();
+        // Only BlockNow is applied as Block; every other checked row, StartAudit included, is
+        // applied as Audit.
+        var chosen = sel.Select(k => rows[k]).Select(x => (x.s.Rule, x.advice == AsrAdvice.BlockNow ? AsrMode.Block : AsrMode.Audit)).ToList();
         return await sc.AsrApplyAsync(chosen, approve, c.Ct);
     }
 
@@ -189,12 +189,12 @@ public sealed partial class MainForm : Form
         var (_, would, _) = SettingCenter.CfaHits(30);
         var adv = CfaHelper.Advise(now, would, sc.CfaAuditDays());
         // Returns silently after the status print, since there is nothing left to change.
-        if (adv == CfaAdvice.AlreadyShield) return; // 이미 켜짐 — 볼 것 없음
+        if (adv == CfaAdvice.Done) return; // 이미 켜짐 — 볼 것 없음
         var choices = new List<(string label, CfaMode mode)>();
         if (adv == CfaAdvice.TurnOn) choices.Add(("켜기 (추천 — 기록만 기간 동안 막힐 뻔한 앱 없음)", CfaMode.On));
-        // An audit choice is offered only when the current mode is not already AuditOnly.
-        if (now != CfaMode.AuditOnly)
-            choices.Add(("기록만으로 켜기" + (adv == CfaAdvice.WaitAudit ? " (추천 — 먼저 어떤 앱이 막힐지 봄)" : ""), CfaMode.AuditOnly));
+        // An audit choice is offered only when the current mode is not already Audit.
+        if (now != CfaMode.Audit)
+            choices.Add(("기록만으로 켜기" + (adv == CfaAdvice.StartAudit ? " (추천 — 먼저 어떤 앱이 막힐지 봄)" : ""), CfaMode.Audit));
         // Skipped when the advice is TurnOn, because the recommended On entry was already added,
         // so On never shows up twice.
         if (adv != CfaAdvice.TurnOn) choices.Add(("바로 켜기 (막힌 앱은 Windows 보안 > 랜섬웨어 방지 > 앱 허용에서 허용)", CfaMode.On));

@@ -36,7 +36,7 @@ public sealed class AutoFixRunner
         {
             AutoFixKind.StartService => await StartServiceAsync(a, ct).ConfigureAwait(false),
             AutoFixKind.ResetPrintQueue => await ResetPrintQueueAsync(a, ct).ConfigureAwait(false),
-            AutoFixKind.CleanupTemp => await CleanupAsync(a, ct).ConfigureAwait(false),
+            AutoFixKind.Cleanup => await CleanupAsync(a, ct).ConfigureAwait(false),
             AutoFixKind.FlushDns => await FlushDnsAsync(a, ct).ConfigureAwait(false),
             AutoFixKind.TimeSync => await TimeSyncAsync(a, ct).ConfigureAwait(false),
             AutoFixKind.DefenderSignature => await DefenderSignatureAsync(a, ct).ConfigureAwait(false),

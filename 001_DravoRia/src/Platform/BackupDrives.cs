@@ -55,7 +55,7 @@ public static partial class BackupDrives
                         Units.ToIntOrNull(o["ConversionStatus"]));
             // No row means WMI lists no encryptable volume for this letter, which is distinct from
             // a query failure (Unknown).
-            return BitLockerStateExt.Interpret(true, false);
+            return BitLockerStateExt.Interpret(true, false, null, null);
         }
         catch (Exception e) when (e is ManagementException or COMException
                                or UnauthorizedAccessException)

@@ -114,12 +114,12 @@ public static class IncidentRecorder
         var ok = result.Title == "자동 복구 완료" ? "성공" : "실패";
         var (method, fix, hint) = act.Kind switch
         {
-            Zennerix.Core.Monitoring.AutoFixKind.FreeDisk => (IncidentEngine.MethodOf(FixKey.FreeDisk), (FixKey?)FixKey.FreeDisk, "low-space"),
+            Zennerix.Core.Monitoring.AutoFixKind.Cleanup => (IncidentEngine.MethodOf(FixKey.Cleanup), (FixKey?)FixKey.Cleanup, "low-space"),
             Zennerix.Core.Monitoring.AutoFixKind.StartService => ("auto:StartService", (FixKey?)null, "service-stopped"),
             Zennerix.Core.Monitoring.AutoFixKind.FlushDns => ("auto:FlushDns", (FixKey?)null, "network-down"),
-            Zennerix.Core.Monitoring.AutoFixKind.ResyncTime => (IncidentEngine.MethodOf(FixKey.ResyncTime), (FixKey?)FixKey.ResyncTime, "clock-skew"),
-            Zennerix.Core.Monitoring.AutoFixKind.UpdateSignature => ("auto:DefenderSignature", (FixKey?)null, "av-stale"),
-            Zennerix.Core.Monitoring.AutoFixKind.RestoreFirewall => (IncidentEngine.MethodOf(FixKey.Firewall), (FixKey?)FixKey.Firewall, "firewall-off"),
+            Zennerix.Core.Monitoring.AutoFixKind.TimeSync => (IncidentEngine.MethodOf(FixKey.TimeSync), (FixKey?)FixKey.TimeSync, "clock-skew"),
+            Zennerix.Core.Monitoring.AutoFixKind.DefenderSignature => ("auto:DefenderSignature", (FixKey?)null, "av-stale"),
+            Zennerix.Core.Monitoring.AutoFixKind.FirewallOn => (IncidentEngine.MethodOf(FixKey.FirewallOn), (FixKey?)FixKey.FirewallOn, "firewall-off"),
             _ => ("auto:" + act.Kind, (FixKey?)null, (string?)null),
         };
         Update(p, f => IncidentEngine.RecordAction(f, method, ok,

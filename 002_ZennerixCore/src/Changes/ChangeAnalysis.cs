@@ -38,16 +38,16 @@ public static class ChangeAnalysis
         if (c.Safer || c.State == "원래대로") return result;
         var at = c.When;
 
-        foreach (var rule in IncidentEngine.Rules.Where(r => r.CauseType == c.CauseType))
+        foreach (var rule in IncidentEngine.Rules.Where(r => r.Prior == c.CauseType))
         {
-            var occ = f.Items.Where(i => i.TypeId == rule.TypeId).SelectMany(i => i.Occurrences).ToList();
+            var occ = f.Items.Where(i => i.TypeId == rule.Consequent).SelectMany(i => i.Occurrences).ToList();
             if (occ.Count == 0) continue;
             // First cannot throw here, because a non-empty occ means an item with this TypeId
             // exists.
-            var title = f.Items.First(i => i.TypeId == rule.TypeId).Title;
+            var title = f.Items.First(i => i.TypeId == rule.Consequent).Title;
             var w = rule.Weight;
             // 같은 프로그램이 고장 나면 더 강하게 본다(설치 시각 점에서 앱 충돌)
-            if (c.CauseType == "chg-program" && rule.TypeId == "app-crash" && NameHit(c.Target, occ))
+            if (c.CauseType == "chg-program" && rule.Consequent == "app-crash" && NameHit(c.Target, occ))
                 w = SameProgramWeight;
 
             var beforeStart = at.AddDays(-CompareDays);
@@ -85,13 +85,13 @@ public static class ChangeAnalysis
                       + $" + 0.05×({after}−1) = {conf:0.00}"
                       + $" · 변경 전 7일 {before}건 → 변경 후 {(beforeSpanDays >= CompareDays ? "7일" : $"{beforeSpanDays:0.#}일")} {after}건"
                       + $"{(ratio is double ir ? $" (오류율 비 {ir:0.0}배{(increased ? ", 증가" : "")})" : "")}";
-            result.Add(new Suspicion(c.Id, rule.TypeId, title, conf, before, after, ratio, increased, basis));
+            result.Add(new Suspicion(c.Id, rule.Consequent, title, conf, before, after, ratio, increased, basis));
         }
         return result.OrderByDescending(s => s.Confidence).ToList();
     }
 
     /// <summary>원래대로 되돌린 것을 뺀 모든 변경 점을 분석해 신뢰도 순으로 모은다.</summary>
-    public static List<(ConfigChange Change, Suspicion s)> AnalyzeAll(ChangeFile cf, IncidentFile f, DateTime now)
+    public static List<(ConfigChange Change, Suspicion Suspicion)> AnalyzeAll(ChangeFile cf, IncidentFile f, DateTime now)
         => cf.Changes.Where(c => c.State != "원래대로")
             .SelectMany(c => Analyze(c, f, now).Select(s => (Change: c, s)))
             .OrderByDescending(x => x.s.Confidence).ToList();

@@ -48,7 +48,7 @@ public sealed class RevertExecutor
                 string msg;
                 // If the restore point failed, only high-risk items are skipped; the rest still
                 // run.
-                if (o.Grade is RevertGrade.NotRevertible or RevertGrade.ManualRevert || o.Way is RevertWay.None or RevertWay.UserAction)
+                if (o.Grade is RevertGrade.User or RevertGrade.NotNeeded || o.Way is RevertWay.None or RevertWay.UserAction)
                     msg = $"건너뜀: 자동으로 되돌릴 수 없는 변경 ({o.Title})";
                 else if (o.Risk is Risk.High && !rpOk)
                     msg = "건너뜀: 복원 지점을 만들지 못해 실행하지 않음";

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Zennerix.Core.Changes;
 using Zennerix.Core.Results;
+using static Zennerix.Core.Diagnostics.SystemErrorTriage;
 
 namespace Zennerix.Core.Diagnostics;
 
@@ -78,7 +79,7 @@ public static class DiagnosticRules
         AppSettings(s, r);
         // 읽지 못한 단계는 결과표에 알린다
         foreach (var f in s.FailedSteps)
-            r.Add("점검", $"확인하지 못한 단계: {f.Step}", Status.Info, f.Error,
+            r.Add("점검", $"확인하지 못한 단계: {f.Step}", Status.Info, f.Reason,
                 "이 단계의 항목은 이번 결과에서 빠졌습니다. 같은 문제가 반복되면 지원 담당자에게 알려 주세요");
 
         // This runs after every rule and after the failed-step notes, so it can rewrite findings
@@ -457,8 +458,8 @@ public static class DiagnosticRules
 
         if (s.MemoryTest is { } mt)
         {
-            if (mt.Errors) r.Add("하드웨어", "메모리 진단", Status.Danger, $"{mt.When:yyyy-MM-dd} 진단에서 오류 발견", "메모리(RAM) 불량일 수 있습니다. 제조사 점검을 받으세요");
-            else r.Add("하드웨어", "메모리 진단", Status.Ok, $"{mt.When:yyyy-MM-dd} 진단에서 오류 없음");
+            if (!mt.Passed) r.Add("하드웨어", "메모리 진단", Status.Danger, $"{mt.At:yyyy-MM-dd} 진단에서 오류 발견", "메모리(RAM) 불량일 수 있습니다. 제조사 점검을 받으세요");
+            else r.Add("하드웨어", "메모리 진단", Status.Ok, $"{mt.At:yyyy-MM-dd} 진단에서 오류 없음");
         }
         else
             r.Add("하드웨어", "메모리 진단", Status.Info, "진단 기록 없음", "블루스크린·충돌이 잦으면 '메모리 진단'(재부팅 필요)을 실행해 보세요");

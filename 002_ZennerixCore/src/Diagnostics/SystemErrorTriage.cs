@@ -10,9 +10,6 @@ namespace Zennerix.Core.Diagnostics;
 /// </summary>
 public static class SystemErrorTriage
 {
-    /// <summary>이벤트 로그 하나의 핵심 필드 — 원래 오류 목록이 이미 읽던 값 그대로.</summary>
-    public sealed record SysErr(DateTime Time, string Provider, int Id, string Subject, string Message);
-
     /// <summary>
     /// 알려진 양성 — Microsoft 자료에서 확인된 '정상이라 무시해도 되는' 기록 (관점 노트 참고).
     /// value: 해당 ID 집합 (비면 공급자 전체가 양성인 경우 — BitLocker-Driver 가 이것).

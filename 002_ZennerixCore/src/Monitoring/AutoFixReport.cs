@@ -163,6 +163,27 @@ public static partial class AutoFixReport
     }
 
     /// <summary>
+    /// 신뢰 자동 켬·해제·초기화 기록을 시각 순으로 되짚어 지금 신뢰 자동인 조치 이름 목록을 만든다.
+    /// 본문은 ", " 로 이은 조치 이름이다 (초기화 본문은 직전 목록이라 보지 않는다). 기록이 하나도 없으면 null.
+    /// </summary>
+    private static IReadOnlyList<string>? TrustState(IEnumerable<(DateTime At, Kind Kind, string Text)> events)
+    {
+        List<string>? now = null;
+        foreach (var e in events.OrderBy(x => x.At))
+        {
+            now ??= new List<string>();
+            var names = e.Text.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries).Select(n => n.Trim()).Where(n => n.Length > 0);
+            switch (e.Kind)
+            {
+                case Kind.TrustOn: now.AddRange(names.Where(n => !now.Contains(n))); break;
+                case Kind.TrustOff: now.RemoveAll(n => names.Contains(n)); break;
+                case Kind.TrustReset: now.Clear(); break;
+            }
+        }
+        return now;
+    }
+
+    /// <summary>
     /// 목록 본문 한 줄 — "조치: 해결 확인" 또는 "조치: 해결 안 됨".
     /// </summary>
     public static string ResultText(string action, bool resolved)

@@ -30,6 +30,11 @@ public sealed class DrillResult
     public string Error { get; set; } = "";   // 아예 못 함(백업 위치·날짜를 모름)
 
     /// <summary>
+    /// 복원 검증을 한 번도 하지 않은 상태 — 통과하지 않은 결과로 센다. 부를 때마다 새 것을 준다.
+    /// </summary>
+    public static DrillResult NeverRan => new() { Error = "복원 검증을 한 적 없음" };
+
+    /// <summary>
     /// These counts are left out of JSON, so the history file stores only Items and the counts are
     /// recomputed after loading.
     /// </summary>

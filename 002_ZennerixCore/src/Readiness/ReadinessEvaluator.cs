@@ -6,12 +6,13 @@ namespace Zennerix.Core.Readiness;
 public enum ReadyLevel
 {
     /// <summary>
-    /// Higher values mean more ready; NotApplicable sits below Missing.
+    /// Higher values mean more ready; 확인필요 sits below 미충족. The names are written out as CSS
+    /// classes in the reports, so they stay as they are.
     /// </summary>
-    Ready = 2,
-    NeedsAttention = 1,
-    Missing = 0,
-    NotApplicable = -1
+    충족 = 2,
+    부분 = 1,
+    미충족 = 0,
+    확인필요 = -1
 }
 
 /// <summary>

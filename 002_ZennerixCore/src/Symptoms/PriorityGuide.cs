@@ -33,7 +33,7 @@ public static class PriorityGuide
 
     /// <summary>설정 변경(설치·업데이트)을 우선순위로. 가장 최근 것이 1순위.</summary>
     public static List<PriorityItem> Programs(IEnumerable<ConfigChange> changes, DateTime nowUtc, int max = 10)
-        => changes.Where(c => (c.Kind == ChangeKind.Installed || c.Kind == ChangeKind.ProgramUpdated) && c.IsOpen
+        => changes.Where(c => (c.Kind == ChangeKind.ProgramAdded || c.Kind == ChangeKind.ProgramUpdated) && c.IsOpen
                                 && c.When <= nowUtc && c.When >= nowUtc.AddDays(-30))
                   .OrderByDescending(c => c.When).Take(max)
                   .Select(c =>

@@ -84,7 +84,7 @@ public static class SymptomEngine
                 changeScore = Math.Max(changeScore, w);
                 var rv = RevertCatalog.For(ch, changes.Baseline);
                 // 되돌릴 수 있는 변경(전체·부분)만 되돌리기 후보로 남긴다.
-                if (rv.Grade is RevertGrade.Full or RevertGrade.Partial)
+                if (rv.Grade is RevertGrade.Auto or RevertGrade.Conditional)
                 {
                     f.RevertIds.Add(ch.Id);
                     f.RevertTitles.Add($"{ch.KindText}: {ch.Title} ({ch.When.ToLocalTime():MM-dd HH:mm}) → {rv.Title} [{rv.GradeText}·위험도 {FixCatalog.Korean(rv.Risk)}]");
