@@ -180,7 +180,7 @@ public static class SettingsBoard
     public static Dictionary<string, string> ApplyPreset(string name, IReadOnlyDictionary<string, string> cur)
     {
         // This works on a copy, so the caller's dictionary stays unchanged.
-        var r = new Dictionary<string, string>(cur);
+        var r = cur.ToDictionary(kv => kv.Key, kv => kv.Value);
         // These are the seven repair toggles that the preset notes count as "7가지".
         var all = new[] { "af.service", "af.cleanup", "af.dns", "af.print", "af.clock", "af.defender", "af.firewall" };
         switch (name)
