@@ -527,7 +527,7 @@ public sealed partial class MainForm : Form
         {
             var remedy = CurrentRemedy();
             var unresolved = remedy is not null
-                ? remedy.Items.Count(i => FollowUp.InStage(i, RemedyStage.Unresolved))
+                ? remedy.Items.Count(i => FollowUp.InStage(i, RemedyStage.미조치))
                 : 0;
             var proposal = SettingsCenter.LoadProposal(_paths);
             var backupConfig = BackupConfig.Load(System.IO.Path.Combine(_paths.BaseDir, "backup_config.json"));

@@ -194,7 +194,7 @@ public sealed partial class MainForm : Form
         c.Echo("■ 문제 보고: " + Remedy.Conclusion(s));
         foreach (var item in s.Items)
         {
-            c.Echo($"  [{StatusText.Korean(item.Before)}] {item.Item} → {Remedy.GroupText(item, item.Helper)}{(item.Kind == RemedyKind.Fix ? " (" + item.FixTitle + ")" : "")}");
+            c.Echo($"  [{StatusText.Korean(item.Before)}] {item.Item} → {Remedy.GroupText(item, item.Helper)}{(item.Kind == RemedyKind.Auto ? " (" + item.FixTitle + ")" : "")}");
         }
         var (fixable, total, rate) = AutoCoverage.Rate(s, BackupReady());
         // The rate line is printed only when there are items.
@@ -209,14 +209,14 @@ public sealed partial class MainForm : Form
         // Advance runs only after a verification and only if some acted, fixable item failed or
         // recurred.
         if (s.VerifiedAt == null
-            || !s.Items.Any(i => i.ActedAt != null && !i.NoFix && i.State is RemedyState.Failed or RemedyState.Recurred))
+            || !s.Items.Any(i => i.ActedAt != null && !i.NoFix && i.State is RemedyState.AutoFailed or RemedyState.Remaining))
             return false;
         var steps = Remedy.Advance(s, RemedyLedger.Load(_paths.LogDir), _clock.Now);
         if (steps.Count == 0) return false;
         var boot = AutoCoverage.BootKind(s);
         // Only pending manual items with no helper kind yet are filled in, so earlier assignments
         // are kept.
-        foreach (var item in s.Items.Where(x => x.State == RemedyState.Pending && x.Kind == RemedyKind.Manual && x.HelperKind.Length == 0))
+        foreach (var item in s.Items.Where(x => x.State == RemedyState.Open && x.Kind == RemedyKind.User && x.HelperKind.Length == 0))
         {
             item.Helper = IsBootItem(item) || HelperKind(item) != null;
             item.HelperKind = IsBootItem(item) ? boot : HelperKind(item) ?? "";
@@ -233,7 +233,7 @@ public sealed partial class MainForm : Form
         // step results, and does not save the session.
         var steps = Remedy.Advance(s, RemedyLedger.Load(_paths.LogDir), _clock.Now);
         var boot = AutoCoverage.BootKind(s);
-        foreach (var item in s.Items.Where(x => x.State == RemedyState.Pending && x.Kind == RemedyKind.Manual && x.HelperKind.Length == 0))
+        foreach (var item in s.Items.Where(x => x.State == RemedyState.Open && x.Kind == RemedyKind.User && x.HelperKind.Length == 0))
         {
             item.Helper = IsBootItem(item) || HelperKind(item) != null;
             item.HelperKind = IsBootItem(item) ? boot : HelperKind(item) ?? "";

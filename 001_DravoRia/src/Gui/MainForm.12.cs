@@ -21,7 +21,7 @@ public sealed partial class MainForm : Form
         // Several items can share one fix, so Distinct makes each fix run once. Fixes already
         // recorded as executed ("fix:" + key) are dropped, and the rest follow catalog Order.
         // Every Fix value needs an entry in FixCatalog.All.
-        var fixes = session.Items.Where(i => i.Kind == RemedyKind.Fix && i.Fix != null && i.State == RemedyState.Open
+        var fixes = session.Items.Where(i => i.Kind == RemedyKind.Auto && i.Fix != null && i.State == RemedyState.Open
             && (key == null || i.Key == key)).Select(i => i.Fix!.Value).Distinct()
             .Where(k => !executed.Contains("fix:" + k)).OrderBy(k => FixCatalog.All[k].Order).ToList();
         // When one item was asked for and its fix already ran, say so by name; otherwise give the
@@ -55,7 +55,7 @@ public sealed partial class MainForm : Form
     private FixPlan? AutoPlan(RemedySession s, string? key)
     {
         var ex = Remedy.Executed(s);
-        var fixes = s.Items.Where(i => i.Kind == RemedyKind.Fix && i.Fix != null && i.State == RemedyState.Open
+        var fixes = s.Items.Where(i => i.Kind == RemedyKind.Auto && i.Fix != null && i.State == RemedyState.Open
             && (key == null || i.Key == key)).Select(i => i.Fix!.Value).Distinct()
             .Where(k => !ex.Contains("fix:" + k)).OrderBy(k => FixCatalog.All[k].Order).ToList();
         if (fixes.Count == 0) return null;
@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
         var session = CurrentRemedy(); if (session == null) { c.Echo("먼저 [지금 점검]을 하세요."); return; }
         // FollowUp decides whether a recheck is allowed yet, using boot time and outside changes.
         // When it is blocked, still show the current final state.
-        if (!FollowUp.CanRecheck(session, _clock.Now, BootTime(), outside: OutsideChangeAt()))
+        if (!FollowUp.CanRecheck(session, _clock.Now, BootTime(), outsideChangeAt: OutsideChangeAt()))
         { c.Echo("■ " + FollowUp.RecheckBlockedText(session)); EchoFinal(c, session); return; }
         c.Echo("결과 확인 점검 중... (시스템은 바꾸지 않습니다)");
         var outcome = await Engine(c).DiagnoseAsync(c.Ct);

@@ -29,7 +29,7 @@ public sealed partial class MainForm : Form
             var b = ech.CurrentRemedy();
             _plan = b is null ? null : ech.AutoPlan(b);
             // 조치 도우미 항목(인터넷/원격/USB 열기 — 열은 뒤 사용자가 항목별로 적용하기)은 확인 목록·요약에 넣는다.
-            var helperItems = b is null ? [] : AutoCoverage.BatchTargets(b, ech.BackupReady()).Where(i => i.Kind != RemedyKind.Fix).ToList();
+            var helperItems = b is null ? [] : AutoCoverage.BatchTargets(b, ech.BackupReady()).Where(i => i.Kind != RemedyKind.Auto).ToList();
             List<int> autoShown;
             List<int> highNos;
             if (_plan is not null) (autoShown, highNos) = OneClickPlan.Split(_plan.Items);
@@ -123,7 +123,7 @@ public sealed partial class MainForm : Form
             var snap = await ech.Engine(eci).DiagnoseAsync(ct);
             // Only fix and helper items feed the trust judgement. Findings that were not acted on
             // never change trust.
-            var acted = sess.Items.Where(i => i.Kind is RemedyKind.Fix or RemedyKind.Helper).ToList();
+            var acted = sess.Items.Where(i => i.Kind == RemedyKind.Auto || i.Helper).ToList();
             Remedy.Verify(sess, snap.Results, ech._clock.Now);
             ech.SaveRemedy(sess);
             eci.Echo("■ " + Remedy.Conclusion(sess));

@@ -81,12 +81,12 @@ public sealed partial class MainForm : Form
                           + (item.ActedAt is { } g ? $"{nl}  조치: {item.ActionNote} ({item.ActedBy}, {g:MM-dd HH:mm})" : "")
                           + (item.After is { } a ? $"{nl}  다시 점검: [{StatusText.Korean(a)}] {item.AfterValue}" : "");
             // A verified item shows no auto, settings or done button.
-            bool open = item.State != RemedyState.Verified;
-            bAuto.Visible = item.Kind == RemedyKind.Auto && open && item.State != RemedyState.Guided;
+            bool open = item.State != RemedyState.Resolved;
+            bAuto.Visible = item.Kind == RemedyKind.Auto && open && item.State != RemedyState.AutoFailed;
             bOpen.Visible = item.SettingsUri.Length > 0 && open;
             bOpen.Text = item.SettingsLabel.Length > 0 ? item.SettingsLabel : "설정 열기";
             bOpen.Left = bAuto.Visible ? bAuto.Right + 12 : 500;
-            bDone.Visible = open && (item.Kind == RemedyKind.Manual || item.State == RemedyState.Acted);
+            bDone.Visible = open && (item.Kind == RemedyKind.User || item.State == RemedyState.AutoFailed);
             // bDone follows the rightmost visible button: after bOpen, else after bAuto, else at
             // 500.
             bDone.Left = bOpen.Visible ? bOpen.Left + bOpen.PreferredSize.Width + 12 : bAuto.Visible ? bAuto.Right + 12 : 500;
@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form
             }
 
             // '직접 하기'만 있는 항목 → '따라하기'로 바로.
-            if (open && none is false && !boot && help is null && item.Kind == RemedyKind.Manual && item.Steps.Count > 0)
+            if (open && none is false && !boot && help is null && item.Kind == RemedyKind.User && item.Steps.Count > 0)
             {
                 bGuide.Visible = true;
                 bGuide.Left = 500;

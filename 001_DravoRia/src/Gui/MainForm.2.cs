@@ -155,7 +155,7 @@ public sealed partial class MainForm : Form
         const string help = "아래 문제를 Zennerix 가 차례로 고칩니다. 체크를 빼면 그 문제는 건너뜁니다.\n바꾸기 전 값·복원 지점을 남기고 모두 변경 기록에 적습니다 ([되돌리기]로 원래대로). PC 를 저절로 다시 시작하지는 않습니다.\n업무에 중요한 파일·프로그램은 미리 백업하고, 목록을 확인한 뒤 승인하세요.";
         var labels = targets.Select(i =>
             $"[{StatusText.Korean(i.Before)}] {i.Item} → "
-            + (i.Kind != RemedyKind.Fix ? SettingHelper.KindTitle(i.HelperKind) + (i.HelperKind == "backup" ? "지금 백업" : "") : i.FixTitle)
+            + (i.Kind != RemedyKind.Auto ? SettingHelper.KindTitle(i.HelperKind) + (i.HelperKind == "backup" ? "지금 백업" : "") : i.FixTitle)
             + (AutoCoverage.NeedsRestart(i.HelperKind) || (i.Fix is not null && FixCatalog.All.TryGetValue(i.Fix.Value, out var f) && f.Reboot) ? " (다시 시작 뒤 적용)" : "")).ToList();
         // The dialog runs on the UI thread with every row checked at first. The indices it returns
         // point into targets.
@@ -171,9 +171,9 @@ public sealed partial class MainForm : Form
         var ran = Remedy.Executed(rs);
         // Executed fixes are matched by the "fix:" + key method name. Those are only reported here
         // and left out of fixItems below.
-        foreach (var item in picked.Where(i => i.Kind == RemedyKind.Fix && i.Fix is { } k && ran.Contains("fix:" + k)))
+        foreach (var item in picked.Where(i => i.Kind == RemedyKind.Auto && i.Fix is { } k && ran.Contains("fix:" + k)))
             c.Echo($"  {item.Item}: '{item.FixTitle}' 이미 실행함 — 다시 실행하지 않음");
-        var fixItems = picked.Where(i => i.Kind == RemedyKind.Fix && i.Fix is { } k && !ran.Contains("fix:" + k)).ToList();
+        var fixItems = picked.Where(i => i.Kind == RemedyKind.Auto && i.Fix is { } k && !ran.Contains("fix:" + k)).ToList();
         if (fixItems.Count > 0)
         {
             var plan = new FixPlan { Created = _clock.Now.ToString("yyyy-MM-dd HH:mm"), Version = AgentPaths.AppVersion, Score = rs.ScoreBefore };
@@ -207,7 +207,7 @@ public sealed partial class MainForm : Form
             }
         }
         // Non-fix items still go to the helpers when the fix plan was blocked or empty.
-        var (helped, helpedRestart) = await RunHelpersAsync(c, [.. picked.Where(i => i.Kind != RemedyKind.Fix)], by);
+        var (helped, helpedRestart) = await RunHelpersAsync(c, [.. picked.Where(i => i.Kind != RemedyKind.Auto)], by);
         restart |= helpedRestart;
         c.Echo("");
         c.Echo("자동 조치를 마쳤습니다. 이제 남은 문제는 [④ 수동 조치]에서 안내대로 하고, 끝나면 [다시 점검해서 결과 확인]을 누르세요.");

@@ -305,16 +305,16 @@ public sealed partial class MainForm : Form
             // Boot items get no helper kind and are offered the boot helper instead.
             entry.hk = (bootItem ? null : MainForm.HelperKind(entry.i));
             List<(string, Func<Task>)> items = [];
-            if (entry.i.Kind == RemedyKind.Fix && entry.i.Fix.HasValue)
+            if (entry.i.Kind == RemedyKind.Auto && entry.i.Fix.HasValue)
             {
                 items.Add(($"자동 조치: {entry.i.FixTitle} (확인 창에서 승인)", entry.evj));
             }
 
             if (bootItem) items.Add(("부팅 도우미: 추천대로 끄기 (승인 · 되돌리기 가능)", entry.evk));
             if (entry.hk != null) items.Add(($"{MainForm.HelperButton(entry.hk)} · 되돌리기 가능", entry.evl));
-            if (entry.i.Kind == RemedyKind.Guide && entry.i.Steps.Count > 0)
+            if (entry.i.Kind == RemedyKind.User && entry.i.Steps.Count > 0)
                 items.Add(("따라하기 (단계별 안내 · 필요한 화면을 열고 끝나면 닫음)", entry.evm));
-            if (entry.i.Kind == RemedyKind.Guide)
+            if (entry.i.Kind == RemedyKind.User)
                 items.Add(("직접 했어요 (조치했음 표시)", entry.evn));
             // This runs before skip and stop are appended, so only a real action can carry the
             // recommended mark.

@@ -195,7 +195,7 @@ public sealed partial class MainForm : Form
                 s = CurrentRemedy();
 
             // 직접 하기 항목의 [시작]은 도우미 창을 띄우는 조치로 대신 바꾼 상태로 그림
-            foreach (var it in s!.Items.Where(i => i.Kind == RemedyKind.Manual))
+            foreach (var it in s!.Items.Where(i => i.Kind == RemedyKind.User))
                 it.Helper = IsBootItem(it) || HelperKind(it) is not null;
 
             var outside = OutsideChangeAt();
