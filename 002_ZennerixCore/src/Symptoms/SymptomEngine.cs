@@ -83,7 +83,7 @@ public static class SymptomEngine
                 var w = Math.Max(0.3, 1.0 - (nowUtc - ch.When).TotalHours / 48.0);
                 changeScore = Math.Max(changeScore, w);
                 var rv = RevertCatalog.For(ch, changes.Baseline);
-                // 되돌릴 수 있는 변경(전체·부분)만 되돌리기 후보로 남긴다.
+                // 되돌릴 수 있는 변경(자동·조건부)만 되돌리기 후보로 남긴다.
                 if (rv.Grade is RevertGrade.Auto or RevertGrade.Conditional)
                 {
                     f.RevertIds.Add(ch.Id);
