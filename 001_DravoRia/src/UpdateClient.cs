@@ -164,7 +164,7 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
                 var (feed, dec, msg) = await CheckAsync().ConfigureAwait(false);
                 _w(msg);
                 if (feed == null || dec == null) return 1;
-                if (dec.Action is UpdateAction.None or UpdateAction.Blocked)
+                if (dec.Action is UpdateAction.최신 or UpdateAction.차단)
                 {
                     _w("내려받지 않습니다.");
                     return 0;

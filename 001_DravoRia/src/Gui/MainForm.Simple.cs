@@ -165,7 +165,7 @@ public sealed partial class MainForm
                 _actions.Add(chip); steps.Controls.Add(chip);
             }
             sCard.Controls.Add(steps);
-            int done_steps = last is null ? 0 : last.Steps.Count(x => x.State == StepState.Failed);
+            int done_steps = last is null ? 0 : last.Steps.Count(x => x.State == StepState.실패);
             sCard.Controls.Add(Lbl(session is null ? "아직 점검하지 않았습니다. 위의 [점검하고 고치기]를 누르세요."
                 : (FollowUp.Todo(session).Count > 0
                     ? $"자동 처리율 {AutoCoverage.Rate(session, backupOk).Item3}% · ⑥ 미조치를 누르거나 아래 [남은 할 일 이어서 하기]로 하나씩 처리하세요."

@@ -27,7 +27,7 @@ public sealed record ConsentStatus(ConsentLevel Level, List<string> Missing, Lis
 {
     /// <summary>
     /// Only the Level decides this. Terms listed in Changed do not block change unless the level is
-    /// 동의필요.
+    /// Blocked.
     /// </summary>
-    public bool CanChange => Level != ConsentLevel.동의필요;
+    public bool CanChange => Level != ConsentLevel.Blocked;
 }

@@ -80,6 +80,49 @@ public static class UpdateFeeds
         return key.SignHash(Digest(body), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
     }
 
+    /// <summary>
+    /// 공지 한 벌을 공개키 하나로 검사한다. 서명을 먼저 보고(서명되지 않은 바이트는 읽지 않는다), 그다음
+    /// 형식·시각·주소·파일 정보. 통과하면 FEED_OK 와 그 안내.
+    /// </summary>
+    /// <remarks>
+    /// FEED_SIGNATURE means this key did not sign the bytes (or is not an RSA-3072 SPKI), so the
+    /// caller may try its next key. Every other reason is final for these bytes.
+    /// </remarks>
+    public static FeedCheck Verify(byte[] feed, byte[] sig, byte[] publicKey, DateTime nowUtc)
+    {
+        if (feed.Length == 0 || feed.Length > MaxBytes) return new(false, "OFFER_FORMAT", null);
+        bool signed;
+        try
+        {
+            using var rsa = RSA.Create();
+            // Trailing bytes after the SPKI and any key size other than 3072 are refused, as in
+            // TrustedKeys.Load. An RSA-3072 signature is 384 bytes.
+            rsa.ImportSubjectPublicKeyInfo(publicKey, out var read);
+            signed = read == publicKey.Length && rsa.KeySize == 3072 && sig.Length == 384
+                     && rsa.VerifyHash(Digest(feed), sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+        }
+        catch (CryptographicException) { signed = false; }
+        if (!signed) return new(false, "FEED_SIGNATURE", null);
+
+        UpdateFeed? f;
+        try { f = JsonSerializer.Deserialize<UpdateFeed>(feed, Json); }
+        catch (JsonException) { return new(false, "OFFER_FORMAT", null); }
+        if (f is null || f.Version != 1 || !Channels.Contains(f.Channel) || !Ver(f.Release) || !Ver(f.MinFrom))
+            return new(false, "OFFER_FORMAT", null);
+
+        // At exactly MaxAge the notice is still fresh; ClockSkew allows a notice stamped a little
+        // ahead of this clock.
+        if (nowUtc - f.PublishedUtc > MaxAge) return new(false, "FEED_STALE", null);
+        if (f.PublishedUtc - nowUtc > ClockSkew) return new(false, "FEED_FUTURE", null);
+
+        if (!Uri.TryCreate(f.Url, UriKind.Absolute, out var u) || !HostAllowed(u))
+            return new(false, "FEED_URL", null);
+        // Sha256 must be uppercase hex, the form PackageMatches compares against.
+        if (f.Size <= 0 || !Regex.IsMatch(f.Sha256 ?? "", @"\A[0-9A-F]{64}\z"))
+            return new(false, "FEED_PACKAGE", null);
+        return new(true, "FEED_OK", f);
+    }
+
     /// <summary>허용된 곳이거나 그 하위 이름인지.</summary>
     public static bool HostAllowed(Uri u) =>
         AllowedHosts.Any(h => u.Host.Equals(h, StringComparison.OrdinalIgnoreCase)

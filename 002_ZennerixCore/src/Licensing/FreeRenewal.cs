@@ -148,6 +148,23 @@ public static class FreeRenewal
     public static string EncodeRequest(RenewalReport r) =>
         RequestPrefix + ActionSigning.B64Url(JsonSerializer.SerializeToUtf8Bytes(r, Json));
 
+    /// <summary>요청 문자열(<see cref="EncodeRequest"/>)을 되읽는다(공급자 쪽). 형식이 틀리면 이유를 돌려준다.</summary>
+    public static (RenewalReport? R, string? Why) ParseRequest(string? payload)
+    {
+        var text = payload?.Trim();
+        if (string.IsNullOrEmpty(text) || !text.StartsWith(RequestPrefix, StringComparison.Ordinal))
+            return (null, "갱신 요청 형식이 아닙니다 (" + RequestPrefix + "로 시작해야 함)");
+        RenewalReport? r;
+        try { r = JsonSerializer.Deserialize<RenewalReport>(ActionSigning.FromB64Url(text[RequestPrefix.Length..]), Json); }
+        catch (Exception ex) when (ex is FormatException or JsonException) { return (null, "갱신 요청이 잘렸거나 바뀌었습니다"); }
+        // Only version 1 requests are read. Lists a request left out are refused here, so the
+        // summary code never meets a null list.
+        if (r is null || r.Version != 1) return (null, "지원하지 않는 요청 버전입니다");
+        if (string.IsNullOrEmpty(r.InstallId) || r.Types is null || r.Fixes is null)
+            return (null, "갱신 요청 내용을 읽지 못했습니다");
+        return (r, null);
+    }
+
     /// <summary>공급자가 갱신 코드를 만든다. 기한은 현재 만료일에서 지정 개월만큼 연장.</summary>
     public static (string Code, RenewalGrant Grant) IssueMonths(RenewalReport r, int months, DateOnly today, DateTime nowUtc, IActionSigner signer)
     {

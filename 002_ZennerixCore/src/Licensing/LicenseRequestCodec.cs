@@ -84,6 +84,19 @@ public static class LicenseRequestCodec
     public static string EncodeIssue(LicenseIssueAsk q)
         => IssuePrefix + ActionSigning.B64Url(JsonSerializer.SerializeToUtf8Bytes(q, Json));
 
+    /// <summary>발급 요청 원본(<see cref="EncodeIssue"/>)을 되읽는다. 읽으면 문제는 "", 못 읽으면 요청 없이 그 이유.</summary>
+    public static (LicenseIssueAsk? Ask, string Problem) ParseIssue(string? code)
+    {
+        var text = code?.Trim();
+        if (string.IsNullOrEmpty(text) || !text.StartsWith(IssuePrefix, StringComparison.Ordinal))
+            return (null, "발급 요청 형식이 아닙니다 (" + IssuePrefix + "로 시작해야 함)");
+        LicenseIssueAsk? q;
+        try { q = JsonSerializer.Deserialize<LicenseIssueAsk>(ActionSigning.FromB64Url(text[IssuePrefix.Length..]), Json); }
+        catch (Exception ex) when (ex is FormatException or JsonException) { return (null, "발급 요청이 잘렸거나 바뀌었습니다"); }
+        if (q is null || q.Version != 1) return (null, "지원하지 않는 요청 버전입니다");
+        return (q, "");
+    }
+
     /// <summary>발급될 만료일 — 원사본이 오늘 이후까지 남았으면 그 만료일에서, 아니면 어제부터 개월 수를 더합니다.</summary>
     public static DateOnly IssueExpires(LicenseIssueAsk q, DateOnly today)
     {

@@ -33,6 +33,32 @@ public sealed record EnrollToken(string ServerUrl, string Code, string CaSha256,
     }
 
     /// <summary>
+    /// 등록 토큰 글자(<c>MTR1.</c>…)를 읽는다. 형식이 틀리거나, 주소가 https 서버 주소가 아니거나
+    /// (<see cref="ServerAddress.ValidUrl"/>), 코드가 비었거나, 지문이 64자리 16진이 아니면 null.
+    /// </summary>
+    public static EnrollToken? TryParse(string? text)
+    {
+        text = text?.Trim();
+        // Like the other prefixes, this one is matched ordinally and case-sensitively.
+        if (text is null || !text.StartsWith(Prefix, StringComparison.Ordinal)) return null;
+        Wire? w;
+        try { w = JsonSerializer.Deserialize<Wire>(ActionSigning.FromB64Url(text[Prefix.Length..])); }
+        catch (Exception ex) when (ex is FormatException or JsonException) { return null; }
+        var url = ServerAddress.ValidUrl(w?.u);
+        // The fingerprint keeps its case: RemoteClient compares it ordinally with the lowercase
+        // hash of the server CA, so an uppercase token is refused there.
+        if (w is null || url is null || string.IsNullOrWhiteSpace(w.c) || w.h is not { Length: 64 } h || !h.All(Uri.IsHexDigit))
+            return null;
+        List<string>? signers = null;
+        if (!string.IsNullOrEmpty(w.s))
+        {
+            signers = w.s.Split(',').Select(x => x.Trim().ToLowerInvariant()).ToList();
+            if (signers.Any(x => x.Length != 64 || !x.All(Uri.IsHexDigit))) return null;
+        }
+        return new EnrollToken(url, w.c, h, signers);
+    }
+
+    /// <summary>
     /// Signer order matters; a null list and an empty one compare equal.
     /// </summary>
     public bool Equals(EnrollToken? o) => o is not null && ServerUrl == o.ServerUrl && Code == o.Code

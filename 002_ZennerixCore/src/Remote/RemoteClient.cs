@@ -351,7 +351,7 @@ public static class RemoteClient
             return result?.Status switch
             {
                 "accepted" => OfflineUploadOutcome.Accepted,
-                "replay" => OfflineUploadOutcome.Replay,
+                "replay" => OfflineUploadOutcome.DuplicateAccepted,
                 "conflict" => OfflineUploadOutcome.Conflict,
                 _ => OfflineUploadOutcome.RetryLater,
             };
