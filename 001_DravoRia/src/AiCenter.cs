@@ -408,9 +408,9 @@ public sealed partial class AiCenter
         st.PackLastCheckUtc = now;
         // The note is kept to at most 200 characters.
         st.PackCheckNote = msg.Length > 200 ? msg[..200] : msg;
-        // The pending id survives only while the decision is WaitApproval. Any other outcome
+        // The pending id survives only while the decision is Pending. Any other outcome
         // clears it.
-        st.PackPendingId = act == PackAuto.Act.WaitApproval ? dist!.PackId : "";
+        st.PackPendingId = act == PackAuto.Act.Pending ? dist!.PackId : "";
         Save(st);
         return msg;
     }
@@ -494,7 +494,7 @@ public sealed partial class AiCenter
         st.LastScanUtc = now;
         Save(st);
         // Exit code 1 means at least one incident reached Danger or higher.
-        return incs.Any(i => i.Level >= SecLevel.Danger) ? 1 : 0;
+        return incs.Any(i => i.Level >= SecLevel.위험) ? 1 : 0;
     }
 
     public string EmergencyFile => Path.Combine(_p.BaseDir, "emergency_policy.json");
@@ -540,7 +540,7 @@ public sealed partial class AiCenter
                 st.Incidents.Add(inc);
                 // An evidence bundle is built only at Danger or above. File errors are written to
                 // the incident log so one failed bundle does not stop the pass.
-                if (inc.Level >= SecLevel.Danger)
+                if (inc.Level >= SecLevel.위험)
                 {
                     try { Respond(inc, "[작성 필요: 회사명]"); }
                     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -609,9 +609,9 @@ public sealed partial class AiCenter
                     var inc = st.Incidents.FirstOrDefault(x => x.Id == (a.Length > 2 ? a[2] : ""));
                     if (inc is null) { _w("사건 없음"); return 2; }
                     var nowU = _clock.Now.ToUniversalTime();
-                    // An approved incident is rejected before closing. "false" marks the rejection
+                    // An incident still awaiting approval (알림) is rejected before closing. "false" marks the rejection
                     // as a false positive, and "real" is passed to Close.
-                    if (inc.State == SecState.Approved) inc.Reject(nowU, by, a[3] == "false");
+                    if (inc.State == SecState.알림) inc.Reject(nowU, by, a[3] == "false");
                     inc.Close(nowU, by, a[3] == "real");
                     foreach (var (rule, stat) in SecurityAi.Learn(st.RuleStats, new[] { inc }))
                     {
@@ -862,8 +862,8 @@ public sealed partial class AiCenter
         foreach (var e in inc.Log.TakeLast(inc.Proposed.Count + 1)) _w("  " + e.By + ": " + e.What);
         Save(st);
         _w("상태: " + inc.State);
-        // Only Done or Blocked counts as success.
-        return inc.State is SecState.Done or SecState.Blocked ? 0 : 1;
+        // Only 조치완료 (approve) or 되돌림 (undo) counts as success.
+        return inc.State is SecState.조치완료 or SecState.되돌림 ? 0 : 1;
     }
 
     private static string DownloadsDir()

@@ -190,7 +190,7 @@ public sealed partial class MainForm : Form
         public async Task<string?> FeedbackAsync(CancellationToken ct)
         {
             // ★ 이 고장 처리 안에서 본 새 경고만(성격 파악 중이거나 그대로 둠) 오탐 여부를 묻는다. 최대 3건.
-            var ask = _new.Where(i => i.State is SecState.Pending or SecState.Watch).Take(3).ToList();
+            var ask = _new.Where(i => i.State is SecState.알림 or SecState.만료).Take(3).ToList();
             if (ask.Count == 0) return null;
             int judged = 0;
             foreach (var inc in ask)

@@ -14,7 +14,7 @@ public sealed partial class MainForm : Form
 {
     private async Task JudgeAsync(Ctx c)
     {
-        var incident = PickIncident(c, "판정할 사건을 고르세요.", x => x.State != SecState.Judged);
+        var incident = PickIncident(c, "판정할 사건을 고르세요.", x => x.State != SecState.종료);
         if (incident is null) return;
         // Index 0 means a real threat and 1 a false alarm. Null means the dialog was cancelled.
         var falseAlarm = Choose($"사건 {incident.Id} 판정 — 규칙 신뢰도 학습에 반영됩니다.", ["실제 위협이었음", "오탐 (위협 아님)"]);

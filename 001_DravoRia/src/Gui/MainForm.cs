@@ -349,11 +349,11 @@ public sealed partial class MainForm : Form
 
     private async Task IncidentActAsync(Ctx c, string sub)
     {
-        // approve 는 승인 대기 사건만, undo 는 실행했거나 되돌리기에 실패한 사건만 후보로 보여 준다(잘못된 상태의 사건을 누르지 않게)
+        // approve 는 승인 대기 사건만, undo 는 조치를 마친 사건만 후보로 보여 준다(잘못된 상태의 사건을 누르지 않게)
         var inc = sub == "approve"
-            ? PickIncident(c, "조치를 승인할 사건을 고르세요 (알림 상태만).", x => x.State == Zennerix.Core.AI.SecState.Alerted && x.Proposed.Count > 0)
+            ? PickIncident(c, "조치를 승인할 사건을 고르세요 (알림 상태만).", x => x.State == Zennerix.Core.AI.SecState.알림 && x.Proposed.Count > 0)
             : PickIncident(c, "조치를 되돌릴 사건을 고르세요.", x =>
-                x.State is Zennerix.Core.AI.SecState.Executed or Zennerix.Core.AI.SecState.RevertFailed);
+                x.State is Zennerix.Core.AI.SecState.조치완료);
         if (inc is null) return;
         // Actions not marked critical are tagged "[보조]" in the list shown for approval or undo.
         var summary = string.Join("\n", inc.Proposed.Select(p => $" · {p.Title}  (되돌리기: {p.RevertTitle}){(p.Critical ? "" : " [보조]")}"));

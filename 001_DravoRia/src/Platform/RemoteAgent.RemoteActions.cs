@@ -356,8 +356,8 @@ public static partial class RemoteAgent
                 var emg = Path.Combine(paths.BaseDir, "emergency_policy.json");
                 var emgDesc = LocalEmergency.Load(emg).Describe();
                 var enable = p.Args["enabled"] == "true";
-                // "경고" maps to Warning. Every other value maps to High.
-                var floor = p.Args["level"] == "경고" ? SecLevel.Warning : SecLevel.High;
+                // "경고" maps to 경고. Every other value maps to 위험.
+                var floor = p.Args["level"] == "경고" ? SecLevel.경고 : SecLevel.위험;
                 LocalEmergency next = new(enable, floor,
                     p.Args["allowed"].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
                     p.IssuedBy + " (원격 서명)", DateTime.UtcNow);
