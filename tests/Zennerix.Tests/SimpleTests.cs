@@ -25,7 +25,7 @@ public class SimpleTests
         var yes = new Steps(autoFixes: 2, approved: 2);
         var r = await OneClickFlow.RunAsync(yes, () => DateTime.UtcNow, null, CancellationToken.None);
         Assert.Equal(["diagnose", "apply", "recheck", "report True"], yes.Calls);
-        Assert.Equal(Enum.GetValues(typeof(StepKind)).Cast<StepKind>(), r.Steps.Select(s => s.Step));
+        Assert.Equal(Enumerable.Range(0, 9).Select(i => (StepKind)i), r.Steps.Select(s => s.Step));
         Assert.Equal([StepState.완료, StepState.완료, StepState.완료, StepState.완료, StepState.완료, StepState.완료,
             StepState.건너뜀, StepState.건너뜀, StepState.건너뜀], r.Steps.Select(s => s.State));
         Assert.Equal("조치 뒤 점수 70 → 85 · 직접 할 일 1건", OneClickFlow.Conclusion(r));
