@@ -34,7 +34,7 @@ public sealed class AssetCenter
     public string InventoryReport()
     {
         Progress?.Invoke(null, "자산 정보 읽는 중");
-        var info = InventoryCollector.Collect(includeSoftware: true);
+        var info = InventoryCollector.Collect(includeCurrentUser: true);
         var now = _clock.Now;
 
         var htmlPath = Path.Combine(_paths.ReportDir, Core.Inventory.InventoryReport.FileName(now));

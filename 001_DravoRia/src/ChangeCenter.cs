@@ -1,5 +1,4 @@
 using DravoRia.Platform;
-using Zennerix.Core.Baselines;
 using Zennerix.Core.Changes;
 using Zennerix.Core.Incidents;
 using Zennerix.Core.Inventory;
@@ -197,7 +196,7 @@ namespace DravoRia
 
         public (ReplacementRequest Request, string ReportPath) CreateRequest(ReplacementCandidate c, string note)
         {
-            var asset = InventoryCollector.Collect(includeLiveHealth: false);
+            var asset = InventoryCollector.Collect(includeCurrentUser: false);
             var file = Replacements();
             // Trim drops the stray space when manufacturer, model, OS or build is empty.
             var req = Core.Replacement.Replacements.Create(file, c, _clock.Now, $"{asset.Manufacturer} {asset.Model}".Trim(), asset.Serial, $"{asset.Os} {asset.OsBuild}".Trim(), note);

@@ -298,8 +298,8 @@ internal class Program
                         }
                     }
                     // A manual plan holds a single item, so number 1 is always the one to run.
-                    // autoApproved marks it as approved without a saved plan.
-                    var ran = await engine.ApplyAsync(made, new[] { 1 }, cts.Token, autoApproved: true);
+                    // keepPendingPlan leaves the saved plan alone, since this plan was made here.
+                    var ran = await engine.ApplyAsync(made, new[] { 1 }, cts.Token, keepPendingPlan: true);
                     if (ran.Blocked is not null)
                     {
                         Console.WriteLine(ran.Blocked);
@@ -882,7 +882,7 @@ internal class Program
                     if (hsub == "browser" && (hargs.ElementAtOrDefault(1) ?? "list") == "list")
                     {
                         foreach (var b in SettingCenter.BrowserCaches())
-                            Console.WriteLine($"  {b.Browser}: 캐시 {Zennerix.Core.Changes.SpaceHelper.Size(b.Bytes)} (폴더 {b.Folders.Count}개){(b.Running ? " — 열려 있음 (닫아야 비울 수 있음)" : "")}");
+                            Console.WriteLine($"  {b.Name}: 캐시 {Zennerix.Core.Changes.SpaceHelper.Size(b.Bytes)} (폴더 {b.Dirs.Count}개){(b.Open ? " — 열려 있음 (닫아야 비울 수 있음)" : "")}");
                         Console.WriteLine("비우기: helper browser clean all --approve 이름  (캐시만 · 방문 기록·쿠키·암호 그대로)");
                         return 0;
                     }
@@ -973,7 +973,7 @@ internal class Program
                             if ((hargs.ElementAtOrDefault(1) ?? "list") != "clean") break;
                             var targets = SettingCenter.BrowserCaches();
                             var names = (hargs.ElementAtOrDefault(2) ?? "all") == "all"
-                                ? targets.Select(b => b.Browser).ToList()
+                                ? targets.Select(b => b.Name).ToList()
                                 : (hargs.ElementAtOrDefault(2) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                             long reclaimed = await center.BrowserCleanAsync(names, approve, CancellationToken.None);
                             Console.WriteLine($"비운 크기 합계: {Zennerix.Core.Changes.SpaceHelper.Size(reclaimed)}");

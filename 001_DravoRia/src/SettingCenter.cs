@@ -13,6 +13,7 @@ using DravoRia.Platform;
 using Zennerix.Core.Changes;
 using Zennerix.Core.Diagnostics;
 using Zennerix.Core.Safety;
+using EnumerationOptions = System.IO.EnumerationOptions;
 
 namespace DravoRia;
 

@@ -25,7 +25,7 @@ internal static class MaintenanceRunner
             // throws.
             st.MaintDiagDay = now.Date;
             // Diagnosis always runs as a dry run, and its log is discarded.
-            await new AgentEngine(paths, clock, dryRun: true, log: _ => { })
+            await new AgentEngine(paths, clock, dryRun: true, echo: _ => { })
                 .DiagnoseAsync(ct).ConfigureAwait(false);
             return alerts;
         }
@@ -49,9 +49,9 @@ internal static class MaintenanceRunner
         var item = pending.First(i => i.Key == key);
         st.MaintLastRun["maint:" + key] = now;   // 실행 전에 기록 — 실패해도 남는다
 
-        var runner = new AgentEngine(paths, clock, dryRun: cfg.DryRun, log: _ => { }) { By = "유지보수 자동" };
+        var runner = new AgentEngine(paths, clock, dryRun: cfg.DryRun, echo: _ => { }) { By = "유지보수 자동" };
         // Only this item's number is passed, so the rest of the plan is left untouched.
-        var r = await runner.ApplyAsync(plan, new[] { item.No }, ct, informDetect: true).ConfigureAwait(false);
+        var r = await runner.ApplyAsync(plan, new[] { item.No }, ct, keepPendingPlan: true).ConfigureAwait(false);
 
         // The status is read from the plan returned by ApplyAsync; if the item is absent, it shows
         // as "?".

@@ -5,7 +5,6 @@ using System.IO;
 using System.Management;
 using System.Net.NetworkInformation;
 using System.Threading;
-using DravoRia.Maintenance;
 using Zennerix.Core.Diagnostics;
 using Zennerix.Core.Planning;
 using Microsoft.Win32;
