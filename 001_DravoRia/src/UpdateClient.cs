@@ -464,7 +464,7 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
                 WorkingDirectory = payload,
-                Arguments = $"update-swap --work \"{dir}\" --version {f.Release} --wait-pid {Environment.ProcessId} --by \"{by.Replace("\"", "", StringComparison.Ordinal)}\"",
+                Arguments = $"update-swap --work \"{dir}\" --version {f.Release} --wait-pid {Environment.ProcessId} --by \"{by.Replace("\"", "")}\"",
             };
             // The started process is not awaited. Only its handle is released.
             using (Process.Start(psi) ?? throw new InvalidOperationException("새 버전을 실행하지 못했습니다"))
