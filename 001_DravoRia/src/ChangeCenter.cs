@@ -95,8 +95,7 @@ namespace DravoRia
             {
                 // Copies each event before normalizing At, so the collector's instance is not
                 // modified.
-                var x = e with { };
-                x.At = x.At.Kind == DateTimeKind.Utc ? x.At : x.At.ToUniversalTime();
+                var x = e with { At = e.At.Kind == DateTimeKind.Utc ? e.At : e.At.ToUniversalTime() };
                 return x;
             }).ToList();
             // Collection runs before the lock, so the mutex is held only while the scan result is

@@ -13,7 +13,7 @@ public sealed class CsvChangeLog(string changeLogFile, IClock clock)
     private static readonly object Gate = new();
 
     /// <summary>한 줄을 덧붙인다. 시각은 "yyyy-MM-dd HH:mm:ss".</summary>
-    public void Write(string title, string result, bool dryRun)
+    public void Write(string title, string result, bool dryRun = false)
     {
         var line = string.Join(",", Quote(clock.Now.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)),
             Quote(dryRun ? "모의" : "실제"), Quote(title), Quote(result));
