@@ -134,7 +134,7 @@ public static partial class ConfigCollector
     }
 
     /// <summary>InstalledOn 은 장비마다 형식이 갈린다 — M/d/yyyy, yyyyMMdd, 드물게 64비트 FILETIME(16진수).</summary>
-    private static DateTime? QfeDate(string? v)
+    internal static DateTime? QfeDate(string? v)
     {
         if (string.IsNullOrWhiteSpace(v)) return null;
         if (DateTime.TryParseExact(v, ["M/d/yyyy", "MM/dd/yyyy", "yyyyMMdd"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
