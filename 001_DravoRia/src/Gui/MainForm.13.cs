@@ -31,7 +31,7 @@ public sealed partial class MainForm : Form
     {
         "backup-wizard" => async c => await BackupWizardAsync(c),
         "backup-drive" => async c => await Center(c).SetupAsync(null, c.Confirm, c.Ask, c.Ct, (d, f) => Choose(d, f)),
-        "backup-now" => async c => Result(c, await Center(c).BackupAsync(display: true, report: false, c.Ct, progress: null)),
+        "backup-now" => async c => Result(c, await Center(c).BackupAsync(manual: true, image: false, c.Ct)),
         "backup-image" => ImageBackupAsync,
         "restore-point" => RestorePointAsync,
         "backup-status" => async c => await Center(c).StatusAsync(c.Ct),

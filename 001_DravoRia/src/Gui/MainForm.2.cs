@@ -73,7 +73,7 @@ public sealed partial class MainForm : Form
 
     private async Task<bool> BackupNowAsync(Ctx c)
     {
-        var run = await Center(c).BackupAsync(snapshotOk: true, drillOk: false, c.Ct);
+        var run = await Center(c).BackupAsync(manual: true, image: false, c.Ct);
         Result(c, run);
         // A dry run always reports false, so nothing is counted as done.
         return !c.DryRun && run.Ok;

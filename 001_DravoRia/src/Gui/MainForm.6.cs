@@ -302,7 +302,7 @@ public sealed partial class MainForm : Form
         {
             c.Echo("취소했습니다."); return;
         }
-        Result(c, await Center(c).BackupAsync(image: true, alsoPath: true, c.Ct));
+        Result(c, await Center(c).BackupAsync(manual: true, image: true, c.Ct));
     }
 
     async Task RestoreFilesAsync(Ctx c)
