@@ -204,7 +204,7 @@ public sealed partial class MainForm : Form
                 {
                     // 이미 연결돼 있으면 다시 등록하지 않고 지금 바로 보낸다.
                     c.Progress(null, "서버에 보내는 중");
-                    c.Echo(await RemoteAgent.TickAsync(_paths, _clock, c.Ct, forceInfo: true) ?? "");
+                    c.Echo(await RemoteAgent.TickAsync(_paths, _clock, c.Ct, force: true) ?? "");
                 }
                 else
                 {
