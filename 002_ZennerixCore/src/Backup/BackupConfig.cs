@@ -16,6 +16,9 @@ public sealed class BackupConfig
     /// <summary>등록한 백업 드라이브의 마커 ID (BackupRules.MarkerId). 비어 있으면 등록한 드라이브가 없다.</summary>
     public string DriveId { get; set; } = "";
 
+    /// <summary>드라이브 대신 등록한 폴더(전체 경로). 비어 있으면 드라이브 문자로 찾는다.</summary>
+    public string Folder { get; set; } = "";
+
     /// <summary>자동 백업 (개인 파일·설정).</summary>
     public bool Auto { get; set; } = true;
     public int IntervalDays { get; set; } = 7;
@@ -57,6 +60,9 @@ public sealed class BackupState
     public DateTime? LastSettings { get; set; }
     public DateTime? LastImage { get; set; }
 
+    /// <summary>백업 드라이브 연결 안내를 마지막으로 띄운 때 (BackupRules.ShouldRemind).</summary>
+    public DateTime? LastReminder { get; set; }
+
     /// <summary>파일이 없거나 읽지 못하거나 형식이 깨졌으면 빈 상태 (모든 백업이 기한 지남으로 보인다).</summary>
     public static BackupState Load(string file)
     {
@@ -68,5 +74,15 @@ public sealed class BackupState
         {
             return new();
         }
+    }
+
+    /// <summary>임시 파일에 쓴 뒤 바꿔 넣는다. 쓰기 오류는 호출 측으로 간다.</summary>
+    public void Save(string file)
+    {
+        var dir = Path.GetDirectoryName(file);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        var tmp = file + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(this));
+        File.Move(tmp, file, overwrite: true);
     }
 }
