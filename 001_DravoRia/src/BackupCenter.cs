@@ -363,15 +363,17 @@ public sealed class BackupCenter
         var sources = Sources();
         var filesDir = FilesDir(root);
         int done = 0, failed = 0, skipped = 0;
-        var taken = new List<string>();
         for (int i = 0; i < sources.Count; i++)
         {
             var s = sources[i];
             Progress?.Invoke(10 + i * 80 / Math.Max(1, sources.Count), $"개인 파일 백업 중: {s.Name}");
             var why = BackupRules.SkipReason(s.Path);
             if (why.Length == 0 && !Directory.Exists(s.Path)) why = "폴더 없음";
-            // 다른 폴더 안에 든 폴더는 두 번 복사하지 않는다. 백업 대상 안의 폴더도 뺀다(백업 대상이 이 폴더 안이면 복사할 때 그 부분만 뺀다).
-            if (why.Length == 0 && BackupRules.IsUnder(s.Path, taken)) why = "다른 백업 폴더에 이미 포함됨";
+            // 다른 백업 폴더 안에 든 폴더는 두 번 복사하지 않는다(그 폴더 백업에 들어감). 백업 대상 안의 폴더도 뺀다
+            // (백업 대상이 이 폴더 안이면 복사할 때 그 부분만 뺀다).
+            var parent = why.Length > 0 ? null : sources.Where((t, j) => j != i && t.Path.Length > 0 && Directory.Exists(t.Path)
+                    && BackupRules.IsUnder(s.Path, [t.Path]) && (!BackupRules.IsUnder(t.Path, [s.Path]) || j < i)).FirstOrDefault();
+            if (parent is not null) why = $"{parent.Name} 백업에 이미 포함됨";
             if (why.Length == 0 && BackupRules.IsUnder(s.Path, [root])) why = "백업 대상 안의 폴더";
             if (why.Length > 0) { _echo($"  {s.Name}: 건너뜀 — {why}"); skipped++; continue; }
             var skipOffline = false;
@@ -382,7 +384,6 @@ public sealed class BackupCenter
                 if (!cloudOk) { skipped++; continue; }
                 skipOffline = true;
             }
-            taken.Add(s.Path);
             var dst = Path.Combine(filesDir, s.User, s.Name);
             string detailText = "";
             var ok = await _exec.RunAsync($"백업: 개인 파일 {s.Name} ({s.User}) → {dst}", async c =>
