@@ -77,11 +77,12 @@ public sealed class CngDeviceKey : IDeviceKey, IDisposable
         return new CertificateRequest(subject, ecdsa, HashAlgorithmName.SHA256).CreateSigningRequest();
     }
 
-    /// <summary>서버가 준 기기 인증서(공개 부분)에 이 키를 붙인 인증서. 키와 맞지 않으면 CryptographicException.</summary>
+    /// <summary>서버가 준 기기 인증서(공개 부분)에 이 키를 붙인 인증서. 키와 맞지 않으면 개인키 없는 사본.</summary>
     public X509Certificate2 Attach(X509Certificate2 pub)
     {
         using var ecdsa = new ECDsaCng(_key);
-        return pub.CopyWithPrivateKey(ecdsa);
+        try { return pub.CopyWithPrivateKey(ecdsa); }
+        catch (ArgumentException) { return new X509Certificate2(pub.RawData); }
     }
 
     /// <summary>키를 지운다(변경 기록·모의 실행을 지남). 지웠으면 true.</summary>
