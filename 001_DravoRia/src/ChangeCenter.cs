@@ -1,5 +1,4 @@
 using DravoRia.Platform;
-using Zennerix.Core.Baselines;
 using Zennerix.Core.Changes;
 using Zennerix.Core.Incidents;
 using Zennerix.Core.Inventory;
@@ -96,8 +95,7 @@ namespace DravoRia
             {
                 // Copies each event before normalizing At, so the collector's instance is not
                 // modified.
-                var x = e with { };
-                x.At = x.At.Kind == DateTimeKind.Utc ? x.At : x.At.ToUniversalTime();
+                var x = e with { At = e.At.Kind == DateTimeKind.Utc ? e.At : e.At.ToUniversalTime() };
                 return x;
             }).ToList();
             // Collection runs before the lock, so the mutex is held only while the scan result is
@@ -197,7 +195,7 @@ namespace DravoRia
 
         public (ReplacementRequest Request, string ReportPath) CreateRequest(ReplacementCandidate c, string note)
         {
-            var asset = InventoryCollector.Collect(includeLiveHealth: false);
+            var asset = InventoryCollector.Collect(includeCurrentUser: false);
             var file = Replacements();
             // Trim drops the stray space when manufacturer, model, OS or build is empty.
             var req = Core.Replacement.Replacements.Create(file, c, _clock.Now, $"{asset.Manufacturer} {asset.Model}".Trim(), asset.Serial, $"{asset.Os} {asset.OsBuild}".Trim(), note);
