@@ -214,7 +214,8 @@ public static class Remedy
     /// <summary>
     /// 조치했는데 안 된 항목(실행 실패·남음)을 다음 방법으로 넘긴다. 장부에서 실패한 방법과 이 세션에서
     /// 이미 실행한 방법은 다시 고르지 않는다. 남은 자동 수정이 없으면 직접 조치 안내로 바꾸고
-    /// 에스컬레이션 안내를 앞에 붙인다. 돌려주는 값 = 화면에 보일 안내 줄.
+    /// 에스컬레이션 안내를 앞에 붙인다. 다시 시작해야 결과가 보이는 방법은 BootJudgeAfter 동안 기다린다.
+    /// 돌려주는 값 = 화면에 보일 안내 줄.
     /// </summary>
     public static List<string> Advance(RemedySession s, RemedyLedger ledger, DateTime now)
     {
