@@ -171,7 +171,9 @@ public sealed class AgentUpdateSwap
         catch (Exception e)
         {
             _log.Add("되돌리기 실패: " + e.Message);
-            try { Save(j with { State = "RollbackFailed" }); }
+            // A Prepared journal stays Prepared: the folder was never touched, so a later Recover
+            // only has the service to put back.
+            try { Save(j with { State = restore ? "RollbackFailed" : j.State }); }
             catch (Exception e2) when (e2 is IOException or UnauthorizedAccessException) { _log.Add("기록 저장 실패: " + e2.Message); }
             return Done(false, "ROLLBACK_FAILED", "되돌리기 실패 → update recover 필요");
         }
