@@ -113,9 +113,9 @@ public sealed partial class MainForm : Form
     /// and applies it after approval in the plan window.</summary>
     async Task RestorePointAsync(Ctx c)
     {
-        var fix = FixCatalog.All[FixKey.SysRestore];
+        var fix = FixCatalog.All[FixKey.RestorePoint];
         var plan = new FixPlan { Created = _clock.Now.ToString("yyyy-MM-dd HH:mm"), Version = AgentPaths.AppVersion };
-        plan.Items.Add(new FixPlanItem { No = 1, Key = FixKey.SysRestore, Title = fix.Title, Risk = fix.Risk, Minutes = fix.Minutes, Reboot = fix.Reboot, Change = fix.Change, Reason = "사용자 요청 — 설치·변경 전에 지금 상태를 저장" });
+        plan.Items.Add(new FixPlanItem { No = 1, Key = FixKey.RestorePoint, Title = fix.Title, Risk = fix.Risk, Minutes = fix.Minutes, Reboot = fix.Reboot, Change = fix.Change, Reason = "사용자 요청 — 설치·변경 전에 지금 상태를 저장" });
         // The dialog is shown through Invoke, on the form's UI thread, and its selection is
         // returned here.
         var picked = Invoke(() => PlanDialog.Show(this, plan));
