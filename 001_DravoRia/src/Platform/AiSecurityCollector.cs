@@ -16,8 +16,6 @@ public static class AiSecurityCollector
 {
     private const string DefenderLog = "Microsoft-Windows-Windows Defender/Operational";
     private const string PowerShellLog = "Microsoft-Windows-PowerShell/Operational";
-    private const string DefenderKey = @"SOFTWARE\Microsoft\Windows Defender";
-    private const string DefenderPolicyKey = @"SOFTWARE\Policies\Microsoft\Windows Defender";
 
     /// <summary>로그 한 종류에서 읽는 최대 건수 — 지워진 로그를 다시 채우는 공격이 판정을 끌고 가지 않게.</summary>
     private const int Cap = 2000;
@@ -41,7 +39,7 @@ public static class AiSecurityCollector
         var defender = new List<(DateTime, string)>();
         var accounts = new List<(DateTime, string, string)>();
 
-        Log(b.Notes, "보안 로그(Security)", () =>
+        SecurityReads.Log(b.Notes, "보안 로그(Security)", () =>
         {
             foreach (var e in EventRows.Read("Security", $"*[System[(EventID=4688 or EventID=1102 or EventID=4720) and {since}]]", Cap))
             {
@@ -65,18 +63,18 @@ public static class AiSecurityCollector
                 }
             }
         });
-        Log(b.Notes, "시스템 로그(System)", () =>
+        SecurityReads.Log(b.Notes, "시스템 로그(System)", () =>
         {
             foreach (var e in EventRows.Read("System", $"*[System[EventID=104 and {since}]]", Cap))
                 clears.Add((e.Time.ToUniversalTime(), $"{(e["Channel"] is { Length: > 0 } c ? c : "이벤트")} 로그 지움 (104)"));
         });
-        Log(b.Notes, "PowerShell 기록", () =>
+        SecurityReads.Log(b.Notes, "PowerShell 기록", () =>
         {
             foreach (var e in EventRows.Read(PowerShellLog, $"*[System[EventID=4104 and {since}]]", Cap))
                 if (e["ScriptBlockText"] is { Length: > 0 } text)
                     commands.Add((e.Time.ToUniversalTime(), text.Length > 2000 ? text[..2000] : text));
         });
-        Log(b.Notes, "Defender 기록", () =>
+        SecurityReads.Log(b.Notes, "Defender 기록", () =>
         {
             foreach (var e in EventRows.Read(DefenderLog, $"*[System[(EventID=5001 or EventID=5007) and {since}]]", Cap))
                 defender.Add((e.Time.ToUniversalTime(), e.Id == 5001
@@ -84,8 +82,8 @@ public static class AiSecurityCollector
                     : $"설정 변경 (5007): {e["New Value"]}"));
         });
 
-        var products = Quiet(AvProducts);
-        var realtime = Maybe(DefenderRealtime);
+        var products = SecurityReads.Quiet(AvProducts);
+        var realtime = SecurityReads.Maybe(SecurityReads.DefenderRealtime);
         List<CanaryHit> hits = [];
         try { hits = CanaryFiles.Check(canaries); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { b.Notes.Add("미끼 파일을 확인하지 못함: " + ex.Message); }
@@ -111,39 +109,6 @@ public static class AiSecurityCollector
 
     private static string Account(EventRow e) => e["SubjectUserName"] is { Length: > 0 } u ? u : "알 수 없음";
 
-    /// <summary>로그 하나 읽기 — 읽지 못하면 그 로그 이름과 까닭을 notes 에 남기고 넘어간다.</summary>
-    internal static void Log(List<string> notes, string what, Action read)
-    {
-        try { read(); }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        { notes.Add($"{what}을(를) 읽지 못함 — {Why(ex)}"); }
-    }
-
-    /// <summary>읽기 실패의 한 줄 사유.</summary>
-    internal static string Why(Exception ex) => ex switch
-    {
-        UnauthorizedAccessException => "권한 없음 (관리자로 실행하면 읽을 수 있음)",
-        TypeLoadException or MissingMethodException or NotImplementedException or NotSupportedException
-            or PlatformNotSupportedException or EntryPointNotFoundException or DllNotFoundException
-            => "이 환경에서는 Windows 기능을 쓸 수 없음 (" + ex.GetType().Name + ")",
-        System.ComponentModel.Win32Exception => "Windows 도구를 실행하지 못함 (" + ex.Message + ")",
-        _ => ex.Message.Length > 0 ? ex.Message : ex.GetType().Name,
-    };
-
-    /// <summary>실패하면 null — 값 하나를 "모름"으로 두는 읽기.</summary>
-    internal static T? Quiet<T>(Func<T?> read) where T : class
-    {
-        try { return read(); }
-        catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
-    }
-
-    /// <summary>실패하면 null — 값 하나를 "모름"으로 두는 읽기.</summary>
-    internal static T? Maybe<T>(Func<T?> read) where T : struct
-    {
-        try { return read(); }
-        catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
-    }
-
     // ── 판정할 수 있는가 ───────────────────────────────────────────────────────
 
     /// <summary>
@@ -151,30 +116,11 @@ public static class AiSecurityCollector
     /// Defender 기록, 프로세스 생성 감사(4688). 확인하지 못한 것은 null.
     /// </summary>
     public static DataReadiness Readiness() => new(
-        Maybe(CmdLineAudit),
-        Maybe(ScriptBlockLogging),
-        Maybe(() => (bool?)EventRows.Readable("Security")),
-        Maybe(() => (bool?)EventRows.Readable(DefenderLog)),
-        Maybe(ProcessCreationAudit));
-
-    /// <summary>프로세스 생성 감사(4688)에 명령줄을 넣는가. 정책 키가 없으면 null.</summary>
-    internal static bool? CmdLineAudit()
-    {
-        using var audit = Registry.LocalMachine.OpenSubKey(SecurityPostureScore.AuditKey);
-        if (audit?.GetValue("ProcessCreationIncludeCmdLine_Enabled") is int v) return v == 1;
-        // 값이 없으면 기본값(넣지 않음) — 위 정책 키가 있어야 그렇게 말할 수 있다.
-        using var system = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System");
-        return system is null ? null : false;
-    }
-
-    /// <summary>PowerShell 스크립트 블록 기록(4104)이 켜져 있는가. 정책 키가 없으면 null.</summary>
-    internal static bool? ScriptBlockLogging()
-    {
-        using var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\PowerShell\ScriptBlockLogging");
-        if (k?.GetValue("EnableScriptBlockLogging") is int v) return v == 1;
-        using var policies = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies");
-        return policies is null ? null : false;
-    }
+        SecurityReads.Maybe(SecurityReads.CmdLineAudit),
+        SecurityReads.Maybe(SecurityReads.ScriptBlockLogging),
+        SecurityReads.Maybe(() => (bool?)EventRows.Readable("Security")),
+        SecurityReads.Maybe(() => (bool?)EventRows.Readable(DefenderLog)),
+        SecurityReads.Maybe(ProcessCreationAudit));
 
     /// <summary>감사 정책의 '프로세스 만들기' 성공 감사가 켜져 있는가 (auditpol, GUID 로 물어 언어와 무관).</summary>
     private static bool? ProcessCreationAudit()
@@ -193,73 +139,6 @@ public static class AiSecurityCollector
 
     // ── Defender ─────────────────────────────────────────────────────────────
 
-    /// <summary>Defender 상태 한 번 읽은 값 — 값마다 모르면 null.</summary>
-    internal sealed record DefenderState(bool? RealTime, int? SignatureAge, bool SignatureNever,
-        int? QuickScanAge, bool QuickScanNever, bool? Tamper);
-
-    /// <summary>
-    /// Defender 상태. WMI(MSFT_MpComputerStatus)가 정본이고, WMI 를 쓸 수 없으면 Defender 가 레지스트리에 남긴
-    /// 값(실시간 보호 끄기 정책·값, 정의 업데이트 시각, 변조 보호)으로 읽는다. 둘 다 없으면 WMI 의 실패를 올린다.
-    /// Defender 가 없는 PC(타사 백신만)는 모두 null.
-    /// </summary>
-    internal static DefenderState Defender()
-    {
-        try { return DefenderWmi(); }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            return DefenderRegistry() ?? throw new InvalidOperationException("Defender 상태를 읽지 못함 — " + Why(ex), ex);
-        }
-    }
-
-    private static DefenderState DefenderWmi()
-    {
-        foreach (var r in Wmi.Rows(@"root\Microsoft\Windows\Defender",
-                     "SELECT RealTimeProtectionEnabled, AntivirusSignatureAge, QuickScanAge, IsTamperProtected FROM MSFT_MpComputerStatus"))
-        {
-            // "한 번도 없음"은 나이를 셀 수 없어 따로 표시한다 — 나이는 null.
-            var sigNever = Units.IsNeverMarker(r.GetValueOrDefault("AntivirusSignatureAge"));
-            var scanNever = Units.IsNeverMarker(r.GetValueOrDefault("QuickScanAge"));
-            return new DefenderState(
-                r.GetValueOrDefault("RealTimeProtectionEnabled") as bool?,
-                sigNever ? null : r.GetValueOrDefault("AntivirusSignatureAge").ToIntOrNull(), sigNever,
-                scanNever ? null : r.GetValueOrDefault("QuickScanAge").ToIntOrNull(), scanNever,
-                r.GetValueOrDefault("IsTamperProtected") as bool?);
-        }
-        // 인스턴스가 없다 = Defender 가 없거나 꺼진 PC.
-        return new DefenderState(null, null, false, null, false, null);
-    }
-
-    /// <summary>레지스트리의 Defender 값. Defender 키가 없으면 null.</summary>
-    internal static DefenderState? DefenderRegistry()
-    {
-        using var root = Registry.LocalMachine.OpenSubKey(DefenderKey);
-        if (root is null) return null;
-        using var rtp = root.OpenSubKey("Real-Time Protection");
-        using var policy = Registry.LocalMachine.OpenSubKey(DefenderPolicyKey + @"\Real-Time Protection");
-        // 정책이 끄면 정책이 이긴다. 값이 없으면 켜진 것이 기본이다.
-        bool? realtime = policy?.GetValue("DisableRealtimeMonitoring") is int p && p == 1 ? false
-            : rtp is null ? null
-            : !(rtp.GetValue("DisableRealtimeMonitoring") is int d && d == 1);
-        int? sigAge = null;
-        using (var sig = root.OpenSubKey("Signature Updates"))
-            if (sig?.GetValue("SignaturesLastUpdated") is byte[] { Length: 8 } ft)
-            {
-                var at = DateTime.FromFileTimeUtc(BitConverter.ToInt64(ft, 0));
-                sigAge = Math.Max(0, (int)(DateTime.UtcNow - at).TotalDays);
-            }
-        return new DefenderState(realtime, sigAge, false, null, false, Tamper(root));
-    }
-
-    /// <summary>변조 보호 — Features\TamperProtection 의 낮은 비트(5·1 켜짐, 4·0 꺼짐). 값이 없으면 null.</summary>
-    private static bool? Tamper(RegistryKey defenderRoot)
-    {
-        using var f = defenderRoot.OpenSubKey("Features");
-        return f?.GetValue("TamperProtection") is int v ? (v & 1) == 1 : null;
-    }
-
-    /// <summary>Defender 실시간 보호 (모르면 null).</summary>
-    internal static bool? DefenderRealtime() => Defender().RealTime;
-
     /// <summary>
     /// Defender 실시간 보호 상태와 정의 나이. Defender 상태를 읽지 못하면(또는 Defender 가 없으면) null.
     /// </summary>
@@ -267,7 +146,7 @@ public static class AiSecurityCollector
     {
         try
         {
-            var d = Defender();
+            var d = SecurityReads.Defender();
             return d.RealTime is bool rt ? (rt, d.SignatureAge) : null;
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
@@ -278,40 +157,12 @@ public static class AiSecurityCollector
     /// <summary>보안 센터에 등록된 백신 (Defender 포함). 읽지 못하면 null.</summary>
     public static List<AntivirusState.Product>? AvProducts()
     {
-        try { return Products("AntiVirusProduct", "Av"); }
+        try { return SecurityReads.Products("AntiVirusProduct", "Av"); }
         catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
     }
 
     /// <summary>켜져 있는 첫 타사 백신 — 없거나 읽지 못하면 null.</summary>
     public static AntivirusState.Product? OtherActiveAv() => AntivirusState.ActiveThirdParty(AvProducts());
-
-    /// <summary>
-    /// 보안 센터 제품 목록 (wmiClass: AntiVirusProduct·FirewallProduct). WMI 를 쓸 수 없으면 보안 센터가
-    /// 레지스트리에 둔 제품 등록(Security Center\Provider\{kind})을 읽는다. 둘 다 없으면 WMI 의 실패를 올린다.
-    /// </summary>
-    internal static List<AntivirusState.Product> Products(string wmiClass, string kind)
-    {
-        try
-        {
-            return Wmi.Rows(@"root\SecurityCenter2", $"SELECT displayName, productState FROM {wmiClass}")
-                .Where(r => r.GetValueOrDefault("displayName") is string { Length: > 0 })
-                .Select(r => AntivirusState.Decode((string)r["displayName"]!, (uint)(r.GetValueOrDefault("productState").ToLongOrNull() ?? 0)))
-                .ToList();
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            using var root = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Security Center\Provider\" + kind);
-            if (root is null) throw;
-            var list = new List<AntivirusState.Product>();
-            foreach (var id in root.GetSubKeyNames())
-            {
-                using var p = root.OpenSubKey(id);
-                if (p?.GetValue("DISPLAYNAME") is string { Length: > 0 } name)
-                    list.Add(AntivirusState.Decode(name, p.GetValue("STATE") is int st ? unchecked((uint)st) : 0u));
-            }
-            return list;
-        }
-    }
 
     // ── 보안 점수 ─────────────────────────────────────────────────────────────
 
@@ -320,35 +171,17 @@ public static class AiSecurityCollector
     {
         var products = AvProducts();
         return SecurityPostureScore.Items(
-            realtime: AntivirusState.Protected(Maybe(DefenderRealtime), products),
-            firewallAll: Maybe(() => FirewallOffProfiles() is { } off ? off.Count == 0 : (bool?)null),
-            encryption: Maybe(SystemEncrypted),
-            rebootPendingClear: Maybe(() => (bool?)!WindowsState.IsPendingReboot()),
-            smb1Off: Maybe(Smb1Off),
-            rdpSafe: Maybe(RdpSafe),
-            guestOff: Maybe(GuestOff),
-            autorunOff: Maybe(AutorunOff),
-            lockOn: Maybe(LockOn),
-            cmdlineAudit: Maybe(CmdLineAudit),
-            psLogging: Maybe(ScriptBlockLogging));
-    }
-
-    /// <summary>
-    /// 꺼진 방화벽 프로필 (도메인·개인·공용). 정책 값이 있으면 정책이 이긴다. 어느 프로필 키도 없으면 null.
-    /// </summary>
-    internal static List<string>? FirewallOffProfiles()
-    {
-        var off = new List<string>();
-        var seen = false;
-        foreach (var (key, label) in new[] { ("DomainProfile", "도메인"), ("StandardProfile", "개인"), ("PublicProfile", "공용") })
-        {
-            using var pol = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\WindowsFirewall\" + key);
-            using var lcl = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + key);
-            seen |= pol is not null || lcl is not null;
-            var value = pol?.GetValue("EnableFirewall") ?? lcl?.GetValue("EnableFirewall");
-            if (value is int i && i == 0) off.Add(label);
-        }
-        return seen ? off : null;
+            realtime: AntivirusState.Protected(SecurityReads.Maybe(SecurityReads.DefenderRealtime), products),
+            firewallAll: SecurityReads.Maybe(() => SecurityReads.FirewallOffProfiles() is { } off ? off.Count == 0 : (bool?)null),
+            encryption: SecurityReads.Maybe(SystemEncrypted),
+            rebootPendingClear: SecurityReads.Maybe(() => (bool?)!WindowsState.IsPendingReboot()),
+            smb1Off: SecurityReads.Maybe(Smb1Off),
+            rdpSafe: SecurityReads.Maybe(RdpSafe),
+            guestOff: SecurityReads.Maybe(GuestOff),
+            autorunOff: SecurityReads.Maybe(AutorunOff),
+            lockOn: SecurityReads.Maybe(LockOn),
+            cmdlineAudit: SecurityReads.Maybe(SecurityReads.CmdLineAudit),
+            psLogging: SecurityReads.Maybe(SecurityReads.ScriptBlockLogging));
     }
 
     /// <summary>시스템 드라이브가 BitLocker 로 보호되는가 — 상태를 모르면 null.</summary>

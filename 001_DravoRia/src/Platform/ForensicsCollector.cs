@@ -18,10 +18,10 @@ public static class ForensicsCollector
     {
         var rows = new List<TimelineEvent>();
         var window = "TimeCreated[@SystemTime>='" + Utc(from) + "' and @SystemTime<='" + Utc(to) + "']";
-        AiSecurityCollector.Log(notes, "보안 로그(Security)", () => Security(rows, window));
-        AiSecurityCollector.Log(notes, "시스템 로그(System)", () => SystemLog(rows, window));
-        AiSecurityCollector.Log(notes, "PowerShell 기록", () => PowerShell(rows, window));
-        AiSecurityCollector.Log(notes, "Defender 기록", () => Defender(rows, window));
+        SecurityReads.Log(notes, "보안 로그(Security)", () => Security(rows, window));
+        SecurityReads.Log(notes, "시스템 로그(System)", () => SystemLog(rows, window));
+        SecurityReads.Log(notes, "PowerShell 기록", () => PowerShell(rows, window));
+        SecurityReads.Log(notes, "Defender 기록", () => Defender(rows, window));
         return rows.OrderBy(r => r.Utc).ToList();
     }
 

@@ -24,10 +24,10 @@ public static class SecurityCollector
     {
         var s = new SecuritySignals();
         var at = EventRows.Since(since);
-        AiSecurityCollector.Log(s.Notes, "Defender 탐지 기록", () => Threats(s, at));
-        AiSecurityCollector.Log(s.Notes, "보안 로그(Security)", () => Logons(s, at, failures));
-        AiSecurityCollector.Log(s.Notes, "시스템 로그(System)", () => Services(s, at));
-        if (full) AiSecurityCollector.Log(s.Notes, "시작 프로그램 목록", () => s.Startup = Startup());
+        SecurityReads.Log(s.Notes, "Defender 탐지 기록", () => Threats(s, at));
+        SecurityReads.Log(s.Notes, "보안 로그(Security)", () => Logons(s, at, failures));
+        SecurityReads.Log(s.Notes, "시스템 로그(System)", () => Services(s, at));
+        if (full) SecurityReads.Log(s.Notes, "시작 프로그램 목록", () => s.Startup = Startup());
         return s;
     }
 
