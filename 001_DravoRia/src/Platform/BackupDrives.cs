@@ -185,11 +185,15 @@ public static partial class BackupDrives
             e => Describe(e).Contains($"{lt}:",
                 StringComparison.OrdinalIgnoreCase))
             : 0;
+        // The phrases are locals so this lambda captures them: a non-capturing lambda over an
+        // event-log type lands in the class-wide closure cache, and where that type is missing (Mono)
+        // every other lambda of this class then fails to load too.
+        string delayedKo = "지연된 쓰기 실패", delayedEn = "Delayed Write";
         int cache = Count(
             "*[System[Provider[@Name='Application Popup'] and EventID=26 " +
             $"and {at}]]",
-            e => Describe(e).Contains("지연된 쓰기 실패", StringComparison.Ordinal)
-                 || Describe(e).Contains("Delayed Write",
+            e => Describe(e).Contains(delayedKo, StringComparison.Ordinal)
+                 || Describe(e).Contains(delayedEn,
                         StringComparison.OrdinalIgnoreCase));
         return (d, snap, cache);
     }

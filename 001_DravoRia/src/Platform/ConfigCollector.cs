@@ -374,7 +374,12 @@ public static partial class ConfigCollector
                 for (var e = r.ReadEvent(); e is not null && rows.Count < 4000; e = r.ReadEvent())
                     using (e)
                     {
-                        var text = string.Join(" ", e.Properties.Select(p => p.Value?.ToString() ?? ""));
+                        // A loop, not a lambda: a non-capturing lambda over an event-log type lands in the
+                        // class-wide closure cache, and where that type is missing (Mono) every other lambda
+                        // of this class then fails to load too.
+                        var values = new List<string>();
+                        foreach (var p in e.Properties) values.Add(p.Value?.ToString() ?? "");
+                        var text = string.Join(" ", values);
                         if (e.TimeCreated is { } w) rows.Add(new ChangeEvent(cat, w, text));   // 이벤트 시각 그대로
                     }
             }
