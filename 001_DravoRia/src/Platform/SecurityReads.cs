@@ -13,12 +13,15 @@ internal static class SecurityReads
     private const string DefenderKey = @"SOFTWARE\Microsoft\Windows Defender";
     private const string DefenderPolicyKey = @"SOFTWARE\Policies\Microsoft\Windows Defender";
 
-    /// <summary>로그 하나 읽기 — 읽지 못하면 그 로그 이름과 까닭을 notes 에 남기고 넘어간다.</summary>
+    /// <summary>로그 하나 읽기 — 읽지 못하면 그 로그 이름과 까닭을 notes 에 남기고(같은 줄은 한 번만) 넘어간다.</summary>
     internal static void Log(List<string> notes, string what, Action read)
     {
         try { read(); }
         catch (Exception ex) when (ex is not OperationCanceledException)
-        { notes.Add($"{what}을(를) 읽지 못함 — {Why(ex)}"); }
+        {
+            var line = $"{what}을(를) 읽지 못함 — {Why(ex)}";
+            if (!notes.Contains(line)) notes.Add(line);
+        }
     }
 
     /// <summary>읽기 실패의 한 줄 사유.</summary>
