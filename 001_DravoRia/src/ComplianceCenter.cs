@@ -147,7 +147,7 @@ public static class ComplianceCenter
             foreach (SecurityIncident i in st.Incidents.Where(i => i.Signals.Count > 0 && InMonth(i.Signals.Min(x => x.Utc).ToLocalTime())))
             {
                 incidents++;
-                if (i.Level >= SecLevel.위험) high++;
+                if (i.Level >= SecLevel.경고) high++;
                 // An incident counts as responded only if its evidence hash list exists in its
                 // report folder.
                 if (File.Exists(Path.Combine(IncidentOrigin.Folder(paths.ReportDir, i.Id), "증거목록_SHA256.txt"))) responded++;

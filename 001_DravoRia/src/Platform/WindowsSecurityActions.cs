@@ -77,7 +77,7 @@ public sealed class WindowsSecurityActions : ISecurityActionRunner
 
     private static string RuleName(SecAction a, string dir) => $"Zennerix 보안 {a.Id} {dir}";
 
-    public async Task<(bool Ok, string Text)> RunAsync(SecAction a)
+    public async Task<(bool Ok, string Msg)> RunAsync(SecAction a)
     {
         switch (a.Kind)
         {
@@ -150,7 +150,7 @@ public sealed class WindowsSecurityActions : ISecurityActionRunner
         return (false, "알 수 없는 조치 종류: " + a.Kind);
     }
 
-    public async Task<(bool Ok, string Text)> RevertAsync(SecAction a)
+    public async Task<(bool Ok, string Msg)> RevertAsync(SecAction a)
     {
         if (a.Kind == "av-scan") return (true, "되돌릴 것 없음");
         var undo = Load();
@@ -165,7 +165,7 @@ public sealed class WindowsSecurityActions : ISecurityActionRunner
     }
 
     /// <summary>예방 강화 하나 — 레지스트리 DWORD 값을 바꾸고(바꾸기 전 값 보관), 명령이 있으면 그것도 실행한다.</summary>
-    public async Task<(bool Ok, string Text)> HardenAsync(Hardening h)
+    public async Task<(bool Ok, string Msg)> HardenAsync(Hardening h)
     {
         var undo = new Undo { Kind = "harden" };
         var ok = await _exec.RunAsync($"보안 강화: {h.Title} ({h.Id})", async c =>
@@ -200,7 +200,7 @@ public sealed class WindowsSecurityActions : ISecurityActionRunner
     }
 
     /// <summary>예방 강화 되돌리기 — 보관한 이전 값(없던 값은 지움)과 이전 감사 설정으로.</summary>
-    public async Task<(bool Ok, string Text)> UnhardenAsync(Hardening h)
+    public async Task<(bool Ok, string Msg)> UnhardenAsync(Hardening h)
     {
         if (h.Command == "defender-signature" && h.Edits.Count == 0) return (true, h.RevertTitle ?? "되돌릴 것 없음");
         if (!Load().TryGetValue(h.Id, out var u)) return (false, "되돌리기 기록이 없음 (이 PC 에서 강화하지 않았거나 이미 되돌림)");
