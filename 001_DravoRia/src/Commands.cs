@@ -641,7 +641,7 @@ public static class Commands
         RemoteState? state = RemoteState.Load(stateFile);
         if (state is null) { w("서버에 연결돼 있지 않습니다."); return 0; }
         Dictionary<string, (string Fingerprint, string Desc, string State)> offered = ActionPolicy
-            .NewSigners(state.TrustedSigners, state.SignerKeys).ToDictionary(x => x.Fingerprint);
+            .NewSigners(state.TrustedSigners, state.SignerKeys).ToDictionary(x => x.Fp);
         int added = 0;
         // Input fingerprints are lowercased before lookup, so they match the offered list in
         // lowercase form.

@@ -96,10 +96,10 @@ public static class IncidentRecorder
                 var result = x.Status.StartsWith("성공", StringComparison.Ordinal) ? "성공"
                            : x.Status.StartsWith("실패", StringComparison.Ordinal) ? "실패"
                            : null;
-                if (result is null || x.Key == FixKey.None) continue;
+                if (result is null) continue;
                 // 재부팅 수리는 '재부팅 대기' 단서를 담습니다.
                 n += IncidentEngine.RecordAction(f, IncidentEngine.MethodOf(x.Key), result, by, Utc(now), x.Key,
-                    x.Key == FixKey.Reboot ? "reboot-pending" : null, x.Status).Count;
+                    x.Key == FixKey.Restart ? "reboot-pending" : null, x.Status).Count;
             }
             return n;
         });
