@@ -132,7 +132,7 @@ public static class AiSecurityCollector
     }
 
     /// <summary>auditpol 한 항목 출력 — 성공 감사가 있으면 true, "감사 안 함"이면 false, 둘 다 없으면 null.</summary>
-    internal static bool? AuditOn(string text) =>
+    private static bool? AuditOn(string text) =>
         Regex.IsMatch(text, "Success|성공", RegexOptions.IgnoreCase) ? true
         : Regex.IsMatch(text, "No Auditing|감사 안 함", RegexOptions.IgnoreCase) ? false
         : null;

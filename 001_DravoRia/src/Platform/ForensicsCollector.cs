@@ -6,14 +6,14 @@ namespace DravoRia.Platform;
 /// <summary>
 /// 사건 앞뒤의 원시 기록 — 증거 묶음의 타임라인 재료(읽기만). 로그온·프로세스·PowerShell·서비스 설치·
 /// 계정 변경·로그 지움·Defender 탐지와 설정 변경을 시간 창 안에서 읽는다. 로그마다 따로 읽고,
-/// 읽지 못한 로그는 notes 에 한 줄씩 남긴다.
+/// 읽지 못한 로그는 notes 에 한 줄씩 남긴다. Image·Parent 는 프로세스 생성(4688) 기록에만 둔다 — 실행 기록의 수를 센다.
 /// </summary>
 public static class ForensicsCollector
 {
     private const int Cap = 3000;
     private static readonly Regex UrlRx = new(@"https?://[^\s'""<>()]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    /// <summary>from~to(포함) 의 원시 사건, 시간 순.</summary>
+    /// <summary>from~to(UTC, 포함) 의 원시 사건, 시간 순. 시각 종류가 정해지지 않은 값은 UTC 로 본다.</summary>
     public static List<TimelineEvent> Collect(DateTime from, DateTime to, List<string> notes)
     {
         var rows = new List<TimelineEvent>();
@@ -26,7 +26,7 @@ public static class ForensicsCollector
     }
 
     private static string Utc(DateTime t) =>
-        t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
+        (t.Kind == DateTimeKind.Local ? t.ToUniversalTime() : t).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
 
     private static void Security(List<TimelineEvent> rows, string window)
     {
@@ -71,7 +71,7 @@ public static class ForensicsCollector
             var utc = e.Time.ToUniversalTime();
             if (e.Id == 7045)
                 rows.Add(new TimelineEvent(utc, "서비스 설치", $"{e["ServiceName"]}: {e["ImagePath"]}", Log,
-                    Account: e["AccountName"], Image: e["ImagePath"]));
+                    Account: e["AccountName"]));
             else
                 rows.Add(new TimelineEvent(utc, "기록 삭제", $"{(e["Channel"] is { Length: > 0 } c ? c : "이벤트")} 로그 지움", Log));
         }
@@ -98,7 +98,7 @@ public static class ForensicsCollector
             rows.Add(e.Id switch
             {
                 1116 or 1117 => new TimelineEvent(utc, "악성코드", $"{e["Threat Name"]} ({e["Action Name"]}) {e["Path"]}".Trim(), Log,
-                    Account: e["Detection User"], Image: e["Process Name"] is { Length: > 0 } p && p != "Unknown" ? p : null),
+                    Account: e["Detection User"]),
                 5001 => new TimelineEvent(utc, "백신 설정", "실시간 보호 꺼짐", Log),
                 _ => new TimelineEvent(utc, "백신 설정", "설정 변경: " + e["New Value"], Log),
             });
