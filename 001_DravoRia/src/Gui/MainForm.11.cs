@@ -73,7 +73,7 @@ public sealed partial class MainForm : Form
         var find = Flow();
         var box = new Card { Width = 980, Height = 64, Margin = new Padding(0, 0, 16, 10), Tag = "fluid" };
         box.Controls.Add(new Label { Text = "🔍 기능 찾기", Location = new Point(16, 21), AutoSize = true, Font = new Font("Malgun Gothic", 10.5f, FontStyle.Bold), ForeColor = Ink, BackColor = Color.White });
-        var q = new TextBox { Location = new Point(128, 17), Size = new Size(520, 30), Font = new Font("Malgun Gothic", 11f), PlaceholderText = "예: 백업, 프린터, 느려짐, 되돌리기", Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+        var q = new TextBox { Location = new Point(128, 17), Size = new Size(520, 30), Font = new Font("Malgun Gothic", 11f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
         box.Controls.Add(q);
         find.Controls.Add(box);
 
@@ -156,7 +156,7 @@ public sealed partial class MainForm : Form
         // Keeps the button 16 px from the right edge: 980 − 256 = 724.
         b.Location = new Point(card.Width - 256, 16);
         b.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-        b.Click += async (_, _) => await RunNextAsync(action);
+        b.Click += RemedyActionClick(action);
         _actions.Add(b);
         // Only "auto" and "guide" buttons are gated, with "batch" and "followup" respectively.
         if (action is "auto" or "guide") Gate(b, action == "auto" ? "batch" : "followup");

@@ -1,7 +1,5 @@
 using DravoRia;
-using DravoRia.Diagnostics;
 using DravoRia.Platform;
-using DravoRia.Shell;
 using Zennerix.Core.Incidents;
 using Zennerix.Core.Planning;
 using Zennerix.Core.Remediation;
@@ -36,7 +34,7 @@ public sealed partial class MainForm : Form
         // A null or empty selection means nothing is applied and nothing is recorded.
         var chosen = Invoke(() => PlanDialog.Show(this, plan)); if (chosen == null || chosen.Count == 0) { c.Echo("자동 조치를 승인하지 않았습니다. 아무것도 바꾸지 않았습니다."); return; }
         if (c.DryRun) c.Echo("※ 모의 실행: 실제로는 아무것도 바꾸지 않고 기록만 남깁니다.");
-        var result = await Engine(c).ApplyAsync(plan, chosen, c.Ct, dryRun: true);
+        var result = await Engine(c).ApplyAsync(plan, chosen, c.Ct, keepPendingPlan: true);
         if (result.Blocked != null) { c.Echo(result.Blocked); return; }
         // Re-read the stored session after the await so results land on the latest saved state.
         // Fall back to the in-memory one if none is stored.
@@ -52,7 +50,7 @@ public sealed partial class MainForm : Form
         if (result.NeedReboot) c.Echo("재부팅해야 적용되는 항목이 있습니다. 작업을 저장하고 재부팅한 뒤 결과를 확인하세요.");
     }
     /// <summary>대상 항목 중 아직 실행하지 않은 자동 조치로 계획을 만든다. 없으면 null.</summary>
-    private FixPlan? AutoPlan(RemedySession s, string? key)
+    private FixPlan? AutoPlan(RemedySession s, string? key = null)
     {
         var ex = Remedy.Executed(s);
         var fixes = s.Items.Where(i => i.Kind == RemedyKind.Auto && i.Fix != null && i.State == RemedyState.Open
@@ -152,9 +150,8 @@ public sealed partial class MainForm : Form
         card.Controls.Add(CardTitle(ReportPage));
         var head = FlatButton("  점검·조치 결과 보고서 (최근)  ", true);
         head.Location = new Point(16, 50); head.Font = new Font("Malgun Gothic", 11f, FontStyle.Bold);
-        // Lock and Unlock bracket each run. Unlock sits in finally so a failing report still
-        // releases the lock.
-        head.Click += async (_, _) => { var x = Lock(); try { await ReportList()[0].Item2(x); } finally { Unlock(); } };
+        // Reports run through RunAsync like every other action, never as a dry run.
+        head.Click += async (_, _) => await RunAsync(list[0].Title, list[0].Run, false);
         _actions.Add(head); card.Controls.Add(head);
         card.Controls.Add(new Label { Text = "조치 전·후 값과 해결 확인을 한 장에 보여 줍니다. 다른 보고서는 아래에서 골라 여세요.",
             Location = new Point(16, 98), AutoSize = true, ForeColor = Ink2, BackColor = Color.White });
@@ -163,10 +160,9 @@ public sealed partial class MainForm : Form
         foreach (var (title, _) in list.Skip(1)) box.Items.Add(title);
         var go = FlatButton("고른 보고서 열기");
         go.Location = new Point(490, 128);
-        go.Click += async (_, _) => { var x = Lock(); try
-            { if (box.SelectedIndex < 0) x.Echo("고른 보고서가 없습니다."); else await list[box.SelectedIndex + 1].Run(x); }
-            finally { Unlock(); } };
-        box.DoubleClick += async (_, _) => { var x = Lock(); try { if (box.SelectedIndex >= 0) await list[box.SelectedIndex + 1].Run(x); } finally { Unlock(); } };
+        go.Click += async (_, _) =>
+            { if (box.SelectedIndex < 0) Echo("고른 보고서가 없습니다."); else await RunAsync(list[box.SelectedIndex + 1].Title, list[box.SelectedIndex + 1].Run, false); };
+        box.DoubleClick += async (_, _) => { if (box.SelectedIndex >= 0) await RunAsync(list[box.SelectedIndex + 1].Title, list[box.SelectedIndex + 1].Run, false); };
         _actions.Add(go);
         card.Controls.Add(box); card.Controls.Add(go);
         var reports = Flow();

@@ -1,24 +1,13 @@
 using DravoRia.Platform;
-using DravoRia.Update;
 using Zennerix.Core.Backup;
-using Zennerix.Core.Domain;
-using Zennerix.Core.Evidence;
-using Zennerix.Core.Helper;
-using Zennerix.Core.Incident;
 using Zennerix.Core.Knowledge;
-using Zennerix.Core.Ops;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Health;
 using Zennerix.Core.Readiness;
 using Zennerix.Core.Remediation;
-using Zennerix.Core.Response;
 using Zennerix.Core.Reporting;
 using Zennerix.Core.Safety;
 using Zennerix.Core.Settings;
 using Zennerix.Core.Simple;
-using Zennerix.Core.Support;
-using Zennerix.Core.Update;
-using Zennerix.Core.WindowsState;
 
 namespace DravoRia.Gui;
 
@@ -101,12 +90,12 @@ public sealed partial class MainForm : Form
     {
         // Skipping the safety page keeps a safety tile with the same title from resolving to
         // itself and looping back into this method.
-        var item = _sections.Where(s => s.Title != SafetyPage).SelectMany(s => s.Items)
-                            .FirstOrDefault(i => i.Title == title);
-        // FirstOrDefault yields the default item when no title matches. Its Run is then null, and
+        var item = _sections.Where(s => s.Section != SafetyPage).SelectMany(s => s.Items)
+                            .FirstOrDefault(i => i.Item == title);
+        // FirstOrDefault yields the default item when no title matches. Its Action is then null, and
         // that null is how a missing item is detected.
-        if (item.Run is null) { c.Echo($"'{title}' 기능을 찾지 못했습니다."); return; }
-        await item.Run(c);
+        if (item.Action is null) { c.Echo($"'{title}' 기능을 찾지 못했습니다."); return; }
+        await item.Action(c);
     }
 
     /// <summary>System-state checkpoint on demand: plans the system-restore item alone
@@ -122,8 +111,8 @@ public sealed partial class MainForm : Form
         // Null means the plan window was closed, and an empty list means nothing was ticked. Both
         // leave the system untouched.
         if (picked is null || picked.Count == 0) { c.Echo("취소했습니다."); return; }
-        // The user asked for this checkpoint directly, so the engine's deferral is bypassed.
-        var result = await Engine(c).ApplyAsync(plan, picked, c.Ct, ignoreDeferral: true);
+        // This one-item plan is not the pending plan, so the pending plan file is kept.
+        var result = await Engine(c).ApplyAsync(plan, picked, c.Ct, keepPendingPlan: true);
         foreach (var it in result.Plan.Items) c.Echo($"  {it.Title}: {it.Status}");
         c.Echo("되돌릴 때: [시스템 복원 (복원 지점으로)] 또는 [기준 시각으로 시스템 복원]");
     }

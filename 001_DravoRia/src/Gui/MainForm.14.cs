@@ -1,9 +1,6 @@
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
-using DravoRia.Compat;
 using DravoRia.Platform;
-using DravoRia.Preflight;
-using DravoRia.Remediation;
 using Zennerix.Core;
 using Zennerix.Core.Remediation;
 

@@ -1,17 +1,10 @@
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using DravoRia.Audit;
-using DravoRia.Config;
-using DravoRia.Diagnostics;
-using DravoRia.Drivers;
-using DravoRia.Ledger;
 using DravoRia.Platform;
 using Zennerix.Core.Replacement;
 using Zennerix.Core.Safety;
 using Zennerix.Core.Security;
-using Zennerix.Core.Setup;
-using Zennerix.Core.Support;
 
 namespace DravoRia.Gui;
 

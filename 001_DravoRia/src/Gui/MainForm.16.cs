@@ -164,7 +164,7 @@ public sealed partial class MainForm : Form
     /// of the main pages.
     /// </summary>
     private bool IsToolSection(string title)
-        => !MainPages.Contains(title) && _sections.Any(s => s.Title == title);
+        => !MainPages.Contains(title) && _sections.Any(s => s.Section == title);
 
     /// <summary>
     /// Simple mode replaces "홈" with SimpleHome and drops the tools page. Normal mode lists seven
@@ -211,7 +211,7 @@ public sealed partial class MainForm : Form
         setRow.Controls.Add(setCard);
         groups.Add(setRow);
         // Main pages are removed once here, so no category can list them.
-        var toolSections = _sections.Where(x => !MainPages.Contains(x.Title)).ToList();
+        var toolSections = _sections.Where(x => !MainPages.Contains(x.Section)).ToList();
         // Categories follow the ToolGroups order, with "그 밖" appended last. A section shows up
         // only if GroupOf returns one of these names.
         foreach (var cat in Zennerix.Core.Simple.MenuGuide.ToolGroups.Select(g => g.Group).Append("그 밖"))
@@ -221,9 +221,9 @@ public sealed partial class MainForm : Form
             // missing from the list also get -1, so they come first. OrderBy is stable, so ties
             // keep their _sections order. For example, with Items [B, A], sections A, B, C come
             // out as C, B, A.
-            var items = toolSections.Where(x => Zennerix.Core.Simple.MenuGuide.GroupOf(x.Title) == cat)
+            var items = toolSections.Where(x => Zennerix.Core.Simple.MenuGuide.GroupOf(x.Section) == cat)
                 .OrderBy(x => Array.IndexOf(Zennerix.Core.Simple.MenuGuide.ToolGroups
-                    .FirstOrDefault(t => t.Group == cat).Items ?? [], x.Title)).ToList();
+                    .FirstOrDefault(t => t.Group == cat).Sections ?? [], x.Section)).ToList();
             // Empty categories get no heading, so no bare titles appear.
             if (items.Count == 0) continue;
             groups.Add(HeadRow(cat));
@@ -231,11 +231,11 @@ public sealed partial class MainForm : Form
             foreach (var s in items)
             {
                 Card card = new() { Width = 310, Height = 150, Margin = new Padding(0, 0, 16, 16) };
-                card.Controls.Add(CardTitle(s.Group + "  " + s.Title, 16, 12));
+                card.Controls.Add(CardTitle(s.Group + "  " + s.Section, 16, 12));
                 // Lists at most three action names. For example, five actions give "A · B · C 외
                 // 2개".
-                var desc = string.Join(" · ", s.Actions.Take(3).Select(a => a.Name)) +
-                           (s.Actions.Length > 3 ? $" 외 {s.Actions.Length - 3}개" : "");
+                var desc = string.Join(" · ", s.Items.Take(3).Select(a => a.Item)) +
+                           (s.Items.Length > 3 ? $" 외 {s.Items.Length - 3}개" : "");
                 card.Controls.Add(new Label
                 {
                     Text = desc, Location = new Point(16, 44), Size = new Size(278, 52),
@@ -244,7 +244,7 @@ public sealed partial class MainForm : Form
                 var btn = FlatButton("열기");
                 btn.Location = new Point(16, 102);
                 // The handler keeps only the title, so a click opens that section's page by name.
-                var title = s.Title;
+                var title = s.Section;
                 btn.Click += (_, _) => ShowPage(title);
                 card.Controls.Add(btn);
                 row.Controls.Add(card);

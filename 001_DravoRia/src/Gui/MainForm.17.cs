@@ -1,15 +1,11 @@
 namespace DravoRia.Gui;
 
 using Zennerix.Core.AI;
-using Zennerix.Core.Analysis;
 using Zennerix.Core.Simple;
 using Zennerix.Core.Monitoring;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Platform;
 using DravoRia.Platform;
-using Zennerix.Core.Scoring;
 using Zennerix.Core.Changes;
-using Zennerix.Core.Product;
 using Zennerix.Core.Knowledge;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;

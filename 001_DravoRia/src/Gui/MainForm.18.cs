@@ -18,8 +18,8 @@ public sealed partial class MainForm : Form
             "위험 → 의미가 있어서 자동으로 건드리기 어려운 항목 → 지원되지만 꺼야 할 수도 있는 항목 순으로 정렬했습니다. 조치 전에 의도 기록과 rollback(백업) 경로를 먼저 만듭니다.");
 
         // Captured once when the page is built. The closures below see this value, not later
-        // changes to _systemReady.
-        bool ready = _systemReady;
+        // changes to the backup state.
+        bool ready = BackupReady();
 
         const int ListWidth = IncidentListWidth;
         // The list fills the space from below the header down to Bottom + Margin above the form's
@@ -33,9 +33,10 @@ public sealed partial class MainForm : Form
             Width = Width - 2 * Margin - ListWidth - 14,
             Height = Height - Margin - Bottom - (top.Bottom + 10), Multiline = true,
             ReadOnly = true, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical,
-            BackColor = Color.White, Font = new Font(_game.FontFamily, 10.5f),
+            BackColor = Color.White, Font = new Font(Font.FontFamily, 10.5f),
             Text = PickRemedy
         };
+        _remedyCard.Controls.Add(detail);
 
         var buttonY = Height - 64;
         var bAuto = ActionButton("추천대로 자동 조치", buttonY, primaryButton: true);
@@ -48,6 +49,10 @@ public sealed partial class MainForm : Form
         var bBoot = ActionButton("쉽게 하기…", buttonY); bBoot.Visible = false;
         bBoot.Left = 488;
         var bBootUndo = ActionButton("되돌리기…", buttonY); bBootUndo.Visible = false;
+        bGuide.Click += GuideSelectedClick;
+        bDone.Click += DoneSelectedClick;
+        bBoot.Click += HelperSelectedClick;
+        bBootUndo.Click += RevertSelectedClick;
 
         void SelectItem()
         {
@@ -274,7 +279,7 @@ public sealed partial class MainForm : Form
             }
 
             // The last argument uses the same "auto:" key that UpdateLocks checks for this button.
-            await RunAsync("자동 조치", c => ApplyAutoRemedyAsync(c, k), default, "auto:" + k);
+            await RunAsync("자동 조치", c => AutoRemedyAsync(c, k), default, "auto:" + k);
             ShowPage(RemedyPage);
         };
 

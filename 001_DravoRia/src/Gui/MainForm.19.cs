@@ -1,29 +1,13 @@
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using Zennerix.Core.Cleanup;
 using DravoRia;
-using DravoRia.Changes;
 using Zennerix.Core.Changes;
-using Zennerix.Core.Checks;
-using Zennerix.Core.Config;
-using Zennerix.Core.Credentials;
 using Zennerix.Core.Diagnostics;
-using Zennerix.Core.Documents;
-using Zennerix.Core.Export;
-using Zennerix.Core.Health;
 using Zennerix.Core.Incidents;
 using Zennerix.Core.Knowledge;
-using Zennerix.Core.Network;
 using Zennerix.Core.Remediation;
-using Zennerix.Core.Services;
-using Zennerix.Core.Tcp;
 using Zennerix.Core.Updates;
-using Zennerix.Core.Verify;
 using DravoRia.Platform;
-using DravoRia.Proactive;
-using DravoRia.Safety;
-using DravoRia.Security;
-using MText = Zennerix.Core.Util.Text;
 
 namespace DravoRia.Gui;
 

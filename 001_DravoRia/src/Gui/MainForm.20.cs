@@ -6,6 +6,7 @@ namespace DravoRia.Gui;
 
 public sealed partial class MainForm : Form
 {
+#if CLOSURE_SCOPES // 다른 판 화면의 람다 클로저 — 어느 화면도 쓰지 않아 빌드에서 뺀다 (같은 일은 MainForm.Simple.cs·12.cs 가 함)
     private sealed class DashboardScope
     {
         public MainForm owner;
@@ -275,60 +276,60 @@ public sealed partial class MainForm : Form
             await faz.RunAsync(primary, run, false);
         }
     }
+#endif
 
     /// <summary>
     /// Returns false when cancelled, when the choice dialog gives no answer, or when the user
     /// stops. Returns true only after every entry has been offered.
     /// </summary>
-    private async Task<bool> WalkTodoAsync(List<RemedyItem> todo, Ctx c)
+    private async Task<bool> DoTodoAsync(Ctx c, List<RemedyItem> todo)
     {
-        var scope = new va { todo = todo, evf = this, c = c, n = 0 };
-        for (; scope.n < scope.todo.Count; scope.n++)
+        for (var n = 0; n < todo.Count; n++)
         {
-            var entry = new vb { evi = scope };
-            if (entry.evi.c.Ct.IsCancellationRequested) return false;
+            if (c.Ct.IsCancellationRequested) return false;
 
             // The item is looked up afresh in the current remedy on each pass, so entries that are
             // gone or no longer to-do are skipped without a message.
-            entry.i = CurrentRemedy()?.Items.FirstOrDefault(entry.evi.evh);
-            if (entry.i == null || !FollowUp.IsTodo(entry.i)) continue;
+            var key = todo[n].Key;
+            var i = CurrentRemedy()?.Items.FirstOrDefault(x => x.Key == key);
+            if (i == null || !FollowUp.IsTodo(i)) continue;
 
             // An item already acted on is only reported, not offered again. Its result is expected
             // to show after a restart and a new check.
-            if (entry.i.ActedAt != null)
+            if (i.ActedAt != null)
             {
-                c.Echo($"▶ {scope.n + 1}/{scope.todo.Count} {entry.i.Item} — 이미 실행함 ({entry.i.ActedAt:MM-dd HH:mm} {MainForm.Clip(entry.i.ActionNote, 60)}). PC 를 다시 시작한 뒤 [다시 점검]으로 확인하면 결과에 따라 다음 방법을 안내합니다.");
+                c.Echo($"▶ {n + 1}/{todo.Count} {i.Item} — 이미 실행함 ({i.ActedAt:MM-dd HH:mm} {MainForm.Clip(i.ActionNote, 60)}). PC 를 다시 시작한 뒤 [다시 점검]으로 확인하면 결과에 따라 다음 방법을 안내합니다.");
                 continue;
             }
 
-            bool bootItem = MainForm.IsBootItem(entry.i);
+            bool bootItem = MainForm.IsBootItem(i);
             // Boot items get no helper kind and are offered the boot helper instead.
-            entry.hk = (bootItem ? null : MainForm.HelperKind(entry.i));
+            var hk = (bootItem ? null : MainForm.HelperKind(i));
             List<(string, Func<Task>)> items = [];
-            if (entry.i.Kind == RemedyKind.Auto && entry.i.Fix.HasValue)
+            if (i.Kind == RemedyKind.Auto && i.Fix.HasValue)
             {
-                items.Add(($"자동 조치: {entry.i.FixTitle} (확인 창에서 승인)", entry.evj));
+                items.Add(($"자동 조치: {i.FixTitle} (확인 창에서 승인)", () => AutoRemedyAsync(c, key)));
             }
 
-            if (bootItem) items.Add(("부팅 도우미: 추천대로 끄기 (승인 · 되돌리기 가능)", entry.evk));
-            if (entry.hk != null) items.Add(($"{MainForm.HelperButton(entry.hk)} · 되돌리기 가능", entry.evl));
-            if (entry.i.Kind == RemedyKind.User && entry.i.Steps.Count > 0)
-                items.Add(("따라하기 (단계별 안내 · 필요한 화면을 열고 끝나면 닫음)", entry.evm));
-            if (entry.i.Kind == RemedyKind.User)
-                items.Add(("직접 했어요 (조치했음 표시)", entry.evn));
+            if (bootItem) items.Add(("부팅 도우미: 추천대로 끄기 (승인 · 되돌리기 가능)", () => BootFromRemedyAsync(c, key)));
+            if (hk != null) items.Add(($"{MainForm.HelperButton(hk)} · 되돌리기 가능", () => HelperFromRemedyAsync(c, key, hk)));
+            if (i.Kind == RemedyKind.User && i.Steps.Count > 0)
+                items.Add(("따라하기 (단계별 안내 · 필요한 화면을 열고 끝나면 닫음)", () => GuideAsync(c, key)));
+            if (i.Kind == RemedyKind.User)
+                items.Add(("직접 했어요 (조치했음 표시)", () => MarkDoneAsync(c, key)));
             // This runs before skip and stop are appended, so only a real action can carry the
             // recommended mark.
             if (items.Count > 0) items[0] = ("★ 추천: " + items[0].Item1, items[0].Item2);
             items.Add(("건너뛰기 (다음 할 일)", () => Task.CompletedTask));
             items.Add(("그만하기 (요약으로)", () => Task.CompletedTask));
 
-            string question = $"남은 할 일 {scope.n + 1}/{scope.todo.Count} — 위험한 것·자동으로 고칠 수 있는 것부터 (처음이면 ★ 추천을 고르세요)\n\n{FollowUp.Line(entry.i)}\n지금 값: {MainForm.Clip(entry.i.BeforeValue, 160)}";
-            if (entry.i.Summary.Length > 0) question += $"\n\n{MainForm.Clip(entry.i.Summary, 200)}";
+            string question = $"남은 할 일 {n + 1}/{todo.Count} — 위험한 것·자동으로 고칠 수 있는 것부터 (처음이면 ★ 추천을 고르세요)\n\n{FollowUp.Line(i)}\n지금 값: {MainForm.Clip(i.BeforeValue, 160)}";
+            if (i.Summary.Length > 0) question += $"\n\n{MainForm.Clip(i.Summary, 200)}";
             // The step preview appears only when no helper or boot option covers the item. It
             // lists at most three steps, each clipped to 60 characters, with an ellipsis when more
             // exist.
-            if (entry.i.Steps.Count > 0 && entry.hk == null && !bootItem)
-                question += "\n\n해야 할 일: " + string.Join(" → ", entry.i.Steps.Take(3).Select(x => MainForm.Clip(x, 60))) + (entry.i.Steps.Count > 3 ? " …" : "");
+            if (i.Steps.Count > 0 && hk == null && !bootItem)
+                question += "\n\n해야 할 일: " + string.Join(" → ", i.Steps.Take(3).Select(x => MainForm.Clip(x, 60))) + (i.Steps.Count > 3 ? " …" : "");
             int? picked = Choose(question, [.. items.Select(o => o.Item1)]);
             if (!picked.HasValue) return false;
 
@@ -337,7 +338,7 @@ public sealed partial class MainForm : Form
             // Skip, the one before it, runs a completed task and moves to the next entry.
             if (index == items.Count - 1) return false;
 
-            c.Echo($"▶ {scope.n + 1}/{scope.todo.Count} {entry.i.Item} — {items[index].Item1}");
+            c.Echo($"▶ {n + 1}/{todo.Count} {i.Item} — {items[index].Item1}");
             await items[index].Item2();
 
             // Windows opened by the chosen action are detached from the field before they are

@@ -1,11 +1,6 @@
 using System.Windows.Forms;
-using DravoRia.Support;
 using Zennerix.Core.Diagnostics;
-using Zennerix.Core.Findings;
-using Zennerix.Core.Findings.Rules;
-using Zennerix.Core.Integrations;
 using Zennerix.Core.Incidents;
-using Zennerix.Core.Machine;
 using Zennerix.Core.Planning;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;

@@ -6,9 +6,7 @@ using DravoRia;
 using DravoRia.Platform;
 using Zennerix.Core;
 using Zennerix.Core.Monitoring;
-using Zennerix.Core.Network;
 using Zennerix.Core.Remote;
-using Zennerix.Core.Reports;
 using Zennerix.Core.Safety;
 using Zennerix.Core.Security;
 using Zennerix.Core.Simple;
@@ -31,17 +29,15 @@ public sealed partial class MainForm : Form
     readonly List<Button> _actions = new();
     readonly HashSet<Button> _locked = new();
     readonly ToolTip _lockTip = new() { AutoPopDelay = 15000 };
-    readonly List<(string Group, string Title, (string Text, Func<Ctx, Task> Run)[] Buttons)> _sections = new();
+    readonly List<(string Section, string Group, (string Item, Func<Ctx, Task> Action)[] Items)> _sections = new();
     readonly Panel _content = new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Bg };
     readonly Label _pageTitle = new() { AutoSize = true, Font = new Font("Malgun Gothic", 16f, FontStyle.Bold), ForeColor = Ink, Location = new Point(24, 12) };
     readonly Label _pageSub = new() { AutoSize = true, ForeColor = Mute, Location = new Point(26, 44) };
     readonly List<Button> _navButtons = new();
 
     string _current = "홈";
-    DashStatus _status;
     DashboardData _data = new();
     string? _remFile; string? _fix; DateTime? _applyAfter; int _remedyStep = 1;
-    List<string>? _runLines;
     bool _simple = true;
 
     public MainForm()

@@ -2,23 +2,16 @@ using System.Text;
 using System.Text.Json;
 using DravoRia.Platform;
 using Zennerix.Core.Backup;
-using Zennerix.Core.Health;
 using Zennerix.Core.Help;
 using Zennerix.Core.Incidents;
-using Zennerix.Core.Jobs;
 using Zennerix.Core.Knowledge;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Preflight;
-using Zennerix.Core.Profiles;
 using Zennerix.Core.Readiness;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Remote;
-using Zennerix.Core.Repair;
 using Zennerix.Core.Reporting;
 using Zennerix.Core.Results;
 using Zennerix.Core.Safety;
-using Zennerix.Core.Thresholds;
-using Zennerix.Core.Watching;
 
 namespace DravoRia.Gui;
 

@@ -1,11 +1,8 @@
 using DravoRia.Platform;
-using DravoRia.Service;
-using DravoRia.Service.Remote;
 using Zennerix.Core.Changes;
 using Zennerix.Core.Diagnostics;
 using Zennerix.Core.Incidents;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Platform;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;
 using System;

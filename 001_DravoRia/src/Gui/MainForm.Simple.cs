@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using DravoRia.Platform;
-using Zennerix.Core.Device;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;
 using Zennerix.Core.Simple;
@@ -65,7 +64,7 @@ public sealed partial class MainForm
             BackColor = Navy2, ForeColor = Color.White, Font = F(16f, FontStyle.Bold),
         };
         go.FlatAppearance.BorderSize = 0; go.FlatAppearance.MouseOverBackColor = Color.FromArgb(28, 88, 136);
-        go.Click += async (_, _) => await Run(OneClickAsync);
+        go.Click += async (_, _) => await RunAsync("점검하고 고치기", OneClickAsync);
         _actions.Add(go);
         var note = Lbl(_dryRun.Checked ? "지금은 모의 실행: 점검·보고서만 하고 PC 는 바꾸지 않습니다 (맨 위에서 [실제 조치]를 고르면 고침)."
                                    : "PC 설정을 바꾸는 조치는 확인 창에서 승인해야만 실행합니다. 위험도 '높음' 조치는 하지 않습니다 (전문가 모드).",
@@ -103,13 +102,13 @@ public sealed partial class MainForm
         var todoItems = d.Todo.Take(4).ToList();
         var todo = new Card { Width = 980, Height = todoItems.Count == 0 ? 96 : 58 + todoItems.Count * 46, Margin = new(0, 0, 16, 14), Tag = "fluid" };
         todo.Controls.Add(CardTitle("지금 할 일", 18, 14));
-        var guide = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == "오류별 조치 안내");
+        var guide = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == SafetyMenu.Canon("오류별 조치 안내"));
         if (guide.Item2 is not null)
         {
             var guideButton = FlatButton("오류별 조치 안내 보기", false);
             guideButton.Location = new Point(780, 10);
             guideButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            guideButton.Click += (_, _) => OpenGuide(app => OpenGuide(guide.Item2, app));
+            guideButton.Click += async (_, _) => await RunAsync(guide.Item1, guide.Item2);
             _actions.Add(guideButton);
             todo.Controls.Add(guideButton);
         }
@@ -160,8 +159,7 @@ public sealed partial class MainForm
                     BackColor = done ? Navy2 : Color.FromArgb(226, 232, 239), Margin = new Padding(0, 0, 8, 6),
                 };
                 chip.FlatAppearance.BorderSize = 0;
-                if (step == 0) chip.Click += (_, _) => OpenGuide(app => OpenGuide(Pages.Main, app));
-                else chip.Click += async (_, _) => await Run(c => SimpleStepAsync(step, c));
+                chip.Click += RemedyStepClick(step);
                 _actions.Add(chip); steps.Controls.Add(chip);
             }
             sCard.Controls.Add(steps);
@@ -196,10 +194,10 @@ public sealed partial class MainForm
             BackColor = Color.White,
         };
         Button Tool(string t, Func<Task> a, bool pri) { var b2 = FlatButton(t, pri); b2.Click += async (_, _) => await a(); _actions.Add(b2); bar.Controls.Add(b2); return b2; }
-        Tool(FollowUpTitle, () => OneClickAsync(MakeCtx(true)), true);
+        Tool(FollowUpTitle, () => RunAsync(FollowUpTitle, FollowUpAsync), true);
         if (bar.Controls[bar.Controls.Count - 1] is Button fb) Gate(fb, "followup");
-        Tool(ReportPage, () => { OpenRemedyReportOrLatest(MakeCtx(true)); return Task.CompletedTask; }, false);
-        Tool("문제가 있어요 (증상으로 찾기)", () => { ShowPage(Pages.Symptom); return Task.CompletedTask; }, true);
+        Tool(ReportPage, () => RunAsync(ReportPage, c => { OpenRemedyReportOrLatest(c); return Task.CompletedTask; }, false), false);
+        Tool("문제가 있어요 (증상으로 찾기)", () => { ShowPage(SymptomPage); return Task.CompletedTask; }, true);
         bool aiOn = new AiCenter(_paths, new SystemClock(), true, _ => { }).LearnAllowed();
         foreach (var (id, tile) in new[]
                  {
@@ -207,15 +205,9 @@ public sealed partial class MainForm
                      (aiOn ? "학습 요약: 동의함 (바꾸기)" : "학습 요약 보내기 동의 (선택)", "학습 요약 동의·철회"),
                  })
         {
-            var item = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == tile);
+            var item = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == SafetyMenu.Canon(tile));
             if (item.Item2 is not null)
-                Tool(id, () =>
-                {
-                    var ctx = new Ctx(new ProgressSteps(this), Echo,
-                        (status, pct, busy) => Bar(PageOf(tile), status, pct, busy),
-                        _cts?.Token ?? CancellationToken.None, _dryRun.Checked);
-                    return item.Item2(ctx);
-                }, true);
+                Tool(id, () => RunAsync(item.Item1, item.Item2), true);
         }
         Tool("⚙ 전문가 모드 (모든 기능)", () =>
         {
@@ -229,7 +221,7 @@ public sealed partial class MainForm
         // 버튼 폭을 카드 안에 맞춘다
         void ToolLayout()
         {
-            int w = DeviceDpi / 96f < 1.35f ? 200 : 240, g = 14;
+            int w = DpiScale() < 1.35f ? 200 : 240, g = 14;
             int per = Math.Max(1, (bar.Width + g) / (w + g));
             int bw = Math.Min(w + 30, (bar.ClientSize.Width - g * (per - 1) - 10) / per);
             foreach (Control b2 in bar.Controls) b2.Width = bw;
