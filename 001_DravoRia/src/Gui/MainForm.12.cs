@@ -137,7 +137,7 @@ public sealed partial class MainForm : Form
         ("자산 목록 보고서", c => { var f = Assets(c).InventoryReport(); OpenPath(f); return Task.CompletedTask; }),
         ("사이버보험 준비도 보고서", c => { var (items, path) = ReadinessCenter.Report(_paths, _clock.Now); ReadinessCenter.Print(items, path, c.Echo); OpenPath(path); return Task.CompletedTask; }),
         ("월간 보안 점검 증적 (협력사 확인서)", async c =>
-        { var (items, ev, path) = await ComplianceCenter.ReportAsync(_paths, _clock.Now, _clock.Now.ToString("yyyy-MM"), ct: c.Ct); ComplianceCenter.Print(items, ev, path, c.Echo); OpenPath(path); }),
+        { var (items, ev, path) = await ComplianceCenter.ReportAsync(_paths, _clock.Now, _clock.Now.ToString("yyyy-MM"), company: null, ct: c.Ct); ComplianceCenter.Print(items, ev, path, c.Echo); OpenPath(path); }),
         (AnalysisTitle, c => { var (report, plan) = Commands.Analyze(_paths, 30, c.Echo); OpenPath(report); c.Echo("개선용 자료(개발·지원 담당에게 보낼 것): " + plan); return Task.CompletedTask; }),
         ("보고서 폴더 열기", c => { OpenPath(_paths.ReportDir); return Task.CompletedTask; }),
     ];

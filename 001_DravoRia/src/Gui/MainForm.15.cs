@@ -18,28 +18,28 @@ public sealed partial class MainForm : Form
             // A fix suggested by several causes is listed once, under the first cause that names
             // it. The condition holds when no earlier step carries this FixKey.
             if (f.Fix is { } fixKey && Zennerix.Core.Planning.FixCatalog.All.TryGetValue(fixKey, out var info) && steps.All(x => x.Arg is not Zennerix.Core.Planning.FixKey k || k != fixKey))
-                steps.Add(new SymptomStep($"[자동 조치 · 위험도 {Zennerix.Core.Planning.FixCatalog.Korean(info.Risk)}] {info.Title} — 원인: {f.Title}{(f.PossibleOnly ? " (가능성만)" : "")}", f.CauseId, kind: "fix", arg: fixKey));
+                steps.Add(new SymptomStep($"[자동 조치 · 위험도 {Zennerix.Core.Planning.FixCatalog.Korean(info.Risk)}] {info.Title} — 원인: {f.Title}{(f.PossibleOnly ? " (가능성만)" : "")}", f.CauseId, Kind: "fix", Arg: fixKey));
             // RevertIds and RevertTitles are read by the same index, so RevertTitles must be at
             // least as long as RevertIds. A change id already listed for another cause is skipped.
             for (var k = 0; k < f.RevertIds.Count; k++)
-                if (steps.All(x => x.Arg is not string rid || rid != f.RevertIds[k])) steps.Add(new SymptomStep($"[되돌리기] {f.RevertTitles[k]} — 원인: {f.Title}", f.CauseId, kind: "revert", arg: f.RevertIds[k]));
+                if (steps.All(x => x.Arg is not string rid || rid != f.RevertIds[k])) steps.Add(new SymptomStep($"[되돌리기] {f.RevertTitles[k]} — 원인: {f.Title}", f.CauseId, Kind: "revert", Arg: f.RevertIds[k]));
             // Replacement steps appear only for causes with evidence, and they are not
             // deduplicated across causes.
             if (f.Evidence > 0) foreach (var r in SymptomCenter.ReplaceCandidates(f, outcome.Results))
-                steps.Add(new SymptomStep($"[교체 요청서] {r.Component} — 근거 {r.Evidence}", f.CauseId, kind: "replace", arg: r));
-            if (f.Uri is not null) steps.Add(new SymptomStep($"[열기] {f.UriLabel} — 원인: {f.Title} (직접 확인·설정)", f.CauseId, kind: "uri", arg: f.Uri));
+                steps.Add(new SymptomStep($"[교체 요청서] {r.Component} — 근거 {r.Evidence}", f.CauseId, Kind: "replace", Arg: r));
+            if (f.Uri is not null) steps.Add(new SymptomStep($"[열기] {f.UriLabel} — 원인: {f.Title} (직접 확인·설정)", f.CauseId, Kind: "uri", Arg: f.Uri));
         }
         if (steps.Count == 0) { c.Echo("자동으로 실행할 조치가 없습니다. 위 '해결' 안내를 순서대로 따라 하세요."); await AskUserResultAsync(c, s); return; }
         // CauseRanks가 말한 것과 화면 순서가 어긋나지 않도록 '1순위 → 2순위 → 3순위'도 옆에 적는다(같은 원인끼리는 위 목록 순서 유지).
         var marks = steps.Select(x => Zennerix.Core.Symptoms.PriorityGuide.StepRank(ranks.TryGetValue(x.CauseId, out var f) ? f : 4, x.Kind, x.Arg is Zennerix.Core.Planning.FixKey fk && Zennerix.Core.Planning.FixCatalog.All.TryGetValue(fk, out var ni) ? ni.Risk : null)).ToList();
         // Recommended steps move to the front and otherwise keep their order. For example,
         // Recommended [F,T,F,T] gives the order [1,3,0,2].
-        var orderOld = Enumerable.Range(0, steps.Count).OrderBy(k => !marks[k].Recommended).ThenBy(k => k).ToList();   // 추천은 앞, 같은 순서는 원래 순서 유지
+        var orderOld = Enumerable.Range(0, steps.Count).OrderBy(k => !marks[k].Auto).ThenBy(k => k).ToList();   // 추천은 앞, 같은 순서는 원래 순서 유지
         // Both lists are reordered with the same indexes so each mark stays with its step. The
         // dialog's returned indexes refer to this new order.
         steps = orderOld.Select(k => steps[k]).ToList(); marks = orderOld.Select(k => marks[k]).ToList();
         var chosen = Invoke(() => ChecklistDialog.Show(this, "증상 해결 — 실행할 조치 고르기", "위에서부터 우선순위 순서입니다. '1순위 · 추천'은 미리 체크해 두었습니다 — 처음이면 그대로 [체크한 조치 실행]을 누르세요.\n2순위·3순위는 1순위로 해결되지 않을 때, '가능성만'은 이 PC에서 근거를 못 찾은 원인입니다. 되돌리기·교체 요청은 직접 고르세요.\n자동 조치는 위험도 '중간' 이상이면 복원 지점을 먼저 만들고, [열기]는 화면 옆에 할 일을 띄워 줍니다.",
-            steps.Select((x, k) => "[" + marks[k].Text + "] " + x.Text).ToList(), marks.Select(m => m.Recommended).ToList(), "체크한 조치 실행", allowPicker: false, importanceFirst: true));
+            steps.Select((x, k) => "[" + marks[k].Display + "] " + x.Text).ToList(), marks.Select(m => m.Auto).ToList(), "체크한 조치 실행", confirm: false));
         // Cancelling or choosing nothing returns before anything runs, so the session is not
         // updated.
         if (chosen is null || chosen.Count == 0) { c.Echo("실행하지 않았습니다. 안내만 참고하세요. 나중에 '조치 결과 확인'으로 결과를 남길 수 있습니다."); return; }
@@ -53,9 +53,9 @@ public sealed partial class MainForm : Form
         if (fixes.Count > 0)
         {
             var plan = Zennerix.Core.Symptoms.SymptomEngine.PlanOf(fixes.Select(x => ((Zennerix.Core.Planning.FixKey)x.Arg, $"증상 '{symptom.Title}' ({s.Id})")), _clock.Now, AgentPaths.AppVersion);
-            // Every plan item is applied. ConfirmedByUser is true because of the confirmation
-            // above.
-            var r = await Engine(c).ApplyAsync(plan, plan.Items.Select(i => i.No).ToList(), c.Ct, ConfirmedByUser: true);
+            // Every plan item is applied, as confirmed above. This plan is not the pending plan,
+            // so the pending plan file is kept.
+            var r = await Engine(c).ApplyAsync(plan, plan.Items.Select(i => i.No).ToList(), c.Ct, keepPendingPlan: true);
             if (r.Blocked is not null) c.Echo("자동 조치 실행 안 함: " + r.Blocked);
             else foreach (var it in r.Plan.Items) { c.Echo($"  {(it.Status.StartsWith("성공", StringComparison.Ordinal) ? "✔" : "•")} {it.Title}: {it.Status}"); actions.Add($"{DateTime.Now:MM-dd HH:mm} 자동 조치 {it.Title}: {it.Status}"); foreach (var fx in fixes.Where(x => (Zennerix.Core.Planning.FixKey)x.Arg == it.Key)) tried.Add(fx.CauseId); }
             if (r.NeedReboot) c.Echo("  재부팅이 필요한 조치가 있습니다. 하던 작업을 저장하고 직접 다시 시작하세요 (Zennerix는 재부팅하지 않음).");
@@ -63,7 +63,7 @@ public sealed partial class MainForm : Form
         var reverts = chosenSteps.Where(x => x.Kind == "revert").ToList();
         if (reverts.Count > 0)
         {
-            var (rs, blocked) = await Changes(c).RevertAsync(reverts.Select(x => (string)x.Arg).ToList(), ConfirmedByUser: true, c.Ct);
+            var (rs, blocked) = await Changes(c).RevertAsync(reverts.Select(x => (string)x.Arg).ToList(), allowInteractive: true, c.Ct);
             if (blocked is not null) c.Echo("되돌리기 실행 안 함: " + blocked);
             // Results are listed even when blocked is set. Unlike fixes, only successful reverts
             // mark the cause as tried.
@@ -93,7 +93,7 @@ public sealed partial class MainForm : Form
                 if (helper != "programs" && items.Any(i => i.Priority < 9))
                 {
                     var pick = Choose(x.Text + "\n\n처음이면 ① 을 권합니다: Zennerix 가 우선순위대로 미리 체크해 두고, 승인하면 그것만 바꿉니다.\n\n" + prio,
-                        "① " + Zennerix.Core.Symptoms.PriorityGuide.HelperText(helper), "② '" + (label.EndsWith(" 열기", StringComparison.Ordinal) ? label[..^3] : label) + "' 화면에서 직접 하기 (이 순서를 옆에 띄워 둠)", "③ 건너뛰기");
+                        ["① " + Zennerix.Core.Symptoms.PriorityGuide.HelperText(helper), "② '" + (label.EndsWith(" 열기", StringComparison.Ordinal) ? label[..^3] : label) + "' 화면에서 직접 하기 (이 순서를 옆에 띄워 둠)", "③ 건너뛰기"]);
                     if (pick is 0)
                     {
                         // "programs" cannot reach this switch because of the check above.
@@ -109,7 +109,7 @@ public sealed partial class MainForm : Form
             }
             var one = OpenedWindows.Begin();
             var ok = Invoke(() => StepDialog.Show(this, $"{label} ({ui + 1}/{uris.Count})", "증상: " + symptom.Title + " — 이 창에서 할 일을 순서대로 보여 줍니다.",
-                Zennerix.Core.Symptoms.SymptomGuide.Steps(label, f0?.Title ?? "", f0?.Steps ?? "", prio), label, () => { OpenPath(uri); one.Opened(uri); }, primary: ui < uris.Count - 1 ? "다 했어요 — 창 닫고 다음" : "다 했어요 — 창 닫기"));
+                Zennerix.Core.Symptoms.SymptomGuide.Steps(label, f0?.Title ?? "", f0?.Steps ?? "", prio), label, () => { OpenPath(uri); one.Opened(uri); }, false, ui < uris.Count - 1 ? "다 했어요 — 창 닫고 다음" : "다 했어요 — 창 닫기"));
             c.Echo("  " + (ok ? "✔ 확인함" : "• 나중에") + ": " + x.Text); actions.Add($"{DateTime.Now:MM-dd HH:mm} 안내 열기: {x.Text} → {(ok ? "확인함" : "나중에")}"); tried.Add(x.CauseId);
             // Screens opened for this step are closed before the next one is shown.
             await CloseOpenedAsync(c, one);

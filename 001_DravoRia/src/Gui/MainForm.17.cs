@@ -219,7 +219,7 @@ public sealed partial class MainForm : Form
             // plain result, not an error.
             if (!FreeLicense.ServerManaged(ech._paths) && FreeLicense.OnlineUrl().Length == 0)
                 return "확인할 업데이트 서버 주소 없음 (설정 전)";
-            var code = await new UpdateClient(ech._paths, new SystemClock(), eci.DryRun, eci.Echo).RunAsync("update", "check");
+            var code = await new UpdateClient(ech._paths, new SystemClock(), eci.DryRun, eci.Echo).RunAsync(["update", "check"]);
             var offered = UpdateClient.OfferedRelease(ech._paths);
             // A non-zero exit still counts as success when a release was offered. It fails only
             // when there is nothing to show.

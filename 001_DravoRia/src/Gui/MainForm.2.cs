@@ -190,7 +190,7 @@ public sealed partial class MainForm : Form
             }
             c.Echo($"■ 수정 {plan.Items.Count}개 실행 (승인 {by})");
             // Every step in the plan is selected, so the whole approved plan runs in one call.
-            var applied = await Engine(c).ApplyAsync(plan, [.. plan.Items.Select(x => x.No)], c.Ct, rollbackOnFail: true);
+            var applied = await Engine(c).ApplyAsync(plan, [.. plan.Items.Select(x => x.No)], c.Ct, keepPendingPlan: true);
             // When the plan is blocked, no results are copied into the session and the restart
             // flag is left unchanged.
             if (applied.Blocked is not null) c.Echo(applied.Blocked);
@@ -267,7 +267,7 @@ public sealed partial class MainForm : Form
         if (!FreeLicense.ServerManaged(_paths) && FreeLicense.OnlineUrl().Length == 0)
         { c.Echo("업데이트 서버 주소가 없습니다 (appsettings 의 Zennerix:FreeRenewal:Url)."); return; }
         c.Echo("① 새 버전 확인 중...");
-        var client = new UpdateClient(_paths, new SystemClock(), dryRun: false, write: c.Echo);
+        var client = new UpdateClient(_paths, new SystemClock(), dryRun: false, w: c.Echo);
         await client.RunAsync(["update", "check"]);
         var offered = UpdateClient.OfferedRelease(_paths);
         if (offered.Length == 0)
@@ -297,7 +297,7 @@ public sealed partial class MainForm : Form
         // The summary is read before the dialog, so the prompt shows the state as it was when
         // opened.
         var (auto, check, offered, _) = UpdateClient.Summary(_paths);
-        var client = new UpdateClient(_paths, new SystemClock(), dryRun: false, write: c.Echo);
+        var client = new UpdateClient(_paths, new SystemClock(), dryRun: false, w: c.Echo);
         // The return code is ignored; this call only prints the current setting.
         await client.RunAsync(["update", "auto"]);   // 현재 설정을 화면에 표시
         var installed = Installer.ServiceExists();

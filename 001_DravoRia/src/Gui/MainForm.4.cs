@@ -26,7 +26,7 @@ public sealed partial class MainForm : Form
             // The dialog is shown through Invoke so it runs on the form's UI thread.
             var picked = Invoke<List<int>>(() => ChecklistDialog.Show(this,
                 "교체 요청 만들기", "근거(점검 결과)를 붙인 교체 요청서를 만듭니다. '(점검 후)'가 붙은 것은 제조사 진단으로 확정한 뒤 교체하세요.",
-                labels, confirmText: "요청서 만들기"));
+                labels, okText: "요청서 만들기"));
             if (picked == null || picked.Count == 0) { c.Echo("만들지 않았습니다."); return; }
             // A cancelled prompt counts as an empty note. One note is shared by every picked
             // request.
@@ -97,15 +97,15 @@ public sealed partial class MainForm : Form
         var labels = cat.Select(a => $"{a.Name}   [{a.Category}] {a.Id}" + (a.Note.Length > 0 ? " — " + a.Note : "")).ToList();
         var picked = Invoke<List<int>>(() => ChecklistDialog.Show(this,
             "앱 설치 (허용 목록)", "체크한 앱을 winget으로 '모든 사용자용'으로 설치합니다. 설치 전에 저장소에 있는지 확인합니다. 유료 앱의 라이선스 입력·로그인은 직접 하세요.",
-            labels, confirmText: "체크한 앱 설치"));
+            labels, okText: "체크한 앱 설치"));
         if (picked == null || picked.Count == 0) { c.Echo("설치하지 않았습니다."); return; }
         if (!c.Confirm($"{picked.Count}개 앱을 설치합니다:\n{string.Join("\n", picked.Select(i => "• " + cat[i].Name))}\n\n설치할까요?"))
         { c.Echo("취소했습니다."); return; }
         int ok = 0;
         // Success is counted by the result text starting with "성공". If InstallAppAsync changes its
-        // wording, the total breaks. confirmed is true because the user already approved the list
-        // above.
-        foreach (int i in picked) { var r = await cc.InstallAppAsync(cat[i].Id, customFile: null, confirmed: true, ct: c.Ct); c.Echo("  " + cat[i].Name + ": " + r); if (r.StartsWith("성공", StringComparison.Ordinal)) ok++; }
+        // wording, the total breaks. The ids come from the allow list shown above, so it is
+        // required again here.
+        foreach (int i in picked) { var r = await cc.InstallAppAsync(cat[i].Id, null, requireCatalog: true, ct: c.Ct); c.Echo("  " + cat[i].Name + ": " + r); if (r.StartsWith("성공", StringComparison.Ordinal)) ok++; }
         c.Echo($"결과: {ok}/{picked.Count}개 성공. 설치한 앱은 다음 '변경 확인'에서 '프로그램 설치'로 보이니, 일부러 설치한 것이면 '의도한 변경으로 승인'하세요.");
     }
 

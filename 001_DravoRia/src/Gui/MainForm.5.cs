@@ -227,7 +227,7 @@ public sealed partial class MainForm : Form
             {
                 var fresh = Commands.NewSigners(_paths);
                 if (fresh.Count == 0) { c.Echo("새 원격 서명자가 없습니다 (서버에 등록된 서명자를 이 PC 가 모두 믿고 있거나, 서버에 연결돼 있지 않음)."); return Task.CompletedTask; }
-                var items = fresh.Select(k => $"{k.Name} — 지문 {Commands.SplitFp(k.Fp)}").ToList();
+                var items = fresh.Select(k => $"{k.Desc} — 지문 {Commands.SplitFp(k.Fingerprint)}").ToList();
                 var pick = Invoke(() => ChecklistDialog.Show(this, "새 원격 서명자 믿기",
                     "회사 콘솔에 새로 등록된 원격 조치 서명자입니다. 콘솔 [서명자] 화면에 나온 지문과 똑같은 것만 체크하세요.\n믿으면 그 서명자가 서명한 원격 요청(지금은 점검·증상 확인만)을 이 PC 가 받습니다.", items, null, "체크한 서명자 믿기"));
                 // Both a cancelled dialog and an empty selection leave the trust list unchanged.
@@ -237,7 +237,7 @@ public sealed partial class MainForm : Form
                 if (by == null) return Task.CompletedTask;
                 // The pick holds indexes into fresh, so they map back to fingerprints in the same
                 // order as the listed items.
-                var n = Commands.TrustSigners(_paths, _clock, pick.Select(i => fresh[i].Fp), by, c.Echo);
+                var n = Commands.TrustSigners(_paths, _clock, pick.Select(i => fresh[i].Fingerprint), by, c.Echo);
                 c.Echo($"{n}명을 믿게 했습니다. 다음 상태 보고(최대 5분) 뒤 콘솔에도 반영됩니다.");
                 return Task.CompletedTask;
             }),

@@ -354,7 +354,7 @@ public sealed partial class MainForm : Form
         }
         _paths.Ensure();
         var exec = new ChangeExecutor(new CsvChangeLog(_paths.ChangeLogFile, _clock), c.DryRun, c.Echo);
-        var ok = await new Installer(exec, c.Echo).InstallAsync(installService: true, c.Ct);
+        var ok = await new Installer(exec, c.Echo).InstallAsync(withService: true, c.Ct);
         c.Echo(ok ? "설치 완료. 이 창을 닫고 바탕화면의 Zennerix 아이콘으로 다시 여세요."
                   : "설치 중 일부가 실패했습니다. 변경 기록을 확인하세요: " + _paths.ChangeLogFile);
     }

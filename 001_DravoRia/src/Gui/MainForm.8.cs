@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form
             + " [되돌리기]로 닫은 프로그램을 다시 열 수 있습니다.";
         var sel = Invoke(() => ChecklistDialog.Show(this, LoadTitle, help,
             pick.Select(x => $"[{PriorityGuide.Tier(PriorityGuide.Of(x.Advice), "load")}] {x.Proc.Name} — {x.Reason}").ToList(),
-            preCheck: pick.Select(x => x.Advice == LoadAdvice.Close).ToList(), okText: "체크한 것 닫기"));
+            initial: pick.Select(x => x.Advice == LoadAdvice.Close).ToList(), okText: "체크한 것 닫기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
         var done = await sc.LoadCloseAsync(sel.Select(k => pick[k]).ToList(), approve, c.Ct);
@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form
             + " 메일·가상 디스크 파일은 목록에 없습니다. [되돌리기]로 제자리로.";
         var sel = Invoke(() => ChecklistDialog.Show(this, MoveTitle, help,
             pick.Select(x => $"[{PriorityGuide.Tier(PriorityGuide.Of(x.Advice), "move")}] {Path.GetFileName(x.File.Path)} — {x.Reason}").ToList(),
-            preCheck: pick.Select(x => x.Advice == MoveAdvice.Move).ToList(), okText: "체크한 것 옮기기"));
+            initial: pick.Select(x => x.Advice == MoveAdvice.Move).ToList(), okText: "체크한 것 옮기기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
         return await sc.MoveAsync(sel.Select(k => pick[k]).ToList(), null, approve, c.Ct);
@@ -115,8 +115,8 @@ public sealed partial class MainForm : Form
             + "\n브라우저가 열려 있으면 건너뜁니다 — 먼저 브라우저 창을 모두 닫으세요."
             + " 캐시는 쓰면서 다시 생기므로 되돌릴 것이 없습니다.";
         var sel = Invoke(() => ChecklistDialog.Show(this, BrowserTitle, help,
-            found.Select(b => $"{b.Name} — 캐시 {SpaceHelper.Size(b.Bytes)}" + (b.Running ? " (열려 있음: 닫고 하세요)" : "")).ToList(),
-            preCheck: found.Select(b => !b.Running && b.Bytes > 0).ToList(), okText: "체크한 것 비우기"));
+            found.Select(b => $"{b.Name} — 캐시 {SpaceHelper.Size(b.Bytes)}" + (b.Open ? " (열려 있음: 닫고 하세요)" : "")).ToList(),
+            initial: found.Select(b => !b.Open && b.Bytes > 0).ToList(), okText: "체크한 것 비우기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
         // Browser names are passed rather than indices.
@@ -131,12 +131,12 @@ public sealed partial class MainForm : Form
         var choices = SpaceHelper.RestartChoices(_clock.Now);
         var pick = Choose("업데이트를 적용하려면 다시 시작해야 합니다. 언제 다시 시작할까요?"
             + "\n그 시각에 열려 있는 프로그램은 닫히므로 미리 저장하세요 (Windows 가 미리 알림). 취소: [되돌리기].",
-            choices.Select(o => o.label).ToList());
+            choices.Select(o => o.Label).ToList());
         // Choose returns null on cancel; otherwise p indexes choices.
         if (pick is not { } p) { c.Echo("취소했습니다 (예약 안 함)."); return false; }
         var approve = BootApprover(c); if (approve is null) return false;
         // Success means the schedule call returned a non-null result.
-        return (await sc.RestartScheduleAsync(choices[p].local, approve, c.Ct)) is not null;
+        return (await sc.RestartScheduleAsync(choices[p].Arg, approve, c.Ct)) is not null;
     }
 
     private async Task<int> AsrApplyGuiAsync(Ctx c, SettingCenter sc)
@@ -166,7 +166,7 @@ public sealed partial class MainForm : Form
             + " 걸린 것이 있는 규칙은 아는 프로그램인지 확인하세요. 언제든 [되돌리기].";
         var sel = Invoke(() => ChecklistDialog.Show(this, AsrTitle, help,
             rows.Select(x => $"[{AdviceTag(x.advice)}] {x.s.Rule.Name}{(x.s.Rule.Standard ? " (표준)" : "")} — 지금 {AsrHelper.ModeText(x.s.Mode)} · {AsrHelper.AdviceText(x.advice, x.s, x.days)}").ToList(),
-            preCheck: rows.Select(x => x.advice is AsrAdvice.BlockNow or AsrAdvice.StartAudit).ToList(), okText: "체크한 것 바꾸기"));
+            initial: rows.Select(x => x.advice is AsrAdvice.BlockNow or AsrAdvice.StartAudit).ToList(), okText: "체크한 것 바꾸기"));
         if (sel is null || sel.Count == 0) { c.Echo("취소했습니다 (바꾼 것 없음)."); return 0; }
         var approve = BootApprover(c); if (approve is null) return 0;
         // Only BlockNow is applied as Block; every other checked row, StartAudit included, is

@@ -114,7 +114,7 @@ public sealed partial class MainForm : Form
 
     // ---- 장애조치 설정 도우미 되돌리기 -------------------------------------------------
 
-    private async Task HelperRevertAsync(Ctx c, string? kind)
+    private async Task HelperRevertAsync(Ctx c, string? kind = null)
     {
         var helper = Helper(c);
         var al = helper.Active();

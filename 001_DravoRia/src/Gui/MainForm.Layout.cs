@@ -23,7 +23,7 @@ public sealed partial class MainForm : Form
             Padding = new Padding(9, 6, 0, 8), BackColor = Navy,
         };
         AddUpdateSide(foot);
-        foot.Controls.Add(SideLink("Zennerix 정보", ShowAbout));
+        foot.Controls.Add(SideLink("Zennerix 정보", () => { ShowAbout(); return Task.CompletedTask; }));
         var brand = new Label
         {
             Text = "Zennerix", Dock = DockStyle.Top, Height = 56, ForeColor = Color.White, BackColor = Navy,
@@ -145,7 +145,7 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>왼쪽 메뉴 아래의 글자 단추.</summary>
-    private LinkLabel SideLink(string text, Action onClick)
+    private LinkLabel SideLink(string text, Func<Task> onClick)
     {
         var link = new LinkLabel
         {
@@ -153,7 +153,7 @@ public sealed partial class MainForm : Form
             LinkColor = Accent, ActiveLinkColor = Color.White, VisitedLinkColor = Accent,
             LinkBehavior = LinkBehavior.HoverUnderline, Margin = new Padding(3, 4, 3, 0),
         };
-        link.LinkClicked += (_, _) => onClick();
+        link.LinkClicked += async (_, _) => await onClick();
         return link;
     }
 
