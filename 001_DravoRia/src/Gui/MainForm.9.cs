@@ -1,11 +1,8 @@
 using DravoRia.Platform;
-using DravoRia.Service;
-using DravoRia.Service.Remote;
 using Zennerix.Core.Changes;
 using Zennerix.Core.Diagnostics;
 using Zennerix.Core.Incidents;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Platform;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;
 using System;
@@ -117,7 +114,7 @@ public sealed partial class MainForm : Form
 
     // ---- 장애조치 설정 도우미 되돌리기 -------------------------------------------------
 
-    private async Task HelperRevertAsync(Ctx c, string? kind)
+    private async Task HelperRevertAsync(Ctx c, string? kind = null)
     {
         var helper = Helper(c);
         var al = helper.Active();
