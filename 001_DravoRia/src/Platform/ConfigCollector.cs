@@ -35,8 +35,10 @@ public static partial class ConfigCollector
     private static void Part(ConfigState s, string name, Action a)
     {
         // Only these exception types are recorded as a missing part. Any other exception leaves
-        // Collect, and the parts after it are not read.
-        try { a(); } catch (Exception e) when (e is ManagementException or IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidOperationException or COMException)
+        // Collect, and the parts after it are not read. NotImplementedException and
+        // TypeLoadException are how a runtime without WMI or the event log (Mono) answers.
+        try { a(); } catch (Exception e) when (e is ManagementException or IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidOperationException or COMException
+            or NotImplementedException or TypeLoadException)
         {
             s.Missing.Add(name);
         }
@@ -389,11 +391,17 @@ public static partial class ConfigCollector
         // milliseconds. For example, 10 minutes back gives 600000 + 3600000 = 4200000. If since is
         // not before now, Math.Max keeps the window at 1 + 3600000, so it is never under one hour.
         var ms = $"TimeCreated[timediff(@SystemTime) <= {(long)Math.Max(1, (now - since).TotalMilliseconds) + 3600000}]";
-        Read("Application", $"*[System[Provider[@Name='MsiInstaller'] and (EventID=11707 or EventID=11724 or EventID=1033 or EventID=1034) and {ms}]]", "program");
-        Read("System", $"*[System[Provider[@Name='Microsoft-Windows-UserPnp'] and (EventID=20001 or EventID=20003) and {ms}]]", "driver");
-        Read("System", $"*[System[Provider[@Name='Service Control Manager'] and (EventID=7045 or EventID=7040) and {ms}]]", "service");
-        Read("Microsoft-Windows-WindowsUpdateClient/Operational", $"*[System[EventID=19 and {ms}]]", "update");
-        Read("Setup", $"*[System[EventID=2 and {ms}]]", "update");
+        // Where the event-log types are missing (Mono), calling Read throws TypeLoadException: there
+        // are then no events, and the scan goes on without them.
+        try
+        {
+            Read("Application", $"*[System[Provider[@Name='MsiInstaller'] and (EventID=11707 or EventID=11724 or EventID=1033 or EventID=1034) and {ms}]]", "program");
+            Read("System", $"*[System[Provider[@Name='Microsoft-Windows-UserPnp'] and (EventID=20001 or EventID=20003) and {ms}]]", "driver");
+            Read("System", $"*[System[Provider[@Name='Service Control Manager'] and (EventID=7045 or EventID=7040) and {ms}]]", "service");
+            Read("Microsoft-Windows-WindowsUpdateClient/Operational", $"*[System[EventID=19 and {ms}]]", "update");
+            Read("Setup", $"*[System[EventID=2 and {ms}]]", "update");
+        }
+        catch (TypeLoadException) { }
         return rows;
     }
 

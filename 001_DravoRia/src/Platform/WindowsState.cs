@@ -76,9 +76,9 @@ public sealed class WindowsState : ISystemState
                     return (true, charging, percent);
                 }
         }
-        catch (ManagementException)
+        catch (Exception e) when (e is ManagementException or NotImplementedException)
         {
-            // WMI 조회 실패 → 배터리가 없는 것으로 본다
+            // WMI 조회 실패(WMI 가 없는 런타임 포함) → 배터리가 없는 것으로 본다
         }
         return (false, false, null);
     }
@@ -89,9 +89,10 @@ public sealed class WindowsState : ISystemState
         {
             return new DriveInfo(_paths.SystemDrive).AvailableFreeSpace;
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or ArgumentException)
         {
-            // An unreadable drive reports zero free bytes, so any free-space minimum fails.
+            // An unreadable drive (or a drive name this system doesn't know) reports zero free
+            // bytes, so any free-space minimum fails.
             return 0;
         }
     }

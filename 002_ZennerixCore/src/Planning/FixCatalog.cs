@@ -85,7 +85,8 @@ public sealed class FixPlanItem
     public bool Reboot { get; set; }
     public string Change { get; set; } = "";
     /// <summary>
-    /// A new item starts as "대기"; Reason stays empty unless a failure reason is written.
+    /// A new item starts as "대기". Reason holds the checks that called for the fix (what the plan
+    /// shows as "이유").
     /// </summary>
     public string Status { get; set; } = "대기";
     public string Reason { get; set; } = "";

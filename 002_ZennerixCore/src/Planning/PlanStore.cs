@@ -90,9 +90,13 @@ public static class FixPlanBuilder
 
     public static FixPlan Build(ResultSet results, string systemLetter, DateTime now, string version)
     {
-        var keys = results.Sorted().Where(r => StatusText.IsIssue(r.Status))
-            .Select(r => MapToFix(r, systemLetter)).OfType<FixKey>();
-        var plan = New(keys, now, version);
+        var issues = results.Sorted().Where(r => StatusText.IsIssue(r.Status))
+            .Select(r => (Result: r, Fix: MapToFix(r, systemLetter))).Where(x => x.Fix is not null).ToList();
+        var plan = New(issues.Select(x => x.Fix!.Value), now, version);
+        // 이유 = 그 수정을 부른 점검 항목들 (계획 보기·승인 창에 나온다).
+        foreach (var item in plan.Items)
+            item.Reason = string.Join(" / ", issues.Where(x => x.Fix == item.Key)
+                .Select(x => $"[{StatusText.Korean(x.Result.Status)}] {x.Result.Item}: {x.Result.Value}"));
         plan.Score = results.Score;
         return plan;
     }
