@@ -22,7 +22,13 @@ public sealed partial class MainForm : Form
             Dock = DockStyle.Bottom, Height = 132, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             Padding = new Padding(9, 6, 0, 8), BackColor = Navy,
         };
-        AddUpdateSide(foot);
+        // 업데이트 서명 키를 읽지 못하면 UpdateClient 를 쓸 수 없다 — 창은 열고 이유만 알린다.
+        try { AddUpdateSide(foot); }
+        catch (TypeInitializationException e) when (e.InnerException is System.Security.Cryptography.CryptographicException)
+        {
+            if (_updState is not null) _updState.Text = "업데이트 확인 불가";
+            Echo("프로그램 업데이트를 쓸 수 없습니다: " + e.InnerException.Message);
+        }
         foot.Controls.Add(SideLink("Zennerix 정보", () => { ShowAbout(); return Task.CompletedTask; }));
         var brand = new Label
         {

@@ -62,8 +62,9 @@ public sealed partial class MainForm : Form
         catch (Exception e)
         {
             result = RunJournal.Failed;
-            error = e.Message;
-            Echo("■ 오류: " + e.Message);
+            // 형식 초기화 실패(예: 서명 키를 읽지 못함)는 안쪽 이유를 보인다.
+            error = (e is TypeInitializationException { InnerException: { } inner } ? inner : e).Message;
+            Echo("■ 오류: " + error);
         }
         finally
         {

@@ -70,7 +70,7 @@ public sealed partial class MainForm
                                    : "PC 설정을 바꾸는 조치는 확인 창에서 승인해야만 실행합니다. 위험도 '높음' 조치는 하지 않습니다 (전문가 모드).",
             0, 0, 330, 40, _dryRun.Checked ? Amber : Mute, F(8.5f), AnchorStyles.Top | AnchorStyles.Left);
         hero.Controls.AddRange(new Control[] { lTitle, lGrade, lSum, lLast, go, note });
-        void HeroLayout() { go.Left = hero.Width - go.Width - 20; go.Top = 48; note.Top = go.Bottom + 8; }
+        void HeroLayout() { go.Left = hero.Width - go.Width - 20; go.Top = 48; note.Left = go.Left; note.Top = go.Bottom + 8; }
         hero.Resize += (_, _) => HeroLayout();
         HeroLayout();
         heroRow.Controls.Add(hero);
@@ -198,7 +198,10 @@ public sealed partial class MainForm
         if (bar.Controls[bar.Controls.Count - 1] is Button fb) Gate(fb, "followup");
         Tool(ReportPage, () => RunAsync(ReportPage, c => { OpenRemedyReportOrLatest(c); return Task.CompletedTask; }, false), false);
         Tool("문제가 있어요 (증상으로 찾기)", () => { ShowPage(SymptomPage); return Task.CompletedTask; }, true);
-        bool aiOn = new AiCenter(_paths, new SystemClock(), true, _ => { }).LearnAllowed();
+        bool aiOn;
+        // 학습팩 서명 키를 읽지 못하면 AiCenter 를 만들 수 없다 — 동의하지 않은 것으로 보인다.
+        try { aiOn = new AiCenter(_paths, new SystemClock(), true, _ => { }).LearnAllowed(); }
+        catch (TypeInitializationException) { aiOn = false; }
         foreach (var (id, tile) in new[]
                  {
                      (d.BackupValue == "미등록" ? "백업 드라이브 등록" : "백업 드라이브 바꾸기", "백업 드라이브 등록"),
