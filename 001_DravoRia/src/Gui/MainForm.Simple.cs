@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using DravoRia.Platform;
-using Zennerix.Core.Device;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;
 using Zennerix.Core.Simple;
@@ -65,13 +64,13 @@ public sealed partial class MainForm
             BackColor = Navy2, ForeColor = Color.White, Font = F(16f, FontStyle.Bold),
         };
         go.FlatAppearance.BorderSize = 0; go.FlatAppearance.MouseOverBackColor = Color.FromArgb(28, 88, 136);
-        go.Click += async (_, _) => await Run(OneClickAsync);
+        go.Click += async (_, _) => await RunAsync("점검하고 고치기", OneClickAsync);
         _actions.Add(go);
         var note = Lbl(_dryRun.Checked ? "지금은 모의 실행: 점검·보고서만 하고 PC 는 바꾸지 않습니다 (맨 위에서 [실제 조치]를 고르면 고침)."
                                    : "PC 설정을 바꾸는 조치는 확인 창에서 승인해야만 실행합니다. 위험도 '높음' 조치는 하지 않습니다 (전문가 모드).",
             0, 0, 330, 40, _dryRun.Checked ? Amber : Mute, F(8.5f), AnchorStyles.Top | AnchorStyles.Left);
         hero.Controls.AddRange(new Control[] { lTitle, lGrade, lSum, lLast, go, note });
-        void HeroLayout() { go.Left = hero.Width - go.Width - 20; go.Top = 48; note.Top = go.Bottom + 8; }
+        void HeroLayout() { go.Left = hero.Width - go.Width - 20; go.Top = 48; note.Left = go.Left; note.Top = go.Bottom + 8; }
         hero.Resize += (_, _) => HeroLayout();
         HeroLayout();
         heroRow.Controls.Add(hero);
@@ -103,13 +102,13 @@ public sealed partial class MainForm
         var todoItems = d.Todo.Take(4).ToList();
         var todo = new Card { Width = 980, Height = todoItems.Count == 0 ? 96 : 58 + todoItems.Count * 46, Margin = new(0, 0, 16, 14), Tag = "fluid" };
         todo.Controls.Add(CardTitle("지금 할 일", 18, 14));
-        var guide = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == "오류별 조치 안내");
+        var guide = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == SafetyMenu.Canon("오류별 조치 안내"));
         if (guide.Item2 is not null)
         {
             var guideButton = FlatButton("오류별 조치 안내 보기", false);
             guideButton.Location = new Point(780, 10);
             guideButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            guideButton.Click += (_, _) => OpenGuide(app => OpenGuide(guide.Item2, app));
+            guideButton.Click += async (_, _) => await RunAsync(guide.Item1, guide.Item2);
             _actions.Add(guideButton);
             todo.Controls.Add(guideButton);
         }
@@ -160,8 +159,7 @@ public sealed partial class MainForm
                     BackColor = done ? Navy2 : Color.FromArgb(226, 232, 239), Margin = new Padding(0, 0, 8, 6),
                 };
                 chip.FlatAppearance.BorderSize = 0;
-                if (step == 0) chip.Click += (_, _) => OpenGuide(app => OpenGuide(Pages.Main, app));
-                else chip.Click += async (_, _) => await Run(c => SimpleStepAsync(step, c));
+                chip.Click += RemedyStepClick(step);
                 _actions.Add(chip); steps.Controls.Add(chip);
             }
             sCard.Controls.Add(steps);
@@ -196,26 +194,23 @@ public sealed partial class MainForm
             BackColor = Color.White,
         };
         Button Tool(string t, Func<Task> a, bool pri) { var b2 = FlatButton(t, pri); b2.Click += async (_, _) => await a(); _actions.Add(b2); bar.Controls.Add(b2); return b2; }
-        Tool(FollowUpTitle, () => OneClickAsync(MakeCtx(true)), true);
+        Tool(FollowUpTitle, () => RunAsync(FollowUpTitle, FollowUpAsync), true);
         if (bar.Controls[bar.Controls.Count - 1] is Button fb) Gate(fb, "followup");
-        Tool(ReportPage, () => { OpenRemedyReportOrLatest(MakeCtx(true)); return Task.CompletedTask; }, false);
-        Tool("문제가 있어요 (증상으로 찾기)", () => { ShowPage(Pages.Symptom); return Task.CompletedTask; }, true);
-        bool aiOn = new AiCenter(_paths, new SystemClock(), true, _ => { }).LearnAllowed();
+        Tool(ReportPage, () => RunAsync(ReportPage, c => { OpenRemedyReportOrLatest(c); return Task.CompletedTask; }, false), false);
+        Tool("문제가 있어요 (증상으로 찾기)", () => { ShowPage(SymptomPage); return Task.CompletedTask; }, true);
+        bool aiOn;
+        // 학습팩 서명 키를 읽지 못하면 AiCenter 를 만들 수 없다 — 동의하지 않은 것으로 보인다.
+        try { aiOn = new AiCenter(_paths, new SystemClock(), true, _ => { }).LearnAllowed(); }
+        catch (TypeInitializationException) { aiOn = false; }
         foreach (var (id, tile) in new[]
                  {
                      (d.BackupValue == "미등록" ? "백업 드라이브 등록" : "백업 드라이브 바꾸기", "백업 드라이브 등록"),
                      (aiOn ? "학습 요약: 동의함 (바꾸기)" : "학습 요약 보내기 동의 (선택)", "학습 요약 동의·철회"),
                  })
         {
-            var item = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == tile);
+            var item = _sections.SelectMany(s => s.Item3).FirstOrDefault(i => i.Item1 == SafetyMenu.Canon(tile));
             if (item.Item2 is not null)
-                Tool(id, () =>
-                {
-                    var ctx = new Ctx(new ProgressSteps(this), Echo,
-                        (status, pct, busy) => Bar(PageOf(tile), status, pct, busy),
-                        _cts?.Token ?? CancellationToken.None, _dryRun.Checked);
-                    return item.Item2(ctx);
-                }, true);
+                Tool(id, () => RunAsync(item.Item1, item.Item2), true);
         }
         Tool("⚙ 전문가 모드 (모든 기능)", () =>
         {
@@ -229,7 +224,7 @@ public sealed partial class MainForm
         // 버튼 폭을 카드 안에 맞춘다
         void ToolLayout()
         {
-            int w = DeviceDpi / 96f < 1.35f ? 200 : 240, g = 14;
+            int w = DpiScale() < 1.35f ? 200 : 240, g = 14;
             int per = Math.Max(1, (bar.Width + g) / (w + g));
             int bw = Math.Min(w + 30, (bar.ClientSize.Width - g * (per - 1) - 10) / per);
             foreach (Control b2 in bar.Controls) b2.Width = bw;
