@@ -154,12 +154,17 @@ public sealed class JobsDiagnoseTests : IDisposable
     {
         var d = await Diagnose();
         var now = DateTime.Now;
+        var exec = new ChangeExecutor(new CsvChangeLog(_paths.ChangeLogFile, new SystemClock()));
+        await exec.RunAsync("임시 파일 정리", _ => Task.CompletedTask);
+        await exec.RunAsync("네트워크 초기화", _ => throw new IOException("권한 없음"));
 
         var path = Engine(false).MonthlyReport(now);
 
         Assert.Equal(Path.Combine(_paths.ReportDir, MonthlyReport.FileName(new DateTime(now.Year, now.Month, 1))), path);
         Assert.Single(MonthlyReport.ScoreHistory(_paths.HistoryDir, new DateTime(now.Year, now.Month, 1), now.AddMinutes(1)));
-        Assert.Contains(d.Results.Score.ToString(), File.ReadAllText(path));
+        var html = Html(path);
+        Assert.Contains($"마지막 {d.Results.Score}점", html);
+        Assert.Contains("수정 완료 1건 · 실패 1건", html);
     }
 
     [Fact]

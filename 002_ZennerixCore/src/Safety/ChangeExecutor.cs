@@ -47,7 +47,8 @@ public sealed class ChangeExecutor(CsvChangeLog log, bool dryRun = false, Action
             Note(title, "실패: " + ex.Message);
             return false;
         }
-        Note(title, "성공");
+        // 작업 한 줄의 끝은 "완료" 또는 "실패: …" — 월간 보고서가 이 두 말로 완료·실패 건수를 센다.
+        Note(title, "완료");
         return true;
     }
 }
