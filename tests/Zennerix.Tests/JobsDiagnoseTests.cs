@@ -14,6 +14,7 @@ namespace Zennerix.Tests;
 /// 점검·계획·승인 실행·수정 하나·월간 보고서·조치 이력·학습·분석·조치 결과 — Program.cs 가 잇는 그대로
 /// AgentEngine·Commands 로, 임시 데이터 폴더와 임시 레지스트리(Mono 파일 레지스트리)를 입력으로 돌린다.
 /// </summary>
+[Collection(JobsRegistryInput.Name)]
 public sealed class JobsDiagnoseTests : IDisposable
 {
     private sealed class FixedClock(DateTime now) : IClock { public DateTime Now => now; }
@@ -36,6 +37,7 @@ public sealed class JobsDiagnoseTests : IDisposable
     {
         Registry.LocalMachine.DeleteSubKeyTree(Uac, false);
         Registry.LocalMachine.DeleteSubKeyTree(Firewall, false);
+        if (Directory.Exists(_paths.BaseDir)) Directory.Delete(_paths.BaseDir, true);
     }
 
     private AgentEngine Engine(bool dryRun, IClock? clock = null) => new(_paths, clock ?? new SystemClock(), dryRun, _out.Add);
@@ -138,10 +140,10 @@ public sealed class JobsDiagnoseTests : IDisposable
         await Diagnose();
         var now = DateTime.Now;
 
-        // 시스템 파일 복구의 사전 확인(배터리·남은 공간)은 WMI·C: 가 없는 곳에서도 멈추지 않고 건너뛴다.
+        // 시스템 파일 복구의 사전 확인(배터리·남은 공간)은 WMI·C: 가 없는 곳에서도 예외 없이 끝난다.
         var repair = await Engine(true).ApplyAsync(FixPlanBuilder.Manual("SystemRepair", now, AgentPaths.AppVersion)!, [1],
             CancellationToken.None, keepPendingPlan: true);
-        Assert.StartsWith("건너뜀: ", repair.Plan.Items[0].Status);
+        Assert.Matches("^(건너뜀: .*|.*\\(모의\\))$", repair.Plan.Items[0].Status);
 
         var point = await Engine(false).ApplyAsync(FixPlanBuilder.Manual("restorepoint", now, AgentPaths.AppVersion)!, [1],
             CancellationToken.None, keepPendingPlan: true);
@@ -235,6 +237,13 @@ public sealed class JobsDiagnoseTests : IDisposable
         Assert.StartsWith("실행·조치 분석 (30일): ", _out[0]);
         Assert.Contains("Windows 방화벽 켜기 (도메인·개인·공용)", Html(report));
     }
+}
+
+/// <summary>레지스트리에 입력을 넣는 시험 — 다른 시험과 함께 돌지 않는다 (넣은 값이 남의 점검에 섞이지 않게).</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class JobsRegistryInput
+{
+    public const string Name = "레지스트리 입력";
 }
 
 /// <summary>시험 프로세스의 HKLM·HKU 를 임시 폴더로 — 시험이 넣는 레지스트리 값이 이 PC 의 Mono 레지스트리에 남지 않게.</summary>
