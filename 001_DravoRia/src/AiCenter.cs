@@ -44,9 +44,20 @@ public sealed partial class AiCenter
     private WindowsSecurityActions Runner() => new(Exec(), Path.Combine(_p.LogDir, "ai_undo.json"));
 
     /// <summary>
-    /// Loaded once per process.
+    /// Loaded once per process, when a key is first read (not when AiCenter is made).
     /// </summary>
-    private static readonly byte[][] ProductionPackKeys = TrustedKeys.Load(TrustedKeys.Pack);
+    private static readonly Lazy<byte[][]> ProductionPackKeys = new(() => TrustedKeys.Load(TrustedKeys.Pack));
+
+    /// <summary>A key list that is built on its first read.</summary>
+    private sealed class KeyList(Func<List<byte[]>> load) : IReadOnlyList<byte[]>
+    {
+        private List<byte[]>? _k;
+        private List<byte[]> K => _k ??= load();
+        public int Count => K.Count;
+        public byte[] this[int i] => K[i];
+        public IEnumerator<byte[]> GetEnumerator() => K.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 
     /// <summary>
     /// Returns the token after the first occurrence of the name. Returns null when the name is
@@ -63,13 +74,13 @@ public sealed partial class AiCenter
         => a.Where((x, i) => !x.StartsWith("--", StringComparison.Ordinal) && (i == 0 || a[i - 1] != "--approve")).ToArray();
 
     private string LabKeyFile => Path.Combine(_p.BaseDir, "pack_lab_key.spki");
-    private List<byte[]> TrustedPackKeys()
+    private IReadOnlyList<byte[]> TrustedPackKeys() => new KeyList(() =>
     {
-        List<byte[]> k = new(ProductionPackKeys);
+        List<byte[]> k = new(ProductionPackKeys.Value);
         // The lab key is trusted only on release-candidate builds and only if the file exists.
         if (Installer.IsReleaseCandidate && File.Exists(LabKeyFile)) k.Add(File.ReadAllBytes(LabKeyFile));
         return k;
-    }
+    });
 
     private ContentPackStore Packs() => new(_p.LogDir);
     private (ContentPack? pack, string note) ActivePack()
