@@ -719,11 +719,11 @@ internal class Program
                 {
                     string inline = "";
                     // This uses the same index shift as the settings command: args[i] is the
-                    // argument before a, so the value after --approve is dropped. --stats and
-                    // --no-stats are the only options kept, so they reach FreeAsync along with the
-                    // subcommand words.
+                    // argument before a, so the value after --approve is dropped. --stats,
+                    // --no-stats and the ask options are the only options kept, so they reach
+                    // FreeAsync along with the subcommand words.
                     var rest = args.Skip(1).Where((a, i) => (!a.StartsWith("--", StringComparison.Ordinal)
-                        || a == "--stats" || a == "--no-stats") && args[i] != "--approve").ToArray();
+                        || a is "--stats" or "--no-stats" or "--months" or "--name" or "--contact" or "--message") && args[i] != "--approve").ToArray();
                     int idx = Array.IndexOf(args, "--approve");
                     inline = idx >= 0 && idx + 1 < args.Length ? args[idx + 1].Trim() : "";
                     // The question is always printed. An --approve value counts as consent and is

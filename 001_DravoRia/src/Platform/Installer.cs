@@ -505,8 +505,12 @@ public sealed class Installer
     }
 
     /// <summary>Zennerix 서비스가 이 PC에 등록돼 있는지.</summary>
-    public static bool ServiceExists() =>
-        ServiceController.GetServices().Any(s => { using (s) return s.ServiceName == ServiceName; });
+    public static bool ServiceExists()
+    {
+        try { return ServiceController.GetServices().Any(s => { using (s) return s.ServiceName == ServiceName; }); }
+        // A host without the Windows service manager (Mono) has no service registered.
+        catch (NotImplementedException) { return false; }
+    }
 
     /// <summary>시스템 환경 변수가 바뀌었음을 열려 있는 창들에 알린다.</summary>
     private static void BroadcastEnvironmentChange()
