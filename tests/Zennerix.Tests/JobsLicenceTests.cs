@@ -175,6 +175,34 @@ public sealed class JobsLicenceTests : IDisposable
         Assert.Equal("R-1", FreeRenewal.Load(StateFile).RequestId);
     }
 
+    /// <summary>Starts DravoRia.exe as a user does (under Mono here) for commands that touch no data folder.</summary>
+    private static (int Code, string[] Lines) Exe(string args)
+    {
+        var exe = Path.Combine(AppContext.BaseDirectory, "DravoRia.exe");
+        var mono = Type.GetType("Mono.Runtime") is not null;
+        using var p = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, mono ? $"\"{exe}\" {args}" : args)
+        { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 })!;
+        var text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, text.Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim('\r', '\uFEFF')).ToArray());
+    }
+
+    [Fact]
+    public void Version_prints_the_build()
+    {
+        var (code, lines) = Exe("version");
+        Assert.Equal(0, code);
+        Assert.Equal($"Zennerix {AgentPaths.AppVersion} · 정식판 (LORMEVAN Labs)", lines.Single());
+    }
+
+    [Fact]
+    public void Rc5_safety_probe_prints_its_three_lines_and_exits_5_on_a_release_build()
+    {
+        var (code, lines) = Exe("rc5-safety-probe");
+        Assert.Equal(5, code);
+        Assert.Equal(["RC_GUARD=FAIL", "DEFAULT_PATH=FAIL", "MARKER_ABSENT=PASS"], lines);
+    }
+
     private UpdateClient Update(bool dry = false) => new(_p, _clock, dry, _out.Add);
 
     [Fact]
