@@ -139,7 +139,8 @@ public sealed class JobsLicenceTests : IDisposable
         // A well-formed grant for this install and its pending request, signed by no vendor key.
         var grant = Encoding.UTF8.GetBytes($"{{\"version\":1,\"installId\":\"{st.InstallId}\",\"nonce\":\"{st.PendingNonce}\",\"until\":\"2099-01-01\",\"issued\":\"2026-01-01T00:00:00Z\"}}");
         var code = FreeRenewal.CodePrefix + B64(grant) + "." + B64(RandomNumberGenerator.GetBytes(64)) + "." + new string('a', 64);
-        Assert.Equal(3, await Free("apply", code));
+        File.WriteAllText(Path.Combine(_dir, "code.mtrn"), code);
+        Assert.Equal(3, await Free("apply", Path.Combine(_dir, "code.mtrn")));
         Assert.Contains("Zennerix 공급자가 발급한 코드가 아닙니다", Text);
         Assert.NotNull(FreeLicense.Locked(_p, _clock.Now));
 
