@@ -1,15 +1,11 @@
 namespace DravoRia.Gui;
 
 using Zennerix.Core.AI;
-using Zennerix.Core.Analysis;
 using Zennerix.Core.Simple;
 using Zennerix.Core.Monitoring;
 using Zennerix.Core.Planning;
-using Zennerix.Core.Platform;
 using DravoRia.Platform;
-using Zennerix.Core.Scoring;
 using Zennerix.Core.Changes;
-using Zennerix.Core.Product;
 using Zennerix.Core.Knowledge;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Safety;
@@ -223,7 +219,7 @@ public sealed partial class MainForm : Form
             // plain result, not an error.
             if (!FreeLicense.ServerManaged(ech._paths) && FreeLicense.OnlineUrl().Length == 0)
                 return "확인할 업데이트 서버 주소 없음 (설정 전)";
-            var code = await new UpdateClient(ech._paths, new SystemClock(), eci.DryRun, eci.Echo).RunAsync("update", "check");
+            var code = await new UpdateClient(ech._paths, new SystemClock(), eci.DryRun, eci.Echo).RunAsync(["update", "check"]);
             var offered = UpdateClient.OfferedRelease(ech._paths);
             // A non-zero exit still counts as success when a release was offered. It fails only
             // when there is nothing to show.
