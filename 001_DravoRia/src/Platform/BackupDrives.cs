@@ -230,17 +230,15 @@ public static partial class BackupDrives
 
 public sealed class BackupLock : IDisposable
 {
-    private Mutex? _m;
+    // 세마포어는 잡은 스레드에 묶이지 않는다 — 비동기 백업이 다른 스레드에서 끝나도 풀린다.
+    // 비정상 종료한 인스턴스의 핸들은 프로세스가 끝날 때 닫힌다.
+    private Semaphore? _m;
     private bool _owned;
 
     public bool TryEnter()
     {
-        try
-        {
-            _m = new Mutex(false, @"Global\ZennerixBackup");
-            _owned = _m.WaitOne(0);
-        }
-        catch (AbandonedMutexException) { _owned = true; } // 이전 인스턴스가 비정상 종료
+        _m = new Semaphore(1, 1, @"Global\ZennerixBackup");
+        _owned = _m.WaitOne(0);
         return _owned;
     }
 
@@ -250,7 +248,7 @@ public sealed class BackupLock : IDisposable
         {
             using var probe = new BackupLock();
             // The probe takes the lock only if it is free and releases it on dispose, so a failed
-            // TryEnter means another run holds it. Being denied access to the named mutex also
+            // TryEnter means another run holds it. Being denied access to the named semaphore also
             // counts as held.
             return !probe.TryEnter();
         }
@@ -260,10 +258,7 @@ public sealed class BackupLock : IDisposable
     public void Dispose()
     {
         if (_m == null) return;
-        // A Mutex is owned by the thread that acquired it. ReleaseMutex throws
-        // ApplicationException when Dispose runs on a different thread, and that is swallowed
-        // here.
-        if (_owned) try { _m.ReleaseMutex(); } catch (ApplicationException) { }
+        if (_owned) _m.Release();
         _m.Dispose();
         _m = null;
     }
