@@ -374,7 +374,8 @@ internal class Program
                             Console.WriteLine();
                             Console.WriteLine(run.Ran ? $"백업 결과: {run.Summary}" : run.Summary);
                             if (run.Ran) Console.WriteLine($"변경 기록: {paths.ChangeLogFile}");
-                            return run.Ok ? 0 : 6;
+                            // A backup that could not start (no target, not connected, locked) gives 1; one that ran in part gives 6.
+                            return run.Ok ? 0 : run.Ran ? 6 : 1;
                         case "status":
                             await bc.StatusAsync(cts.Token);
                             return 0;
@@ -391,7 +392,7 @@ internal class Program
                         case "key":
                             return (await bc.ShowKeyAsync(Confirm, cts.Token)) ? 0 : 1;
                         default:
-                            Console.WriteLine("사용법: DravoRia backup setup [D] | now [--image] | status | restore [폴더] | apps | drivers | key  (--dry-run 가능)");
+                            Console.WriteLine("사용법: DravoRia backup setup [D] | now [--image] | status | verify | restore [폴더] | apps | drivers | key  (--dry-run 가능)");
                             return 2;
                     }
                 }
@@ -1185,7 +1186,7 @@ internal class Program
 
                 default:
                     Console.WriteLine("자세한 사용법: DravoRia help");
-                    Console.WriteLine("사용법: DravoRia.exe [diagnose | plan | apply <A|1,3> | fix <이름> | monitor [test-alert [--service]] | report monthly [yyyy-MM] | backup setup|now|status|restore|apps|drivers|key | enroll | remote | autofix | recovery | guide [list|이름] | incidents | free | health [일] | security [시간] | inventory | apps list|update | install [--service] | uninstall] [--dry-run]");
+                    Console.WriteLine("사용법: DravoRia.exe [diagnose | plan | apply <A|1,3> | fix <이름> | monitor [test-alert [--service]] | report monthly [yyyy-MM] | backup setup|now|status|verify|restore|apps|drivers|key | enroll | remote | autofix | recovery | guide [list|이름] | incidents | free | health [일] | security [시간] | inventory | apps list|update | install [--service] | uninstall] [--dry-run]");
                     return 2;
             }
         }
