@@ -187,7 +187,10 @@ public class JobsBackupTests : IDisposable
         Assert.Contains(_out, l => l.StartsWith("자동 백업 시작"));
         Assert.Equal("기한 아님", await Center().AutoTickAsync(Notify, default));
 
-        // A week later with the drive unplugged: one reminder, then none for 24 hours.
+        // A week later the next backup runs in the same process (the backup lock was freed)…
+        _clock.Now = _clock.Now.AddDays(7);
+        Assert.Contains("개인 파일 1곳 완료", await Center().AutoTickAsync(Notify, default));
+        // …and a week after that, with the drive unplugged: one reminder, then none for 24 hours.
         _clock.Now = _clock.Now.AddDays(7);
         File.Delete(Path.Combine(_target, BackupRules.MarkerName));
         Assert.Equal("백업 대상 연결 안 됨 — 연결 안내 보냄", await Center().AutoTickAsync(Notify, default));
