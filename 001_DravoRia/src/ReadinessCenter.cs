@@ -91,6 +91,7 @@ public static class ReadinessCenter
     {
         var items = InsuranceReadiness.Evaluate(Collect(paths, nowLocal));
         var file = Path.Combine(paths.ReportDir, $"사이버보험준비도_{nowLocal:yyyyMMdd_HHmm}.html");
+        paths.Ensure();
         File.WriteAllText(file, InsuranceReadiness.Html(items, Environment.MachineName,
             AgentPaths.AppVersion, nowLocal), new System.Text.UTF8Encoding(true));
         return (items, file);
