@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using DravoRia;
 using DravoRia.Platform;
 using Microsoft.Win32;
@@ -12,7 +11,8 @@ namespace Zennerix.Tests;
 
 /// <summary>
 /// 점검·계획·승인 실행·수정 하나·월간 보고서·조치 이력·학습·분석·조치 결과 — Program.cs 가 잇는 그대로
-/// AgentEngine·Commands 로, 임시 데이터 폴더와 임시 레지스트리(Mono 파일 레지스트리)를 입력으로 돌린다.
+/// AgentEngine·Commands 로, 임시 데이터 폴더로 돌린다. 레지스트리 입력은
+/// 시험 호스트의 임시 레지스트리(Zennerix.Tests.csproj 의 MONO_REGISTRY_PATH)에 넣었다가 지운다.
 /// </summary>
 [Collection(JobsRegistryInput.Name)]
 public sealed class JobsDiagnoseTests : IDisposable
@@ -244,12 +244,4 @@ public sealed class JobsDiagnoseTests : IDisposable
 public sealed class JobsRegistryInput
 {
     public const string Name = "레지스트리 입력";
-}
-
-/// <summary>시험 프로세스의 HKLM·HKU 를 임시 폴더로 — 시험이 넣는 레지스트리 값이 이 PC 의 Mono 레지스트리에 남지 않게.</summary>
-internal static class JobsTestRegistry
-{
-    [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
-        Path.Combine(Path.GetTempPath(), "zx-tests-registry-" + Guid.NewGuid().ToString("N")));
 }
