@@ -55,7 +55,7 @@ public static class ReadinessCenter
         // Only Running counts. A missing service throws InvalidOperationException and is treated
         // as not running.
         try { using var s = new ServiceController("DravoRia"); agentUp = s.Status == ServiceControllerStatus.Running; }
-        catch (InvalidOperationException) { agentUp = false; }
+        catch (Exception ex) when (ex is InvalidOperationException or NotImplementedException or PlatformNotSupportedException) { agentUp = false; }
 
         var dbup = h?.Results.FirstOrDefault(x => x.Area == "보안" && x.Item == "백신 정의 업데이트");
         // Only digits directly followed by "일" count, e.g. "5일 전" gives 5. Any other wording

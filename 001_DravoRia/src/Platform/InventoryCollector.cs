@@ -144,7 +144,8 @@ public static class InventoryCollector
         // Only the listed exception types are caught; any other one propagates out of Collect.
         try { read(); }
         catch (Exception ex) when (ex is ManagementException or System.Runtime.InteropServices.COMException
-                                     or UnauthorizedAccessException or System.IO.IOException or NetworkInformationException)
+                                     or UnauthorizedAccessException or System.IO.IOException or NetworkInformationException
+                                     or NotImplementedException or PlatformNotSupportedException)
         { a.Notes.Add($"{what}: 읽지 못함 ({ex.GetType().Name})"); }
     }
 

@@ -1,0 +1,55 @@
+using DravoRia;
+using DravoRia.Platform;
+using Zennerix.Core.Readiness;
+using Zennerix.Core.Safety;
+
+namespace Zennerix.Tests;
+
+/// <summary>health·readiness·inventory 가 이 호스트(Mono: 이벤트 로그·WMI·서비스 관리자 없음)에서도
+/// 끝까지 보고서를 낸다 — 읽지 못한 값은 '모름'으로 남는다. 데이터 폴더는 시험마다 새 임시 폴더.</summary>
+public sealed class JobsMonitorHostTests : IDisposable
+{
+    private sealed class FixedClock(DateTime now) : IClock { public DateTime Now => now; }
+
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "zx-jobs9b-" + Guid.NewGuid().ToString("N"));
+    private readonly AgentPaths _paths;
+    private readonly List<string> _out = [];
+    private static readonly DateTime Now = new(2026, 5, 4, 10, 0, 0);
+
+    public JobsMonitorHostTests() { _paths = new AgentPaths(_root); _paths.Ensure(); }
+    public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }
+
+    /// <summary>health: 이벤트 로그 형식이 없어 수집을 못 하면 '읽지 못함' 한 줄로 요약을 마친다.</summary>
+    [Fact]
+    public void Health_summary_finishes_when_the_event_log_cannot_be_read()
+    {
+        Commands.HealthSummary(new FixedClock(Now), 7, _out.Add);
+
+        Assert.Equal(["장애 기록 요약 (최근 7일, 읽기만)", "  장애 기록: 읽지 못함 (TypeLoadException)"], _out.Take(2));
+        Assert.StartsWith("실시간 감시는", _out[2]);
+    }
+
+    /// <summary>readiness: BitLocker·서비스 상태를 못 읽으면 디스크 암호화는 '확인 필요', 감시는 '멈춤'으로 보고서가 나온다.</summary>
+    [Fact]
+    public void Readiness_report_leaves_unreadable_encryption_unknown()
+    {
+        var (items, file) = ReadinessCenter.Report(_paths, Now);
+
+        Assert.True(File.Exists(file));
+        Assert.Equal(ReadyLevel.확인필요, items.Single(i => i.Id == "disk-enc").Level);
+        Assert.Contains(items, i => i.Evidence.Contains("Zennerix 감시 멈춤"));
+    }
+
+    /// <summary>inventory: WMI 읽기마다 실패를 적고 넘어가, 이름만 있는 보고서와 CSV 가 나온다.</summary>
+    [Fact]
+    public void Inventory_report_notes_each_unanswered_wmi_read_and_is_written()
+    {
+        var html = new AssetCenter(_paths, new FixedClock(Now), false, _out.Add).InventoryReport();
+
+        Assert.True(File.Exists(html));
+        Assert.StartsWith(Environment.MachineName + " · ", _out[0]);
+        Assert.Contains("  ※ 제조사·모델: 읽지 못함 (NotImplementedException)", _out);
+        Assert.Contains("  ※ 디스크: 읽지 못함 (NotImplementedException)", _out);
+        Assert.StartsWith("프로그램 목록(엑셀용): ", _out[^1]);
+    }
+}
