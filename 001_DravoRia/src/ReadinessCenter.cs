@@ -53,9 +53,9 @@ public static class ReadinessCenter
             catch (Exception ex) when (ex is System.Management.ManagementException or UnauthorizedAccessException or InvalidOperationException) { }
         bool agentUp;
         // Only Running counts. A missing service throws InvalidOperationException and is treated
-        // as not running.
+        // as not running, as is a runtime without service control (NotImplementedException).
         try { using var s = new ServiceController("DravoRia"); agentUp = s.Status == ServiceControllerStatus.Running; }
-        catch (InvalidOperationException) { agentUp = false; }
+        catch (Exception e) when (e is InvalidOperationException or NotImplementedException) { agentUp = false; }
 
         var dbup = h?.Results.FirstOrDefault(x => x.Area == "보안" && x.Item == "백신 정의 업데이트");
         // Only digits directly followed by "일" count, e.g. "5일 전" gives 5. Any other wording

@@ -34,7 +34,7 @@ public sealed class AdminSigningKey : IActionSigner, IDisposable
                 if (CngKey.Exists(KeyName, provider))
                     return new AdminSigningKey(CngKey.Open(KeyName, provider), label);
             }
-            catch (CryptographicException) { /* 이 공급자로는 못 연다. 다음으로 */ }
+            catch (Exception e) when (e is CryptographicException or NotImplementedException or PlatformNotSupportedException) { /* 이 공급자로는 못 연다. 다음으로 */ }
         }
         return null;
     }
@@ -58,7 +58,7 @@ public sealed class AdminSigningKey : IActionSigner, IDisposable
                 });
                 return new AdminSigningKey(key, label);
             }
-            catch (CryptographicException) { /* 다음 */ }
+            catch (Exception e) when (e is CryptographicException or NotImplementedException or PlatformNotSupportedException) { /* 다음 */ }
         }
         // Reached only after both providers failed.
         throw new CryptographicException("서명 키를 만들지 못했습니다");

@@ -58,7 +58,7 @@ public static partial class BackupDrives
             return BitLockerStateExt.Interpret(true, false, null, null);
         }
         catch (Exception e) when (e is ManagementException or COMException
-                               or UnauthorizedAccessException)
+                               or UnauthorizedAccessException or NotImplementedException or PlatformNotSupportedException)
         { return BitLockerState.Unknown; }
     }
 
