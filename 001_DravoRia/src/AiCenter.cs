@@ -46,7 +46,7 @@ public sealed partial class AiCenter
     /// <summary>
     /// Loaded once per process.
     /// </summary>
-    private static readonly byte[][] ProductionPackKeys = TrustedKeys.Load(TrustedKeys.Pack);
+    private static readonly Lazy<byte[][]> ProductionPackKeys = new(() => TrustedKeys.Load(TrustedKeys.Pack));
 
     /// <summary>
     /// Returns the token after the first occurrence of the name. Returns null when the name is
@@ -65,7 +65,7 @@ public sealed partial class AiCenter
     private string LabKeyFile => Path.Combine(_p.BaseDir, "pack_lab_key.spki");
     private List<byte[]> TrustedPackKeys()
     {
-        List<byte[]> k = new(ProductionPackKeys);
+        List<byte[]> k = new(ProductionPackKeys.Value);
         // The lab key is trusted only on release-candidate builds and only if the file exists.
         if (Installer.IsReleaseCandidate && File.Exists(LabKeyFile)) k.Add(File.ReadAllBytes(LabKeyFile));
         return k;

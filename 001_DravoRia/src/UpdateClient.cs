@@ -25,7 +25,7 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
     private byte[] _lastOffer = [];
 
     /// <summary>릴리스 서명 키 — <see cref="TrustedKeys"/> 가 디코딩을 맡는다.</summary>
-    private static readonly byte[][] ProductionUpdateKeys = TrustedKeys.Load(TrustedKeys.Update);
+    private static readonly Lazy<byte[][]> ProductionUpdateKeys = new(() => TrustedKeys.Load(TrustedKeys.Update));
     public static readonly TimeSpan Interval = TimeSpan.FromHours(24); // 하루 한 번
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
@@ -53,7 +53,7 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
 
     private List<byte[]> Keys()
     {
-        var list = ProductionUpdateKeys.ToList();
+        var list = ProductionUpdateKeys.Value.ToList();
         // The test key counts only on an RC build.
         if (Installer.IsReleaseCandidate && File.Exists(LabKeyFile)) list.Add(File.ReadAllBytes(LabKeyFile));
         return list;

@@ -115,14 +115,15 @@ public sealed partial class MainForm : Form
             {
                 // The constructor does not check that the service exists. Reading Status throws
                 // InvalidOperationException for an unregistered service, which is caught below as
-                // "not installed".
+                // "not installed". Without the Windows service manager (Mono) Status throws
+                // NotImplementedException, which counts the same.
                 using var svc = new System.ServiceProcess.ServiceController("DravoRia");
                 var running = svc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
                 d.ServiceValue = running ? "실행 중" : "멈춤";
                 d.ServiceSub = running ? "점검·감시·자동 백업" : svc.Status.ToString();
                 d.ServiceTone = running ? "green" : "red";
             }
-            catch (InvalidOperationException)
+            catch (Exception e) when (e is InvalidOperationException or NotImplementedException)
             {
                 d.ServiceValue = "설치 안 됨";
                 d.ServiceSub = "설치·업데이트로 등록";
