@@ -271,7 +271,7 @@ public class JobsRemoteTests : IDisposable
         Assert.True(p.Stale(now.AddMinutes(2)));
     }
 
-    // RemoteQuickService's 30-second round: a rejected PC is not asked, and a key error stays quiet and changes nothing.
+    // RemoteQuickService's 30-second round, first step: a rejected PC is not asked, and a key error stays quiet and changes nothing.
     [Fact]
     public async Task QuickCheck_skips_rejected_PCs_and_stays_quiet_when_the_device_key_cannot_open()
     {
@@ -280,7 +280,23 @@ public class JobsRemoteTests : IDisposable
         Enrolled();
         var before = File.ReadAllText(StateFile);
         Assert.Null(await RemoteAgent.QuickCheckAsync(_paths, _clock, default));
-        await RemoteAgent.ProcessConsentsAsync(_paths, _clock, default);   // no consents waiting: nothing to do
         Assert.Equal(before, File.ReadAllText(StateFile));
+    }
+
+    // The same round's second step: a change whose signature ran out while it waited for the PC user is
+    // not run; its result waits in remote.json for the next report (sent at once, which fails here).
+    [Fact]
+    public async Task Consent_round_drops_an_expired_change_and_keeps_its_result_for_the_server()
+    {
+        var utc = _clock.Now.ToUniversalTime();
+        var plan = new ActionPayload(1, "act-9", "dev-1", "PC-1", ActionKinds.ApplyPlan, new() { ["plan"] = "p", ["items"] = "1" },
+            "수정 1번", "admin", utc.AddHours(-3), utc.AddMinutes(-1));
+        Enrolled(s => s.Consents = [Consent.Begin(plan, utc.AddHours(-3))]);
+        await RemoteAgent.ProcessConsentsAsync(_paths, _clock, default);
+        var st = RemoteState.Load(StateFile)!;
+        Assert.Empty(st.Consents);
+        Assert.Equal(("act-9", "만료"), (st.PendingResults.Single().Id, st.PendingResults.Single().Status));
+        Assert.NotEqual("", st.LastError);   // the report it set off could not open the device key
+        Assert.Contains("원격 조치 만료: 수정 1번", Log);
     }
 }
