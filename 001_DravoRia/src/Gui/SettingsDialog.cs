@@ -113,18 +113,20 @@ public static class SettingsDialog
         Panel? banner = null;
         if (proposedPreset is not null && SettingsBoard.Presets.Contains(proposedPreset))
         {
-            banner = new Panel { Dock = DockStyle.Top, Height = 92, BackColor = Color.FromArgb(232, 246, 250), Padding = new Padding(12, 8, 12, 8) };
+            banner = new Panel { Dock = DockStyle.Top, Height = 96, BackColor = Color.FromArgb(232, 246, 250), Padding = new Padding(10, 8, 10, 4) };
+            var answer = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40 };
+            var accept = new Button { Text = "제안 받기 (아래 값에 채움)", AutoSize = true };
+            var decline = new Button { Text = "제안 거절", AutoSize = true };
+            accept.Click += (_, _) => { Fill(SettingsBoard.ApplyPreset(proposedPreset, Values())); fromProposal = true; };
+            decline.Click += (_, _) => { action = "decline"; f.DialogResult = DialogResult.OK; };
+            answer.Controls.AddRange(new Control[] { accept, decline });
+            banner.Controls.Add(answer);
+            // Added after the buttons, so it is docked above them.
             banner.Controls.Add(new Label
             {
                 Text = $"회사 콘솔{(proposedBy is { Length: > 0 } ? $"({proposedBy})" : "")}이 '{proposedPreset}' 묶음을 제안했습니다: {SettingsBoard.PresetNote(proposedPreset)}",
-                Location = new Point(12, 8), Size = new Size(640, 42), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
+                Dock = DockStyle.Top, Height = 44,
             });
-            var accept = new Button { Text = "제안 받기 (아래 값에 채움)", AutoSize = true, Location = new Point(12, 52) };
-            var decline = new Button { Text = "제안 거절", AutoSize = true, Location = new Point(240, 52) };
-            accept.Click += (_, _) => { Fill(SettingsBoard.ApplyPreset(proposedPreset, Values())); fromProposal = true; };
-            decline.Click += (_, _) => { action = "decline"; f.DialogResult = DialogResult.OK; };
-            banner.Controls.Add(accept);
-            banner.Controls.Add(decline);
         }
 
         // ---- 아래 단추
