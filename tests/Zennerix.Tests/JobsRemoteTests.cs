@@ -25,6 +25,7 @@ public class JobsRemoteTests : IDisposable
     }
 
     private const string Unreachable = "https://127.0.0.1:1";
+    /// <summary>A self-signed RSA test certificate standing for the server CA (its key was not kept).</summary>
     private const string CaPem = """
         -----BEGIN CERTIFICATE-----
         MIIDFzCCAf+gAwIBAgIUfysFHkLIK8zR6Rmiu0Lf0E6YQAEwDQYJKoZIhvcNAQEL
@@ -63,7 +64,6 @@ public class JobsRemoteTests : IDisposable
     }
 
     private string StateFile => RemoteAgent.StateFile(_paths);
-    private string Out => string.Join("\n", _out);
     private string Log => File.ReadAllText(_paths.ChangeLogFile);
 
     private static string CaSha256()
