@@ -53,7 +53,7 @@ public static class ReadinessCenter
             catch (Exception ex) when (ex is System.Management.ManagementException or UnauthorizedAccessException or InvalidOperationException) { }
         bool agentUp;
         // Only Running counts. A missing service throws InvalidOperationException and is treated
-        // as not running.
+        // as not running, as is a runtime without service control (NotImplementedException).
         try { using var s = new ServiceController("DravoRia"); agentUp = s.Status == ServiceControllerStatus.Running; }
         catch (Exception ex) when (ex is InvalidOperationException or NotImplementedException or PlatformNotSupportedException) { agentUp = false; }
 
