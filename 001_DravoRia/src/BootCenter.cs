@@ -183,6 +183,12 @@ public sealed class BootCenter
     /// </summary>
     public static List<(System.DateTime Utc, double Sec)> BootTimes()
     {
+        // 이벤트 로그를 읽을 수 없는 곳(Mono)에서는 읽는 메서드를 부르는 순간 TypeLoadException — 목록만 빈다.
+        try { return ReadBootTimes(); } catch (System.TypeLoadException) { return []; }
+    }
+
+    private static List<(System.DateTime Utc, double Sec)> ReadBootTimes()
+    {
         var list = new List<(System.DateTime, double)>();
         try
         {
@@ -212,6 +218,11 @@ public sealed class BootCenter
     /// (최근 순, 최대 500건). 실패해도 목록만 비면 된다 (진단 전용).
     /// </summary>
     public static List<string> SlowBootNames()
+    {
+        try { return ReadSlowBootNames(); } catch (System.TypeLoadException) { return []; }
+    }
+
+    private static List<string> ReadSlowBootNames()
     {
         var names = new List<string>();
         try

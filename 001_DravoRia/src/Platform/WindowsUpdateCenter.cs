@@ -119,7 +119,8 @@ public static class WindowsUpdateCenter
             return new Cache(DateTime.UtcNow, list, "");
         }
         catch (Exception e) when (e is System.Runtime.InteropServices.COMException or InvalidCastException
-                                       or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or UnauthorizedAccessException)
+                                       or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or UnauthorizedAccessException
+                                       or NotImplementedException)
         { return new Cache(DateTime.UtcNow, [], "검색 실패: " + e.Message); }
         finally
         {
