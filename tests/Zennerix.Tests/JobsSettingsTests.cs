@@ -12,9 +12,10 @@ namespace Zennerix.Tests;
 
 /// <summary>
 /// settings · autofix · boot · helper · winupdate · apps — each through the handler class that
-/// Program.cs hands the command to, on a scratch data folder. Registry values are seeded and put
-/// back afterwards (under Mono the registry is the emulated file store).
+/// Program.cs hands the command to, on a scratch data folder. Registry input goes into the test
+/// host's scratch registry (MONO_REGISTRY_PATH of Zennerix.Tests.csproj) and is removed afterwards.
 /// </summary>
+[Collection(JobsRegistryInput.Name)]
 public class JobsSettingsTests : IDisposable
 {
     private sealed class FixedClock(DateTime now) : IClock { public DateTime Now => now; }
@@ -25,47 +26,28 @@ public class JobsSettingsTests : IDisposable
 
     public JobsSettingsTests() => _p.Ensure();
 
-    public void Dispose() => Directory.Delete(_p.BaseDir, true);
+    public void Dispose()
+    {
+        foreach (var key in new[] { Uac, Run, Approved }) Registry.LocalMachine.DeleteSubKeyTree(key, false);
+        Directory.Delete(_p.BaseDir, true);
+    }
 
     private string Log() => File.Exists(_p.ChangeLogFile) ? File.ReadAllText(_p.ChangeLogFile) : "";
 
-    /// <summary>Values of one key as they were, put back on Dispose (keys that were missing are removed again).</summary>
-    private sealed class Kept : IDisposable
+    private const string Uac = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
+    private const string Run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+    private const string Approved = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+
+    private static void Set(string key, string name, object value, RegistryValueKind kind = RegistryValueKind.DWord)
     {
-        private readonly RegistryKey _hive;
-        private readonly string _key;
-        private readonly string? _missing;
-        private readonly Dictionary<string, (object? Value, RegistryValueKind Kind)> _was = new();
+        using var k = Registry.LocalMachine.CreateSubKey(key)!;
+        k.SetValue(name, value, kind);
+    }
 
-        public Kept(RegistryKey hive, string key, params string[] names)
-        {
-            _hive = hive; _key = key;
-            // The outermost key on the path that does not exist yet.
-            var parts = key.Split('\\');
-            _missing = Enumerable.Range(1, parts.Length).Select(n => string.Join("\\", parts.Take(n)))
-                .FirstOrDefault(path => { using var m = hive.OpenSubKey(path); return m is null; });
-            using var k = hive.OpenSubKey(key);
-            foreach (var n in names)
-                _was[n] = k?.GetValue(n) is { } v ? (v, k.GetValueKind(n)) : (null, RegistryValueKind.Unknown);
-        }
-
-        public void Set(string name, object? value, RegistryValueKind kind = RegistryValueKind.DWord)
-        {
-            using var k = _hive.CreateSubKey(_key, true)!;
-            if (value is null) k.DeleteValue(name, false); else k.SetValue(name, value, kind);
-        }
-
-        public object? Get(string name)
-        {
-            using var k = _hive.OpenSubKey(_key);
-            return k?.GetValue(name);
-        }
-
-        public void Dispose()
-        {
-            if (_missing is not null) { _hive.DeleteSubKeyTree(_missing, false); return; }
-            foreach (var (n, (v, kind)) in _was) Set(n, v, kind);
-        }
+    private static object? Get(string key, string name)
+    {
+        using var k = Registry.LocalMachine.OpenSubKey(key);
+        return k?.GetValue(name);
     }
 
     // ── settings ──
@@ -139,68 +121,57 @@ public class JobsSettingsTests : IDisposable
     [Fact]
     public async Task Boot_apply_turns_a_startup_entry_off_and_revert_puts_the_approval_value_back()
     {
-        const string run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-        const string approved = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
         const string name = "ZxJobs13Updater";
-        using var runKey = new Kept(Registry.LocalMachine, run, name);
-        using var approvedKey = new Kept(Registry.LocalMachine, approved, name);
-        runKey.Set(name, @"C:\Program Files\ZxJobs\updater.exe /background", RegistryValueKind.String);
-        approvedKey.Set(name, null);
+        Set(Run, name, @"C:\Program Files\ZxJobs\updater.exe /background", RegistryValueKind.String);
 
         var boot = new BootCenter(_p, Clock, false, _ => { });
         var mine = boot.Candidates().Single(c => c.Entry.Name == name);
 
         // boot apply <n> --approve 기사
         Assert.Equal(1, await boot.ApplyAsync(BootHelper.Pick(boot.Candidates(), mine.No.ToString()), "기사", CancellationToken.None));
-        Assert.Equal(0x03, ((byte[])approvedKey.Get(name)!)[0]);
+        Assert.Equal(0x03, ((byte[])Get(Approved, name)!)[0]);
         Assert.DoesNotContain(boot.Candidates(), c => c.Entry.Name == name);
 
         // boot revert all --approve 기사: the value was absent before, so it is deleted again.
         Assert.Equal(1, await boot.RevertAsync(null, "기사", CancellationToken.None));
-        Assert.Null(approvedKey.Get(name));
+        Assert.Null(Get(Approved, name));
         Assert.Empty(boot.Active());
     }
 
     // ── helper ──
 
-    private const string UacKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
-
     [Fact]
     public async Task Helper_uac_writes_the_defaults_and_revert_restores_or_deletes_each_value()
     {
-        using var uac = new Kept(Registry.LocalMachine, UacKey, "EnableLUA", "ConsentPromptBehaviorAdmin", "PromptOnSecureDesktop");
-        uac.Set("EnableLUA", 0);
-        uac.Set("ConsentPromptBehaviorAdmin", null);
-        uac.Set("PromptOnSecureDesktop", null);
+        Set(Uac, "EnableLUA", 0);
 
         var lines = new List<string>();
         var helper = new SettingCenter(_p, Clock, false, lines.Add);
 
         // helper uac --approve 기사
         Assert.True(await helper.UacApplyAsync("기사", CancellationToken.None));
-        Assert.Equal((1, 5, 1), (uac.Get("EnableLUA"), uac.Get("ConsentPromptBehaviorAdmin"), uac.Get("PromptOnSecureDesktop")));
+        Assert.Equal((1, 5, 1), (Get(Uac, "EnableLUA"), Get(Uac, "ConsentPromptBehaviorAdmin"), Get(Uac, "PromptOnSecureDesktop")));
         helper.Status();
         Assert.Contains(lines, l => l.StartsWith("  1. ", StringComparison.Ordinal));
 
         // helper revert 1 --approve 기사
         Assert.Equal(1, await helper.RevertAsync([1], "기사", CancellationToken.None));
-        Assert.Equal(0, uac.Get("EnableLUA"));
-        Assert.Null(uac.Get("ConsentPromptBehaviorAdmin"));
-        Assert.Null(uac.Get("PromptOnSecureDesktop"));
+        Assert.Equal(0, Get(Uac, "EnableLUA"));
+        Assert.Null(Get(Uac, "ConsentPromptBehaviorAdmin"));
+        Assert.Null(Get(Uac, "PromptOnSecureDesktop"));
         Assert.Empty(helper.Active());
     }
 
     [Fact]
     public async Task Helper_dry_run_logs_the_change_but_leaves_the_registry_and_no_undo_record()
     {
-        using var uac = new Kept(Registry.LocalMachine, UacKey, "EnableLUA", "ConsentPromptBehaviorAdmin", "PromptOnSecureDesktop");
-        uac.Set("EnableLUA", 0);
+        Set(Uac, "EnableLUA", 0);
 
         var helper = new SettingCenter(_p, Clock, true, _ => { });
 
         // helper uac --approve 기사 --dry-run
         Assert.True(await helper.UacApplyAsync("기사", CancellationToken.None));
-        Assert.Equal(0, uac.Get("EnableLUA"));
+        Assert.Equal(0, Get(Uac, "EnableLUA"));
         Assert.Empty(helper.Active());
         Assert.Contains("\"모의\",\"사용자 계정 컨트롤 기본값으로", Log());
     }
