@@ -54,7 +54,8 @@ public sealed partial class SettingCenter
                 }
             }
         }
-        catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException) { }
+        catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException
+                                   or NotImplementedException) { }
         // Null means the query failed or returned no instance. Callers turn it into an empty map,
         // so every rule then shows no mode.
         return null;
@@ -86,6 +87,12 @@ public sealed partial class SettingCenter
     /// <summary>최근 N일 Windows Defender 규칙 이벤트(1121 차단·1122 감사)를 규칙 ID별로 모은다.
     /// 규칙별 최근 경로를 UI에 붙인다 — "무엇이 막혔는지 눈에 보여야" 차단으로 올릴 수 있다.</summary>
     public static Dictionary<string, (int Audit, int Block, string RecentPath)> AsrHits(int days)
+    {
+        // 이벤트 로그 형식이 없는 곳(Mono)에서는 읽는 메서드를 부르는 순간 TypeLoadException — 기록 없음으로 본다.
+        try { return ReadAsrHits(days); } catch (TypeLoadException) { return new(StringComparer.OrdinalIgnoreCase); }
+    }
+
+    static Dictionary<string, (int Audit, int Block, string RecentPath)> ReadAsrHits(int days)
     {
         var hits = new Dictionary<string, (int Audit, int Block, string RecentPath)>(StringComparer.OrdinalIgnoreCase);
         try
@@ -304,7 +311,8 @@ public sealed partial class SettingCenter
                 using (mo)
                     return CfaHelper.ToMode(mo["EnableControlledFolderAccess"] is byte b ? b : (int?)null);
         }
-        catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException) { }
+        catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException
+                                   or NotImplementedException) { }
         return null;
     }
 
@@ -323,6 +331,11 @@ public sealed partial class SettingCenter
 
     /// <summary>최근 N일 제어된 폴더 액세스 이벤트 — 1124(막힘)·1123(막힐 뻔함=기록만)과 막힌 앱.</summary>
     public static (int Blocked, int WouldBlock, List<(string App, int Count)> Apps) CfaHits(int days)
+    {
+        try { return ReadCfaHits(days); } catch (TypeLoadException) { return (0, 0, []); }
+    }
+
+    static (int Blocked, int WouldBlock, List<(string App, int Count)> Apps) ReadCfaHits(int days)
     {
         var blocked = 0; var would = 0;
         var apps = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -522,7 +535,7 @@ public sealed partial class SettingCenter
             // Administrators role. This guard keeps the user from locking themselves out.
             return (name, !disabled, !current500 && admins ? 1 : 0);
         }
-        catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or COMException) { return null; }
+        catch (Exception e) when (e is ManagementException or UnauthorizedAccessException or COMException or NotImplementedException) { return null; }
     }
 
     public async Task<bool> AdminApplyAsync(string by, CancellationToken ct)
@@ -599,7 +612,9 @@ public sealed partial class SettingCenter
     /// <summary>지금 전원 구성 GUID (소문자) — 읽지 못하면 null.</summary>
     public async Task<string?> ActivePlanAsync(CancellationToken ct)
     {
-        var o = await Native.RunReadOnlyAsync("powercfg.exe", "/getactivescheme", ct).ConfigureAwait(false);
+        Native.Output o;
+        try { o = await Native.RunReadOnlyAsync("powercfg.exe", "/getactivescheme", ct).ConfigureAwait(false); }
+        catch (System.ComponentModel.Win32Exception) { return null; }   // powercfg 를 찾지 못함
         var m = GuidRx().Match(o.Text);
         // Lower-cased so the GUID compares the same way in IsPowerSaver and in revert.
         return m.Success ? m.Value.ToLowerInvariant() : null;
@@ -664,7 +679,9 @@ public sealed partial class SettingCenter
     /// <summary>Windows 복구 환경이 켜져 있는가 (알 수 없으면 null).</summary>
     public static async Task<bool?> WinReAsync(CancellationToken ct)
     {
-        var o = await Native.RunReadOnlyAsync("reagentc.exe", "/info", ct).ConfigureAwait(false);
+        Native.Output o;
+        try { o = await Native.RunReadOnlyAsync("reagentc.exe", "/info", ct).ConfigureAwait(false); }
+        catch (System.ComponentModel.Win32Exception) { return null; }   // reagentc 를 찾지 못함
         return RecoveryOutput.WinRe(o.Text);
     }
 
@@ -714,7 +731,9 @@ public sealed partial class SettingCenter
 
     public async Task<bool> QmrApplyAsync(string by, CancellationToken ct)
     {
-        var text = (await Native.RunReadOnlyAsync("reagentc.exe", "/getrecoverysettings", ct).ConfigureAwait(false)).Text;
+        string text;
+        try { text = (await Native.RunReadOnlyAsync("reagentc.exe", "/getrecoverysettings", ct).ConfigureAwait(false)).Text; }
+        catch (System.ComponentModel.Win32Exception) { text = ""; }   // reagentc 를 찾지 못함 = 읽지 못함
         var on = RecoveryOutput.QuickRecovery(text);
         if (on == true) { _w("빠른 컴퓨터 복구가 이미 켜져 있습니다."); return false; }
         if (on is null) { _w("이 PC 에서는 빠른 컴퓨터 복구 상태를 읽지 못했습니다 (Windows 11 24H2 이상에서만 지원). 설정 > 시스템 > 복구에서 확인하세요."); return false; }
