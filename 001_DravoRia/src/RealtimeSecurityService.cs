@@ -41,9 +41,13 @@ public sealed class RealtimeSecurityService : BackgroundService
     public static string XPath(string ids)
         => "*[System[" + string.Join(" or ", ids.Split(',').Select(i => "EventID=" + i.Trim())) + "]]";
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        // The watch loop is a method of its own: its state holds EventLogWatcher, a type Mono
+        // lacks, and loading it there would fail before this check could return.
+        !_sec.Enabled || !OperatingSystem.IsWindows() ? Task.CompletedTask : WatchAsync(stoppingToken);
+
+    private async Task WatchAsync(CancellationToken stoppingToken)
     {
-        if (!_sec.Enabled || !OperatingSystem.IsWindows()) return;
         var paths = new AgentPaths();
         paths.Ensure();
         var watchers = new List<EventLogWatcher>();
