@@ -109,6 +109,7 @@ public static class GuiHost
         f.Controls.Add(log);
         f.Controls.Add(bar);
         f.CancelButton = close;
+        close.Click += (_, _) => f.Close();
         // The work runs on the thread pool, so both callbacks hop back to the window's thread.
         void W(string line) => f.BeginInvoke(new Action(() => log.AppendText(line + Environment.NewLine)));
         bool Confirm(string q) => (bool)f.Invoke(new Func<bool>(() =>

@@ -11,7 +11,7 @@ namespace DravoRia.Gui;
 /// </summary>
 public sealed partial class MainForm : Form
 {
-    private void ShowPage(string title)
+    internal void ShowPage(string title)
     {
         _current = title;
         _locked.Clear();

@@ -17,7 +17,7 @@ namespace DravoRia.Gui;
 /// 시스템을 바꾸는 작업은 실행 전에 확인을 묻고, 실시간 로그를 보여준다.</summary>
 public sealed partial class MainForm : Form
 {
-    readonly AgentPaths _paths = new();
+    readonly AgentPaths _paths;
     readonly SystemClock _clock = new();
     readonly TextBox _log = new();
     readonly CheckBox _dryRun = new();
@@ -40,8 +40,12 @@ public sealed partial class MainForm : Form
     string? _remFile; string? _fix; DateTime? _applyAfter; int _remedyStep = 1;
     bool _simple = true;
 
-    public MainForm()
+    public MainForm() : this(new AgentPaths()) { }
+
+    /// <summary>The window on the given data folder (tests use a scratch one).</summary>
+    internal MainForm(AgentPaths paths)
     {
+        _paths = paths;
         Text = $"{Edition()} — {AgentPaths.AppVersion}";
         try { var p = Environment.ProcessPath; if (p != null) Icon = Icon.ExtractAssociatedIcon(p); }
         catch (Exception e) when (e is ArgumentException or IOException) { /* 기본 아이콘 유지 */ }

@@ -10,7 +10,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// 실행 하나의 맥락 — 과정창 출력·확인·입력·진행바·중지·모의 실행 여부. <see cref="RunAsync"/> 가 실행마다 새로 만든다.
     /// </summary>
-    private sealed record Ctx(Action<string> Echo, Func<string, bool> Confirm, Func<string, string?> Ask,
+    internal sealed record Ctx(Action<string> Echo, Func<string, bool> Confirm, Func<string, string?> Ask,
         Action<int?, string> Progress, CancellationToken Ct, bool DryRun);
 
     /// <summary>
@@ -106,7 +106,7 @@ public sealed partial class MainForm : Form
         _sections.Add((title, IconFor(title), items));
 
     /// <summary>기능 제목으로 등록된 기능을 찾는다 (예전 제목도 지금 제목으로 바꿔 찾음).</summary>
-    private (string, Func<Ctx, Task>) FindAction(string title)
+    internal (string, Func<Ctx, Task>) FindAction(string title)
     {
         var name = SafetyMenu.Canon(title);
         var hit = _sections.SelectMany(s => s.Items).First(i => i.Item == name);
