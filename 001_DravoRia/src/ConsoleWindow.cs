@@ -18,12 +18,7 @@ internal static class ConsoleWindow
     /// A 4-slot buffer is enough: only whether the count exceeds one matters, and a failed call
     /// returning zero also counts as owning the console.
     /// </summary>
-    public static bool OwnedByThisProcess()
-    {
-        // Without kernel32 (Mono off Windows) there is no console window of ours to hide.
-        try { return GetConsoleProcessList(new uint[4], 4) <= 1; }
-        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return false; }
-    }
+    public static bool OwnedByThisProcess() => GetConsoleProcessList(new uint[4], 4) <= 1;
     /// <summary>
     /// Command 0 hides the window; nothing happens when the process has no console.
     /// </summary>

@@ -516,8 +516,7 @@ public sealed class Installer
     private static void BroadcastEnvironmentChange()
     {
         // 새로 여는 창부터 PATH가 반영되도록 환경 변경을 알린다 (실패해도 로그아웃하면 반영됨).
-        try { _ = SendMessageTimeout(new IntPtr(0xFFFF), 0x001A, 0, "Environment", 0x0002, 5000, out _); }
-        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
+        _ = SendMessageTimeout(new IntPtr(0xFFFF), 0x001A, 0, "Environment", 0x0002, 5000, out _);
     }
 
     internal static bool MtrAssociationExists()

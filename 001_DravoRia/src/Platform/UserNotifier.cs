@@ -35,17 +35,10 @@ public static class UserNotifier
         string message, uint messageLength, uint style, uint timeout,
         out uint response, bool wait);
 
-    /// <summary>활성 콘솔 세션. kernel32 가 없으면(Mono) 콘솔 세션이 없는 것과 같이 uint.MaxValue.</summary>
-    private static uint ActiveSession()
-    {
-        try { return WTSGetActiveConsoleSessionId(); }
-        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return uint.MaxValue; }
-    }
-
     /// <summary>답을 기다리지 않는 경고 알림. 콘솔 세션이 없거나 전송에 실패하면 false.</summary>
     public static bool Show(string title, string text, int timeoutSeconds = 60)
     {
-        var session = ActiveSession();
+        var session = WTSGetActiveConsoleSessionId();
         // uint.MaxValue means no session is attached to the console, so no one could see the
         // message.
         if (session == uint.MaxValue)
@@ -60,13 +53,13 @@ public static class UserNotifier
     }
 
     /// <summary>활성 콘솔 세션이 있는가.</summary>
-    public static bool UserPresent() => ActiveSession() != uint.MaxValue;
+    public static bool UserPresent() => WTSGetActiveConsoleSessionId() != uint.MaxValue;
 
     /// <summary>타임아웃을 둔 질문. 답이 없으면 Timeout,
     /// 콘솔 세션이 없거나 전송에 실패하면 NoUser.</summary>
     public static Answer Ask(string title, string text, int timeoutSeconds, bool allowDefer)
     {
-        var session = ActiveSession();
+        var session = WTSGetActiveConsoleSessionId();
         if (session == uint.MaxValue)
         {
             return Answer.NoUser;
