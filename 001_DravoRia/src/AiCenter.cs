@@ -622,8 +622,14 @@ public sealed partial class AiCenter
                     var nowU = _clock.Now.ToUniversalTime();
                     // An incident still awaiting approval (알림) is rejected before closing. "false" marks the rejection
                     // as a false positive, and "real" is passed to Close.
-                    if (inc.State == SecState.알림) inc.Reject(nowU, by, a[3] == "false");
-                    inc.Close(nowU, by, a[3] == "real");
+                    // An incident that cannot be closed (for example one already 종료) is refused
+                    // with 1, as approve and undo refuse theirs.
+                    try
+                    {
+                        if (inc.State == SecState.알림) inc.Reject(nowU, by, a[3] == "false");
+                        inc.Close(nowU, by, a[3] == "real");
+                    }
+                    catch (InvalidOperationException e) { _w("할 수 없음: " + e.Message); return 1; }
                     foreach (var (rule, stat) in SecurityAi.Learn(st.RuleStats, new[] { inc }))
                     {
                         // Learned stats keep the learned values but reset C0 to the prior from the
@@ -666,6 +672,8 @@ public sealed partial class AiCenter
                 }
             case "policy":
                 {
+                    // The policy file sits in the data folder itself, which a first run may not have yet.
+                    _p.Ensure();
                     var cur = LocalEmergency.Load(EmergencyFile);
                     string want = a.Length > 2 ? a[2] : "status";
                     if (want == "status") { _w("긴급 자동 차단: " + cur.Describe()); return 0; }

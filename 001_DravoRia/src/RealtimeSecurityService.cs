@@ -41,9 +41,13 @@ public sealed class RealtimeSecurityService : BackgroundService
     public static string XPath(string ids)
         => "*[System[" + string.Join(" or ", ids.Split(',').Select(i => "EventID=" + i.Trim())) + "]]";
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    // The watch itself is a method of its own: off Windows (Mono) the event log watcher type does
+    // not exist, and only a body that never names it lets this check run there.
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        => !_sec.Enabled || !OperatingSystem.IsWindows() ? Task.CompletedTask : WatchAsync(stoppingToken);
+
+    private async Task WatchAsync(CancellationToken stoppingToken)
     {
-        if (!_sec.Enabled || !OperatingSystem.IsWindows()) return;
         var paths = new AgentPaths();
         paths.Ensure();
         var watchers = new List<EventLogWatcher>();
