@@ -33,6 +33,9 @@ public sealed partial class MainForm : Form
             control.Dispose();
         }
         _content.Controls.Clear();
+        // A new page starts at the top: rows are placed in client coordinates, so a scroll offset
+        // left from the previous page would push them down below an empty band.
+        _content.AutoScrollPosition = Point.Empty;
         // _actions collects buttons across pages. Dropping the disposed ones leaves only this
         // page's buttons for the Enabled loop at the end.
         _actions.RemoveAll(b => b.IsDisposed);

@@ -206,7 +206,7 @@ public sealed partial class MainForm : Form
         setBtn.Location = new Point(16, 102);
         // Unlike the other cards, this button runs the settings action directly rather than
         // switching to a section page.
-        setBtn.Click += async (_, _) => await RunAsync(FeatureSettingsTitle, SettingsAsync);
+        setBtn.Click += async (_, _) => await RunAsync(FeatureSettingsTitle, SettingsAsync, false);
         setCard.Controls.Add(setBtn);
         setRow.Controls.Add(setCard);
         groups.Add(setRow);

@@ -104,7 +104,7 @@ public sealed partial class MainForm : Form
                 var days = st.LastFiles is { } at ? (int)Math.Floor((_clock.Now - at).TotalDays) : (int?)null;
                 d.BackupValue = days is null ? "없음" : days == 0 ? "오늘" : $"{days}일 전";
                 var verify = RestoreDrill.Last(Path.Combine(_paths.LogDir, "복원검증.json"));
-                d.BackupSub = $"{(found is not null ? $"{found.Letter}: 연결됨" : "드라이브 연결 안 됨")} · 이미지 {Short(st.LastImage)} · 복원 검증 {(verify is not null ? $"{(verify.Passed ? "통과" : "실패")} {verify.TimeUtc.ToLocalTime():MM-dd}" : "안 함")}";
+                d.BackupSub = $"{(found is not null ? $"{found.Letter}: 연결됨" : bcfg.Folder.Length > 0 && Directory.Exists(bcfg.Folder) ? "폴더 연결됨" : "드라이브 연결 안 됨")} · 이미지 {Short(st.LastImage)} · 복원 검증 {(verify is not null ? $"{(verify.Passed ? "통과" : "실패")} {verify.TimeUtc.ToLocalTime():MM-dd}" : "안 함")}";
                 // Amber when there is no file backup, the last one is more than 7 days old, or the
                 // last restore check failed. Exactly 7 days is still green.
                 d.BackupTone = (days is null || days > 7 || verify is { Passed: false }) ? "amber" : "green";
