@@ -84,6 +84,8 @@ public sealed class JobsWindowTests : IDisposable
         var log = await _w.RunAsync("증상 입력해서 원인 찾기");
         Assert.Contains("1. [가능성만] ", log);
         Assert.Contains("✔ 확인함: [열기] 시작 앱 설정 열기", log);
+        // The step window opens its settings screen as it appears (its first step says so), and offers to open it again.
+        Assert.Contains(_w.Dialogs, d => d.Contains("'시작 앱 설정' 화면을 열었습니다") && d.Contains("[다시 열기: 시작 앱 설정 열기]"));
 
         _w.Pick(0);
         log = await _w.RunAsync("조치 결과 확인 (다시 점검)");
@@ -278,8 +280,8 @@ public sealed class JobsWindowTests : IDisposable
             foreach (var f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (f == Form || !f.Visible || !_seen.Add(f)) continue;
-                Dialogs.Add(string.Join("\n", All<Control>(f).Where(c => c is Label or ListBox).Select(c =>
-                    c is ListBox l ? string.Join("\n", l.Items.Cast<object>().Select(i => "  - " + i)) : c.Text)));
+                Dialogs.Add(string.Join("\n", All<Control>(f).Where(c => c is Label or ListBox or Button).Select(c =>
+                    c is ListBox l ? string.Join("\n", l.Items.Cast<object>().Select(i => "  - " + i)) : c is Button ? $"[{c.Text}]" : c.Text)));
                 try
                 {
                     if (_answers.TryDequeue(out var a)) { a(f); continue; }

@@ -109,7 +109,7 @@ public sealed partial class MainForm : Form
             }
             var one = OpenedWindows.Begin();
             var ok = Invoke(() => StepDialog.Show(this, $"{label} ({ui + 1}/{uris.Count})", "증상: " + symptom.Title + " — 이 창에서 할 일을 순서대로 보여 줍니다.",
-                Zennerix.Core.Symptoms.SymptomGuide.Steps(label, f0?.Title ?? "", f0?.Steps ?? "", prio), label, () => { OpenPath(uri); one.Opened(uri); }, false, ui < uris.Count - 1 ? "다 했어요 — 창 닫고 다음" : "다 했어요 — 창 닫기"));
+                Zennerix.Core.Symptoms.SymptomGuide.Steps(label, f0?.Title ?? "", f0?.Steps ?? "", prio), label, () => { OpenPath(uri); one.Opened(uri); }, true, ui < uris.Count - 1 ? "다 했어요 — 창 닫고 다음" : "다 했어요 — 창 닫기"));
             c.Echo("  " + (ok ? "✔ 확인함" : "• 나중에") + ": " + x.Text); actions.Add($"{DateTime.Now:MM-dd HH:mm} 안내 열기: {x.Text} → {(ok ? "확인함" : "나중에")}"); tried.Add(x.CauseId);
             // Screens opened for this step are closed before the next one is shown.
             await CloseOpenedAsync(c, one);
