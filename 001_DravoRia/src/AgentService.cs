@@ -16,6 +16,11 @@ public sealed class AgentService(ILogger<AgentService> log, IOptions<AgentOption
     private readonly AgentOptions _opt = opt.Value;
     private readonly IClock _clock = new SystemClock();
 
+    /// <summary>점검 시각·설정을 다시 보는 최대 간격 (시험에서 짧게 준다).</summary>
+    internal TimeSpan Recheck { get; init; } = TimeSpan.FromHours(1);
+    /// <summary>시작 뒤 첫 학습팩·업데이트 확인까지 (시험에서 짧게 준다).</summary>
+    internal TimeSpan PackFirst { get; init; } = TimeSpan.FromMinutes(10);
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
         // Phase 11 isolated validation only. The explicit environment gate
         // also requires a fully qualified Validation_Phase11_ path other than the default data directory.
@@ -76,10 +81,10 @@ public sealed class AgentService(ILogger<AgentService> log, IOptions<AgentOption
                     // 시각까지 최대 1시간마다 시계와 설정을 다시 확인한다
                     while (next is null || _clock.Now < next.Value) {
                         // When checks are off, the settings are polled again every hour.
-                        var wait = next is null ? TimeSpan.FromHours(1) : next.Value - _clock.Now;
+                        var wait = next is null ? Recheck : next.Value - _clock.Now;
                         // The wait is clamped to between zero and one hour. A negative span would
                         // make Task.Delay throw, so a time already past is waited as zero.
-                        await Task.Delay(wait < TimeSpan.FromHours(1) ? (wait < TimeSpan.Zero ? TimeSpan.Zero : wait) : TimeSpan.FromHours(1),
+                        await Task.Delay(wait < Recheck ? (wait < TimeSpan.Zero ? TimeSpan.Zero : wait) : Recheck,
                                          stoppingToken).ConfigureAwait(false);
                         var later = Sched();
                         // Looking one minute back lets a time that has just passed count, when the
@@ -131,7 +136,7 @@ public sealed class AgentService(ILogger<AgentService> log, IOptions<AgentOption
     private async Task PackLoopAsync(AgentPaths paths, CancellationToken ct) {
         // The first check comes about ten minutes after start. A stop during that wait ends the
         // loop quietly.
-        try { await Task.Delay(TimeSpan.FromMinutes(10), ct).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
+        try { await Task.Delay(PackFirst, ct).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
         while (!ct.IsCancellationRequested) {
             try {
                 var pack = await new AiCenter(paths, new SystemClock(), _opt.DryRun, s => _log.LogDebug("{Msg}", s)).PackTickAsync().ConfigureAwait(false);

@@ -16,13 +16,17 @@ public sealed class BackupService : BackgroundService
 
     public BackupService(Microsoft.Extensions.Logging.ILogger<BackupService> log) => _log = log;
 
+    /// <summary>데이터 폴더(없으면 기본 위치)와 시작 뒤 첫 확인까지 기다리는 시간 — 시험에서 바꾼다.</summary>
+    internal AgentPaths? Paths { get; init; }
+    internal TimeSpan FirstWait { get; init; } = TimeSpan.FromMinutes(10);
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // 시작 직후 10분은 기다린다 (재부팅·서비스 시작 폭주에 끼지 않게)
-        try { await Task.Delay(TimeSpan.FromMinutes(10), stoppingToken); }
+        try { await Task.Delay(FirstWait, stoppingToken); }
         catch (OperationCanceledException) { return; }
 
-        var paths = new AgentPaths();
+        var paths = Paths ?? new AgentPaths();
         while (!stoppingToken.IsCancellationRequested)
         {
             // A failed check is logged and retried after the hour's wait; once stopping has been

@@ -22,6 +22,9 @@ public sealed class MonitorService : BackgroundService
     private readonly HealthOptions _health;
     private readonly IClock _clock = new SystemClock();
 
+    /// <summary>데이터 폴더 — 없으면 기본 위치 (시험에서 임시 폴더를 준다).</summary>
+    internal AgentPaths? Paths { get; init; }
+
     public MonitorService(ILogger<MonitorService> log, IOptions<MonitorOptions> opt,
         IOptions<SecurityOptions> sec, IOptions<HealthOptions> health)
     {
@@ -40,7 +43,7 @@ public sealed class MonitorService : BackgroundService
             _log.LogInformation("실시간 모니터링 꺼짐 (설정 Zennerix:Monitor:Enabled = false)");
             return;
         }
-        var paths = new AgentPaths();
+        var paths = Paths ?? new AgentPaths();
         paths.Ensure();
         var stateFile = Path.Combine(paths.LogDir, "monitor_state.json");
         var collector = new MonitorCollector(paths);

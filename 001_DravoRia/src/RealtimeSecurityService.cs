@@ -46,29 +46,9 @@ public sealed class RealtimeSecurityService : BackgroundService
         if (!_sec.Enabled || !OperatingSystem.IsWindows()) return;
         var paths = new AgentPaths();
         paths.Ensure();
-        var watchers = new List<EventLogWatcher>();
-        foreach (var (log, ids) in Subscriptions)
-        {
-            try
-            {
-                var w = new EventLogWatcher(new EventLogQuery(log, PathType.LogName, XPath(ids)));
-                w.EventRecordWritten += (_, e) =>
-                {
-                    // 핸들을 바로 닫는다. 본문은 쓰지 않고 들어온 시각만 남긴다.
-                    e.EventRecord?.Dispose();
-                    // Runs on the watcher's thread. The atomic store lets the loop read the latest
-                    // tick, and 0 means no signal is pending.
-                    Interlocked.Exchange(ref _pendingTicks, DateTime.UtcNow.Ticks);
-                };
-                w.Enabled = true;
-                watchers.Add(w);
-            }
-            catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException or InvalidOperationException)
-            {
-                // 채널이 없거나 꺼져 있어도 정기 판정이 받쳐 준다.
-                _log.LogInformation("실시간 구독 안 됨: {Log} ({Msg}) — {Min}분마다 판정으로 대신", log, ex.Message, Fallback.TotalMinutes);
-            }
-        }
+        // The watchers are made and closed in their own methods and held here only as
+        // IDisposable, so this loop compiles where the event-log types are missing (Mono).
+        var watchers = Subscribe();
         _log.LogInformation("실시간 보안 감시 시작: 구독 {N}/{M}개 · 판정 간격 최소 {S}초", watchers.Count, Subscriptions.Length, Debounce.TotalSeconds);
 
         // Starting 10 minutes back means the first scan covers the 12 minutes before start. With
@@ -118,7 +98,40 @@ public sealed class RealtimeSecurityService : BackgroundService
         finally
         {
             // Runs on every exit path, so every started watcher is disposed.
-            foreach (var w in watchers) { try { w.Enabled = false; } catch (InvalidOperationException) { } w.Dispose(); }
+            Unsubscribe(watchers);
         }
+    }
+
+    private List<IDisposable> Subscribe()
+    {
+        var watchers = new List<IDisposable>();
+        foreach (var (log, ids) in Subscriptions)
+        {
+            try
+            {
+                var w = new EventLogWatcher(new EventLogQuery(log, PathType.LogName, XPath(ids)));
+                w.EventRecordWritten += (_, e) =>
+                {
+                    // 핸들을 바로 닫는다. 본문은 쓰지 않고 들어온 시각만 남긴다.
+                    e.EventRecord?.Dispose();
+                    // Runs on the watcher's thread. The atomic store lets the loop read the latest
+                    // tick, and 0 means no signal is pending.
+                    Interlocked.Exchange(ref _pendingTicks, DateTime.UtcNow.Ticks);
+                };
+                w.Enabled = true;
+                watchers.Add(w);
+            }
+            catch (Exception ex) when (ex is EventLogException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                // 채널이 없거나 꺼져 있어도 정기 판정이 받쳐 준다.
+                _log.LogInformation("실시간 구독 안 됨: {Log} ({Msg}) — {Min}분마다 판정으로 대신", log, ex.Message, Fallback.TotalMinutes);
+            }
+        }
+        return watchers;
+    }
+
+    private static void Unsubscribe(List<IDisposable> watchers)
+    {
+        foreach (EventLogWatcher w in watchers) { try { w.Enabled = false; } catch (InvalidOperationException) { } w.Dispose(); }
     }
 }

@@ -13,13 +13,17 @@ public sealed class RemoteQuickService : BackgroundService
 
     public static readonly TimeSpan Every = TimeSpan.FromSeconds(30);
 
+    /// <summary>데이터 폴더(없으면 기본 위치)와 시작 뒤 첫 확인까지 쉬는 시간 — 시험에서 바꾼다.</summary>
+    internal AgentPaths? Paths { get; init; }
+    internal TimeSpan FirstWait { get; init; } = TimeSpan.FromSeconds(20);
+
     public RemoteQuickService(ILogger<RemoteQuickService> log) => _log = log;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var paths = new AgentPaths();
+        var paths = Paths ?? new AgentPaths();
         // 서비스 기동 직후 — 네트워크가 자리 잡을 때까지 잠시 쉰다.
-        await Task.Delay(TimeSpan.FromSeconds(20), stoppingToken).ConfigureAwait(false);
+        await Task.Delay(FirstWait, stoppingToken).ConfigureAwait(false);
         while (!stoppingToken.IsCancellationRequested)
         {
             try

@@ -20,6 +20,21 @@ public static class HealthCollector
         var utc = since.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
         var f = $"TimeCreated[@SystemTime>='{utc}']";
 
+        // Where the event-log types are missing (Mono), calling the reader throws
+        // TypeLoadException before it runs: no events are counted and the other checks still run.
+        try { ReadEvents(s, f); } catch (TypeLoadException) { }
+        // Where ServiceController can't answer (Mono: StartType missing, Status not implemented),
+        // no stopped service is reported.
+        try { s.StoppedServices.AddRange(StoppedServices(services)); }
+        catch (Exception ex) when (ex is MissingMethodException or NotImplementedException) { }
+        if (disks) s.Disks = PhysicalDisks();
+        if (net) s.Net = CheckNetwork();
+        if (posture) Posture(s);
+        return s;
+    }
+
+    private static void ReadEvents(HealthSignals s, string f)
+    {
         Read("Application", $"*[System[Provider[@Name='Application Error'] and EventID=1000 and {f}]]",
             e => s.AppCrashes.Add(First(e)));
         Read("Application", $"*[System[Provider[@Name='Application Hang'] and EventID=1002 and {f}]]",
@@ -32,12 +47,6 @@ public static class HealthCollector
         // the placeholder label.
         Read("System", $"*[System[Provider[@Name='Microsoft-Windows-WindowsUpdateClient'] and EventID=20 and {f}]]",
             e => { string x; try { x = e.ToXml(); } catch (EventLogException) { x = ""; } var kb = SecurityRules.Field(x, "updateTitle"); s.UpdateFailures.Add(kb.Length > 0 ? kb : "(이름 없음)"); });
-
-        s.StoppedServices.AddRange(StoppedServices(services));
-        if (disks) s.Disks = PhysicalDisks();
-        if (net) s.Net = CheckNetwork();
-        if (posture) Posture(s);
-        return s;
     }
 
     /// <summary>셀프체크+진단번들 공용 자세 단일 구현 — 이전엔 각각 채움로직이 달라 경보↔셀프체크 불일치(#40).</summary>
@@ -149,7 +158,7 @@ public static class HealthCollector
             }
             return result;
         }
-        catch (Exception ex) when (ex is System.Management.ManagementException or System.Runtime.InteropServices.COMException or UnauthorizedAccessException) { return null; }
+        catch (Exception ex) when (ex is System.Management.ManagementException or System.Runtime.InteropServices.COMException or UnauthorizedAccessException or NotImplementedException) { return null; }
     }
 
     public static NetCheck CheckNetwork()

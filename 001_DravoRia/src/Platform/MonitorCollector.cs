@@ -87,9 +87,9 @@ public sealed class MonitorCollector
                 }
             }
         }
-        catch (ManagementException)
+        catch (Exception ex) when (ex is ManagementException or NotImplementedException)
         {
-            /* 그 항목만 건너뛴다 — 측정 실패를 걱정으로 바꾸지 않는다 */
+            /* 그 항목만 건너뛴다 — 측정 실패를 걱정으로 바꾸지 않는다 (WMI 가 없는 런타임 포함) */
         }
 
         // This is kept apart from the WMI block so that a WMI failure does not also lose the drive
@@ -105,9 +105,9 @@ public sealed class MonitorCollector
                 free = Math.Round(di.AvailableFreeSpace / (double)di.TotalSize * 100.0, 1);
             }
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or ArgumentException)
         {
-            /* 설정된 드라이브가 사라졌을 수 있다 — 측정값 결함으로 보고하지 않는다 */
+            /* 설정된 드라이브가 사라졌을 수 있다(또는 이 시스템에 없는 드라이브 이름) — 측정값 결함으로 보고하지 않는다 */
         }
 
         return new MonitorSample(now, cpu, ram, free, queue);
@@ -117,6 +117,14 @@ public sealed class MonitorCollector
     /// Event Log 의 System 채널에서 센다(이벤트는 우리가 만들지 않고 그대로 읽기).
     /// 로그 질의 자체가 막히면 0 → "확인하지 못함" 계약.</summary>
     public CriticalEvents EventsSince(DateTime since, DateTime now)
+    {
+        // Where the event-log types are missing (Mono), calling the reader throws
+        // TypeLoadException: the log counts as blocked, so every count is 0.
+        try { return ReadEventsSince(since, now); }
+        catch (TypeLoadException) { return new CriticalEvents(0, 0, []); }
+    }
+
+    private CriticalEvents ReadEventsSince(DateTime since, DateTime now)
     {
         // A since later than now is clamped to 0 ms rather than producing a negative window. Two
         // minutes between checks gives 120000.
@@ -252,7 +260,7 @@ public sealed class MonitorCollector
             // the caller.
             return map.Count > 0 ? map : null;
         }
-        catch (ManagementException)
+        catch (Exception ex) when (ex is ManagementException or NotImplementedException)
         {
             return null;
         }
@@ -285,7 +293,7 @@ public sealed class MonitorCollector
             // 꺼짐: 다른 보안 소프트웨어(Defender 제외)가 등록되어 활성이면 그쪽이 지킨다.
             return AiSecurityCollector.OtherActiveAv() is null;
         }
-        catch (ManagementException)
+        catch (Exception ex) when (ex is ManagementException or NotImplementedException)
         {
             return null;
         }
@@ -339,7 +347,7 @@ public sealed class MonitorCollector
                 }
             }
         }
-        catch (ManagementException)
+        catch (Exception ex) when (ex is ManagementException or NotImplementedException)
         {
             // Only the CPU path queries WMI; the memory path does not raise this exception.
             return "(확인하지 못함)";
