@@ -260,7 +260,7 @@ public sealed class MonitorCollector
             // the caller.
             return map.Count > 0 ? map : null;
         }
-        catch (Exception ex) when (ex is ManagementException or NotImplementedException)
+        catch (ManagementException)
         {
             return null;
         }
@@ -347,7 +347,7 @@ public sealed class MonitorCollector
                 }
             }
         }
-        catch (Exception ex) when (ex is ManagementException or NotImplementedException)
+        catch (ManagementException)
         {
             // Only the CPU path queries WMI; the memory path does not raise this exception.
             return "(확인하지 못함)";
