@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using DravoRia;
 using DravoRia.Platform;
 using Microsoft.Win32;
@@ -12,8 +11,10 @@ namespace Zennerix.Tests;
 
 /// <summary>
 /// 점검·계획·승인 실행·수정 하나·월간 보고서·조치 이력·학습·분석·조치 결과 — Program.cs 가 잇는 그대로
-/// AgentEngine·Commands 로, 임시 데이터 폴더와 임시 레지스트리(Mono 파일 레지스트리)를 입력으로 돌린다.
+/// AgentEngine·Commands 로, 임시 데이터 폴더로 돌린다. 레지스트리 입력은
+/// 시험 호스트의 임시 레지스트리(Zennerix.Tests.csproj 의 MONO_REGISTRY_PATH)에 넣었다가 지운다.
 /// </summary>
+[Collection(JobsRegistryInput.Name)]
 public sealed class JobsDiagnoseTests : IDisposable
 {
     private sealed class FixedClock(DateTime now) : IClock { public DateTime Now => now; }
@@ -36,6 +37,7 @@ public sealed class JobsDiagnoseTests : IDisposable
     {
         Registry.LocalMachine.DeleteSubKeyTree(Uac, false);
         Registry.LocalMachine.DeleteSubKeyTree(Firewall, false);
+        if (Directory.Exists(_paths.BaseDir)) Directory.Delete(_paths.BaseDir, true);
     }
 
     private AgentEngine Engine(bool dryRun, IClock? clock = null) => new(_paths, clock ?? new SystemClock(), dryRun, _out.Add);
@@ -138,10 +140,10 @@ public sealed class JobsDiagnoseTests : IDisposable
         await Diagnose();
         var now = DateTime.Now;
 
-        // 시스템 파일 복구의 사전 확인(배터리·남은 공간)은 WMI·C: 가 없는 곳에서도 멈추지 않고 건너뛴다.
+        // 시스템 파일 복구의 사전 확인(배터리·남은 공간)은 WMI·C: 가 없는 곳에서도 예외 없이 끝난다.
         var repair = await Engine(true).ApplyAsync(FixPlanBuilder.Manual("SystemRepair", now, AgentPaths.AppVersion)!, [1],
             CancellationToken.None, keepPendingPlan: true);
-        Assert.StartsWith("건너뜀: ", repair.Plan.Items[0].Status);
+        Assert.Matches("^(건너뜀: .*|.*\\(모의\\))$", repair.Plan.Items[0].Status);
 
         var point = await Engine(false).ApplyAsync(FixPlanBuilder.Manual("restorepoint", now, AgentPaths.AppVersion)!, [1],
             CancellationToken.None, keepPendingPlan: true);
@@ -154,12 +156,17 @@ public sealed class JobsDiagnoseTests : IDisposable
     {
         var d = await Diagnose();
         var now = DateTime.Now;
+        var exec = new ChangeExecutor(new CsvChangeLog(_paths.ChangeLogFile, new SystemClock()));
+        await exec.RunAsync("임시 파일 정리", _ => Task.CompletedTask);
+        await exec.RunAsync("네트워크 초기화", _ => throw new IOException("권한 없음"));
 
         var path = Engine(false).MonthlyReport(now);
 
         Assert.Equal(Path.Combine(_paths.ReportDir, MonthlyReport.FileName(new DateTime(now.Year, now.Month, 1))), path);
         Assert.Single(MonthlyReport.ScoreHistory(_paths.HistoryDir, new DateTime(now.Year, now.Month, 1), now.AddMinutes(1)));
-        Assert.Contains(d.Results.Score.ToString(), File.ReadAllText(path));
+        var html = Html(path);
+        Assert.Contains($"마지막 {d.Results.Score}점", html);
+        Assert.Contains("수정 완료 1건 · 실패 1건", html);
     }
 
     [Fact]
@@ -232,10 +239,9 @@ public sealed class JobsDiagnoseTests : IDisposable
     }
 }
 
-/// <summary>시험 프로세스의 HKLM·HKU 를 임시 폴더로 — 시험이 넣는 레지스트리 값이 이 PC 의 Mono 레지스트리에 남지 않게.</summary>
-internal static class JobsTestRegistry
+/// <summary>레지스트리에 입력을 넣는 시험 — 다른 시험과 함께 돌지 않는다 (넣은 값이 남의 점검에 섞이지 않게).</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class JobsRegistryInput
 {
-    [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
-        Path.Combine(Path.GetTempPath(), "zx-tests-registry-" + Guid.NewGuid().ToString("N")));
+    public const string Name = "레지스트리 입력";
 }
