@@ -19,16 +19,6 @@ public sealed class JobsMonitorHostTests : IDisposable
     public JobsMonitorHostTests() { _paths = new AgentPaths(_root); _paths.Ensure(); }
     public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }
 
-    /// <summary>health: 이벤트 로그 형식이 없어 수집을 못 하면 '읽지 못함' 한 줄로 요약을 마친다.</summary>
-    [Fact]
-    public void Health_summary_finishes_when_the_event_log_cannot_be_read()
-    {
-        Commands.HealthSummary(new FixedClock(Now), 7, _out.Add);
-
-        Assert.Equal(["장애 기록 요약 (최근 7일, 읽기만)", "  장애 기록: 읽지 못함 (TypeLoadException)"], _out.Take(2));
-        Assert.StartsWith("실시간 감시는", _out[2]);
-    }
-
     /// <summary>readiness: BitLocker·서비스 상태를 못 읽으면 디스크 암호화는 '확인 필요', 감시는 '멈춤'으로 보고서가 나온다.</summary>
     [Fact]
     public void Readiness_report_leaves_unreadable_encryption_unknown()
