@@ -220,13 +220,8 @@ public static class Commands
     {
         var opt = new HealthOptions();
         w($"장애 기록 요약 (최근 {days}일, 읽기만)");
-        // 이벤트 로그를 읽는 Collect 가 컴파일되지 않는 곳(이벤트 로그 형식 없음)은 '읽지 못함' 으로 두고 요약을 마친다.
-        try
-        {
-            var sig = HealthCollector.Collect(clock.Now.AddDays(-days), opt.Services, true, true, false);
-            foreach (string l in HealthRules.Summary(sig, sig.StoppedServices, sig.Disks, sig.Net)) w(l);
-        }
-        catch (TypeLoadException ex) { w($"  장애 기록: 읽지 못함 ({ex.GetType().Name})"); }
+        var sig = HealthCollector.Collect(clock.Now.AddDays(-days), opt.Services, true, true, false);
+        foreach (string l in HealthRules.Summary(sig, sig.StoppedServices, sig.Disks, sig.Net)) w(l);
         w("실시간 감시는 서비스가 5분마다 하며, 반복 충돌·하드웨어 오류·서비스 멈춤·연결 끊김이 있으면 화면에 알립니다.");
     }
 
