@@ -20,29 +20,23 @@ public sealed class WindowTiles
 /// The window's pages for issues 10–14, as a click reaches them: MainForm.ShowPage builds the page, and
 /// the tile's own Func&lt;Ctx, Task&gt; (FindAction) runs with scripted answers to its confirm and input
 /// questions, on a scratch data folder. MainForm needs an X display (.ci/run runs the tests under
-/// xvfb-run); without DISPLAY these tests are skipped.
+/// xvfb-run); without DISPLAY these tests are skipped ([WindowFact]).
 /// </summary>
 [Collection(WindowTiles.Name)]
 public sealed class WindowTilesTests : IDisposable
 {
-    private sealed class DisplayFact : FactAttribute
-    {
-        public DisplayFact()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) Skip = "X 디스플레이가 없음";
-        }
-    }
-
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "zx-window-" + Guid.NewGuid().ToString("N"));
     private readonly AgentPaths _p;
     private readonly MainForm _form;
     private readonly List<string> _out = [];
     private readonly List<string> _asked = [];
+    private readonly bool _autoInstall;
 
     public WindowTilesTests()
     {
         _p = new AgentPaths(Path.Combine(_dir, "data"));
         // The test's awaits stay on the test runner's context: no message loop would run the window's.
+        _autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
         WindowsFormsSynchronizationContext.AutoInstall = false;
         _form = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) ? null! : new MainForm(_p);
     }
@@ -50,6 +44,7 @@ public sealed class WindowTilesTests : IDisposable
     public void Dispose()
     {
         _form?.Dispose();
+        WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\StorageSense", false);
         Directory.Delete(_dir, true);
     }
@@ -79,7 +74,7 @@ public sealed class WindowTilesTests : IDisposable
 
     // (10) 백업·복구: the page lists the safety menu; the backup wizard registers a folder target, backs up
     // HOME (the personal folders under Mono) and passes the restore drill; 파일 복원 then lists that backup.
-    [DisplayFact]
+    [WindowFact]
     public async Task Safety_page_backup_wizard_registers_backs_up_and_verifies_then_restore_lists_the_backup()
     {
         var shown = Open("백업·복구");
@@ -102,7 +97,7 @@ public sealed class WindowTilesTests : IDisposable
 
     // (11) 서버·클라우드 연결: the ConnectGuide card shows step 1 of 4; a pasted token that is no token
     // ends with the enrolment's own message and no connection is saved.
-    [DisplayFact]
+    [WindowFact]
     public async Task Connect_page_guide_starts_at_step_one_and_a_bad_token_saves_no_connection()
     {
         var shown = Open("서버·클라우드 연결");
@@ -116,7 +111,7 @@ public sealed class WindowTilesTests : IDisposable
     }
 
     // (12) 무료판 갱신: the page's subtitle is the licence state; a code that is no renewal code changes nothing.
-    [DisplayFact]
+    [WindowFact]
     public async Task Licence_page_shows_the_free_term_and_refuses_a_code_that_is_no_renewal_code()
     {
         var before = FreeLicense.Status(_p, DateTime.Now).Text;
@@ -130,7 +125,7 @@ public sealed class WindowTilesTests : IDisposable
     // (12)(13) 자산·업데이트: the update check stops at the embedded release keys (the window shows
     // "■ 오류: …KEY_ID…"); the app and Windows update tiles end in their own message where winget and the
     // Windows Update agent are missing, and nothing asks to install.
-    [DisplayFact]
+    [WindowFact]
     public async Task Updates_page_tiles_end_in_their_own_messages_without_the_Windows_tools()
     {
         Assert.Contains("Windows 업데이트 확인·설치", Open("자산·업데이트"));
@@ -149,7 +144,7 @@ public sealed class WindowTilesTests : IDisposable
     }
 
     // (13) 장애조치 설정 도우미: 저장소 센스 켜기 writes the policy value and the helper's record shows it.
-    [DisplayFact]
+    [WindowFact]
     public async Task Helper_page_storage_sense_is_switched_on_and_recorded_for_undo()
     {
         Assert.Contains("저장소 센스 켜기", Open("장애조치 설정 도우미"));
@@ -164,7 +159,7 @@ public sealed class WindowTilesTests : IDisposable
     }
 
     // (14) AI 진단: 자동 업그레이드 "on" with an approver switches on program upgrades and pack auto-install together.
-    [DisplayFact]
+    [WindowFact]
     public async Task Ai_diagnosis_auto_upgrade_on_switches_both_program_and_pack_upgrades()
     {
         Assert.Contains("자동 업그레이드 켜기·끄기 (프로그램·학습팩)", Open("AI 진단"));
@@ -175,7 +170,7 @@ public sealed class WindowTilesTests : IDisposable
     }
 
     // (14) AI 보안: 긴급 자동 차단 설정 flips the local emergency policy on, with the approver's name.
-    [DisplayFact]
+    [WindowFact]
     public async Task Ai_security_emergency_tile_turns_the_policy_on_with_the_approver()
     {
         Assert.Contains("긴급 자동 차단 설정", Open("AI 보안"));
