@@ -46,6 +46,7 @@ public sealed class WindowTilesTests : IDisposable
         _form?.Dispose();
         WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\StorageSense", false);
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "window-test.txt"));
         Directory.Delete(_dir, true);
     }
 
