@@ -61,28 +61,7 @@ public sealed class JobsAiTests : IDisposable
     private string StateFile => Path.Combine(_p.LogDir, "ai_state.json");
     private AiState State => AiStore.Load(StateFile);
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    /// <summary>Points Zennerix:FreeRenewal:Url at 127.0.0.1: the vendor stand-in when started, else a closed port.</summary>
-    private void Vendor(bool start)
-    {
-        int port = FreePort();
-        File.WriteAllText(Path.Combine(_dir, "appsettings.json"),
-            "{\"Zennerix\":{\"FreeRenewal\":{\"Url\":\"http://127.0.0.1:" + port + "/\"}}}");
-        if (!start) return;
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "vendor-server", "server.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/', '\\'))!;
-        _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir, "stubs", "vendor-server", "server.py")}\" {port}")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        Assert.StartsWith("vendor stand-in on", _server.StandardOutput.ReadLine());
-    }
+    private void Vendor(bool start) => _server = VendorStandIn.Point(_dir, start);
 
     /// <summary>A decoy in the scratch folder whose recorded hash no longer matches: a canary hit for the next scan.</summary>
     private void ChangedCanary()
