@@ -218,9 +218,9 @@ public static class Commands
 
     public static void HealthSummary(IClock clock, int days, Action<string> w)
     {
-        var opt = new HealthOptions();
+        var opt = AppSettings.Health();
         w($"장애 기록 요약 (최근 {days}일, 읽기만)");
-        var sig = HealthCollector.Collect(clock.Now.AddDays(-days), opt.Services, true, true, false);
+        var sig = HealthCollector.Collect(clock.Now.AddDays(-days), opt.Services, true, opt.ProbeAddresses, false);
         foreach (string l in HealthRules.Summary(sig, sig.StoppedServices, sig.Disks, sig.Net)) w(l);
         w("실시간 감시는 서비스가 5분마다 하며, 반복 충돌·하드웨어 오류·서비스 멈춤·연결 끊김이 있으면 화면에 알립니다.");
     }

@@ -70,27 +70,7 @@ public static class FreeLicense
     /// 온라인 주소(appsettings.json 의 <c>Zennerix:FreeRenewal:Url</c>) — 실행 파일 옆, 없으면 현재 폴더의 파일을 본다.
     /// 설정이 없으면 "" (파일 방식만 쓴다). 끝의 '/' 는 뗀다.
     /// </summary>
-    public static string OnlineUrl()
-    {
-        foreach (var dir in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
-        {
-            try
-            {
-                string f = Path.Combine(dir, "appsettings.json");
-                if (!File.Exists(f)) continue;
-                using var d = JsonDocument.Parse(File.ReadAllText(f),
-                    new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-                if (d.RootElement.ValueKind == JsonValueKind.Object
-                    && d.RootElement.TryGetProperty("Zennerix", out var z) && z.ValueKind == JsonValueKind.Object
-                    && z.TryGetProperty("FreeRenewal", out var fr) && fr.ValueKind == JsonValueKind.Object
-                    && fr.TryGetProperty("Url", out var u) && u.ValueKind == JsonValueKind.String
-                    && u.GetString() is { } url && url.Trim().Length > 0)
-                    return url.Trim().TrimEnd('/');
-            }
-            catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
-        }
-        return "";
-    }
+    public static string OnlineUrl() => AppSettings.Text("FreeRenewal", "Url").TrimEnd('/');
 
     /// <summary>
     /// 갱신 요청 보고서(설치 ID·버전·Windows 종류·기간 숫자, 동의하면 통계 숫자)를 만든다. 새 요청 번호를

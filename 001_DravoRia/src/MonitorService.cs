@@ -115,7 +115,7 @@ public sealed class MonitorService : BackgroundService
                     // hours.
                     var h = HealthCollector.Collect(healthState.LastCheck, _health.Services,
                         disks: state.Tick % 6 == 1,
-                        net: true);  // 디스크: 매 30분째 (측정 주기×6)
+                        net: _health.ProbeAddresses);  // 디스크: 매 30분째 (측정 주기×6)
                     // 관측된 앱 충돌/멈춤을 이력에 기록 — "이 프로그램은 3일 동안 9번
                     // 멈췄다" 같은 패턴을 읽게 하려면 알림으로 보낸 것만 쌓이면 안 된다
                     // (같은 앱의 반복 충돌은 알림이 한 번만 나간다).

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DravoRia;
 using DravoRia.Platform;
 using Zennerix.Core.Readiness;
@@ -41,5 +43,31 @@ public sealed class JobsMonitorHostTests : IDisposable
         Assert.Contains("  ※ 제조사·모델: 읽지 못함 (NotImplementedException)", _out);
         Assert.Contains("  ※ 디스크: 읽지 못함 (NotImplementedException)", _out);
         Assert.StartsWith("프로그램 목록(엑셀용): ", _out[^1]);
+    }
+
+    /// <summary>health: 인터넷 확인은 appsettings.json(실행 파일 옆)의 주소 목록을 따른다 — 여기서는 127.0.0.1 에서
+    /// 듣는 곳. 이 호스트에서 못 읽는 이벤트 기록·서비스 상태는 0건이 아니라 '읽지 못함'이다.</summary>
+    [Fact]
+    public void Health_probes_the_configured_address_and_says_what_it_could_not_read()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+        var shipped = File.ReadAllText(file);
+        Assert.Contains("\"1.1.1.1, 8.8.8.8\"", shipped);
+        var listener = new TcpListener(IPAddress.Loopback, 443);
+        listener.Start();
+        File.WriteAllText(file, shipped.Replace("\"1.1.1.1, 8.8.8.8\"", "\"127.0.0.1\""));
+        try { Commands.HealthSummary(new FixedClock(Now), 7, _out.Add); }
+        finally { File.WriteAllText(file, shipped); }
+        bool reached = listener.Pending();
+        listener.Stop();
+
+        Assert.Contains("  프로그램 충돌·멈춤·하드웨어 오류·비정상 종료·업데이트 실패: 읽지 못함 (이벤트 기록)", _out);
+        Assert.Contains("  지금 멈춰 있는 핵심 서비스: 읽지 못함", _out);
+        var net = Assert.Single(_out, l => l.StartsWith("  연결: "));
+        if (net != "  연결: 네트워크 연결 없음")          // 기본 경로가 있을 때만 인터넷을 확인한다
+        {
+            Assert.EndsWith("인터넷 정상", net);
+            Assert.True(reached);
+        }
     }
 }

@@ -81,11 +81,13 @@ public sealed class JobsMonitorTests : IDisposable
 
     /// <summary>metrics --now: 오늘 줄은 한 번만 남는다 (읽지 못한 수치는 빼고).</summary>
     [Fact]
-    public void Metrics_now_records_today_once()
+    public void Metrics_now_records_today_once_leaving_unread_event_counts_out()
     {
         var now = new DateTime(2026, 5, 4, 10, 0, 0);
         Assert.True(DailyMetricsCollector.CollectIfDue(_paths, now, [], out var first));
         Assert.StartsWith("2026-05-04 · ", first);
+        Assert.Contains("이벤트 기록", first);                        // 이 호스트엔 이벤트 로그가 없다
+        Assert.DoesNotContain(new DailyMetricsStore(_paths.LogDir).ReadAll(), m => m.Key is MetricKeys.Crashes or MetricKeys.Whea);
         Assert.False(DailyMetricsCollector.CollectIfDue(_paths, now.AddHours(3), [], out var second));
         Assert.Equal("오늘 기록이 이미 있음", second);
         Assert.Equal(["2026-05-04"], new DailyMetricsStore(_paths.LogDir).ReadAll().Select(m => m.Day).Distinct());

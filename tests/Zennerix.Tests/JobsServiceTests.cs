@@ -131,7 +131,7 @@ public sealed class JobsServiceTests : IDisposable
         Assert.Matches(@"\n\d{4}-\d\d-\d\d \d\d:\d\d,,,\d+(\.\d)?,", Read(paths.LogDir, "모니터링_*.csv"));
         Assert.Contains("\"저장 공간 부족\"", File.ReadAllText(Path.Combine(paths.LogDir, "monitor_alerts.csv")));
         Assert.Contains(IncidentRecorder.Read(paths).Items, i => i.Title == "저장 공간 부족" && i.IsOpen);
-        Assert.Contains($"\"{DateTime.Now:yyyy-MM-dd}\",\"app.crashes\",0", File.ReadAllText(Path.Combine(paths.LogDir, "daily_metrics.csv")));
+        Assert.Contains($"\"{DateTime.Now:yyyy-MM-dd}\",\"alerts.count\",", File.ReadAllText(Path.Combine(paths.LogDir, "daily_metrics.csv")));
         Assert.True(File.Exists(Path.Combine(paths.LogDir, "security_state.json")));
         Assert.True(File.Exists(Path.Combine(paths.ReportDir, Zennerix.Core.Reporting.MonthlyReport.FileName(lastMonth))));
         Assert.EndsWith(" 보내지 못함 (로그인한 사용자 세션을 찾지 못함)", File.ReadAllText(MonitorService.TestResultFile(paths)));

@@ -294,7 +294,7 @@ public sealed class AutoFixRunner
             async c => await Native.RunChangeAsync("ipconfig.exe", "/flushdns", TimeSpan.FromMinutes(1), c).ConfigureAwait(false),
             ct).ConfigureAwait(false);
 
-        var net = HealthCollector.CheckNetwork();
+        var net = HealthCollector.CheckNetwork(AppSettings.Health().ProbeAddresses);
         // Null (not checked) counts as failure, the same as false.
         bool resolved = net.DnsOk == true;
         return AutoFixRules.ResultAlert(a, false, resolved, resolved

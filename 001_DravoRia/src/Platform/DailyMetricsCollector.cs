@@ -32,7 +32,8 @@ public static class DailyMetricsCollector
         var disks = Read(missing, "디스크 상태", () => HealthCollector.PhysicalDisks()
             ?? throw new InvalidOperationException("디스크 상태를 읽지 못함"));
         var batteries = Read(missing, "배터리", SnapshotCollector.Batteries);
-        var health = Read(missing, "이벤트 기록", () => HealthCollector.Collect(from, services, disks: false, net: false));
+        var health = Read(missing, HealthSignals.Events, () => HealthCollector.Collect(from, services, disks: false, net: null)
+            is { } h && !h.Unread.Contains(HealthSignals.Events) ? h : throw new InvalidOperationException("이벤트 기록을 읽지 못함"));
         var stability = Read(missing, "안정성 지수", () => SnapshotCollector.StabilityIndex(now.AddDays(-2)) is { Count: > 0 } si
             ? si[si.Count - 1].Index : (double?)null);
         var alerts = DailyMetricsBuilder.AlertCount(log.AlertFile, from, now);

@@ -9,9 +9,10 @@ namespace DravoRia.Platform;
 /// <summary>Windows 운영 로그·서비스·디스크에서 헬스 신호 수집 — 리포트 생성과는 별개(즉시 호출 가능).</summary>
 public static class HealthCollector
 {
-    /// <summary>since 이후 어플리케이션 크래시(1000)·행(1002)·WHEA·비정상 재시작(Kernel-Power 41)·WU 실패(20) 수집.</summary>
+    /// <summary>since 이후 어플리케이션 크래시(1000)·행(1002)·WHEA·비정상 재시작(Kernel-Power 41)·WU 실패(20) 수집.
+    /// net 은 인터넷 확인 주소(<see cref="HealthOptions.ProbeAddresses"/>) — null 이면 연결을 보지 않는다.</summary>
     public static HealthSignals Collect(DateTime since, IEnumerable<string> services, bool disks,
-        bool net, bool posture = false)
+        string? net, bool posture = false)
     {
         var s = new HealthSignals();
         // Event log XPath compares SystemTime in UTC, so the local time is converted first and
@@ -21,14 +22,14 @@ public static class HealthCollector
         var f = $"TimeCreated[@SystemTime>='{utc}']";
 
         // Where the event-log types are missing (Mono), calling the reader throws
-        // TypeLoadException before it runs: no events are counted and the other checks still run.
-        try { ReadEvents(s, f); } catch (TypeLoadException) { }
+        // TypeLoadException before it runs: the events count as unread and the other checks still run.
+        try { ReadEvents(s, f); } catch (TypeLoadException) { s.Unread.Add(HealthSignals.Events); }
         // Where ServiceController can't answer (Mono: StartType missing, Status not implemented),
-        // no stopped service is reported.
+        // the services count as unread.
         try { s.StoppedServices.AddRange(StoppedServices(services)); }
-        catch (Exception ex) when (ex is MissingMethodException or NotImplementedException) { }
+        catch (Exception ex) when (ex is MissingMethodException or NotImplementedException) { s.Unread.Add(HealthSignals.Services); }
         if (disks) s.Disks = PhysicalDisks();
-        if (net) s.Net = CheckNetwork();
+        if (net is not null) s.Net = CheckNetwork(net);
         if (posture) Posture(s);
         return s;
     }
@@ -161,7 +162,8 @@ public static class HealthCollector
         catch (Exception ex) when (ex is System.Management.ManagementException or System.Runtime.InteropServices.COMException or UnauthorizedAccessException or NotImplementedException) { return null; }
     }
 
-    public static NetCheck CheckNetwork()
+    /// <summary>probes: 인터넷 확인 주소, 쉼표로 나눈 목록 (<see cref="HealthOptions.ProbeAddresses"/>).</summary>
+    public static NetCheck CheckNetwork(string probes)
     {
         var gw = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up
@@ -192,13 +194,13 @@ public static class HealthCollector
         catch (AggregateException) { dnsOk = false; }
 
         bool egressOk = false;                                 // 방화벽 아웃바운드 — TCP 443로 우회 탐지(#29)
-        foreach (var ip in new[] { "1.1.1.1", "8.8.8.8" })
+        foreach (var ip in probes.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
                 using var tcp = new System.Net.Sockets.TcpClient();
-                // Stops at the first address that connects. Each attempt waits up to 3 s, so at
-                // most about 6 s in total.
+                // Stops at the first address that connects. Each attempt waits up to 3 s (about 6 s
+                // in total for the two default addresses).
                 if (tcp.ConnectAsync(ip, 443).Wait(TimeSpan.FromSeconds(3)) && tcp.Connected) { egressOk = true; break; }
             }
             catch (AggregateException) { }

@@ -172,7 +172,10 @@ public static class HealthRules
         // null means the check could not be made and is shown as such, not as a failure.
         string Ok(bool? f) => f == true ? "정상" : f == false ? "실패" : "확인 못함";
 
-        var rows = new List<string>
+        // 읽지 못한 기록은 0건이 아니라 '읽지 못함'으로 보인다.
+        var rows = week.Unread.Contains(HealthSignals.Events)
+            ? new List<string> { "  프로그램 충돌·멈춤·하드웨어 오류·비정상 종료·업데이트 실패: 읽지 못함 (이벤트 기록)" }
+            : new List<string>
         {
             // 충돌·멈춤은 출처 상위 5개, WHEA는 치명적 18번 건수를 덧붙인다.
             $"  프로그램 충돌: {week.AppCrashes.Count}건" + (week.AppCrashes.Count > 0 ? " — " + Units.TopCounts(week.AppCrashes, 5) : ""),
@@ -180,8 +183,9 @@ public static class HealthRules
             $"  하드웨어 오류(WHEA): {week.WheaIds.Count}건" + (week.WheaIds.Count > 0 ? $" (치명적 18번 {week.WheaIds.Count(x => x == 18)}건)" : ""),
             $"  비정상 종료: {week.UnexpectedShutdowns}회",
             $"  업데이트 설치 실패: {week.UpdateFailures.Count}건" + (week.UpdateFailures.Count > 0 ? " — " + string.Join(", ", week.UpdateFailures.Distinct().Take(3)) : ""),
-            $"  지금 멈춰 있는 핵심 서비스: " + (stoppedNow.Count == 0 ? "없음" : string.Join(", ", stoppedNow)),
         };
+        rows.Add($"  지금 멈춰 있는 핵심 서비스: " + (week.Unread.Contains(HealthSignals.Services) ? "읽지 못함"
+            : stoppedNow.Count == 0 ? "없음" : string.Join(", ", stoppedNow)));
 
         if (disks is not null)
             foreach (var d in disks)

@@ -11,6 +11,9 @@ public sealed class HealthSignals
     public List<int> WheaIds { get; } = new();                // 지난 14일(EventId)
     public List<string> UpdateFailures { get; } = new();      // 지난 30일
     public List<string> StoppedServices { get; } = new();     // 보호해야 하는 서비스 중 실행 중지
+    /// <summary>읽지 못한 기록(<see cref="Events"/>, <see cref="Services"/>) — 그 수치는 0 이 아니라 모름이다.</summary>
+    public List<string> Unread { get; } = new();
+    public const string Events = "이벤트 기록", Services = "서비스 상태";
     /// <summary>
     /// Unlike the lists above, Disks and FirewallOffProfiles have no initializer and stay null
     /// until assigned, so readers must check for null.

@@ -31,6 +31,12 @@ public sealed class HealthOptions
     /// <summary>5분 틱당 실패 1이므로 3 = 약 15분.</summary>
     public int NetStreak { get; set; } = 3;
 
+    /// <summary>
+    /// 인터넷 연결 확인(TCP 443) 주소 — 쉼표로 나눈 목록, 앞에서부터 보고 처음 연결되는 곳에서 멈춘다.
+    /// 설정의 배열은 기본 목록 뒤에 덧붙어 묶이므로, 목록을 글 한 줄로 받는다.
+    /// </summary>
+    public string ProbeAddresses { get; set; } = "1.1.1.1, 8.8.8.8";
+
     /// <summary>감시할 서비스 이름 목록.</summary>
     public List<string> Services { get; set; } = new()
     {
