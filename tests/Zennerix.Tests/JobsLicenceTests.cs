@@ -156,7 +156,7 @@ public sealed class JobsLicenceTests : IDisposable
     }
 
     /// <summary>Starts DravoRia.exe as a user does (under Mono here) for commands that touch no data folder.</summary>
-    private static (int Code, string[] Lines) Exe(string args)
+    internal static (int Code, string[] Lines) Exe(string args)
     {
         var exe = Path.Combine(AppContext.BaseDirectory, "DravoRia.exe");
         var mono = Type.GetType("Mono.Runtime") is not null;
