@@ -173,6 +173,7 @@ public sealed class BackupCenter
             return Task.CompletedTask;
         }, ct).ConfigureAwait(false);
         if (!ok) { _echo("등록하지 못했습니다 (change_log.csv 참고)."); return false; }
+        if (_dryRun) { _echo($"모의 실행이라 {label} 을(를) 등록하지 않았습니다 (기록만)."); return true; }
         _echo($"백업 대상을 등록했습니다: {label}. 이제 'backup now' 또는 [지금 백업]으로 백업하세요."
               + (cfg.Auto ? $" 자동 백업: {cfg.IntervalDays}일마다." : ""));
         return true;

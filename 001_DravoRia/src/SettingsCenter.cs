@@ -62,7 +62,8 @@ internal sealed class SettingsCenter(AgentPaths p, IClock clock, Action<string> 
         List<string> changes = SettingsBoard.Diff(before, after);
         if (changes.Count == 0) { _w("바뀐 설정이 없습니다."); return changes; }
 
-        // 직전 설정 한 칸(설정 → 되돌리기).
+        // 직전 설정 한 칸(설정 → 되돌리기). 처음 쓰는 PC 에는 데이터 폴더부터 만든다.
+        _p.Ensure();
         try { File.WriteAllText(PreviousFile, JsonSerializer.Serialize(new
         {
             saved = _clock.Now, by, values = before,

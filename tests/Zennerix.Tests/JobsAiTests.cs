@@ -252,6 +252,26 @@ public sealed class JobsAiTests : IDisposable
         }
     }
 
+    /// <summary>harden h-audit-proc: its command fails here (no auditpol), yet the registry value it
+    /// changed stays undoable and revert deletes it again.</summary>
+    [Fact]
+    public async Task Harden_whose_command_fails_keeps_the_changed_value_undoable()
+    {
+        const string name = "ProcessCreationIncludeCmdLine_Enabled";
+        try
+        {
+            Assert.Equal(1, await Sec("security", "harden", "h-audit-proc", "--approve", "kim"));
+            Assert.Equal(1, Registry.LocalMachine.OpenSubKey(SecurityPostureScore.AuditKey)!.GetValue(name));
+            Assert.Equal(0, await Sec("security", "harden", "h-audit-proc", "--revert", "--approve", "kim"));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(SecurityPostureScore.AuditKey)?.GetValue(name));
+        }
+        finally
+        {
+            using var k = Registry.LocalMachine.OpenSubKey(SecurityPostureScore.AuditKey, true);
+            k?.DeleteValue(name, false);
+        }
+    }
+
     [Fact]
     public async Task Scan_makes_an_incident_from_a_canary_hit_that_approve_runs_and_undo_reverts()
     {

@@ -75,6 +75,16 @@ public class JobsSettingsTests : IDisposable
         Assert.Contains("설정 일괄 저장", Log());
     }
 
+    /// <summary>On a fresh PC (no data folders yet) a save still leaves its undo step.</summary>
+    [Fact]
+    public async Task Settings_save_on_a_fresh_pc_keeps_its_undo_step()
+    {
+        var sc = new SettingsCenter(new AgentPaths(Path.Combine(_p.BaseDir, "fresh")), Clock, _ => { });
+
+        Assert.NotEmpty(await sc.ApplyAsync(SettingsBoard.ApplyPreset("권장", sc.Current()), "기사", "묶음 '권장'"));
+        Assert.NotNull(sc.Previous());
+    }
+
     [Fact]
     public async Task Settings_set_refuses_a_value_not_offered_drops_unknown_keys_and_keeps_hours_normalized()
     {

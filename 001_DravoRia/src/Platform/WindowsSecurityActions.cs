@@ -175,6 +175,9 @@ public sealed class WindowsSecurityActions : ISecurityActionRunner
                 undo.Values.Add(new RegValue(e.Key, e.Name, ReadDword(e.Key, e.Name)));
                 WriteDword(e.Key, e.Name, e.Value);
             }
+            // 바꾼 값은 뒤의 명령이 실패해도 되돌릴 수 있게 먼저 남긴다 — 이미 강화된 상태에서 다시 하면 처음 값을 지키려고 덮지 않는다.
+            bool first = !Load().ContainsKey(h.Id);
+            if (first && undo.Values.Count > 0) Remember(h.Id, undo);
             switch (h.Command)
             {
                 case null: break;
@@ -193,8 +196,8 @@ public sealed class WindowsSecurityActions : ISecurityActionRunner
                 default:
                     throw new InvalidOperationException("알 수 없는 강화 명령: " + h.Command);
             }
-            // 값을 모두 바꾼 뒤에만 되돌리기 값을 남긴다 — 이미 강화된 상태에서 다시 하면 처음 값을 지키려고 덮지 않는다.
-            if (!Load().ContainsKey(h.Id)) Remember(h.Id, undo);
+            // 명령까지 마쳤으면 그 이전 설정(감사)도 함께 남긴다.
+            if (first) Remember(h.Id, undo);
         }).ConfigureAwait(false);
         return ok ? (true, h.Title) : (false, h.Title + " — 적용하지 못함 (관리자 권한 필요할 수 있음, change_log.csv 참고)");
     }
