@@ -28,7 +28,7 @@ public sealed partial class MainForm : Form
         // Layout is suspended until FitRows has sized every row, so the page is laid out once, at
         // its final widths.
         _content.SuspendLayout();
-        foreach (Control control in _content.Controls)
+        foreach (Control control in _content.Controls.Cast<Control>().ToList())
         {
             control.Dispose();
         }

@@ -83,7 +83,7 @@ public sealed partial class MainForm : Form
             results.SuspendLayout();
             // Controls.Clear does not dispose removed controls, so old tiles are disposed
             // explicitly first.
-            foreach (Control c in results.Controls) c.Dispose();
+            foreach (Control c in results.Controls.Cast<Control>().ToList()) c.Dispose();
             results.Controls.Clear();
             var hits = MenuGuide.Search(all, q.Text, 12);
             // The "no match" message appears only for non-blank text. Blank text shows whatever

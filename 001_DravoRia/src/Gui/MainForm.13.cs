@@ -281,7 +281,7 @@ public sealed partial class MainForm : Form
         _nav.SuspendLayout();
         // Controls.Clear removes controls without disposing them, so the old ones are disposed
         // first.
-        foreach (Control old in _nav.Controls) old.Dispose();
+        foreach (Control old in _nav.Controls.Cast<Control>().ToList()) old.Dispose();
         _nav.Controls.Clear();
         // _navButtons is emptied so that it holds only the buttons created below.
         _navButtons.Clear();
