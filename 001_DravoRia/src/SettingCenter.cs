@@ -990,6 +990,7 @@ public sealed partial class SettingCenter
         using var input=cls.GetMethodParameters(method);
         input[prop]=new[]{value};
         using var r=cls.InvokeMethod(method,input,null);
+        if(r?["ReturnValue"] is uint code && code!=0) throw new InvalidOperationException("Defender 설정 실패 (코드 "+code+")");
     }
 
     /// <summary>추천(빼야 함)을 위험한 이유와 함께 창에 보이고 승인을 받아 뺀다.</summary>
