@@ -67,10 +67,18 @@ internal sealed class WindowsUpdateHost : IAgentUpdateHost
                 CreateNoWindow = true, WorkingDirectory = targetDir,
             };
             using var p = System.Diagnostics.Process.Start(si)!;
-            // Standard output is read to the end before waiting, so a full pipe cannot block the
-            // child's exit.
-            var outText = p.StandardOutput.ReadToEnd();
-            if (!p.WaitForExit(30_000) || p.ExitCode != 0 || !outText.Contains(version, StringComparison.Ordinal))
+            // Standard output is read asynchronously while waiting, so a full pipe cannot block the
+            // child's exit and the timeout still applies.
+            var readTask = p.StandardOutput.ReadToEndAsync();
+            var exited = p.WaitForExit(30_000);
+            if (!exited)
+            {
+                try { p.Kill(); }
+                catch (System.ComponentModel.Win32Exception) { }
+                catch (InvalidOperationException) { }
+            }
+            var outText = exited ? readTask.Result : "";
+            if (!exited || p.ExitCode != 0 || !outText.Contains(version, StringComparison.Ordinal))
             {
                 why = $"새 exe 가 정상 실행되지 않음: {outText.Trim()}";
                 return false;
