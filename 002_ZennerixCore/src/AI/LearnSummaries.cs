@@ -123,7 +123,7 @@ public static class LearnSummaries
         // Latest runs first so each install adds one stat per rule. Rules with no real or false
         // judgments are left out entirely.
         var groups = Latest(all)
-            .SelectMany(s => s.Rules.Where(r => r.Real + r.False > 0).Select(r => (s.LearnId, Stat: r)))
+            .SelectMany(s => (s.Rules ?? []).Where(r => r.Real + r.False > 0).Select(r => (s.LearnId, Stat: r)))
             .GroupBy(x => x.Stat.Rule)
             .OrderBy(g => g.Key, StringComparer.Ordinal);
         foreach (var g in groups)
