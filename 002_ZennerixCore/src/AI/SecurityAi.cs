@@ -96,9 +96,9 @@ namespace Zennerix.Core.AI
         public static List<SecuritySignal> NewOnly(IEnumerable<SecuritySignal> signals,
             IEnumerable<SecurityIncident> existing, DateTime nowUtc, TimeSpan? window = null)
         {
-            // Exact duplicates are remembered for two days by default. Older signals can pass
-            // again as new.
-            var w = window ?? TimeSpan.FromDays(2);
+            // Exact duplicates are remembered without limit by default. With a given window,
+            // older signals can pass again as new.
+            var w = window ?? TimeSpan.MaxValue;
             // The key is cut to whole seconds, so equal rule and evidence within the same second
             // count once.
             var seen = new HashSet<(string, string, long)>(existing
