@@ -317,13 +317,13 @@ public static class ChangeTracker
                 }
                 else if (!string.Equals(prior, v, StringComparison.Ordinal))
                 {
-                    // For hosts both sides are fixed text, so every hosts change hashes to the
-                    // same Id and reuses one item instead of adding one per edit. Other values
+                    // For hosts both sides are fixed text, with a short hash of the current content
+                    // after the new text, so each distinct hosts content gets its own Id. Other values
                     // compare case-sensitively.
                     var title = SettingWatch.Title(id, now.SettingNames);
                     changes.Add(Make(ChangeKind.SettingChanged, id, title,
                         id == "hosts" ? "기준점 내용" : prior,
-                        id == "hosts" ? "내용 바뀜" : v, t, safer: SettingWatch.Safer(id, prior, v)));
+                        id == "hosts" ? "내용 바뀜 (" + ConfigState.Hash(v)[..12] + ")" : v, t, safer: SettingWatch.Safer(id, prior, v)));
                 }
             }
         }
