@@ -1,6 +1,7 @@
 using DravoRia;
 using DravoRia.Platform;
 using Microsoft.Win32;
+using Zennerix.Core.Diagnostics;
 using Zennerix.Core.Planning;
 using Zennerix.Core.Remediation;
 using Zennerix.Core.Reporting;
@@ -80,6 +81,18 @@ public sealed class JobsDiagnoseTests : IDisposable
         var second = await Diagnose();
         Assert.Equal(first.Results.Score, second.Comparison.PrevScore);
         Assert.Contains(_out, l => l.StartsWith($"지난 점검(") && l.Contains($"{first.Results.Score}점 → 이번"));
+    }
+
+    [Fact]
+    public void An_enabled_third_party_antivirus_still_leaves_the_uac_and_firewall_findings()
+    {
+        var s = new SystemSnapshot { UacEnabled = false, FirewallOffProfiles = ["공용"], ThirdPartyAv = [new AvInfo { Name = "V3", Enabled = true }] };
+
+        var items = DiagnosticRules.Evaluate(s, DateTime.Now).Items;
+
+        Assert.Contains(items, r => r.Key == "보안|사용자 계정 컨트롤(UAC)" && r.Status == Status.Danger);
+        Assert.Contains(items, r => r.Key == "보안|Windows 방화벽" && r.Status == Status.Danger);
+        Assert.DoesNotContain(items, r => r.Item == "Defender 실시간 보호");
     }
 
     [Fact]

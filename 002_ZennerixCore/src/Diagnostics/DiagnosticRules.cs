@@ -747,10 +747,11 @@ public static class DiagnosticRules
         if (s.ThirdPartyAv.Count > 0)
         {
             ThirdPartyAv(s, r);
-            if (s.ThirdPartyAv.Any(a => a.Enabled)) return;
         }
 
-        if (s.DefenderRealTime is not { } rt)
+        // An enabled third-party product replaces only the Defender items; the checks after them still run.
+        if (s.ThirdPartyAv.Any(a => a.Enabled)) { }
+        else if (s.DefenderRealTime is not { } rt)
             r.Add("보안", "백신", Status.Info, others.Count > 0 ? "타사 백신 사용 중: " + string.Join(", ", others) : "Defender 상태를 읽지 못함");
         else if (!rt)
         {
