@@ -78,4 +78,17 @@ public class IncidentTests
         Assert.Equal((0, 1), (failed.Worked, failed.Failed));
         Assert.Equal(Outcome.Failed, IncidentEngine.OutcomeOf(noisy, noisy.Actions[0], T0.AddDays(8)));
     }
+
+    [Fact]
+    public void A_check_still_failing_after_a_repair_keeps_the_incident_open_and_the_repair_failed()
+    {
+        var f = new IncidentFile();
+        var inc = IncidentEngine.Ingest(f, Check(T0, "꺼짐")).Incident!;
+        IncidentEngine.RecordAction(f, IncidentEngine.MethodOf(FixKey.FirewallOn), "성공", "자동", T0.AddHours(1), FixKey.FirewallOn);
+        Assert.True(IncidentEngine.Ingest(f, Check(T0.AddHours(2), "꺼짐")).Persisting);
+
+        Assert.Equal(0, IncidentEngine.Tick(f, T0.AddHours(26)));
+        Assert.True(inc.IsOpen);
+        Assert.Equal(Outcome.Failed, IncidentEngine.OutcomeOf(inc, inc.Actions[0], T0.AddDays(8)));
+    }
 }

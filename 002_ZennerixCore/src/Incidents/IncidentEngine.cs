@@ -348,7 +348,7 @@ public static class IncidentEngine
             // ignored. Only the latest repair is tested.
             var done = i.Actions.Where(a => a.IsRepair && a.At >= i.OpenedAt)
                 .Select(a => (DateTime?)a.At).Max();
-            if (done is { } a && !i.Occurrences.Any(o => o.At > a)
+            if (done is { } a && !i.Occurrences.Any(o => o.At > a) && i.LastSeen <= a
                 && now - a >= TimeSpan.FromHours(VerifyHours))
             {
                 // ResolvedAt is the moment verification became true, not when Tick noticed. For
@@ -396,8 +396,10 @@ public static class IncidentEngine
         }
         var end = a.At.AddDays(EffectDays);
         // Any occurrence after the repair, up to and including the window's end, marks it as
-        // failed, even once the window has passed.
-        if (i.Occurrences.Any(o => o.At > a.At && o.At <= end))
+        // failed, even once the window has passed. So does a check still reporting its unchanged
+        // failing value after the repair, which moves LastSeen without adding an occurrence.
+        if (i.Occurrences.Any(o => o.At > a.At && o.At <= end)
+            || (i.LastSeen > a.At && !i.Occurrences.Any(o => o.At > a.At)))
         {
             return Outcome.Failed;
         }
