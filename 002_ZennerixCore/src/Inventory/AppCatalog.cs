@@ -50,8 +50,8 @@ public static class AppCatalog
                     if (ValidId(a.Id) && list.All(x => !x.Id.Equals(a.Id, StringComparison.OrdinalIgnoreCase)))
                         list.Add(a with
                         {
-                            Name = a.Name.Length > 0 ? a.Name[..Math.Min(80, a.Name.Length)] : a.Id,
-                            Category = a.Category.Length > 0 ? a.Category : "추가"
+                            Name = a.Name is { Length: > 0 } ? a.Name[..Math.Min(80, a.Name.Length)] : a.Id,
+                            Category = a.Category is { Length: > 0 } ? a.Category : "추가"
                         });
         }
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
