@@ -30,14 +30,14 @@ public static class SignQueueClient
         CancellationToken ct = default)
     {
         var done = new List<Outcome>();
-        if (!Uri.TryCreate(baseUrl.Trim().TrimEnd('/'), UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps)
+        if (!Uri.TryCreate(baseUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var u) || u.Scheme != Uri.UriSchemeHttps)
             return (done, "클라우드 주소는 https:// 로 시작해야 합니다");
 
         List<Job>? jobs;
         try
         {
-            // Uri.ToString ends a bare host with "/", so the path's leading "/" is dropped to
-            // avoid "//".
+            // The base address always ends with "/", also after a path, so the path's leading "/"
+            // is dropped to avoid "//".
             using var get = new HttpRequestMessage(HttpMethod.Get, u.ToString() + SignQueueAuth.QueuePath.TrimStart('/'));
             // Each request needs its own header, because the nonce is single-use and the purpose
             // must match the endpoint.
