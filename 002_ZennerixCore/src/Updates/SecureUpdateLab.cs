@@ -12,7 +12,7 @@ public sealed class SecureUpdateLab
     private readonly string root;
     private readonly ReleaseApprovalLab gate;
     private readonly UpdateCoordinatorLab coordinator;
-    private readonly ReleaseVersionLab.State current; private readonly string minimum;
+    private ReleaseVersionLab.State current; private readonly string minimum;
     public SecureUpdateLab(string root, string pin, ReleaseVersionLab.State current, string minimum)
     { this.root = Path.GetFullPath(root); this.coordinator = new(this.root); this.gate = new(pin); this.current = current; this.minimum = minimum; }
     private string P(string name) => Path.Combine(root, name);
@@ -47,7 +47,7 @@ public sealed class SecureUpdateLab
             // runs is caught.
             if(!ReleasePackageLab.Verify(P("target"), man, sig, key, wanted) || !health() || !ReleasePackageLab.Verify(P("target"), man, sig, key, wanted)) throw new InvalidOperationException("Applied package or health check failed");
             coordinator.CommitUnderUnified();
-            return ReleaseVersionLab.AfterCommit(current, decision, true);
+            return current = ReleaseVersionLab.AfterCommit(current, decision, true);
         }
         catch
         {
