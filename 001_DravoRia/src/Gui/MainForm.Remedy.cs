@@ -170,7 +170,7 @@ public sealed partial class MainForm : Form
         _ => "차단 중",
     };
 
-    /// <summary>간편 모드 [점검하고 고치기]의 단계 — 점검과 분석. 나머지 단계는 MainForm.17.cs.</summary>
+    /// <summary>간편 모드 [점검하고 고치기]의 단계 — 점검과 분석. 나머지 단계는 MainForm.GuiSteps.cs.</summary>
     private sealed partial class GuiSteps(MainForm ech, Ctx eci)
     {
         private FixPlan? _plan;

@@ -6,7 +6,7 @@ namespace DravoRia.Gui;
 
 public sealed partial class MainForm : Form
 {
-#if CLOSURE_SCOPES // 다른 판 화면의 람다 클로저 — 어느 화면도 쓰지 않아 빌드에서 뺀다 (같은 일은 MainForm.Simple.cs·12.cs 가 함)
+#if CLOSURE_SCOPES // 다른 판 화면의 람다 클로저 — 어느 화면도 쓰지 않아 빌드에서 뺀다 (같은 일은 MainForm.Simple.cs·AutoRemedy.cs 가 함)
     private sealed class DashboardScope
     {
         public MainForm owner;
