@@ -965,7 +965,7 @@ public sealed partial class SettingCenter
                 // Skips the key's unnamed default value.
                 foreach(var name in k.GetValueNames().Where(n=>n.Length>0))
                 {
-                    var why=SecurityPosture0230.Risky(prefix+name);
+                    var why=UsageSecurity.Risky(prefix+name);
                     if(why is not null) found.Add((prefix+name,why));
                 }
             }

@@ -71,7 +71,7 @@ public static class DiagnosticRules
         Errors(s, r);
         Updates(s, r);
         Security(s, r);
-        SecurityPosture0230.Evaluate(s, r);
+        UsageSecurity.Evaluate(s, r);
         Devices(s, now, r);
         Recovery(s, now, r);
         Diagnostics2(s, r);

@@ -6,10 +6,10 @@ using Zennerix.Core.Results;
 namespace Zennerix.Core.Diagnostics;
 
 /// <summary>
-/// 0.23.0: 내 사용 방식 보안 진단 — 사람이 이미 한 선택의 평가만 맡긴다.
-/// 머신러닝으로 넣지 않고(0.23.0 정책) 규칙으로 판정한다.
+/// 내 사용 방식 보안 진단 — 사람이 이미 한 선택의 평가만 맡긴다.
+/// 머신러닝으로 넣지 않고 규칙으로 판정한다.
 /// </summary>
-public static partial class SecurityPosture0230
+public static partial class UsageSecurity
 {
     /// <summary>관리자 계정이 이보다 많으면 주의 — 표준 사용자 사용 권장.</summary>
     public const int AdminWarnCount = 2;
