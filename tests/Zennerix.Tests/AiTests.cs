@@ -39,7 +39,7 @@ public class AiTests
     {
         var now = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
         Assert.All(AttackReplay.All, s => Assert.True(AttackReplay.Run(s, now) is { Detected: true, RuleHit: true }, s.Id));
-        Assert.All(AttackReplay.Benign, s => Assert.False(AttackReplay.RunBenign(s, now).pass, s.Id));
+        Assert.All(AttackReplay.Benign, s => Assert.False(AttackReplay.RunBenign(s, now).falseAlarm, s.Id));
         // A young baseline only learns: the same new startup entry is not reported until it has grown.
         var young = new SecurityBaseline { StartedUtc = now.AddDays(-1) };
         Assert.DoesNotContain(SecurityRuleBook.Evaluate(AttackReplay.All.Single(s => s.Id == "r4").Make(now), young), x => x.RuleId == "startup-new");

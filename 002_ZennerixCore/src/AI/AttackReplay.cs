@@ -13,7 +13,7 @@ public static class AttackReplay
     { var s = new SecuritySignals(); f(s); return s; }
 
     // 정상 입력을 흘렸을 때 기대한 규칙이 잘못 울리는지 본다
-    public static (bool pass, string basis) RunBenign(Scenario s, DateTime nowUtc)
+    public static (bool falseAlarm, string basis) RunBenign(Scenario s, DateTime nowUtc)
     {
         // Only the raw rule output is checked here. There is no stats argument and no correlation
         // step, so a false alarm counts even if correlation would have dropped it.
