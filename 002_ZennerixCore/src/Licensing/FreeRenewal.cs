@@ -7,7 +7,7 @@ using Zennerix.Core.Incidents;
 using Zennerix.Core.Remote;
 
 /// <summary>
-/// 무료판 자동/반자동 갱신(설계안 12·18-9). 개인정보는 보내지 않는다.
+/// 무료판 자동/반자동 갱신. 개인정보는 보내지 않는다.
 /// - 요청: <see cref="RenewalReport"/>(MTRF1) — 설치ID·버전·Windows 종류·기간 숫자만.
 /// - 코드: <see cref="RenewalGrant"/>(MTRN1) — 공급자 개인키로 서명, 원요청 설치ID를 반드시 반영해 복제 방지.
 /// </summary>
@@ -49,7 +49,7 @@ public static class FreeRenewal
     }
 
     /// <summary>
-    /// 갱신 코드 1장의 기한(설계안 18-9 ¶3): 만료 7일 이내에 받으면 남은 날을 버리지 않도록
+    /// 갱신 코드 1장의 기한: 만료 7일 이내에 받으면 남은 날을 버리지 않도록
     /// 현재 만료일부터 연장하고, 만료된 뒤 받으면 오늘부터 연장한다 (한도 = 오늘 + 7일).
     /// </summary>
     public static DateOnly NextUntil(DateOnly current, DateOnly today)
@@ -85,7 +85,7 @@ public static class FreeRenewal
         return new RenewalReport(
             Version: 1,
             InstallId: st.InstallId,
-            // 요청번호도 암호학적 난수 — 같은 PC의 두 요청을 서버가 이어 붙이지 못한다(설계안 18-9).
+            // 요청번호도 암호학적 난수 — 같은 PC의 두 요청을 서버가 이어 붙이지 못한다.
             Nonce: Convert.ToHexString(RandomNumberGenerator.GetBytes(12)),
             CreatedAt: nowUtc,
             AgentVersion: agentVersion,
@@ -169,7 +169,7 @@ public static class FreeRenewal
     public static (string Code, RenewalGrant Grant) IssueMonths(RenewalReport r, int months, DateOnly today, DateTime nowUtc, IActionSigner signer)
     {
         // 원요청의 만료일을 다시 쓰지 않는다: 7일 이내 만료분은 남은 날이 사라지지 않도록 연장하되,
-        // 이미 만료된 요청에는 오늘부터 최대 months개월만 준다(설계안 18-9 ¶3).
+        // 이미 만료된 요청에는 오늘부터 최대 months개월만 준다.
         var carryFrom = today.AddDays(CarryDays);
         // This is the same minimum-then-floor rule as NextUntil, except the month count comes from
         // the caller.
@@ -180,7 +180,7 @@ public static class FreeRenewal
         return (Issue(grant, signer), grant);
     }
 
-    /// <summary>자동 갱신 코드(설계안 18-9 ¶3): 기한만 붙이면 되어 만료일 대조가 필요 없다.</summary>
+    /// <summary>자동 갱신 코드: 기한만 붙이면 되어 만료일 대조가 필요 없다.</summary>
     public static (string Code, RenewalGrant Grant) Issue(RenewalReport r, DateOnly today, DateTime nowUtc, IActionSigner signer)
     {
         var grant = new RenewalGrant(1, r.InstallId, r.Nonce, NextUntil(r.CurrentUntil, today), nowUtc);
@@ -227,7 +227,7 @@ public static class FreeRenewal
     }
 
     /// <summary>코드를 내 상태에 적용한다. 성공 시 null, 실패 시 이유.
-    /// 서명된 코드는 내가 지금 기다리는 요청(RequestNonce)·보낸 적 있는 요청(PendingNonce)이어야 쓴다(설계안 18-9):
+    /// 서명된 코드는 내가 지금 기다리는 요청(RequestNonce)·보낸 적 있는 요청(PendingNonce)이어야 쓴다:
     /// 내용을 바꿔 붙이지 못하고, 요청을 다시 만든 뒤의 늦은 응답도 받지 않는다.</summary>
     public static string? Apply(FreeState st, string? code, IEnumerable<byte[]> keys, DateTime nowUtc)
     {

@@ -1,7 +1,7 @@
 namespace Zennerix.Core.Licensing;
 
 /// <summary>
-/// 라이선스 파일 내용(설계안 18절 §2).
+/// 라이선스 파일 내용.
 /// </summary>
 /// <param name="Id">라이선스 ID(발급 번호).</param>
 /// <param name="Customer">고객/회사명.</param>
