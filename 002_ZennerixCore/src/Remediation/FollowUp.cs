@@ -3,12 +3,12 @@ using Zennerix.Core.Results;
 namespace Zennerix.Core.Remediation;
 
 /// <summary>
-/// '해결을 잇기' (Zennerix_Project_Report §3.11.4): 점검 → 조치 → 다시 점검을 잇는다.
+/// '해결을 잇기': 점검 → 조치 → 다시 점검을 잇는다.
 ///  - 조치 후 다시 점검하면 전·후 점수·건수를 비교해 항목별로 조치됨 / 미조치로 판정하고 보고서에 남긴다.
 ///  - 미조치는 같은 방법을 다시 실행하지 않고 다음 방법을 안내한다 (MethodLadder).
 /// </summary>
 
-/// <summary>일을 5단계로 묶은 표시용 이름 (단계 이동 칩·표·안내문). 저장값이 아니라 화면 표시용 (§11.3.1).</summary>
+/// <summary>일을 5단계로 묶은 표시용 이름 (단계 이동 칩·표·안내문). 저장값이 아니라 화면 표시용.</summary>
 public static class FollowUp
 {
     /// <summary>해결 방법대로 직접 한 뒤 다시 점검하는 선택지 문구</summary>
@@ -77,7 +77,7 @@ public static class FollowUp
     public static bool IsTodo(RemedyItem i) => !i.NoFix && !i.ActedAt.HasValue
         && i.State is RemedyState.Open or RemedyState.AutoFailed or RemedyState.Remaining;
 
-    /// <summary>조치를 실행했는데 아직 다시 점검해서 확인하지 않은 줄 — 허위성공 방지(§3.11.8)의 판정값. HistoryPending 은 따로 묻는다.</summary>
+    /// <summary>조치를 실행했는데 아직 다시 점검해서 확인하지 않은 줄 — 허위성공 방지의 판정값. HistoryPending 은 따로 묻는다.</summary>
     public static bool AwaitsRecheck(RemedyItem i) => !i.NoFix && i.ActedAt.HasValue
         && i.State is not RemedyState.Resolved and not RemedyState.HistoryPending;
 
@@ -89,7 +89,7 @@ public static class FollowUp
     public static string Line(RemedyItem i) =>
         $"[{StatusText.Korean(i.Before)}] {i.Item} — {Remedy.GroupText(i, i.Helper)} · {Remedy.StateText(i.State)}";
 
-    /// <summary>'조치 후 확인' 요약 (말풍선·보고서 공용). outsideChangeAt = Zennerix 밖 변경(새 설치·수동 정리) 시각 — null 이면 감지 못한 것 (§10.11.4).</summary>
+    /// <summary>'조치 후 확인' 요약 (말풍선·보고서 공용). outsideChangeAt = Zennerix 밖 변경(새 설치·수동 정리) 시각 — null 이면 감지 못한 것.</summary>
     public static string Summary(RemedySession s, DateTime? now = null, DateTime? bootTime = null, DateTime? outsideChangeAt = null)
     {
         // Final splits the session into done, left and help-text lists. Those counts drive the
@@ -109,7 +109,7 @@ public static class FollowUp
                 string.Join(", ", todo.Take(4).Select(i => i.Item + "(" + Remedy.GroupText(i, i.Helper) + ")")) +
                 " — 같은 조치는 다시 실행하지 않고 아직 안 쓴 방법만 안내합니다.";
 
-        // 허위성공 방지(§3.11.8): 조치만 하고 '다시 점검'을 안 누르면 아직 미조치로 본다
+        // 허위성공 방지: 조치만 하고 '다시 점검'을 안 누르면 아직 미조치로 본다
         int needCheck = s.Items.Count(i => i.State is RemedyState.AutoDone or RemedyState.UserDone);
         // This counts by state alone, unlike AwaitsRecheck, so no-fix lines that are in a done
         // state are counted too.
@@ -128,7 +128,7 @@ public static class FollowUp
             (l.Count > 6 ? $"{nl}   · … 외 {l.Count - 6}건 (결과 보고서)" : "");
     }
 
-    /// <summary>다시 점검해서 새 결과를 볼 수 있는가 — 직전 점검 후 실행한 조치·다시 시작·시간·외부 변경 중 하나라도 있으면 (§3.1.4/§10.11.4)</summary>
+    /// <summary>다시 점검해서 새 결과를 볼 수 있는가 — 직전 점검 후 실행한 조치·다시 시작·시간·외부 변경 중 하나라도 있으면</summary>
     public static bool CanRecheck(RemedySession s, DateTime? now = null, DateTime? bootTime = null, DateTime? outsideChangeAt = null)
     {
         // Before the first recheck there is nothing to compare against, so a recheck is offered
@@ -151,11 +151,11 @@ public static class FollowUp
         bootTime > t || outsideChangeAt > t ||
         (now ?? DateTime.Now) - t >= TimeSpan.FromHours(24);
 
-    /// <summary>[해결 방법대로 직접 했어요 → 다시 점검] 을 또 눌러도 되는가 — 직전에 눌렀으면 그 뒤로 조치·다시 시작·시간·Zennerix 밖 변경(§10.11.4)이 있어야 다시 (§3.1.4)</summary>
+    /// <summary>[해결 방법대로 직접 했어요 → 다시 점검] 을 또 눌러도 되는가 — 직전에 눌렀으면 그 뒤로 조치·다시 시작·시간·Zennerix 밖 변경이 있어야 다시</summary>
     public static bool CanUserFix(RemedySession s, DateTime? now = null, DateTime? bootTime = null, DateTime? outsideChangeAt = null) =>
         s.UserFixedAt is not DateTime t || ChangedSince(s, t, now, bootTime, outsideChangeAt);
 
-    /// <summary>[해결 방법대로 직접 했어요] 을 이미 눌러 다시 누를 수 없을 때의 안내 (§3.1.4)</summary>
+    /// <summary>[해결 방법대로 직접 했어요] 을 이미 눌러 다시 누를 수 없을 때의 안내</summary>
     public static string UserFixUsedText(RemedySession s) =>
         $"[{UserFixedChoice}]은 {s.UserFixedAt:MM-dd HH:mm}에 이미 눌렀고 다시 점검 결과가 같았습니다 — 같은 선택을 반복하지 않습니다. " +
         "남은 문제를 실제로 해결(예: 외장 드라이브 연결 → [백업·복구] › 백업 마법사)하거나 PC 를 다시 시작하면 다시 확인할 수 있습니다.";
@@ -171,7 +171,7 @@ public static class FollowUp
     /// </summary>
     public static bool HasRemaining(RemedySession s) => s.Items.Any(i => i.State is not RemedyState.Resolved and not RemedyState.HistoryPending);
 
-    /// <summary>조치 끝난 뒤 안내 선택지 (§3.11.4)</summary>
+    /// <summary>조치 끝난 뒤 안내 선택지</summary>
     public static List<string> Choices(RemedySession s, DateTime? now = null, DateTime? bootTime = null, DateTime? outsideChangeAt = null)
     {
         var c = new List<string>();
@@ -185,7 +185,7 @@ public static class FollowUp
         // This is the plain recheck. It is skipped when the verdict-style one was added, so both
         // never appear together.
         if (!(todo == 0 && unchecked_ > 0) && canCheck) c.Add("다시 점검해서 결과 확인"); // 위에서 판정 선택지를 넣었으면 겹치지 않게
-        // '해결 방법대로 직접 했어요' — 다시 점검할 수 없고 남은 문제가 있을 때만 (§3.1.4)
+        // '해결 방법대로 직접 했어요' — 다시 점검할 수 없고 남은 문제가 있을 때만
         if (!canCheck && todo == 0 && s.VerifiedAt is not null && HasRemaining(s) && CanUserFix(s, now, bootTime, outsideChangeAt))
             c.Add(UserFixedChoice);
         // Report and exit are always offered, so the list is never empty.
@@ -194,6 +194,6 @@ public static class FollowUp
         return c;
     }
 
-    // 단계 표시 순서: RemedyStage 정의 순서 그대로 (§3.1.3/§3.11.1).
+    // 단계 표시 순서: RemedyStage 정의 순서 그대로.
     public static readonly RemedyStage[] Stages = Enum.GetValues<RemedyStage>();
 }

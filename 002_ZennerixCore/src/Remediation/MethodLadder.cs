@@ -4,7 +4,7 @@ using Zennerix.Core.Planning;
 namespace Zennerix.Core.Remediation;
 
 /// <summary>
-/// 한 항목을 고치는 방법을 시도하는 순서 (Zennerix_Project_Report §3.11.4).
+/// 한 항목을 고치는 방법을 시도하는 순서.
 ///  원칙 1 관리기능 우선 · 2 자동·안전부터 · 3 설명보다 조치 확인 · 5 위험도 높은 것부터.
 ///  - 저장된 KB 단계 중 '조치(Fix)'가 있는 것만 이 목록을 짜는 데 쓰인다. 설명용 단계(Fix 없음)는 넣지 않는다.
 ///  - '대안'(MethodLadder.Alternatives)은 저장된 KB/점검기능 조치에 덧붙이는 보수적 보조 경로다.
@@ -12,7 +12,7 @@ namespace Zennerix.Core.Remediation;
 /// </summary>
 public static class MethodLadder
 {
-    /// <summary>보수적 대안 조치 맵 — 키('점검그룹|항목')마다 체계가 이미 허용한 조치로만 채운다 (§7.6).</summary>
+    /// <summary>보수적 대안 조치 맵 — 키('점검그룹|항목')마다 체계가 이미 허용한 조치로만 채운다.</summary>
     public static readonly IReadOnlyDictionary<string, FixKey[]> Alternatives = new Dictionary<string, FixKey[]>(StringComparer.Ordinal)
     {
         ["오류|블루스크린 (30일)"] = [FixKey.SystemRepair, FixKey.DriverUpdate],
@@ -59,7 +59,7 @@ public static class MethodLadder
         }
     }
 
-    /// <summary>아직 시도하지 않은 조치 중 기록의 점수(§7.6.3)가 높은 것부터 — 점수가 같으면 원래 순서</summary>
+    /// <summary>아직 시도하지 않은 조치 중 기록의 점수가 높은 것부터 — 점수가 같으면 원래 순서</summary>
     public static FixKey? NextAuto(string key, string? kbId, FixKey? first, RemedyLedger l) =>
         Autos(key, kbId, first).Where(f => !l.Tried(key, "fix:" + f))
             .Select((f, n) => (f, n)).OrderByDescending(x => l.Score(key, "fix:" + x.f)).ThenBy(x => x.n)

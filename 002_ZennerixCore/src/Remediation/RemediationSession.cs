@@ -5,8 +5,7 @@ using System.Text.Json.Serialization;
 namespace Zennerix.Core.Remediation;
 
 /// <summary>
-/// '해결을 잇기' 세션 — 점검 → 조치 → 다시 점검을 하나의 흐름으로 잇는다
-///  (Zennerix_Project_Report §3.11.4 / UX §9).
+/// '해결을 잇기' 세션 — 점검 → 조치 → 다시 점검을 하나의 흐름으로 잇는다.
 /// </summary>
 public sealed class RemedySession
 {
@@ -24,9 +23,9 @@ public sealed class RemedySession
     public List<string> NoChange { get; set; } = new();
     public List<string[]> NewIssues { get; set; } = new();
 
-    /// <summary>조치 후 확인한 시각 — null 이면 아직 확인 전(허위성공 방지 §3.11.8)</summary>
+    /// <summary>조치 후 확인한 시각 — null 이면 아직 확인 전(허위성공 방지)</summary>
     public DateTime? VerifiedAt { get; set; }
-    /// <summary>'해결 방법대로 직접 했어요 → 다시 점검'을 누른 시각 (§3.1.4) — 이 시각 뒤에 조치·다시 시작이 생기면 다시 누를 수 있다(무한 반복 방지)</summary>
+    /// <summary>'해결 방법대로 직접 했어요 → 다시 점검'을 누른 시각 — 이 시각 뒤에 조치·다시 시작이 생기면 다시 누를 수 있다(무한 반복 방지)</summary>
     public DateTime? UserFixedAt { get; set; }
     /// <summary>다시 점검 후 점수·건수 (null 이면 아직 미확인)</summary>
     public int? ScoreAfter { get; set; }
@@ -79,7 +78,7 @@ public sealed class RemedyItem
     public string Key { get; set; } = "";
     public Status Before { get; set; }
     public bool Helper { get; set; }                 // 설정 보조 (자동 + 수동 병행)
-    public string HelperKind { get; set; } = "";     // 보조 종류 — '지금 하지 않음' 기억 문구가 이 종류를 따른다(§7.8.8)
+    public string HelperKind { get; set; } = "";     // 보조 종류 — '지금 하지 않음' 기억 문구가 이 종류를 따른다
     public List<RemedyAttempt> Attempts { get; set; } = new(); // 이 항목에 시도한 방법들
     public RemedyKind Kind { get; set; }
     public FixKey? Fix { get; set; }
@@ -110,10 +109,10 @@ public sealed class RemedyItem
     /// </summary>
     public Status? After { get; set; }
     public string AfterValue { get; set; } = "";
-    public string UsedMethod { get; set; } = "";   // 이 항목을 적용한 실제 방법 — 보고서 '적용 방법' 칸(§3.13.2.5 8항)
+    public string UsedMethod { get; set; } = "";   // 이 항목을 적용한 실제 방법 — 보고서 '적용 방법' 칸
 }
 
-/// <summary>'해결을 잇기'에서 같은 문제에 시도한 방법 한 줄 — 보고서의 '시도한 방법' 칸 재료 (원칙 5)</summary>
+/// <summary>'해결을 잇기'에서 같은 문제에 시도한 방법 한 줄 — 보고서의 '시도한 방법' 칸 재료</summary>
 public sealed class RemedyAttempt
 {
     /// <summary>

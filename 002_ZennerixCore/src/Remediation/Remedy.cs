@@ -13,10 +13,10 @@ using Zennerix.Core.Symptoms;
 namespace Zennerix.Core.Remediation;
 
 /// <summary>
-/// '해결을 잇기' 세션의 흐름 (Zennerix_Project_Report §3.11.4): 점검 결과로 세션을 만들고(Create),
+/// '해결을 잇기' 세션의 흐름: 점검 결과로 세션을 만들고(Create),
 /// 자동·직접 조치를 기록하고(ApplyAutoResults · MarkUserDone · MarkFailed), 다시 점검으로 판정한 뒤(Verify),
 /// 안 된 항목은 같은 방법을 되풀이하지 않고 다음 방법으로 넘긴다(Advance).
-/// 조치만 하고 다시 점검하지 않은 항목은 해결로 보지 않는다 (허위성공 방지 §3.11.8).
+/// 조치만 하고 다시 점검하지 않은 항목은 해결로 보지 않는다 (허위성공 방지).
 /// </summary>
 public static class Remedy
 {
