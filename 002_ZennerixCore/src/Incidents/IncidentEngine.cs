@@ -6,7 +6,7 @@ using Zennerix.Core.Results;
 namespace Zennerix.Core.Incidents;
 
 /// <summary>
-/// The engine behind the incident record (whitepaper Part 2.3–2.8 and Part 3.3). Everything
+/// The engine behind the incident record. Everything
 /// in this class is pure: no file access, no clock, no SMTP. The caller owns persistence and
 /// supplies a timestamp, so the whole grouping → reopen → verify → recommend path is testable
 /// at second precision without waiting out a real day.
@@ -29,10 +29,10 @@ public static class IncidentEngine
     public const int MaxIncidents = 500;
     public const int KeepDays = 365;
 
-    /// <summary>±48 h is the contract's window for "happened near this failure", <c>CauseEngine</c> (2.5).</summary>
+    /// <summary>±48 h is the contract's window for "happened near this failure", <c>CauseEngine</c>.</summary>
     public const double CauseWindowHours = 48;
 
-    /// <summary>The cause must come before the failure, allowing for a small timestamp skew (2.5).</summary>
+    /// <summary>The cause must come before the failure, allowing for a small timestamp skew.</summary>
     public const double CauseAfterHours = 1;
 
     /// <summary>Outcome of recording one signal.</summary>
@@ -172,7 +172,7 @@ public static class IncidentEngine
         i.Count++;
         i.LastSeen = Max(i.LastSeen, s.At);
         // Only checks have "current" values worth auto-verifying; an event log with two
-        // timestamps in its key cannot say whether the fault was fixed (Part 3.3).
+        // timestamps in its key cannot say whether the fault was fixed.
         if (s.Source == "점검")
         {
             i.LastValues[s.Key] = s.Value;
@@ -191,14 +191,14 @@ public static class IncidentEngine
     private static int Rank(string sev) => sev switch { "위험" => 0, "경고" => 1, "주의" => 2, _ => 3 };
 
     /// <summary>
-    /// Converts the latest inspection into incidents (Part 3.3). An issue whose key already has
+    /// Converts the latest inspection into incidents. An issue whose key already has
     /// an open incident is absorbed into it; any other issue opens one. An open incident whose
     /// exact check has reported healthy again — with no error event or alert for it since it
     /// opened — closes as resolved: the fault is no longer observed. Closing mutes the alert,
     /// so without this an incident opened from a service stopped by hand would page the administrator forever.
     ///
     /// The caller decides what to notify from the returned incidents that opened or reopened —
-    /// never the same warning every minute (Part 3.3).
+    /// never the same warning every minute.
     /// </summary>
     public static List<Incident> IngestChecks(IncidentFile f, IEnumerable<CheckResult> results, DateTime now)
     {
@@ -252,7 +252,7 @@ public static class IncidentEngine
         return changed;
     }
 
-    // ---------------------------------------------------------------- 7.5–7.7
+    // ----------------------------------------------------------------
 
     /// <summary>A fix's stable key for the history: its enum name, prefixed by "fix:".</summary>
     public static string MethodOf(FixKey k) => "fix:" + k;
@@ -276,7 +276,7 @@ public static class IncidentEngine
 
     /// <summary>
     /// Records an administrator action against every open incident it may belong to — the
-    /// matching type when named, otherwise every open incident the fix addresses (7.7). Returns
+    /// matching type when named, otherwise every open incident the fix addresses. Returns
     /// the incidents the action was recorded on.
     /// </summary>
     public static List<Incident> RecordAction(IncidentFile f, string method, string result,
@@ -336,7 +336,7 @@ public static class IncidentEngine
 
     /// <summary>
     /// Time passing alone: a repair action followed by no further occurrence for 24 h closes the
-    /// incident as "조치 후 미발생" (7.6); an open incident with no repair action that stays
+    /// incident as "조치 후 미발생"; an open incident with no repair action that stays
     /// silent for 7 days closes as a natural resolution.
     /// </summary>
     public static int Tick(IncidentFile f, DateTime now)
@@ -368,7 +368,7 @@ public static class IncidentEngine
         return n;
     }
 
-    /// <summary>Closed incidents older than a year and the oldest closed ones past the cap are dropped (7.3).</summary>
+    /// <summary>Closed incidents older than a year and the oldest closed ones past the cap are dropped.</summary>
     private static void Prune(IncidentFile f, DateTime now)
     {
         // The year limit is measured from LastSeen. If open incidents alone exceed MaxIncidents,
@@ -383,7 +383,7 @@ public static class IncidentEngine
     }
 
     /// <summary>
-    /// Outcome of one repair (7.6): a seven-day window after performance with no like occurrence
+    /// Outcome of one repair: a seven-day window after performance with no like occurrence
     /// means it worked; any occurrence inside the window means it did not; before the window
     /// ends the evidence is simply not in yet.
     /// </summary>
@@ -419,7 +419,7 @@ public static class IncidentEngine
     }
 
     /// <summary>
-    /// Per incident type × method: worked / failed / pending (7.7). Pending counts nothing, so
+    /// Per incident type × method: worked / failed / pending. Pending counts nothing, so
     /// a fix that simply has not been given a week yet is neither rewarded nor punished.
     /// </summary>
     public static List<FixStat> Learn(IncidentFile f, DateTime now)
@@ -445,7 +445,7 @@ public static class IncidentEngine
             .OrderBy(s => s.TypeId, StringComparer.Ordinal).ThenByDescending(s => s.Score).ToList();
     }
 
-    /// <summary>Adds up the statistics recorded for the same incident type and method (7.8).</summary>
+    /// <summary>Adds up the statistics recorded for the same incident type and method.</summary>
     public static List<FixStat> Merge(IEnumerable<FixStat> stats)
         => stats.GroupBy(s => (s.TypeId, s.Method))
             .Select(g => new FixStat(g.Key.TypeId, g.Key.Method, g.First().Title,
@@ -453,11 +453,11 @@ public static class IncidentEngine
             .OrderBy(s => s.TypeId, StringComparer.Ordinal).ThenByDescending(s => s.Score).ToList();
 
     /// <summary>
-    /// Ranks every available fix for an incident (7.8): by the local history score when there is
+    /// Ranks every available fix for an incident: by the local history score when there is
     /// enough of it, else the fleet's, then the knowledge base's own treatment order — never
-    /// reversed, so a brand-new incident type is still handled strictly in order (7.8.5). A fix
+    /// reversed, so a brand-new incident type is still handled strictly in order. A fix
     /// that already failed on this incident is pushed to the end and marked, so it is not tried
-    /// again just because its score is high (7.8.4).
+    /// again just because its score is high.
     /// </summary>
     public static List<RepairOption> Recommend(IncidentFile f, Incident i, DateTime now,
         IReadOnlyList<FixStat>? fleet = null)
@@ -516,9 +516,9 @@ public static class IncidentEngine
     }
 
     /// <summary>
-    /// Why this incident probably happened (2.5). Score = rule weight × nearest-time score +
+    /// Why this incident probably happened. Score = rule weight × nearest-time score +
     /// 0.05 × (occurrences of that type − 1), capped at 0.95: a rule match is never "certain".
-    /// Changes (change feature 7) take the same path with a <see cref="ChangeCause"/> instead of
+    /// Changes take the same path with a <see cref="ChangeCause"/> instead of
     /// an incident, so deploying a driver and the blue screen it caused are connected by the
     /// same arithmetic a repeated failure would be.
     /// </summary>
@@ -646,7 +646,7 @@ public static class IncidentEngine
 
     /// <summary>
     /// Incident types that keep coming back, with what usually works and why that is inferred
-    /// rather than known (6.4, 7.8.6).
+    /// rather than known.
     /// </summary>
     public static List<Prevention> Prevent(IncidentFile f, DateTime now, IReadOnlyList<FixStat>? fleet = null)
     {
@@ -677,7 +677,7 @@ public static class IncidentEngine
         return list.OrderByDescending(p => p.Episodes90).ToList();
     }
 
-    /// <summary>Rows for the daily and weekly reports (7.11): newest open work first, then recent closed.</summary>
+    /// <summary>Rows for the daily and weekly reports: newest open work first, then recent closed.</summary>
     public static List<IncidentSummary> Summarize(IncidentFile f, int max = 50)
         => f.Items.OrderByDescending(i => i.IsOpen).ThenByDescending(i => i.LastSeen).Take(max)
             .Select(i =>
@@ -696,7 +696,7 @@ public static class IncidentEngine
     };
 
     /// <summary>
-    /// The whitepaper's incident card layout (6.1, 6.4, 3.4.4, 8.4). Lines rather than one
+    /// The whitepaper's incident card layout. Lines rather than one
     /// string, so the dashboard and the worksheet share the text without sharing a layout.
     /// </summary>
     public static IEnumerable<string> Render(IncidentFile f, Incident i, DateTime now,
@@ -771,7 +771,7 @@ public static class IncidentEngine
     /// <summary>The latest of two instants.</summary>
     private static DateTime Max(DateTime a, DateTime b) => a > b ? a : b;
 
-    /// <summary>Known cause → consequence rules with their weight and the reason shown to the user (2.5).</summary>
+    /// <summary>Known cause → consequence rules with their weight and the reason shown to the user.</summary>
     public static readonly IReadOnlyList<(string Prior, string Consequent, double Weight, string Reason)> Rules =
     [
         ("bsod", "unexpected-shutdown", 0.9, "블루스크린 뒤 자동으로 다시 시작하면 비정상 종료로 기록됨"),

@@ -69,10 +69,10 @@ public sealed record IncidentAction(DateTime At, string Method, string Title, st
         || Method.StartsWith("revert:", StringComparison.Ordinal);
 }
 
-/// <summary>수리 한 번의 효과 (7.6).</summary>
+/// <summary>수리 한 번의 효과.</summary>
 public enum Outcome { Pending, Worked, Failed }
 
-/// <summary>장애 유형 × 조치 방법별 효과 집계 (7.7) — 이 PC 것도, 서버가 모은 전체 것도 같은 모양.</summary>
+/// <summary>장애 유형 × 조치 방법별 효과 집계 — 이 PC 것도, 서버가 모은 전체 것도 같은 모양.</summary>
 public sealed record FixStat(string TypeId, string Method, string Title, int Worked, int Failed, int Pending)
 {
     /// <summary>판정된 건수 — 관찰 중은 세지 않는다.</summary>
