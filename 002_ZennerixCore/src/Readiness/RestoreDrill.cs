@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Zennerix.Core.Readiness;
 
-// 0.29.3 복원 검증 훈련 — 순수 로직(화면 IO 없음).
+// 복원 검증 훈련 — 순수 로직(화면 IO 없음).
 public static class RestoreDrill
 {
     // 표본: 20개, 파일 64MB 이하, 합계 512MB 이하.
