@@ -120,8 +120,7 @@ public static class ComplianceReport
             : b.SignatureAgeDays is { } age ? $"마지막 정의 업데이트 {age}일 전" : "읽지 못함",
             "인터넷 연결과 Windows 업데이트 상태 확인, 수동 업데이트");
         // 패치는 재시작 전까지가「부분」 — 확인 필요로 숨기지 않는다.
-        var (osL, osT) = InsuranceReadiness.Os(b.OsBuild, b.OsEdition, b.NowLocal);
-        var osLevel = osL;
+        var (osLevel, osT) = InsuranceReadiness.Os(b.OsBuild, b.OsEdition, b.NowLocal);
         // This can only lower 충족 to 부분. An unknown reboot state (null) does not lower it.
         if (osLevel == ReadyLevel.충족 && (b.RebootPendingClear == false || b.UpdateFailures30d > 0)) osLevel = ReadyLevel.부분;
         Add("제9조 ② (보안 업데이트)", "운영체제 보안 업데이트", osLevel,
