@@ -17,7 +17,7 @@ namespace Zennerix.Core.Symptoms;
 /// </summary>
 public static class SymptomEngine
 {
-    // 가중치 — 가정값을 보고서마다 밝힌다 (SYM-030).
+    // 가중치 — 가정값을 보고서마다 밝힌다.
     public const double WMatch    = 0.4;   // 증상–원인 문장 일치
     public const double WEvidence = 0.4;   // 이 PC의 점검 근거 (위험 1.0, 주의 0.6, 그 밖 0)
     public const double WRelevance = 0.2;  // 최근 변경·장애와의 연관
@@ -25,7 +25,7 @@ public static class SymptomEngine
 
     public const int ChangeDays = 7;        // 이보다 오래된 변경은 연관도를 쌓지 않는다
     public const int IncidentDays = 7;      // 장애도 같다
-    public const int KeepSessions = 100;    // SYM-021 — 최근 100건
+    public const int KeepSessions = 100;    // 최근 100건
 
     /// <summary>점검 상태 → 근거 값 (위험 1.0 / 주의 0.6 / 그 밖 0).</summary>
     public static double EvidenceOf(Status s) => s switch { Status.Danger => 1.0, Status.Warn => 0.6, _ => 0 };
@@ -101,7 +101,7 @@ public static class SymptomEngine
             f.Relevance = Math.Max(changeScore, incidentScore);
             // Exact comparison with zero holds: Evidence is only 0, 0.6 or 1.0, and Relevance is
             // either 0 or at least 0.3.
-            f.PossibleOnly = f.Evidence == 0 && f.Relevance == 0;   // 근거도 연관도 없으면 가능성만 (SYM-029)
+            f.PossibleOnly = f.Evidence == 0 && f.Relevance == 0;   // 근거도 연관도 없으면 가능성만
 
             // ④ 증상별 학습 (0.1 × ((해결 + 1)/(시도 + 2) − 0.5) — 이 PC에서 이 증상에만 적용)
             double learn = 0;
@@ -134,7 +134,7 @@ public static class SymptomEngine
         // index breaks score ties in the cause order of the symptom.
         return raw
             .Select((f, i) => (f, i))
-            .OrderBy(x => x.f.PossibleOnly)                 // 가능성만인 원인은 유지하되 순위는 마지막 (SYM-029)
+            .OrderBy(x => x.f.PossibleOnly)                 // 가능성만인 원인은 유지하되 순위는 마지막
             .ThenByDescending(x => x.f.Score)
             .ThenBy(x => x.i)
             .Select(x => x.f)
@@ -142,7 +142,7 @@ public static class SymptomEngine
     }
 
     /// <summary>
-    /// 원인의 조치 뒤 다시 확인 (SYM-012): 원인에 달린 점검 항목의 새 결과에
+    /// 원인의 조치 뒤 다시 확인: 원인에 달린 점검 항목의 새 결과에
     /// 위험·주의가 없으면 해결, 남아 있으면 미해결로 그 항목을 돌려준다.
     /// </summary>
     public static (bool Resolved, string Text) Verify(CauseFinding f, IEnumerable<CheckResult> after)
@@ -159,10 +159,10 @@ public static class SymptomEngine
             : (false, string.Join(" · ", issues.Take(3).Select(r => $"[{StatusText.Korean(r.Status)}] {r.Item}: {r.Value}")));
     }
 
-    // ---------- 해결 계획 통합 (SYM-050) ----------
+    // ---------- 해결 계획 통합 ----------
 
     /// <summary>
-    /// 기존 해결 계획에 원인의 조치를 합친다. 키가 같은 조치가 이미 있으면 기존 행을 보존하고 건너뛴다 (SYM-051).
+    /// 기존 해결 계획에 원인의 조치를 합친다. 키가 같은 조치가 이미 있으면 기존 행을 보존하고 건너뛴다.
     /// </summary>
     public static FixPlan MergePlan(FixPlan? existing, IEnumerable<CauseFinding> findings, string symptomTitle, DateTime now, string version)
     {
@@ -173,7 +173,7 @@ public static class SymptomEngine
         {
             var k = f.Fix!.Value;
             // The first row for a key wins, and its Reason is not updated from later findings.
-            if (p.Items.Any(i => i.Key == k)) continue;   // 같은 조치가 이미 있으면 기존 행을 보존 (SYM-051)
+            if (p.Items.Any(i => i.Key == k)) continue;   // 같은 조치가 이미 있으면 기존 행을 보존
             if (!FixCatalog.All.TryGetValue(k, out var info)) continue;
             p.Items.Add(new FixPlanItem
             {
@@ -189,7 +189,7 @@ public static class SymptomEngine
         return p;
     }
 
-    /// <summary>주어진 조치와 사유만으로 새 계획을 만든다 (SYM-050) — 같은 조치는 한 번만, 실행 순서대로.</summary>
+    /// <summary>주어진 조치와 사유만으로 새 계획을 만든다 — 같은 조치는 한 번만, 실행 순서대로.</summary>
     public static FixPlan PlanOf(IEnumerable<(FixKey Key, string Reason)> fixes, DateTime now, string version)
     {
         var p = new FixPlan { Created = now.ToString("yyyy-MM-dd HH:mm:ss"), Version = version };
@@ -204,7 +204,7 @@ public static class SymptomEngine
         return p;
     }
 
-    // ---------- 이력 (SYM-021) ----------
+    // ---------- 이력 ----------
 
     public static SymptomSession NewSession(SymptomFile file, Symptom s, string text, double match, DateTime nowLocal, string by) => new()
     {
@@ -252,10 +252,10 @@ public static class SymptomEngine
         }
     }
 
-    /// <summary>보고서 파일 이름 — 증상진단보고서_{id}.html (SYM-022).</summary>
+    /// <summary>보고서 파일 이름 — 증상진단보고서_{id}.html.</summary>
     public static string FileName(SymptomSession s) => "증상진단보고서_" + s.Id + ".html";
 
-    /// <summary>원인·근거·해결을 담은 HTML 보고서 (SYM-022).</summary>
+    /// <summary>원인·근거·해결을 담은 HTML 보고서.</summary>
     public static string Html(SymptomSession s, string machine, string version)
     {
         var b = new StringBuilder("<!DOCTYPE html><html lang=ko><head><meta charset=utf-8><title>증상 진단 보고서</title><style>")
@@ -293,7 +293,7 @@ public static class SymptomEngine
         return b.ToString();
     }
 
-    // ---------- 파일 (SYM-020) ----------
+    // ---------- 파일 ----------
 
     public static SymptomFile Load(string path)
     {
