@@ -26,10 +26,10 @@ public static class PriorityGuide
         => list.Select(c => new PriorityItem(c.Priority, c.Entry.Name, c.Reason)).ToList();
 
     /// <summary>부하 조언 → 우선순위.</summary>
-    public static int Of(LoadAdvice a) => a switch { LoadAdvice.Close => 1, LoadAdvice.Ask => 2, _ => 9 };
+    public static int Of(LoadAdvice a) => a switch { LoadAdvice.Close => 1, LoadAdvice.Ask => 2, _ => Lock };
 
     /// <summary>이동 조언 → 우선순위.</summary>
-    public static int Of(MoveAdvice a) => a switch { MoveAdvice.Move => 1, MoveAdvice.Ask => 2, _ => 9 };
+    public static int Of(MoveAdvice a) => a switch { MoveAdvice.Move => 1, MoveAdvice.Ask => 2, _ => Lock };
 
     /// <summary>설정 변경(설치·업데이트)을 우선순위로. 가장 최근 것이 1순위.</summary>
     public static List<PriorityItem> Programs(IEnumerable<ConfigChange> changes, DateTime nowUtc, int max = 10)
