@@ -262,32 +262,32 @@ public static class SymptomEngine
             .Append("body{font-family:'Malgun Gothic',sans-serif;margin:24px;color:#1b2a3a;max-width:980px}table{border-collapse:collapse;width:100%;font-size:13.5px}")
             .Append("th,td{border-bottom:1px solid #dde3ea;padding:7px 9px;text-align:left;vertical-align:top}th{background:#f3f6f9}.sub{color:#667;font-size:12px}")
             .Append(".pill{display:inline-block;border-radius:10px;padding:1px 8px;font-size:12px}.red{background:#fde2e1;color:#b42318}.amber{background:#fff1d6;color:#93590b}.gray{background:#eef1f4;color:#555}.green{background:#dcf5e7;color:#16794a}</style></head><body>");
-        // Every interpolated string goes through wu before entering the markup. Only formatted
+        // Every interpolated string goes through Enc before entering the markup. Only formatted
         // numbers and dates are appended raw.
-        b.Append($"<h1>증상 진단 보고서</h1><p class=sub>{wu(machine)} · {s.Created:yyyy-MM-dd HH:mm} · {wu(s.Id)} · Zennerix {wu(version)} · 접수 {wu(s.By)}</p>");
-        b.Append($"<p>증상: <b>{wu(s.SymptomTitle)}</b><br><span class=sub>입력한 문장: \"{wu(s.Text)}\" · 일치도 {s.Match:0.00}</span></p>");
+        b.Append($"<h1>증상 진단 보고서</h1><p class=sub>{Enc(machine)} · {s.Created:yyyy-MM-dd HH:mm} · {Enc(s.Id)} · Zennerix {Enc(version)} · 접수 {Enc(s.By)}</p>");
+        b.Append($"<p>증상: <b>{Enc(s.SymptomTitle)}</b><br><span class=sub>입력한 문장: \"{Enc(s.Text)}\" · 일치도 {s.Match:0.00}</span></p>");
         b.Append("<table><tr><th>원인 (점수 순)</th><th>근거</th><th>해결</th></tr>");
         foreach (var f in s.Findings)
         {
             // Gray for possible-only, red from a score of 0.6, amber below that.
             var cls = f.PossibleOnly ? "gray" : f.Score >= 0.6 ? "red" : "amber";
             var acts = new List<string>();
-            if (f.Fix is { } k && FixCatalog.All.TryGetValue(k, out var info)) acts.Add($"자동 조치: {wu(info.Title)} (위험도 {wu(FixCatalog.Korean(info.Risk))})");
+            if (f.Fix is { } k && FixCatalog.All.TryGetValue(k, out var info)) acts.Add($"자동 조치: {Enc(info.Title)} (위험도 {Enc(FixCatalog.Korean(info.Risk))})");
             // Each act is encoded when added, so the join below appends them without encoding
             // again.
-            acts.AddRange(f.RevertTitles.Select(r => "되돌리기: " + wu(r)));
-            if (f.Replace is not null && f.Evidence > 0) acts.Add("교체 요청: " + wu(f.Replace));
-            b.Append("<tr><td><span class=\"pill " + cls + "\">" + f.Score.ToString("0.00") + "</span> <b>" + wu(f.Title) + "</b>"
+            acts.AddRange(f.RevertTitles.Select(r => "되돌리기: " + Enc(r)));
+            if (f.Replace is not null && f.Evidence > 0) acts.Add("교체 요청: " + Enc(f.Replace));
+            b.Append("<tr><td><span class=\"pill " + cls + "\">" + f.Score.ToString("0.00") + "</span> <b>" + Enc(f.Title) + "</b>"
                      + (f.PossibleOnly ? " <span class=sub>(가능성만 — 근거 없음)</span>" : "")
-                     + "<div class=sub>" + wu(f.Basis) + "</div>" + (f.Learned.Length > 0 ? "<div class=sub>" + wu(f.Learned) + "</div>" : "") + "</td>"
-                     + "<td>" + (f.EvidenceLines.Count > 0 ? string.Join("<br>", f.EvidenceLines.Select(wu)) : "<span class=sub>-</span>") + "</td>"
-                     + "<td>" + string.Join("<br>", acts) + (acts.Count > 0 ? "<br>" : "") + "<span class=sub>" + wu(f.Steps) + "</span></td></tr>");
+                     + "<div class=sub>" + Enc(f.Basis) + "</div>" + (f.Learned.Length > 0 ? "<div class=sub>" + Enc(f.Learned) + "</div>" : "") + "</td>"
+                     + "<td>" + (f.EvidenceLines.Count > 0 ? string.Join("<br>", f.EvidenceLines.Select(Enc)) : "<span class=sub>-</span>") + "</td>"
+                     + "<td>" + string.Join("<br>", acts) + (acts.Count > 0 ? "<br>" : "") + "<span class=sub>" + Enc(f.Steps) + "</span></td></tr>");
         }
         b.Append("</table>");
         if (s.Actions.Count > 0)
-            b.Append("<h2>한 조치</h2><ul>").Append(string.Concat(s.Actions.Select(a => "<li>" + wu(a) + "</li>"))).Append("</ul>");
+            b.Append("<h2>한 조치</h2><ul>").Append(string.Concat(s.Actions.Select(a => "<li>" + Enc(a) + "</li>"))).Append("</ul>");
         if (s.Result.Length > 0)
-            b.Append($"<p>결과: <span class=\"pill {(s.Resolved ? "green" : "amber")}\">{wu(s.Result)}</span> {(s.VerifiedAt is { } v ? $"<span class=sub>{v:yyyy-MM-dd HH:mm}</span>" : "")}</p>");
+            b.Append($"<p>결과: <span class=\"pill {(s.Resolved ? "green" : "amber")}\">{Enc(s.Result)}</span> {(s.VerifiedAt is { } v ? $"<span class=sub>{v:yyyy-MM-dd HH:mm}</span>" : "")}</p>");
         b.Append("<p class=sub>원인 점수 = 0.4 × 증상 일치도 + 0.4 × 점검 근거(위험 1.0 · 주의 0.6) + 0.2 × 최근 변경·장애 연관도 (+ 이 PC 학습 보정). "
                  + "가중치는 Zennerix가 정한 가정값입니다. '가능성만'은 이 PC에서 근거를 찾지 못한 원인이며, 확정이 아닙니다.</p></body></html>");
         return b.ToString();
@@ -320,5 +320,5 @@ public static class SymptomEngine
 
     // ---------- 내부 ----------
 
-    internal static string wu(string x) => WebUtility.HtmlEncode(x);
+    internal static string Enc(string x) => WebUtility.HtmlEncode(x);
 }
