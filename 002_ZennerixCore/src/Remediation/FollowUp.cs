@@ -94,7 +94,7 @@ public static class FollowUp
     {
         // Final splits the session into done, left and help-text lists. Those counts drive the
         // three blocks below.
-        var (done, left, hp) = Remedy.Final(s);
+        var (done, left, solutions) = Remedy.Final(s);
         var todo = Todo(s);
         var nl = "\n";
         string t =
@@ -104,7 +104,7 @@ public static class FollowUp
         // done entries print 6 lines and then "… 외 3건".
         t += $"{nl}■ 조치 {done.Count}건 (해결 확인 {s.Items.Count(i => i.State == RemedyState.Resolved)}건)" + line(done);
         t += $"{nl}■ 미조치 {left.Count}건" + (left.Count == 0 ? " — 남은 문제 없음" : line(left));
-        if (hp.Count > 0) t += nl + "■ 해결 방법" + line(hp);
+        if (solutions.Count > 0) t += nl + "■ 해결 방법" + line(solutions);
         if (todo.Count > 0) t += $"{nl}{nl}다음 할 일 {todo.Count}건: " +
                 string.Join(", ", todo.Take(4).Select(i => i.Item + "(" + Remedy.GroupText(i, i.Helper) + ")")) +
                 " — 같은 조치는 다시 실행하지 않고 아직 안 쓴 방법만 안내합니다.";
