@@ -55,14 +55,14 @@ public static class InsuranceReadiness
         // Only dates are compared, so the end date itself gives 0 days, which is still 부분. At 90
         // days it is 부분, at 91 it is 충족.
         var days = (end.Date - nowLocal.Date).TotalDays;
-        var pro = ent ? "Enterprise·Education" : "Home·Pro";
+        var editions = ent ? "Enterprise·Education" : "Home·Pro";
         // Builds below 22000 are Windows 10, which gets the extra ESU hint.
         if (days < 0)
-            return (ReadyLevel.미충족, $"{v.Name} ({pro}): 보안 업데이트 {end:yyyy-MM-dd} 에 종료" +
+            return (ReadyLevel.미충족, $"{v.Name} ({editions}): 보안 업데이트 {end:yyyy-MM-dd} 에 종료" +
                 (build < 22000 ? " (Windows 10 은 유료 연장 보안 업데이트 ESU 가입 여부 확인)" : ""));
         if (days <= 90)
-            return (ReadyLevel.부분, $"{v.Name} ({pro}): 보안 업데이트 {end:yyyy-MM-dd} 종료까지 {days:0}일");
-        return (ReadyLevel.충족, $"{v.Name} ({pro}): 보안 업데이트 {end:yyyy-MM-dd} 까지");
+            return (ReadyLevel.부분, $"{v.Name} ({editions}): 보안 업데이트 {end:yyyy-MM-dd} 종료까지 {days:0}일");
+        return (ReadyLevel.충족, $"{v.Name} ({editions}): 보안 업데이트 {end:yyyy-MM-dd} 까지");
     }
 
     /// <remarks>
