@@ -10,9 +10,9 @@ using Zennerix.Core.AI;
 ///   2) 야간 창   — 서비스가 LocalSystem 으로 돌아 사용자 로그인이 없어도 움직이므로 새벽에
 ///   3) 누적 최솟값 — 옛날 PC 가 최신 MSI 로 바로 뛰어들지 않게
 ///   4) 실패 확대 — 실패할 때마다 오히려 더 밀려난다
-///   5) 서비스에 채널을 묻는다 — ADR-0008 §7
-///   6) 차단 — ADR-0008 §2 와 같은 판: 더 낮은 버전은 거부
-/// 버전 비교는 파일명에 기대지 않는다(E019). 목록에서 제외되면 '차단'이 아니라 '채널 다름'이다(E026).
+///   5) 서비스에 채널을 묻는다
+///   6) 차단 — 더 낮은 버전은 거부
+/// 버전 비교는 파일명에 기대지 않는다. 목록에서 제외되면 '차단'이 아니라 '채널 다름'이다.
 /// </remarks>
 public sealed record AutoUpdateState(
     string Installed,
@@ -60,7 +60,7 @@ public static class AutoUpdatePolicy
         // Being switched off outranks every other reason, including a channel mismatch.
         if (!set.Enabled) return new(UpdateAction.꺼짐, "자동 업데이트 꺼짐 (수동 확인만)");
 
-        // ① 채널이 다르면 숫자 비교 자체가 무의미하다 — 전부 차단으로 달려들지 않는다(E026).
+        // ① 채널이 다르면 숫자 비교 자체가 무의미하다 — 전부 차단으로 달려들지 않는다.
         if (f.Channel != set.Channel)
             return new(UpdateAction.채널다름, $"공지 채널 {f.Channel} ≠ 이 PC {set.Channel}");
 
@@ -70,7 +70,7 @@ public static class AutoUpdatePolicy
             return new(UpdateAction.최신, $"설치 {st.Installed} ≥ 공지 {f.Release}");
 
         // ② 누적 최솟값 — 건너뛰면 시험되지 않은 구간이 된다. 서버가 MSI 를 덮어써도 설치 패키지가
-        //    제자리라 자동으로 이렇게 안 된다(E027). 수동 설치로 넘긴다.
+        //    제자리라 자동으로 이렇게 안 된다. 수동 설치로 넘긴다.
         if (cur < UpdateFeeds.Seq(f.MinFrom))
             return new(UpdateAction.차단, $"{st.Installed} 에서 바로 올릴 수 없음 (최소 {f.MinFrom}) → 수동 설치 필요");
 

@@ -6,7 +6,7 @@ using System.Text;
 /// <summary>이용약관 한 벌. <see cref="Sha256"/> 은 본문 바이트로 즉시 계산한다 — 문서 안에 적지 않는다.</summary>
 /// <remarks>
 /// 해시를 문서에 같이 적으면 그 해시 문자열도 본문 바이트라서 해시가 바뀌고, 그러면 다시 적어야 하고,
-/// 다시 적으면 또 바뀐다. 어느 수렴점도 없다. 해시는 항상 본문에서 뽑는다(ADR-0008 §5·§6, E019).
+/// 다시 적으면 또 바뀐다. 어느 수렴점도 없다. 해시는 항상 본문에서 뽑는다.
 /// </remarks>
 public sealed record TermsDoc(string Id, string Title, string Version, bool Required, string Text)
 {
