@@ -43,7 +43,7 @@ public static class FixCatalog
             [FixKey.ResetNetwork] = new(FixKey.ResetNetwork, 7, "네트워크 초기화", Risk.Medium,
                 "1분", true, "DNS·Winsock·TCP/IP 설정을 초기화합니다. 고정 IP를 쓰면 자동으로 제외합니다. 실행 전 현재 설정을 저장합니다."),
             // 8, 9번은 비워 둡니다.
-            // 0.29.4 — 10번부터
+            // 10번부터
             [FixKey.TimeSync] = new(FixKey.TimeSync, 10, "PC 시계 다시 맞추기", Risk.Low,
                 "1분", false, "Windows 시간 서비스를 켜고 시간 서버와 다시 맞춥니다 (w32tm /resync). 시간대·서버 설정은 바꾸지 않습니다."),
             [FixKey.PrintQueueReset] = new(FixKey.PrintQueueReset, 11, "인쇄 대기열 비우기", Risk.Low,
@@ -58,7 +58,7 @@ public static class FixCatalog
                 "5~15분", false, "Microsoft 365(클릭투런) Office를 '빠른 복구'합니다 (인터넷 필요 없음). 실행 중인 Office 프로그램은 닫힙니다. 문서·설정은 유지됩니다."),
             [FixKey.ServiceRepair] = new(FixKey.ServiceRepair, 16, "반복 실패 서비스 고치기", Risk.Low,
                 "1~3분", false, "최근 7일 동안 3번 이상 실패한 서비스만 다룹니다. 실행 파일이 없는 서비스(지워진 프로그램이 남긴 것)는 '사용 안 함'으로 바꾸고, 멈춰 있는 자동 시작 서비스는 다시 시작합니다. 바꾸기 전 시작 유형을 변경 기록에 남깁니다. Windows 핵심 서비스는 끄지 않습니다."),
-            // 0.29.5 — 드라이버는 Windows Update 공식 경로만(제조사 사이트 프로그램·BIOS 금지). 번호는 기존 마지막 다음.
+            // 드라이버는 Windows Update 공식 경로만(제조사 사이트 프로그램·BIOS 금지). 번호는 기존 마지막 다음.
             [FixKey.DriverUpdate] = new(FixKey.DriverUpdate, 17, "드라이버 업데이트 (Windows 업데이트)", Risk.Medium,
                 "3~15분", false, "Windows 업데이트에 올라온 이 PC 용 드라이버(Microsoft 가 검증·서명한 것)만 내려받아 설치합니다. 제조사 사이트 프로그램은 쓰지 않습니다. 설치 전 복원 지점을 만들고, 재시작이 필요하면 알리기만 합니다 (자동으로 재시작하지 않음). 되돌리기: 장치 관리자 › 장치 › 드라이버 롤백."),
             [FixKey.Restart] = new(FixKey.Restart, 99, "재부팅", Risk.None,
