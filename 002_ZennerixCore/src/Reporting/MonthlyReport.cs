@@ -28,7 +28,7 @@ public static class MonthlyReport
         // Plot area with the defaults: iw = 640 - 36 - 12 = 592, ih = 180 - 12 - 24 = 144; 12 is
         // the top margin and 24 at the bottom leaves room for the axis labels.
         double iw = w - pad - 12, ih = h - 12 - 24;
-        // x는 시간에 비례(양 끝 + 비율) — 등간격이 아님 (V166)
+        // x는 시간에 비례(양 끝 + 비율) — 등간격이 아님
         var span = (pts[^1].Time - pts[0].Time).TotalSeconds;
         // If all points share one time, span is 0 and every point sits at the centre, pad + iw/2 =
         // 332. Score 100 maps to y 12 and score 0 to y 156.
@@ -54,13 +54,13 @@ public static class MonthlyReport
         return sb.ToString();
     }
 
-    /// <summary>V169: 시계열 달력과 같은 월 형식 — 같은 탭 안의 "MM-dd HH:mm"/"HH:mm" 혼용 해소.</summary>
+    /// <summary>시계열 달력과 같은 월 형식 — 같은 탭 안의 "MM-dd HH:mm"/"HH:mm" 혼용 해소.</summary>
     public static (string left, string right) AxisLabels(DateTime first, DateTime last) =>
         first.Date == last.Date
             ? (first.ToString("MM-dd HH:mm", CultureInfo.InvariantCulture), last.ToString("HH:mm", CultureInfo.InvariantCulture))
             : (first.ToString("MM-dd", CultureInfo.InvariantCulture), last.ToString("MM-dd", CultureInfo.InvariantCulture));
 
-    /// <summary>로그 줄(작업명)을 구분으로 — 집계와 달력 범례가 함께 씀 (V160).</summary>
+    /// <summary>로그 줄(작업명)을 구분으로 — 집계와 달력 범례가 함께 씀.</summary>
     public static string Category(string task)
     {
         string[] install = { "Windows 서비스 ", "서비스 중지", "서비스 시작", "서비스 다시 시작", "시스템 PATH", "프로그램 복사", "설치 폴더" };
@@ -93,7 +93,7 @@ public static class MonthlyReport
             .Select(g => $"<tr><td>{Html(g.Key)}</td><td>{g.Count()}회</td></tr>"));
         if (alertBody.Length == 0) alertBody = "<tr><td colspan=\"2\">알림 없음</td></tr>";
 
-        // V164: 멈춤·충돌 통합 상위 — 충돌 0 · 멈춤 15가 다른 충돌 있는 달을 덮던 문제
+        // 멈춤·충돌 통합 상위 — 충돌 0 · 멈춤 15가 다른 충돌 있는 달을 덮던 문제
         var appIssueBody = string.Concat((appProblemCsv == null ? new List<string[]>()
             : SimpleCsv.Read(appProblemCsv).Where(r => r.Length >= 3 && InMonth(r[0])).ToList())
             .GroupBy(r => r[1], StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).Take(10)
@@ -106,7 +106,7 @@ public static class MonthlyReport
 
         var changes = SimpleCsv.Read(changeCsv)
             .Where(r => r.Length >= 4 && r[1] == "실제" && InMonth(r[0])).ToList();
-        // 구분마다 완료·실패를 따로 (V140: 백업 수 세기가 여기에 집계됨)
+        // 구분마다 완료·실패를 따로 (백업 수 세기가 여기에 집계됨)
         string CategoryCard(string c)
         {
             // 완료 must match exactly, while any result starting with 실패 counts as a failure. Other
