@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Zennerix.Core.Inventory;
 
 /// <summary>
-/// 원클릭 설치 앱 카탈로그 (Design.md §4.2, WPF 이식). 설치는 `winget install --id X --exact`
+/// 원클릭 설치 앱 카탈로그 (WPF 이식). 설치는 `winget install --id X --exact`
 /// 표준 명령만(임의 명령 실행이 아닌 증명된 공개 매니페스트 ID) — winget 자체가 공개 저장소·해시 검증.
 /// 목록은 이 번들 기본값 + 사용자 추가 파일.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace Zennerix.Core.Inventory;
 
-/// <summary>자산 목록 한 대 (Design.md §3.3, WPF C#서 이식).</summary>
+/// <summary>자산 목록 한 대 (WPF C#서 이식).</summary>
 public sealed record DiskItem(string Model, long Size, string Bus, string Media);
 
 public sealed record NicItem(string Name, string Mac, string Ips);
@@ -28,7 +28,7 @@ public sealed class AssetInfo
     public List<string> Notes { get; } = [];
 }
 
-/// <summary>AssetInfo + 날짜 + 버전 → 사람이 보는 HTML 본문 (Design.md §12.3 전부 이식).
+/// <summary>AssetInfo + 날짜 + 버전 → 사람이 보는 HTML 본문 (전부 이식).
 /// 여기는 순수 포맷팅.</summary>
 public static class InventoryReport
 {
