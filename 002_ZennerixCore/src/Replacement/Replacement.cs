@@ -102,7 +102,7 @@ public static class Replacements
         // Grouped because one key can appear in several results.
         var byKey = results.GroupBy(r => r.Key).ToDictionary(g => g.Key, g => g.ToList());
         var verified = 0;
-        foreach (var r in f.Items.Where(x => x.Status == "교체 완료"))
+        foreach (var r in f.Items.Where(x => x.Status == ReplacementStates.Replaced))
         {
             // Any disk state request matches every disk state result. So it is confirmed only when
             // all disks read healthy, not just the one that was replaced.
@@ -113,7 +113,7 @@ public static class Replacements
             if (targets.Any(x => StatusText.IsIssue(x.Status))) continue; // 아직 같은 항목이 지적됨 → 확정 보류
             // Only the first matching value is quoted as evidence.
             r.History.Add($"{now:yyyy-MM-dd HH:mm} 교체 완료 → 재점검 확인 (다시 점검한 값: {targets[0].Value})");
-            r.Status = "재점검 확인";
+            r.Status = ReplacementStates.Verified;
             r.Updated = now;
             verified++;
         }
