@@ -86,8 +86,8 @@ namespace Zennerix.Core.Simple
             // Each word must appear, ignoring case, in Desc, Group or Name. Rows with more words
             // in Desc rank first, then shorter Desc. GroupBy keeps the ordering, so the row kept
             // for a repeated Desc is the highest-ranked one.
-            return all.Where(x => words.All(w => wv(x.Desc, w) || wv(x.Group, w) || wv(x.Name, w)))
-                .OrderByDescending(x => words.Count(w => wv(x.Desc, w)))
+            return all.Where(x => words.All(w => ContainsWord(x.Desc, w) || ContainsWord(x.Group, w) || ContainsWord(x.Name, w)))
+                .OrderByDescending(x => words.Count(w => ContainsWord(x.Desc, w)))
                 .ThenBy(x => x.Desc.Length).GroupBy(x => x.Desc).Select(g => g.First())
                 .Take(max).Select(x => (x.Name, x.Desc)).ToList();
         }
@@ -164,6 +164,6 @@ namespace Zennerix.Core.Simple
             return o;
         }
 
-        internal static bool wv(string s, string w) => s.Contains(w, System.StringComparison.OrdinalIgnoreCase);
+        internal static bool ContainsWord(string s, string w) => s.Contains(w, System.StringComparison.OrdinalIgnoreCase);
     }
 }
