@@ -80,10 +80,10 @@ public static class FixPlanBuilder
     };
 
     /// <summary>한 점검 결과를 고치는 수정. 시스템 드라이브 용량 부족은 빠른 정리. 없으면 null.</summary>
-    public static FixKey? MapToFix(CheckResult worst, string? systemLetter)
+    public static FixKey? MapToFix(CheckResult result, string? systemLetter)
     {
-        if (ByCheck.TryGetValue(worst.Key, out var k)) return k;
-        if (worst.Area == "디스크" && systemLetter is { Length: > 0 } && worst.Item == systemLetter + " 드라이브 용량")
+        if (ByCheck.TryGetValue(result.Key, out var k)) return k;
+        if (result.Area == "디스크" && systemLetter is { Length: > 0 } && result.Item == systemLetter + " 드라이브 용량")
             return FixKey.Cleanup;
         return null;
     }
