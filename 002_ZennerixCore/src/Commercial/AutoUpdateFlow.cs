@@ -76,8 +76,7 @@ public static class AutoUpdateFlow
                 }
             }
             // 이력: 상태 확인 실패(낡은 버전 차단)와 그 밖의 오류를 남겨 구분
-            var disp = ex.Message == "HEALTH_FAILED" ? "ROLLED_BACK_HEALTH" : "ROLLED_BACK_ERROR";
-            return new FlowResult(false, disp, log);
+            return new FlowResult(false, ex.Message == "HEALTH_FAILED" ? "ROLLED_BACK_HEALTH" : "ROLLED_BACK_ERROR", log);
         }
     }
 }
