@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 namespace DravoRia.Platform;
 
-/// <summary>검사항목 정본(문서6.4)을 WMI·레지스트리로 채집한다. 항목 하나가 실패해도 나머지는 읽는다.</summary>
+/// <summary>검사항목 정본을 WMI·레지스트리로 채집한다. 항목 하나가 실패해도 나머지는 읽는다.</summary>
 public static partial class ConfigCollector
 {
     public static ConfigState Collect(DateTime now)
@@ -74,7 +74,7 @@ public static partial class ConfigCollector
         return dirs;
     }
 
-    /// <summary>장소3종 내용확보가 설치 대상인지 판단할 때 쓴다(문서7.3⑤).</summary>
+    /// <summary>장소3종 내용확보가 설치 대상인지 판단할 때 쓴다.</summary>
     public static List<ProgramEntry> InstalledPrograms() => Programs();
 
     // --- 프로그램 --------------------------------------------------------------
@@ -95,7 +95,7 @@ public static partial class ConfigCollector
                 if (k.GetValue("SystemComponent") is int sc && sc == 1) continue;     // Windows 본체
                 if (k.GetValue("ParentKeyName") != null) continue;                    // 여러 개로 보이는 항목
                 var rt = k.GetValue("ReleaseType")?.ToString();
-                if (rt is "Update" or "Hotfix" or "Security Update") continue;        // 업데이트(검사항목3)
+                if (rt is "Update" or "Hotfix" or "Security Update") continue;        // 업데이트
                 // A product code is kept only for Windows Installer entries whose key name has the
                 // braced GUID shape. It is uppercased so the same code always compares equal.
                 var msi = k.GetValue("WindowsInstaller") is int w && w == 1 && Guid.IsMatch(key);
@@ -285,7 +285,7 @@ public static partial class ConfigCollector
             s.Settings["winhttp"] = WinHttpProxy(b);
             // The raw hex is kept even when no explicit proxy is parsed, so other settings changes
             // in the blob still show.
-            s.Raw["winhttp"] = b is null ? "" : Convert.ToHexString(b);   // 동일·이전 표시 정본(3.5)
+            s.Raw["winhttp"] = b is null ? "" : Convert.ToHexString(b);   // 동일·이전 표시 정본
         }
         var hosts = HostsPath();
         if (File.Exists(hosts))
@@ -308,11 +308,11 @@ public static partial class ConfigCollector
             s.Settings[key] = (k.GetValue("NameServer")?.ToString() ?? "").Replace(' ', ',');
             s.SettingNames[key] = $"DNS 서버 ({m["NetConnectionID"]})";
         }
-        // 방화벽(검사항목5) — 프로필별 사용/사용 안 함.
+        // 방화벽 — 프로필별 사용/사용 안 함.
         foreach (var (key, prof) in new[] { ("fw:domain", "DomainProfile"), ("fw:private", "StandardProfile"), ("fw:public", "PublicProfile") })
         using (var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\" + prof))
             if (k?.GetValue("EnableFirewall") is int f) s.Settings[key] = f == 0 ? "0" : "1";
-        // UAC — EnableLUA 단독이 아니라 ConsentPromptBehaviorAdmin 과 함께 비교한다(검사항목5).
+        // UAC — EnableLUA 단독이 아니라 ConsentPromptBehaviorAdmin 과 함께 비교한다.
         using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"))
         {
             if (k?.GetValue("EnableLUA") is int lua) s.Settings["uac:EnableLUA"] = lua.ToString(CultureInfo.InvariantCulture);
@@ -344,7 +344,7 @@ public static partial class ConfigCollector
     }
 
     /// <summary>Defender 예외 — 경로와 프로세스를 한 목록으로 합친다. 프로세스 예외는 지정한 프로세스의
-    /// 모든 입출력을 제외하므로 경로 예외보다 영향이 크다. 문서6.4⑥은 예외 목록을 표본에 남기라고 적는다.</summary>
+    /// 모든 입출력을 제외하므로 경로 예외보다 영향이 크다. 예외 목록은 표본에 남긴다.</summary>
     private static List<string> Exclusions()
     {
         var rows = new List<string>();

@@ -50,7 +50,7 @@ public static class HealthCollector
             e => { string x; try { x = e.ToXml(); } catch (EventLogException) { x = ""; } var kb = SecurityRules.Field(x, "updateTitle"); s.UpdateFailures.Add(kb.Length > 0 ? kb : "(이름 없음)"); });
     }
 
-    /// <summary>셀프체크+진단번들 공용 자세 단일 구현 — 이전엔 각각 채움로직이 달라 경보↔셀프체크 불일치(#40).</summary>
+    /// <summary>셀프체크+진단번들 공용 자세 단일 구현 — 이전엔 각각 채움로직이 달라 경보↔셀프체크 불일치.</summary>
     internal static void Posture(HealthSignals s)
     {
         // This blocks on the async NTP call. Only socket errors and cancellation become null;
@@ -87,7 +87,7 @@ public static class HealthCollector
             if (value is int i && i == 0) off.Add(label);
         }
         s.FirewallOffProfiles = off;
-        s.FirewallPolicyManaged = managed;                // 그룹정책 소관 — 보고서가 '서버팀 확인' 안내(#31)
+        s.FirewallPolicyManaged = managed;                // 그룹정책 소관 — 보고서가 '서버팀 확인' 안내
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public static class HealthCollector
                 using (ev) each(ev);
         }
         catch (EventLogException) { /* 로그 부재 — 빈 결과 */ }
-        catch (UnauthorizedAccessException) { /* 감사로그(Security) 등 접근 거부 → 해당 프로브만 N/A(#8) */ }
+        catch (UnauthorizedAccessException) { /* 감사로그(Security) 등 접근 거부 → 해당 프로브만 N/A */ }
     }
 
     /// <summary>Auto(지연·트리거 포함)인데 멈춘 서비스 — StartType Manual/Disabled는 의도이므로 제외.</summary>
@@ -138,7 +138,7 @@ public static class HealthCollector
                 var mediaType = disk["MediaType"].ToIntOrNull() switch { 3 => "HDD", 4 => "SSD", 5 => "SCM", _ => "Unspecified" };
                 // A null HealthStatus falls back to 5 so it maps to "Unknown".
                 var health = (disk["HealthStatus"].ToIntOrNull() ?? 5) switch { 0 => "Healthy", 1 => "Warning", 2 => "Unhealthy", _ => "Unknown" };
-                // SMART/웨어레벨 — HDD는 MediaType/HealthStatus에 잡히지 않는 노화의 유일한 실지표(#20)
+                // SMART/웨어레벨 — HDD는 MediaType/HealthStatus에 잡히지 않는 노화의 유일한 실지표
                 int? wear = null, temp = null; long? rerr = null, werr = null;
                 try
                 {
@@ -193,7 +193,7 @@ public static class HealthCollector
         }
         catch (AggregateException) { dnsOk = false; }
 
-        bool egressOk = false;                                 // 방화벽 아웃바운드 — TCP 443로 우회 탐지(#29)
+        bool egressOk = false;                                 // 방화벽 아웃바운드 — TCP 443로 우회 탐지
         foreach (var ip in probes.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
         {
             try
