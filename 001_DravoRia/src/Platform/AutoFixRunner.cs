@@ -121,7 +121,7 @@ public sealed class AutoFixRunner
         HealthSignals after = new();
         HealthCollector.Posture(after);
         // Age 3 days or more, or an unreadable age, stays unresolved.
-        bool resolved = after.DefenderSignatureAgeDays is { } age && age < 3;
+        bool resolved = after.DefenderSignatureAgeDays is { } age && age < AutoFixRules.SignatureStaleDays;
         return AutoFixRules.ResultAlert(a, false, resolved, after.DefenderSignatureAgeDays is { } days
             ? $"다시 잰 정의 나이 {days}일"
             : "다시 읽지 못함");

@@ -235,7 +235,7 @@ public static partial class RemoteAgent
 
         // At most 3 deferrals. With Defers = 1, two remain. The defer choice is offered only while
         // any remain.
-        var defersLeft = 3 - c.Defers;
+        var defersLeft = Consent.MaxDefers - c.Defers;
         var answer = UserNotifier.Ask("Zennerix — 원격 수정 승인 요청", Consent.Question(c.Payload, defersLeft),
             Consent.AskSeconds(c, clock.Now.ToUniversalTime()), defersLeft > 0);
         // If no user is present, nothing changes. The consent stays pending for a later call.
@@ -275,7 +275,7 @@ public static partial class RemoteAgent
                 // falls through to default and is treated as no response.
                 case UserNotifier.Answer.Defer when Consent.Defer(pc, now):
                     result = new ActionResult(pc.Payload.Id, "승인 대기",
-                        $"사용자가 미룸 → {pc.NextAsk.ToLocalTime():HH:mm}에 다시 묻기 (남은 미루기 {3 - pc.Defers}번)", clock.Now);
+                        $"사용자가 미룸 → {pc.NextAsk.ToLocalTime():HH:mm}에 다시 묻기 (남은 미루기 {Consent.MaxDefers - pc.Defers}번)", clock.Now);
                     break;
                 default:
                     st.Consents.Remove(pc);
