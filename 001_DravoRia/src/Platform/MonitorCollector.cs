@@ -137,9 +137,9 @@ public sealed class MonitorCollector
         // 저장 장치 오류 징후 — 오류가 난 디스크의 물리 번호도 같이 모은다.
         // 등록 정보(EventData) 첫 값을 먼저 읽고, 비면 그 이벤트의 설명문(FormatDescription)에서 읽는다.
         // 식별을 해석하지 못한 이벤트는 센 숫자에만 반영한다.
-        var ioSerials = new List<int>();
+        var errorDisks = new List<int>();
         // Every matching event is counted even when no disk number is found, so ioErrors can
-        // exceed ioSerials.Count. A disk appears once per event, so the same number can repeat.
+        // exceed errorDisks.Count. A disk appears once per event, so the same number can repeat.
         var ioErrors = 0;
         try
         {
@@ -166,7 +166,7 @@ public sealed class MonitorCollector
                     }
                     if (disk is { } d)
                     {
-                        ioSerials.Add(d);
+                        errorDisks.Add(d);
                     }
                 }
                 rec = reader.ReadEvent();
@@ -209,7 +209,7 @@ public sealed class MonitorCollector
         }
 
         // 저장 장치 오류가 관측되었을 때만 현재 디스크 목록을 붙인다 — 평소에는 WMI를 추가로 조회하지 않는다.
-        return new CriticalEvents(wer, ioErrors, ioSerials, ioErrors > 0 ? PresentDisks() : null,
+        return new CriticalEvents(wer, ioErrors, errorDisks, ioErrors > 0 ? PresentDisks() : null,
             volumeDisk, affectedLetter, volumeErrors, volumeWarnings);
 
         // Each record is disposed as soon as it is counted; only the number is kept.

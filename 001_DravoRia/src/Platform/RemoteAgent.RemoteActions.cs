@@ -306,8 +306,8 @@ public static partial class RemoteAgent
             case "scan":
             {
                 var outcome = await new AgentEngine(paths, clock, false, _ => { }) { Progress = progress }.DiagnoseAsync(ct).ConfigureAwait(false);
-                var (reported, sxOk, total) = Commands.AutoRate(paths, outcome.Results);
-                return R("완료", Zennerix.Core.Remote.RemoteResultGuide.ScanMessage(outcome.Results, reported, sxOk, total));
+                var (session, coverage, hardware) = Commands.AutoRate(paths, outcome.Results);
+                return R("완료", Zennerix.Core.Remote.RemoteResultGuide.ScanMessage(outcome.Results, session, coverage, hardware));
             }
             case "apply-plan":
             {

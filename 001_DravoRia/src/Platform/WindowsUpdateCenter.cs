@@ -195,9 +195,9 @@ public static class WindowsUpdateCenter
         var code = (int)r.ResultCode;
         // In WUA, 2 means succeeded and 3 means succeeded with errors. Any other code is reported
         // as failure.
-        var res2 = code == 2 ? "설치 완료" : code == 3 ? "일부 설치" : $"실패 (결과 코드 {code})";
+        var outcome = code == 2 ? "설치 완료" : code == 3 ? "일부 설치" : $"실패 (결과 코드 {code})";
         // A needed restart is only reported, never started.
-        return $"{res2} · {(int)coll.Count}개{((bool)r.RebootRequired ? " · 재시작 필요 (직접 재시작하세요)" : "")}";
+        return $"{outcome} · {(int)coll.Count}개{((bool)r.RebootRequired ? " · 재시작 필요 (직접 재시작하세요)" : "")}";
     }
 
     /// <summary>드라이버 업데이트 설치(다운로드+설치) — 사용권 동의가 된 드라이버만 최대 10개 담고, 재시작은 하지 않는다.</summary>
@@ -259,8 +259,8 @@ public static class WindowsUpdateCenter
         ins.Updates = coll;
         dynamic r = ins.Install();
         var code = (int)r.ResultCode;
-        var rs = code == 2 ? "설치 완료" : code == 3 ? "일부 설치" : $"실패 (결과 코드 {code})";
-        return $"{rs} · {(int)coll.Count}개{((bool)r.RebootRequired ? " · 재시작 필요 (직접 재시작하세요)" : "")}";
+        var outcome = code == 2 ? "설치 완료" : code == 3 ? "일부 설치" : $"실패 (결과 코드 {code})";
+        return $"{outcome} · {(int)coll.Count}개{((bool)r.RebootRequired ? " · 재시작 필요 (직접 재시작하세요)" : "")}";
     }
 
     /// <summary>설치된 프로그램 목록(최대 400개) — 보낼 때가 됐을 때만 돌려주고, 아니면 null.</summary>
