@@ -511,8 +511,7 @@ public sealed class WindowsFixActions : IFixActions
                                                    Short, c).ConfigureAwait(false);
             if (code != 0) throw new InvalidOperationException($"종료 코드 {code}");
         }, ct).ConfigureAwait(false);
-        var okAll = flush && winsock && tcp;
-        return okAll ? "성공 (재부팅 필요)" : "일부 실패";
+        return flush && winsock && tcp ? "성공 (재부팅 필요)" : "일부 실패";
     }
 
     public async Task<string> TimeSyncAsync(CancellationToken ct)
