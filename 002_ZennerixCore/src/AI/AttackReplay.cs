@@ -2,7 +2,7 @@ using Zennerix.Core.Security;
 
 namespace Zennerix.Core.AI;
 
-// 공격을 흉내 낸 입력을 실제 탐지 경로에 흘려, 알려진 공격이 잡히는지와 사람에게 보낼 문장이 맞는지를 함께 본다 (FP-VARIETY §4-5). 네트워크를 쓰지 않는다.
+// 공격을 흉내 낸 입력을 실제 탐지 경로에 흘려, 알려진 공격이 잡히는지와 사람에게 보낼 문장이 맞는지를 함께 본다. 네트워크를 쓰지 않는다.
 public static class AttackReplay
 {
     /// <summary>
@@ -107,7 +107,7 @@ public static class AttackReplay
         new Scenario("r21", "숨은 백도어 계정 만들기", "account-new", t => new AiSecurityInputs { Utc = t,
             AccountsCreated = { (t, "support_tmp", "admin") },
             Base = S(s => s.AdminAdds.Add(new GroupAddEvent(t, "support_tmp", "admin"))) }),
-        // 실제 기록은 명령을 따옴표로 싸서 실행 파일의 전체 경로로 남긴다 (SCENARIOS-v3 §3.1 실제 성공 샘플)
+        // 실제 기록은 명령을 따옴표로 싸서 실행 파일의 전체 경로로 남긴다
         new Scenario("r23", "실제 기록 형식: 방화벽 끄기", "defense-off-cmd", t => new AiSecurityInputs { Utc = t,
             CommandLines = { (t, @"""C:\Windows\system32\netsh.exe"" advfirewall set allprofiles state off") } }),
         new Scenario("r24", "실제 기록 형식: 복원 지점 삭제", "shadow-delete", t => new AiSecurityInputs { Utc = t,
@@ -131,15 +131,15 @@ public static class AttackReplay
             DefenderChanges = { (t, @"설정 변경 (5007): HKLM\SOFTWARE\Microsoft\Windows Defender\Signature Updates\SignatureType = 0x1") } }),
         new Scenario("b3", "certutil 로 인증서 확인 (내려받기 없음)", "lolbin-download", t => new AiSecurityInputs { Utc = t,
             CommandLines = { (t, @"certutil.exe -hashfile C:\Users\a\Downloads\setup.exe SHA256") } }),
-        // 방화벽을 다시 켜는 것 (강화)은 잠그는 것과 낱말이 같지만 방향이 반대다 (ATTACK-REPLAY-UPGRADE-v5 §3.4)
+        // 방화벽을 다시 켜는 것 (강화)은 잠그는 것과 낱말이 같지만 방향이 반대다
         new Scenario("b4", "방화벽 켜기 (강화)", "defense-off-cmd", t => new AiSecurityInputs { Utc = t,
             CommandLines = { (t, "netsh advfirewall set allprofiles state on") } }),
         new Scenario("b5", "정상 위치의 svchost", "masquerade", t => new AiSecurityInputs { Utc = t,
             Processes = { new ProcessEvent(t, @"C:\Windows\System32\svchost.exe", @"C:\Windows\System32\services.exe", "svchost.exe -k netsvcs -p") } }),
-        // 방화벽을 다시 켜는 것(강화)은 잠그는 것과 경로의 낱말이 같다 (ATTACK-REPLAY-UPGRADE-v6 §3.4)
+        // 방화벽을 다시 켜는 것(강화)은 잠그는 것과 경로의 낱말이 같다
         new Scenario("b7", "실제 기록 형식: 방화벽 켜기", "defense-off-cmd", t => new AiSecurityInputs { Utc = t,
             CommandLines = { (t, @"""C:\Windows\system32\netsh.exe"" advfirewall set allprofiles state on") } }),
-        // 컴퓨터 계정은 정상 이름으로 붙는다 (ATTACK-REPLAY-UPGRADE-v7 §4)
+        // 컴퓨터 계정은 정상 이름으로 붙는다
         new Scenario("b6", "컴퓨터 계정(끝이 $)", "account-new", t => new AiSecurityInputs { Utc = t,
             AccountsCreated = { (t, "PC01$", "SYSTEM") } }),
     };

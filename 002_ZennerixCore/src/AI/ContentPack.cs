@@ -12,10 +12,10 @@ public sealed record PackCmdRule(string Id, string Title, string Attack, double 
 /// <summary>평서문 탐지용 보조어휘 1건 — (Word, SymptomId) 빈도 통계의 재료.</summary>
 public sealed record PackWord(string Word, string SymptomId);
 
-/// <summary>인프라 에이전트가 배포하는 업무-콘텐츠 번들. 런타임 코드가 아닌 데이터만 담는다(제15.1.7절).</summary>
+/// <summary>인프라 에이전트가 배포하는 업무-콘텐츠 번들. 런타임 코드가 아닌 데이터만 담는다.</summary>
 /// <param name="V">콘텐츠팩 스키마 버전(1 고정).</param>
 /// <param name="Id">콘텐츠팩 식별자.</param>
-/// <param name="Seq">갱신 순번 — 적용 이력의 소비 기준(제15.2.4절).</param>
+/// <param name="Seq">갱신 순번 — 적용 이력의 소비 기준.</param>
 /// <param name="MinAgent">배포 최소 요구 에이전트 버전 — SemVer.</param>
 /// <param name="CreatedUtc">작성 시각(UTC).</param>
 /// <param name="ExpiresUtc">만료 기준 시각(UTC).</param>
@@ -33,7 +33,7 @@ public sealed record ContentPack(int V, string Id, int Seq, string MinAgent,
     string Notes);
 
 /// <summary>`OpPackLib.Validate`의 판정 — Ok가 true일 때만 Pack이 존재한다(`error==""`에 상응).
-/// Text는 `String.Join(" / ", Problems)` 또는 "통과"(제15.3.4절).</summary>
+/// Text는 `String.Join(" / ", Problems)` 또는 "통과".</summary>
 public sealed record PackVerdict(bool Ok, List<string> Problems, ContentPack? Pack)
 {
     /// <summary>

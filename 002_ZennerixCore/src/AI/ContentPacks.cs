@@ -6,7 +6,7 @@ using Zennerix.Core.Symptoms;
 
 namespace Zennerix.Core.AI;
 
-// 기배포 팩 소화 + 카운터 조작 방어(설계서 T7). 고립 Seq는 호출자 몫이다 — 순번 한 줄로
+// 기배포 팩 소화 + 카운터 조작 방어. 고립 Seq는 호출자 몫이다 — 순번 한 줄로
 // 호스트의 팩을 영구로 굳히는 일이 텔레메트리도 없는 환경에서 감지되지 않기 때문이다.
 public static class ContentPacks
 {
@@ -54,7 +54,7 @@ public static class ContentPacks
         // verify and is refused before any key work.
         if (sig == null || sig.Length != 384) return new(false, ["서명 형식"], null);
 
-        // 1) 믿는 키 거름망 — 키를 모르는 팩은 여기서 탈락한다(설계서 T7 1단계).
+        // 1) 믿는 키 거름망 — 키를 모르는 팩은 여기서 탈락한다.
         bool signed = trusted.FirstOrDefault(k =>
         {
             try
@@ -175,13 +175,13 @@ public sealed class ContentPackStore(string logDir)
     public int InstalledSeq()
         => File.Exists(SeqFile) && int.TryParse(File.ReadAllText(SeqFile).Trim(), out var v) ? v : 0;
 
-    // 불러올 때마다 재검증한다 — 밤새 깨진 파일이 낮에 되살아나는 일을 막는다(v3 [A]).
+    // 불러올 때마다 재검증한다 — 밤새 깨진 파일이 낮에 되살아나는 일을 막는다.
     public (ContentPack? Pack, string Reason) LoadActive(IReadOnlyList<byte[]> trusted, string agentVersion, DateTime nowUtc)
     {
         var pj = Path.Combine(ActiveDir, "pack.json");
         var sg = Path.Combine(ActiveDir, "pack.sig");
         if (!File.Exists(pj) || !File.Exists(sg)) return (null, "학습팩 없음 (기본 규칙만 사용)");
-        // Seq 하한을 주지 않는 호출이다: 고립 Seq는 순번 하나로 기기의 팩을 굳힌다(v3 [A] 1차 결함).
+        // Seq 하한을 주지 않는 호출이다: 고립 Seq는 순번 하나로 기기의 팩을 굳힌다.
         var v = ContentPacks.Verify(File.ReadAllBytes(pj), File.ReadAllBytes(sg),
             trusted, int.MinValue, agentVersion, nowUtc);
         if (!v.Ok) return (null, "설치된 학습팩을 쓰지 않음: " + v.Text);

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Zennerix.Core.AI
 {
     /// <summary>
-    /// <para>관리자가 긴급 상황 전에 정해 둔 조치 정책(plugin_security.md §3, §10).</para>
+    /// <para>관리자가 긴급 상황 전에 정해 둔 조치 정책.</para>
     /// <para>이 정책에 맞는 사건은 사람의 응답을 기다리지 않고 정책 이름으로 승인된다.</para>
     /// </summary>
     public sealed record EmergencyPolicy(

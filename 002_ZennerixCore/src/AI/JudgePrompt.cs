@@ -26,7 +26,7 @@ public static class JudgePrompt
         { lines.Add(""); lines.Add("걸린 내용:"); lines.AddRange(evidence.Select(e => $"  {Clip(e)}")); }
         lines.Add("");
         // Zennerix가 자기 작업을 '프로그램 설치'로 오탐한 사례 → 운영자가 "Zennerix 작업이면 오탐"을 보고
-        // 그 탐지 규칙의 확진을 깎을 수 있게 한다(Learning Loop, 2026-08-18). 맨 앞줄 Flat로 평탄화 — "걸린 내용" 목록은 안 바뀜.
+        // 그 탐지 규칙의 확진을 깎을 수 있게 한다. 맨 앞줄 Flat로 평탄화 — "걸린 내용" 목록은 안 바뀜.
         if (evidence.Any(e => e.Contains("Zennerix", System.StringComparison.OrdinalIgnoreCase))) lines.Add(
             "참고: 내용에 'Zennerix'가 보입니다. 직접 설치·실행한 Zennerix 작업(예: 운영자 PC 클라우드 백업 "
             + "받기)이 맞으면 '위협 아님 (오탐)'을 고르세요. 모르는 작업이면 '잘 모르겠음'.");
@@ -49,7 +49,7 @@ public static class JudgePrompt
     static string Clip(string s) => s.Length > MaxEvidence ? s[..MaxEvidence] + "…" : s;
 
     /// <summary>사용자에게 보내는 알림 제목·본문 — 탐지·대응 사실 위주, "우리 차단 도구"가 쉬는 동안에도 필요한 조언 포함.
-    /// 차단 도구(EDR)를 함께 쓰는 사고에서, 도구가 놓친 것을 운영자가 보고 직접 판단·조치할 수 있게 한다(2026-08-18).
+    /// 차단 도구(EDR)를 함께 쓰는 사고에서, 도구가 놓친 것을 운영자가 보고 직접 판단·조치할 수 있게 한다.
     /// 보안 조치가 단계적이라, 본문은 AI가 보는 사건과 "같은 판단"이면서 사용자가 지금 할 수 있는 일만 보낸다.</summary>
     public static (string Title, string Body) Alert(SecurityIncident i, bool autoBlocked)
     {

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace Zennerix.Core.AI;
 
-/// <summary>학습 팩 — 운영센터가 직접 실험한 지식만 묶어 보낸다(장기 계획 §10.5·§10.6, EdgeAI 배포 약속).
+/// <summary>학습 팩 — 운영센터가 직접 실험한 지식만 묶어 보낸다.
 /// 사전값(Prior)이 바뀌는 것은 현장 판정으로 올라온 것과 같으니 코드 서명을 건다.
 ///  ① 오염 방지: 팩은 회사별 표본에서 한 회사의 기여를 상한 안으로 깎아 만든다.
 ///  ② 되돌림: 이전 팩 식별자를 남겨 두어 되돌릴 수 있다.</summary>

@@ -18,7 +18,7 @@ namespace Zennerix.Core.AI
     }
 
     /// <summary>
-    /// <para>보안 탐지 → 경고 → (승인) → 조치 → (되돌림). plugin_security.md §5.</para>
+    /// <para>보안 탐지 → 경고 → (승인) → 조치 → (되돌림).</para>
     /// <para>신호를 사건으로 묶고, 위험도로 단계를 정하고, 이미 본 신호를 거르고,
     /// 사람이 닫은 사건으로 규칙 신뢰도를 학습한다.</para>
     /// </summary>
@@ -40,7 +40,7 @@ namespace Zennerix.Core.AI
         public static readonly IReadOnlySet<string> QuietRules = new HashSet<string>(StringComparer.Ordinal) { "ps-encoded" };
 
         /// <summary>
-        /// <para>위험도로 단계를 고른다(plugin_security.md §9, §14). 0.3·0.6·0.85.</para>
+        /// <para>위험도로 단계를 고른다. 0.3·0.6·0.85.</para>
         /// <para>0.85부터 위험. 사람은 개별 점수보다 단계를 본다.</para>
         /// </summary>
         public static SecLevel LevelOf(double r) => r >= 0.85 ? SecLevel.위험 : r >= 0.6 ? SecLevel.경고 : r >= 0.3 ? SecLevel.주의 : SecLevel.정보;
@@ -50,7 +50,7 @@ namespace Zennerix.Core.AI
             (l >= SecLevel.주의, l >= SecLevel.경고);
 
         /// <summary>
-        /// 사람 응답을 기다리는 시간. plugin_security.md §14.
+        /// 사람 응답을 기다리는 시간.
         /// 위험 30분, 경고 4시간, 그 밖에는 24시간.
         /// </summary>
         public static TimeSpan Wait(SecLevel l) => l switch
@@ -123,7 +123,7 @@ namespace Zennerix.Core.AI
         }
 
         /// <summary>
-        /// plugin_security.md §18 측정 — 공격 시작부터 사건 생성까지. 신호의 가장 이른 시각이 근거다
+        /// 측정 — 공격 시작부터 사건 생성까지. 신호의 가장 이른 시각이 근거다
         /// (마지막 신호 시각은 공격 시작이 아니라 "마지막으로 본 시각"이다).
         /// </summary>
         public static double DetectionDelaySeconds(SecurityIncident i, DateTime createdUtc) =>

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Zennerix.Core.AI
 {
     /// <summary>
-    /// AI가 잡은 사건 한 건의 보안 문맥. plugin_security.md §6.5·§9·§10.
+    /// AI가 잡은 사건 한 건의 보안 문맥.
     ///
     /// 상태가 정직해야 한다: 탐지·알림·승인·완료·되돌림이 따로 있고,
     /// 준 적 없는 상태는 만들지 않는다. 알림을 보냈다고 해서 승인된 것처럼 표시하면
@@ -63,8 +63,8 @@ namespace Zennerix.Core.AI
 
         /// <summary>
         /// 사람 승인. AI 자신은 승인자가 될 수 없다 — 조치를 제안한 쪽이 승인까지
-        /// 하면 사람이 넣은 안전장치가 의미를 잃는다(§3: AI는 승인권이 없다).
-        /// 만료되면 승인이 아니라 만료로 기록한다(§10).
+        /// 하면 사람이 넣은 안전장치가 의미를 잃는다(AI는 승인권이 없다).
+        /// 만료되면 승인이 아니라 만료로 기록한다.
         /// </summary>
         public void Approve(DateTime now, string by)
         {
@@ -131,7 +131,7 @@ namespace Zennerix.Core.AI
         }
 
         /// <summary>
-        /// 실행. 승인된 사건만 실행한다(§10).
+        /// 실행. 승인된 사건만 실행한다.
         /// 핵심 조치가 실패하면 앞서 끝난 것부터 되돌리고 조치실패로 둔다.
         /// 보조 조치의 실패는 기록하고 계속 진행한다.
         /// </summary>
@@ -173,7 +173,7 @@ namespace Zennerix.Core.AI
                 : $"조치 완료 (보조 조치 {optionalFailed}건 실패)");
         }
 
-        /// <summary>조치 완료 후 사람이 되돌림. 되돌린 것도 기록한다(§10).</summary>
+        /// <summary>조치 완료 후 사람이 되돌림. 되돌린 것도 기록한다.</summary>
         public async Task RevertAsync(ISecurityActionRunner runner, DateTime now, string by)
         {
             Need(SecState.조치완료);

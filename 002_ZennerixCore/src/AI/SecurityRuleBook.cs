@@ -5,17 +5,17 @@ namespace Zennerix.Core.AI;
 
 /// <summary>One signal rule: its id (surface + attack family — the caller-supplied
 /// vocabulary this module owns; the engine treats it as an opaque id), its default C₀
-/// (true-incident share prior, ref §3.1), and what it means for the report.</summary>
+/// (true-incident share prior), and what it means for the report.</summary>
 public sealed record RuleDef(string Id, string Title, double C0, string What);
 
 /// <summary>
 /// Zennerix's security domain description — Zennerix, a symptom-based PC-maintenance tool,
 /// wires its Defender / login / Authenticode evidence into the surface-agnostic judgment
 /// core: this RULES table, the suspicion blend, and the signal screens below. The engine
-/// itself (AiMath / ClassProbability / ClassifierBook) imports nothing from here. Ref AI §3.1.
+/// itself (AiMath / ClassProbability / ClassifierBook) imports nothing from here.
 /// </summary>
 public static class SecurityRuleBook
-{   // ref §3.1 — the distillation matrix rules (each a SUSPICION SIGNAL, never proof,
+{   // the distillation matrix rules (each a SUSPICION SIGNAL, never proof,
     // and never an identifiable person). Order = report order.
     public static readonly IReadOnlyList<RuleDef> Rules =
     [
@@ -36,10 +36,10 @@ public static class SecurityRuleBook
         new("masquerade", "시스템 프로그램 이름 사칭", 0.65, "svchost.exe·lsass.exe 같은 이름이 Windows 폴더 밖에서 실행 — T1036.005"),
         new("account-new", "새 로컬 계정", 0.40, "로컬 계정이 새로 만들어짐(4720) — T1136.001"),
     ];
-    // — win253 security-event detections (모르는 프로그램 자동감시 v3 — T1218/T1562/T1070/T1036-class).
+    // — security-event detections (T1218/T1562/T1070/T1036-class).
     static readonly Regex Lolbin = new(
         @"(?i)(certutil(\.exe)?[^\n]*-(urlcache|verifyctl)[^\n]*https?://|bitsadmin(\.exe)?[^\n]*/(transfer|addfile)[^\n]*https?://|mshta(\.exe)?[""']?\s+[""']?(https?:|javascript:|vbscript:)|regsvr32(\.exe)?[^\n]*/i:\s*[""']?https?://|rundll32(\.exe)?[^\n]*javascript:)", RegexOptions.CultureInvariant);
-    // win264: PowerShell form added — Set-MpPreference -DisableRealtimeMonitoring $true
+    // PowerShell form added — Set-MpPreference -DisableRealtimeMonitoring $true
     // (defense evasion) phrased the cmd way but lands as PowerShell-form text.
     static readonly Regex DefOff = new(
         @"(?i)(netsh(\.exe)?[""']?\s+advfirewall\s+set\s+\S+\s+state\s+off|netsh(\.exe)?[""']?\s+firewall\s+set\s+opmode\s+(mode=)?disable|reg(\.exe)?[""']?\s+add\s+[^\n]*\\Policies\\System[^\n]*EnableLUA[^\n]*/d\s+0\b|reg(\.exe)?[""']?\s+add\s+[^\n]*Terminal Server[^\n]*fDenyTSConnections[^\n]*/d\s+0\b|Set-MpPreference[^\n]*-Disable\w+\s+(\$true|1)\b)", RegexOptions.CultureInvariant);
@@ -57,9 +57,9 @@ public static class SecurityRuleBook
     /// A ProgramData path only matches when an .exe sits one folder below it.
     /// </summary>
     static readonly Regex UserPath = new(@"(?i)(\\users\\|\\appdata\\|\\temp\\|\\programdata\\[^\\]+\.exe)", RegexOptions.CultureInvariant);
-    // win178: the *Trusted* test for PowerShell command lines.
+    // the *Trusted* test for PowerShell command lines.
     //
-    // win183: TrustedPs must DECODE before deciding — -EncodedCommand-WRAPPED commands
+    // TrustedPs must DECODE before deciding — -EncodedCommand-WRAPPED commands
     // are trusted only when the decoded body just plays a .wav sound and neither it nor
     // the surrounding text carries a danger indicator or a second payload.
     // Otherwise only a WindowsApps .ps1 run via -File without danger indicators is trusted.
@@ -118,7 +118,7 @@ public static class SecurityRuleBook
         catch (FormatException) { return null; }
     }
     /// <summary>The full evaluation rule book — built-in rules plus pack-added
-    /// rules (DETECTION_PACKS §2). THE single rule source for
+    /// rules. THE single rule source for
     /// both evaluation (<see cref="Evaluate"/>) and the decision engine's score
     /// paths (<see cref="Prior"/> / <see cref="C"/>) — so engine-discovered
     /// signals, scenario bases and pack rules all flow into the same 사건.</summary>
@@ -137,7 +137,7 @@ public static class SecurityRuleBook
         return stats != null && stats.TryGetValue(rule, out var s) ? AiMath.Confidence(s.Real, s.Total, c0) : c0;
     }
     /// <summary>Evaluate this surface's collected evidence against the rule book,
-    /// yielding 감지 신호. Pure, surface-specific (win262) — the acting tool (win263)
+    /// yielding 감지 신호. Pure, surface-specific — the acting tool
     /// composes a 사건 by calling this with whatever threat/risk surface it collected.</summary>
     public static List<SecuritySignal> Evaluate(AiSecurityInputs x,
         SecurityBaseline? baseline, IReadOnlyDictionary<string, RuleStat>? stats = null,
@@ -152,7 +152,7 @@ public static class SecurityRuleBook
         void Add(string id, string ev, double bonus = 0)
         {
             // A pack-disabled id never yields a signal, whatever its bonus or record.
-            if (off.Contains(id)) return;   // pack-disabled rule — observer wins (§2.3)
+            if (off.Contains(id)) return;   // pack-disabled rule — observer wins
             // The 0.99 cap only bites when the rule's record already runs high; a stat-derived
             // 0.85 plus the 0.3 remote-logon bonus gives 1.15, stored as 0.99.
             double c = Math.Min(0.99, C(id, stats, pack) + bonus);
@@ -164,7 +164,7 @@ public static class SecurityRuleBook
         // 악성 코드 탐지 / 감염 (cap per detection — a wiped log can flood the queue;
         // the signal carries a name+severity summary, not each event)
         foreach (var t in x.Base.Threats.Take(5))
-        {   // win227/win231: credential-dump families → cred-dump rule (0.8), other threats → av-threat (0.6).
+        {   // credential-dump families → cred-dump rule (0.8), other threats → av-threat (0.6).
             // Threat names that look like credential dumping go to the higher-prior cred-dump rule
             // instead of av-threat.
             if (CredDump.IsMatch(t.Name)) Add("cred-dump", $"위협 이름: {t.Name}");
@@ -198,12 +198,12 @@ public static class SecurityRuleBook
         foreach (var s in x.Base.NewServices.Where(s => !s.Name.Contains("Zennerix", StringComparison.OrdinalIgnoreCase)))
             if (UserPath.IsMatch(s.Path)) Add("svc-new", $"{s.Name}: {s.Path}");
         foreach (var g in x.Base.AdminAdds) Add("admin-add", $"{g.Member} (변경: {g.By})");
-        // win253: defense impairment / log clearing / download cradles / process masquerade
-        if (x.RealtimeProtectionOn == false)  // win286: name the actual AV state (all consulted vendors off + Defender off)
+        // defense impairment / log clearing / download cradles / process masquerade
+        if (x.RealtimeProtectionOn == false)  // name the actual AV state (all consulted vendors off + Defender off)
             Add("av-off", x.ThirdPartyAvOff.Count > 0
                 ? $"실시간 보호 꺼짐 — {string.Join(", ", x.ThirdPartyAvOff)} 꺼짐 · Defender 도 꺼짐 (Windows 보안 센터 기준)"
                 : "실시간 보호 꺼짐");
-        // 흔적 지우기 — the log clear itself is the signal (문제 영역 10)
+        // 흔적 지우기 — the log clear itself is the signal
         foreach (var lc in x.LogClears) Add("log-clear", lc.Summary);
         foreach (var d in x.DefenderChanges) if (AvTamper.IsMatch(d.Detail)) Add("av-tamper", d.Detail);
         foreach (var (_, cmd) in x.CommandLines)
@@ -216,7 +216,7 @@ public static class SecurityRuleBook
         foreach (var p in x.Processes) if (Masquerading(p.Image)) Add("masquerade", $"{p.Image} (부모: {p.Parent})");
         foreach (var ac in x.AccountsCreated)
             if (!ac.Account.EndsWith('$')) Add("account-new", $"{ac.Account} (만든 사람: {ac.Creator})");
-        // 학습팩 탐지 규칙 (DETECTION_PACKS §2, win267) — ReDoS 완화: ContentPacks.RegexTimeout.
+        // 학습팩 탐지 규칙 — ReDoS 완화: ContentPacks.RegexTimeout.
         // 내장 규칙과 같은 단일 소스(AllRules)를 탄다.
         foreach (var pr in pack?.CmdRules ?? [])
         {
