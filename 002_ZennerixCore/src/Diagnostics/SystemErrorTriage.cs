@@ -3,15 +3,15 @@ using Zennerix.Core.Results;
 namespace Zennerix.Core.Diagnostics;
 
 /// <summary>
-/// 0.18.1: 시스템 오류 로그(Windows 이벤트 로그)를 증상으로 바꾼다.
-/// 요약 ①: '알려진 양성' 이벤트를 오류 목록에서 걷어내 실제 문제가 묻히지 않게 한다.
-/// 요약 ③: 서비스(Service Control Manager) 중단을 서비스 이름별로 묶어 '몇 번' 멈췄는지 본다.
+/// 시스템 오류 로그(Windows 이벤트 로그)를 증상으로 바꾼다.
+/// '알려진 양성' 이벤트를 오류 목록에서 걷어내 실제 문제가 묻히지 않게 한다.
+/// 서비스(Service Control Manager) 중단을 서비스 이름별로 묶어 '몇 번' 멈췄는지 본다.
 /// 오류 자체를 숨기는 기능이 아니다 — Microsoft 가 '무시'로 안내한 것을 걷어내 보여주는 중립적 분류.
 /// </summary>
 public static class SystemErrorTriage
 {
     /// <summary>
-    /// 알려진 양성 — Microsoft 자료에서 확인된 '정상이라 무시해도 되는' 기록 (관점 노트 참고).
+    /// 알려진 양성 — Microsoft 자료에서 확인된 '정상이라 무시해도 되는' 기록.
     /// value: 해당 ID 집합 (비면 공급자 전체가 양성인 경우 — BitLocker-Driver 가 이것).
     /// </summary>
     private static readonly Dictionary<string, (HashSet<int> Ids, string Why)> BenignMap =
@@ -76,7 +76,7 @@ public static class SystemErrorTriage
         BenignMap.TryGetValue(e.Provider, out var b) ? b.Why : "";
 
     /// <summary>
-    /// 요약 ③: 서비스 중단을 서비스 이름별로 묶는다 — 반복하는 것만(기본 3회 이상, 많은 순).
+    /// 서비스 중단을 서비스 이름별로 묶는다 — 반복하는 것만(기본 3회 이상, 많은 순).
     /// since 가 주어지면 그 이후만 센다 (부모 창: 조용한 시간대 사후 전용).
     /// </summary>
     public static List<(string Service, int Count)> RepeatServices(
@@ -89,6 +89,6 @@ public static class SystemErrorTriage
             .OrderByDescending(x => x.Count).ThenBy(x => x.Service, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 
-    /// <summary>0.18.1: 반복 서비스 기준 횟수.</summary>
+    /// <summary>반복 서비스 기준 횟수.</summary>
     public const int ServiceRepeat = 3;
 }

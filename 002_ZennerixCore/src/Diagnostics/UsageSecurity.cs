@@ -159,7 +159,7 @@ public static partial class UsageSecurity
             }
         }
 
-        // ── 탐지 기록 (0.23.1): 꺼져 있으면 0.23.0 의 신호 규칙이 판정을 못 한다 ──
+        // ── 탐지 기록: 꺼져 있으면 신호 규칙이 판정을 못 한다 ──
         if (s.CmdLineAudit is { } cl && s.ScriptBlockLogging is { } ps)
         {
             // Both settings must be on. If either is off, the warning states each one separately.
@@ -173,7 +173,7 @@ public static partial class UsageSecurity
                     "① [탐지 기록 켜기]를 승인합니다 ② 이제 '의심 PowerShell'·'Windows 내장 도구로 내려받기' 같은 보안 규칙이 판정할 수 있습니다 — 꺼져 있으면 파일 없이 하는 공격(Windows 기본 도구 악용)을 알아채지 못합니다. 명령에 직접 적은 암호도 보안 로그에 남을 수 있습니다 (관리자만 읽음)");
         }
 
-        // ── 랜섬웨어 방지 (0.23.2): 문서·사진 폴더를 보호한다 (꺼져 있으면 주의) ──
+        // ── 랜섬웨어 방지: 문서·사진 폴더를 보호한다 (꺼져 있으면 주의) ──
         if (s.DefenderRealTime == true && CfaHelper.ToMode(s.CfaMode) is { } cfa)
         {
             // Every mode other than On, audit included, is reported only as Info.
@@ -184,7 +184,7 @@ public static partial class UsageSecurity
                     $"{CfaHelper.ModeText(cfa)} — [랜섬웨어 방지] 도우미로 '기록만'부터 켜기를 권합니다");
         }
 
-        // ── 자격 증명 보호 (0.23.3): LSA 보호 / WDigest 평문 암호 ──
+        // ── 자격 증명 보호: LSA 보호 / WDigest 평문 암호 ──
         if (s.LsaRunAsPpl is int lsa && s.WDigestLogonCredential is int wd)
         {
             // Plain-text WDigest is tested first, so it reports Danger even when LSA protection is
@@ -220,7 +220,7 @@ public static partial class UsageSecurity
                     $"약한 의심 {suspects.Count(l => l.Suspect.Length > 0)}건 (신뢰도 {StrongSuspect:0.0} 미만) — '변경 추적'에서 확인");
         }
 
-        // ── 고장 예측 (0.23.1): 시스템 상태 기록(메트릭)의 추세 판정 ──
+        // ── 고장 예측: 시스템 상태 기록(메트릭)의 추세 판정 ──
         if (s.Predictions is { } preds)
         {
             // Only keys with the "disk." prefix count, and levels are matched by exact text.
