@@ -98,7 +98,7 @@ public sealed class RevertExecutor
         RevertWay.UninstallProgram => current.Programs.FirstOrDefault(x => string.Equals(x.Name, c.Target, StringComparison.OrdinalIgnoreCase)) is { } pr
             ? _a.UninstallProgramAsync(pr, interactive, ct) : Task.FromResult("성공: 이미 제거돼 있음"),
         RevertWay.InstallVersion => _a.InstallVersionAsync(c.Target, c.Before, ct),
-        RevertWay.UninstallUpdate => _a.UninstallUpdateAsync(c.Target, 7, ct),
+        RevertWay.UninstallUpdate => _a.UninstallUpdateAsync(c.Target, RevertCatalog.PauseDays, ct),
         _ => Task.FromResult("건너뜀: 방법 없음"),
     };
 }
