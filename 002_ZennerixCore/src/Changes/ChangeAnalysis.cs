@@ -55,7 +55,7 @@ public static class ChangeAnalysis
             var afterEnd = Min(now, at.AddDays(CompareDays));
             // Days elapsed after the change, capped at seven by afterEnd. A change made two days
             // before now gives 2.
-            var beforeSpanDays = (afterEnd - at).TotalDays;
+            var afterSpanDays = (afterEnd - at).TotalDays;
             var before = occ.Count(o => o.At >= beforeStart && o.At < beforeEnd);
             // The after window starts one hour before the change, exactly where the before window
             // ends, so no occurrence is counted in both.
@@ -64,8 +64,8 @@ public static class ChangeAnalysis
             var near = occ.Where(o => o.At >= at.AddHours(-BeforeSlackHours) && o.At <= at.AddHours(WindowHours)).ToList();
 
             // 변경 뒤 비율(건/일)을 변경 전 7일 비율과 비교한다. 변경 전에 기록이 없으면 0.5건으로 친다.
-            double? ratio = beforeSpanDays >= 1
-                ? after / beforeSpanDays / (Math.Max(before, ZeroAs) / CompareDays)
+            double? ratio = afterSpanDays >= 1
+                ? after / afterSpanDays / (Math.Max(before, ZeroAs) / CompareDays)
                 : null;
             // A null ratio makes this false. Example: zero before (counted as 0.5, or 0.071 per
             // day) and three after in two days (1.5 per day) gives ratio 21, an increase.
@@ -83,7 +83,7 @@ public static class ChangeAnalysis
             var basis = $"규칙 가중치 {w:0.0}{(w == SameProgramWeight && rule.Weight != SameProgramWeight ? " (충돌 기록에 같은 프로그램 이름)" : "")} × 시간 근접도 {timeFactor:0.00}"
                       + $"{(firstHours is double h ? $"(변경 뒤 첫 발생 {h:0.#}시간)" : "(48시간 안 발생 없음)")}"
                       + $" + 0.05×({after}−1) = {conf:0.00}"
-                      + $" · 변경 전 7일 {before}건 → 변경 후 {(beforeSpanDays >= CompareDays ? "7일" : $"{beforeSpanDays:0.#}일")} {after}건"
+                      + $" · 변경 전 7일 {before}건 → 변경 후 {(afterSpanDays >= CompareDays ? "7일" : $"{afterSpanDays:0.#}일")} {after}건"
                       + $"{(ratio is double ir ? $" (오류율 비 {ir:0.0}배{(increased ? ", 증가" : "")})" : "")}";
             result.Add(new Suspicion(c.Id, rule.Consequent, title, conf, before, after, ratio, increased, basis));
         }

@@ -174,18 +174,18 @@ public static class ChangeTracker
 
     // ── 비교 ───
     /// <summary>기준점과 현재 상태를 비교해 항목 목록을 만든다.</summary>
-    public static List<ConfigChange> Diff(ConfigState b, ConfigState now, DateTime t)
+    public static List<ConfigChange> Diff(ConfigState b, ConfigState current, DateTime t)
     {
         // 둘 중 하나라도 못 읽은 목록은 비교하지 않는다.
         // 한쪽만 비우면 모든 항목이 "사라짐/생김"으로 나온다.
-        bool Skip(string part) => b.Missing.Contains(part) || now.Missing.Contains(part);
+        bool Skip(string part) => b.Missing.Contains(part) || current.Missing.Contains(part);
         var changes = new List<ConfigChange>();
 
         if (!Skip("programs"))
         {
             // Names compare ignoring case, and for a repeated name the first entry wins.
             var before = b.Programs.GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            var after = now.Programs.GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            var after = current.Programs.GroupBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             foreach (var (name, p) in after)
             {
                 if (!before.TryGetValue(name, out var old))
@@ -205,9 +205,9 @@ public static class ChangeTracker
         {
             // 버전은 패키지 이름이 대신하므로 비우고, 설치일을 시각으로 둔다.
             var priorKb = b.Updates.Select(u => u.Kb).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var afterKb = now.Updates.Select(u => u.Kb).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var afterKb = current.Updates.Select(u => u.Kb).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            foreach (var u in now.Updates.Where(u => !priorKb.Contains(u.Kb)).DistinctBy(u => u.Kb, StringComparer.OrdinalIgnoreCase))
+            foreach (var u in current.Updates.Where(u => !priorKb.Contains(u.Kb)).DistinctBy(u => u.Kb, StringComparer.OrdinalIgnoreCase))
             {
                 // The install date is the after value and so part of the Id. The same KB read with
                 // a different date becomes a separate item.
@@ -229,7 +229,7 @@ public static class ChangeTracker
             // Only added or changed drivers are reported. A driver missing from the current list
             // produces nothing.
             var before = b.Drivers.GroupBy(d => d.InstanceId, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            foreach (var d in now.Drivers.DistinctBy(d => d.InstanceId, StringComparer.OrdinalIgnoreCase))
+            foreach (var d in current.Drivers.DistinctBy(d => d.InstanceId, StringComparer.OrdinalIgnoreCase))
             {
                 if (!before.TryGetValue(d.InstanceId, out var old))
                 {
@@ -249,7 +249,7 @@ public static class ChangeTracker
             // same holds for startup Ids and task paths below.
             var before = b.Services.ToDictionary(s => s.Name, StringComparer.OrdinalIgnoreCase);
             // Current names ending in "_" plus 4 to 8 hex digits, such as "Svc_1a2b", are skipped.
-            foreach (var s in now.Services.Where(s => !PerUserService.IsMatch(s.Name)).DistinctBy(s => s.Name, StringComparer.OrdinalIgnoreCase))
+            foreach (var s in current.Services.Where(s => !PerUserService.IsMatch(s.Name)).DistinctBy(s => s.Name, StringComparer.OrdinalIgnoreCase))
             {
                 if (!before.TryGetValue(s.Name, out var old))
                 {
@@ -269,7 +269,7 @@ public static class ChangeTracker
         if (!Skip("startup"))
         {
             var before = b.Startup.ToDictionary(s => s.Id, StringComparer.OrdinalIgnoreCase);
-            foreach (var s in now.Startup.DistinctBy(s => s.Id, StringComparer.OrdinalIgnoreCase))
+            foreach (var s in current.Startup.DistinctBy(s => s.Id, StringComparer.OrdinalIgnoreCase))
             {
                 if (!before.TryGetValue(s.Id, out var old))
                 {
@@ -288,7 +288,7 @@ public static class ChangeTracker
         if (!Skip("tasks"))
         {
             var before = b.Tasks.ToDictionary(x => x.Path, StringComparer.OrdinalIgnoreCase);
-            foreach (var task in now.Tasks.DistinctBy(x => x.Path, StringComparer.OrdinalIgnoreCase))
+            foreach (var task in current.Tasks.DistinctBy(x => x.Path, StringComparer.OrdinalIgnoreCase))
             {
                 if (!before.TryGetValue(task.Path, out var old))
                 {
@@ -303,7 +303,7 @@ public static class ChangeTracker
 
         if (!Skip("settings"))
         {
-            foreach (var (id, v) in now.Settings)
+            foreach (var (id, v) in current.Settings)
             {
                 if (!b.Settings.TryGetValue(id, out var prior))
                 {
@@ -313,14 +313,14 @@ public static class ChangeTracker
                     if (SettingWatch.Group(id) is not ("proxy" or "dns")) continue;
                     // 이미 들어 있던 프록시·DNS가 처음 발견됐다.
                     if (v.Length > 0 && v != "0")
-                        changes.Add(Make(ChangeKind.SettingChanged, id, SettingWatch.Title(id, now.SettingNames), "", v, t));
+                        changes.Add(Make(ChangeKind.SettingChanged, id, SettingWatch.Title(id, current.SettingNames), "", v, t));
                 }
                 else if (!string.Equals(prior, v, StringComparison.Ordinal))
                 {
                     // For hosts both sides are fixed text, with a short hash of the current content
                     // after the new text, so each distinct hosts content gets its own Id. Other values
                     // compare case-sensitively.
-                    var title = SettingWatch.Title(id, now.SettingNames);
+                    var title = SettingWatch.Title(id, current.SettingNames);
                     changes.Add(Make(ChangeKind.SettingChanged, id, title,
                         id == "hosts" ? "기준점 내용" : prior,
                         id == "hosts" ? "내용 바뀜 (" + ConfigState.Hash(v)[..12] + ")" : v, t, safer: SettingWatch.Safer(id, prior, v)));
@@ -332,7 +332,7 @@ public static class ChangeTracker
         {
             // Only added exclusions are reported.
             var before = b.DefenderExclusions.ToHashSet(StringComparer.OrdinalIgnoreCase);
-            foreach (var x in now.DefenderExclusions.Where(x => !before.Contains(x)).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var x in current.DefenderExclusions.Where(x => !before.Contains(x)).Distinct(StringComparer.OrdinalIgnoreCase))
                 changes.Add(Make(ChangeKind.ExclusionAdded, x, x, "", "검사 제외", t));
         }
 

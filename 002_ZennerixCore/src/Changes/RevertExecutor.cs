@@ -6,14 +6,14 @@ namespace Zennerix.Core.Changes;
 /// <summary>선택한 변경을 기준점과 비교해 되돌린다. 위험한 변경 전에는 복원 지점을 만든다.</summary>
 public sealed class RevertExecutor
 {
-    readonly IRevertActions _a;
+    readonly IRevertActions _actions;
     readonly IRestorePoints _restore;
     readonly IExclusiveLock _lock;
     readonly IChangeExecutor _exec;
     readonly IClock _clock;
     public RevertExecutor(IRevertActions actions, IRestorePoints restore, IExclusiveLock exclusiveLock,
         IChangeExecutor exec, IClock clock)
-    { _a = actions; _restore = restore; _lock = exclusiveLock; _exec = exec; _clock = clock; }
+    { _actions = actions; _restore = restore; _lock = exclusiveLock; _exec = exec; _clock = clock; }
 
     /// <summary>
     /// Returns per-item results plus a blocking error; the error is null once the lock was taken,
@@ -84,21 +84,21 @@ public sealed class RevertExecutor
     Task<string> RunOne(ConfigChange c, RevertOption o, ConfigState baseline, ConfigState current, bool interactive, CancellationToken ct) => o.Way switch
     {
         RevertWay.DisableStartup => current.Startup.FirstOrDefault(s => string.Equals(s.Id, c.Target, StringComparison.OrdinalIgnoreCase)) is { } st
-            ? _a.DisableStartupAsync(st, ct) : Task.FromResult("건너뜀: 지금은 이 시작 항목이 없음"),
-        RevertWay.DisableTask => _a.DisableTaskAsync(c.Target, ct),
+            ? _actions.DisableStartupAsync(st, ct) : Task.FromResult("건너뜀: 지금은 이 시작 항목이 없음"),
+        RevertWay.DisableTask => _actions.DisableTaskAsync(c.Target, ct),
         RevertWay.RestoreServiceStart => baseline.Services.FirstOrDefault(s => string.Equals(s.Name, c.Target, StringComparison.OrdinalIgnoreCase)) is { } s0
-            ? _a.SetServiceStartAsync(s0.Name, s0.StartMode, ct) : Task.FromResult("건너뜀: 기준점에 이 서비스가 없음"),
+            ? _actions.SetServiceStartAsync(s0.Name, s0.StartMode, ct) : Task.FromResult("건너뜀: 기준점에 이 서비스가 없음"),
         RevertWay.RestoreSetting => SettingWatch.Group(c.Target) == "fw"
-            ? _a.RestoreSettingAsync(c.Target, "1", baseline, ct)
+            ? _actions.RestoreSettingAsync(c.Target, "1", baseline, ct)
             : (baseline.Settings.TryGetValue(c.Target, out var bv) || SettingWatch.Group(c.Target) is "proxy" or "dns")
-                ? _a.RestoreSettingAsync(c.Target, bv ?? "", baseline, ct) : Task.FromResult("건너뜀: 기준점에 이 설정 값이 없음"),
-        RevertWay.RemoveExclusion => _a.RemoveExclusionAsync(c.Target, ct),
+                ? _actions.RestoreSettingAsync(c.Target, bv ?? "", baseline, ct) : Task.FromResult("건너뜀: 기준점에 이 설정 값이 없음"),
+        RevertWay.RemoveExclusion => _actions.RemoveExclusionAsync(c.Target, ct),
         RevertWay.RollbackDriver => current.Drivers.FirstOrDefault(x => string.Equals(x.InstanceId, c.Target, StringComparison.OrdinalIgnoreCase)) is { } dr
-            ? _a.RollbackDriverAsync(dr, ct) : Task.FromResult("건너뜀: 지금 이 장치의 드라이버 정보를 찾지 못함"),
+            ? _actions.RollbackDriverAsync(dr, ct) : Task.FromResult("건너뜀: 지금 이 장치의 드라이버 정보를 찾지 못함"),
         RevertWay.UninstallProgram => current.Programs.FirstOrDefault(x => string.Equals(x.Name, c.Target, StringComparison.OrdinalIgnoreCase)) is { } pr
-            ? _a.UninstallProgramAsync(pr, interactive, ct) : Task.FromResult("성공: 이미 제거돼 있음"),
-        RevertWay.InstallVersion => _a.InstallVersionAsync(c.Target, c.Before, ct),
-        RevertWay.UninstallUpdate => _a.UninstallUpdateAsync(c.Target, RevertCatalog.PauseDays, ct),
+            ? _actions.UninstallProgramAsync(pr, interactive, ct) : Task.FromResult("성공: 이미 제거돼 있음"),
+        RevertWay.InstallVersion => _actions.InstallVersionAsync(c.Target, c.Before, ct),
+        RevertWay.UninstallUpdate => _actions.UninstallUpdateAsync(c.Target, RevertCatalog.PauseDays, ct),
         _ => Task.FromResult("건너뜀: 방법 없음"),
     };
 }
