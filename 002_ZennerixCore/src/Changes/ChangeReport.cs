@@ -39,7 +39,7 @@ public static class ChangeReport
         // Changes with no suspicion sort at -1, so they fall below every suspected change, even
         // one with confidence 0. Reverted changes are always dropped. Suspected ones stay however
         // old they are.
-        var lines = cf.Changes
+        return cf.Changes
             .Where(c => c.State != "원래대로" && (c.IsOpen || c.DetectedAt >= now.AddDays(-30) || sus.ContainsKey(c.Id)))
             .OrderByDescending(c => sus.TryGetValue(c.Id, out var s) ? s.Confidence : -1)
             .ThenByDescending(c => c.IsOpen)        // 같은 신뢰도면 열린 것을 위로
@@ -58,8 +58,6 @@ public static class ChangeReport
                     s?.EffectTitle ?? "", s?.Confidence ?? 0,
                     Clip(s?.Basis ?? "", 300), ChangeAnalysis.SameTime(cf, c));
             }).ToList();
-
-        return lines;
     }
     public static ChangeSummary Summarize(ChangeFile cf, IncidentFile inc, DateTime now)
     {
