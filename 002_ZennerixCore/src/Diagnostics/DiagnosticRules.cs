@@ -104,14 +104,14 @@ public static class DiagnosticRules
             // the fix time counts as old. If either map has no entry for the key, the finding
             // stays as it is.
             if (!(s.FixedAt.TryGetValue(it.Key, out var fixedAt) &&
-                  s.LastEvent.TryGetValue(it.Key, out var issue) &&
-                  !(issue > fixedAt))) continue;
+                  s.LastEvent.TryGetValue(it.Key, out var lastEvent) &&
+                  !(lastEvent > fixedAt))) continue;
             // The original value is kept after the note and the action is cleared, so a downgraded
             // item offers no fix.
             r.Replace(it, it with
             {
                 Status = Status.Info,
-                Value = $"조치 뒤 새 기록 없음 (관찰 중, 조치 {fixedAt:MM-dd HH:mm} · 마지막 기록 {issue:MM-dd HH:mm}) — {it.Value}",
+                Value = $"조치 뒤 새 기록 없음 (관찰 중, 조치 {fixedAt:MM-dd HH:mm} · 마지막 기록 {lastEvent:MM-dd HH:mm}) — {it.Value}",
                 Action = ""
             });
         }
@@ -512,7 +512,7 @@ public static class DiagnosticRules
         var sys = split[Where.System].ToList();
         // Only disk IDs 7 or 51 make the system disk Danger. Any other system-disk event gives
         // Warn.
-        if (sys.Count(Occurs) > 0)
+        if (sys.Count(IsReadWriteError) > 0)
             r.Add("디스크", "디스크 오류 기록 (30일)", Status.Danger, Summ(sys) +
                 (s.SystemDiskNumber is int sd ? $" (시스템 디스크 {sd}번)" : "") + " — 불량 섹터 가능성",
                 "중요 자료를 지금 백업하고, 디스크 검사 후 디스크 교체를 검토하세요");
@@ -530,7 +530,7 @@ public static class DiagnosticRules
             var nm = "";
             if (list.FirstOrDefault(e => e.Disk != null)?.Disk is int n && s.PresentDisks is { } p && p.TryGetValue(n, out var pm) && pm.Length > 0)
                 nm = " (" + pm + ")";
-            r.Add("디스크", g.Key + " 오류 기록 (30일)", list.Any(Occurs) ? Status.Danger : Status.Warn, Summ(list) + nm,
+            r.Add("디스크", g.Key + " 오류 기록 (30일)", list.Any(IsReadWriteError) ? Status.Danger : Status.Warn, Summ(list) + nm,
                 "이 드라이브의 자료를 백업하고, 탐색기에서 그 드라이브 속성 > 도구 > 오류 검사를 실행하세요");
         }
         var bk = split[Where.Backup].ToList();
@@ -1072,14 +1072,14 @@ public static class DiagnosticRules
     /// Only "disk" events with ID 7 or 51 count as read/write errors. Summ, the system-disk Danger
     /// and the per-drive Danger all use this one rule.
     /// </summary>
-    private static bool Occurs(DiskEvent e) => e.Provider == "disk" && e.Id is 7 or 51;
+    private static bool IsReadWriteError(DiskEvent e) => e.Provider == "disk" && e.Id is 7 or 51;
     private static string Summ(List<DiskEvent> l)
     {
         var parts = new List<string>();
         // Every event lands in exactly one of three parts. Parts with no events are left out, and
         // an empty list gives an empty string.
-        var o = l.Count(Occurs);
-        var rest = l.Where(e => e.Provider == "disk" && !Occurs(e)).ToList();
+        var o = l.Count(IsReadWriteError);
+        var rest = l.Where(e => e.Provider == "disk" && !IsReadWriteError(e)).ToList();
         var other = l.Where(e => e.Provider != "disk").ToList();
         if (o > 0) parts.Add($"읽기·쓰기 오류 {o}건");
         if (rest.Count > 0) parts.Add($"디스크 경고 {rest.Count}건 ({Ids(rest)})");
