@@ -11,7 +11,7 @@ namespace DravoRia.Gui;
 
 public sealed partial class MainForm : Form
 {
-    /// <summary>자동 조치(#043). 같은 항목을 또 돌리지 않는다. </summary>
+    /// <summary>자동 조치. 같은 항목을 또 돌리지 않는다. </summary>
     private async Task AutoRemedyAsync(Ctx c, string? key)
     {
         var session = CurrentRemedy(); if (session == null) { c.Echo("먼저 [지금 점검]을 하세요."); return; }

@@ -93,7 +93,7 @@ public sealed partial class MainForm : Form
             // A blocked apply becomes an exception instead of a result line.
             if (r.Blocked is not null) throw new InvalidOperationException(r.Blocked);
             var cb = ech.CurrentRemedy();
-            if (cb is not null)                          // 062 [조치] 와 같은 조치 기록 — ★ 보고서·점수·단계·되돌리기
+            if (cb is not null)                          // [조치] 와 같은 조치 기록 — ★ 보고서·점수·단계·되돌리기
             {
                 Remedy.ApplyAutoResults(cb, r.Plan, ech._clock.Now, _trusted ? "자동 조치 (간편, 신뢰 자동 — 최근 3번 해결)" : "자동 조치 (간편, 승인 " + SimpleApprover + ")");
                 // The remedy is saved before and after advancing, so the applied results are
@@ -113,7 +113,7 @@ public sealed partial class MainForm : Form
 
         public async Task<int> RecheckAsync(CancellationToken ct)
         {
-            // 062 [확인] 과 같은 자리 — 이 PC 에서 본 것을 다시 세(시스템은 바꾸지 않음) 조치 기록을 해결/해제 — ★ 조치 전·후 점수를 이 PC 의 관찰로 새로 본다.
+            // [확인] 과 같은 자리 — 이 PC 에서 본 것을 다시 세(시스템은 바꾸지 않음) 조치 기록을 해결/해제 — ★ 조치 전·후 점수를 이 PC 의 관찰로 새로 본다.
             var sess = ech.CurrentRemedy() ?? throw new InvalidOperationException("조치 기록 없음");
             eci.Echo("결과 확인 점검 중... (시스템은 바꾸지 않습니다)");
             var snap = await ech.Engine(eci).DiagnoseAsync(ct);
@@ -126,7 +126,7 @@ public sealed partial class MainForm : Form
             ech.AdvanceRemedy(eci, sess);                 // ★ 해결됐으니 다음 단계
             ech.SaveRemedy(sess);
             MainForm.EchoFinal(eci, sess);
-            Trust(acted);                                 // 신뢰 자동 — 체크한 건 이 PC 에서 실제로 해결됐는지 본다(030 과 같은 판정 지점)
+            Trust(acted);                                 // 신뢰 자동 — 체크한 건 이 PC 에서 실제로 해결됐는지 본다
             // ★ 자동 조치는 시간 단위(간격마다)로 돈다. 확인까지 누른 직후라 새 관찰이 떠 있어 곧바로 서버에 올린다(실패해도 조용히).
             if (FreeLicense.ServerManaged(ech._paths))
                 try { await RemoteAgent.TickAsync(ech._paths, ech._clock, ct); eci.Echo("서버에 조치 결과를 보냈습니다"); }
@@ -135,7 +135,7 @@ public sealed partial class MainForm : Form
             return sess.ScoreAfter ?? sess.ScoreBefore;
         }
 
-        /// <summary>신뢰 자동(030 기록의 신뢰 부분) — 이 PC 에서 체크한 조치가 실제로 해결됐나 새로 본다. 결과를 기록하고, 깨졌으면 신뢰 목록에서 뺀다.
+        /// <summary>신뢰 자동 — 이 PC 에서 체크한 조치가 실제로 해결됐나 새로 본다. 결과를 기록하고, 깨졌으면 신뢰 목록에서 뺀다.
         /// 물을 때가 된 조치는 한 번 묻는다(ReadyToAsk — 정책은 FixTrust 한곳) —
         /// "네"면 그때부터 승인 창 없이 하고, "아니요"면 30일 동안 이 PC 에서 묻지 않는다.</summary>
         private void Trust(List<RemedyItem> acted)
@@ -212,7 +212,7 @@ public sealed partial class MainForm : Form
             return "익명 학습 요약 보냄";
         }
 
-        /// <summary>업데이트를 확인한다 — 자기 서버에 붙었는데 거기가 업데이트를 배포하지 않으면(404) "연결 실패"가 아니라 건너뜀으로(052 — 업데이트는 설치 파일로).</summary>
+        /// <summary>업데이트를 확인한다 — 자기 서버에 붙었는데 거기가 업데이트를 배포하지 않으면(404) "연결 실패"가 아니라 건너뜀으로(업데이트는 설치 파일로).</summary>
         public async Task<string> UpdateCheckAsync(CancellationToken ct)
         {
             // With no managed server and no online address there is nothing to ask. This is a

@@ -146,7 +146,7 @@ public sealed partial class MainForm
             };
             bool backupOk = BackupReady();
             if (session is not null) FillHelperKinds(session);     // 저장된 helper 포함해 오늘 조치 항목 인식
-            var labels = RemedySteps.Labels(session, backupOk);    // 조치 항목이 있으면 단계 수가 늘어난다 (⑨)
+            var labels = RemedySteps.Labels(session, backupOk);    // 조치 항목이 있으면 단계 수가 늘어난다
             for (int i = 0; i < labels.Count; i++)
             {
                 int step = i;
