@@ -12,12 +12,12 @@ public sealed partial class MainForm : Form
 
         // These kinds run their own dialogs and ask for approval themselves, so they return before
         // the shared confirmation below.
-        if (kind == "load") { var d = await LoadApplyAsync(c, sc); return d > 0; }
-        if (kind == "move") { var d = await MoveApplyAsync(c, sc); return d > 0; }
-        if (kind == "browser") { var l = await BrowserApplyAsync(c, sc); return l > 0; }
+        if (kind == "load") return await LoadApplyAsync(c, sc) > 0;
+        if (kind == "move") return await MoveApplyAsync(c, sc) > 0;
+        if (kind == "browser") return await BrowserApplyAsync(c, sc) > 0;
         if (kind == "restart") return await RestartApplyAsync(c, sc);
         if (kind == "backup") return await BackupWizardAsync(c);
-        if (kind == "asr") { var d = await AsrApplyGuiAsync(c, sc); return d > 0; }
+        if (kind == "asr") return await AsrApplyGuiAsync(c, sc) > 0;
         // Always reports false, even after a revert.
         if (kind == "changes") { await RevertChangesAsync(c); return false; }
         if (!c.Confirm(HelperQuestion(kind))) { c.Echo("취소했습니다 (바꾼 것 없음)."); return false; }

@@ -58,7 +58,7 @@ public sealed partial class MainForm : Form
         var act = _sections.SelectMany(s => s.Items).FirstOrDefault(i => i.Item == target);
         // A miss yields a default tuple whose Action is null, so unknown targets are ignored
         // silently.
-        if (act.Action != null) { var n = act.Item; var a = act.Action; await RunAsync(n, a, gate: GateFor(act.Item)); }
+        if (act.Action != null) await RunAsync(act.Item, act.Action, gate: GateFor(act.Item));
     }
 
     private FlowLayoutPanel[] ToolsTop()

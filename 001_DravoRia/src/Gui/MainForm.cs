@@ -295,7 +295,7 @@ public sealed partial class MainForm : Form
             // Maps the pick back for ConsultWith. Null means cancelled, the last slot ("모두 아님")
             // becomes 0, and any other slot becomes its 1-based candidate number. With three
             // candidates there are four slots, so slot 3 gives 0 and slot 0 gives 1.
-            return idx is null ? null : (idx == options.Count - 1 ? (int?)0 : idx + 1); // 마지막 칸=모두 아님
+            return idx is null ? null : (idx == options.Count - 1 ? 0 : idx + 1); // 마지막 칸=모두 아님
         });
         var symptomId = center.LastConfirmed;
         if (symptomId is not null)
