@@ -188,7 +188,7 @@ public sealed partial class MainForm : Form
         var list = new Card { Width = 980, Height = 470, Margin = new Padding(0, 0, 16, 16), Tag = "wide" };
         list.Controls.Add(CardTitle("장애 목록", 16, 12));
         var view = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false,
-            BorderStyle = BorderStyle.FixedSingle, Location = new Point(16, 44), Size = new Size(430, 360),
+            BorderStyle = BorderStyle.FixedSingle, Location = new Point(16, 44), Size = new Size(IncidentListWidth, 360),
             Font = new Font("Malgun Gothic", 9.5f), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Bottom };
         view.Columns.Add("상태", 92); view.Columns.Add("장애", 190); view.Columns.Add("횟수", 48); view.Columns.Add("마지막", 92);
         // 처리 중이던 장애를 먼저, 최근 30일 안에 해결된 것을 나중에 보낸다(그 밖의 오래된 해결 기록은 여기에 보이지 않음)
