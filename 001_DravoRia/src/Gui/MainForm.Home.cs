@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form
             _pageSub.Text = "[점검하고 고치기] 한 번으로 점검 → 조치 → 결과 보고 → 업데이트 확인까지 합니다";
             BuildSimpleHome();
         }
-        else if (title == "홈")
+        else if (title == Home)
         {
             _pageTitle.Text = "홈";
             _pageSub.Text = "이 PC의 상태를 한눈에 보고, 필요한 일을 바로 실행합니다";

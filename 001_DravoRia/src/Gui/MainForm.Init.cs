@@ -35,7 +35,7 @@ public sealed partial class MainForm : Form
     readonly Label _pageSub = new() { AutoSize = true, ForeColor = Mute, Location = new Point(26, 44) };
     readonly List<Button> _navButtons = new();
 
-    string _current = "홈";
+    string _current = Home;
     DashboardData _data = new();
     string? _remFile; string? _fix; DateTime? _applyAfter; int _remedyStep = 1;
     bool _simple = true;

@@ -128,7 +128,7 @@ public sealed partial class MainForm : Form
 
         UpdateDryLook();
         RebuildNav();
-        ShowPage(_simple ? SimpleHome : "홈");
+        ShowPage(_simple ? SimpleHome : Home);
         ResumeLayout();
     }
 

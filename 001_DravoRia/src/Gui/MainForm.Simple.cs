@@ -16,7 +16,7 @@ public sealed partial class MainForm
         if (_cts is not null) return;
         _simple = simple;
         RebuildNav();
-        ShowPage(simple ? SimpleHome : "홈");
+        ShowPage(simple ? SimpleHome : Home);
         Echo((simple ? "간편 모드: [점검하고 고치기] 한 번으로 점검부터 업데이트 확인까지 합니다." : "전문가 모드: 모든 기능을 메뉴별로 씁니다.")
              + (_dryRun.Checked ? " 지금은 🧪 모의 실행 (PC 를 바꾸지 않음) — 실제로 고치려면 위 오른쪽 단추나 홈 맨 위에서 [실제 조치]를 고르세요."
                                 : " 지금은 🔧 실제 조치 (승인한 것만 바꿈)."));

@@ -157,7 +157,7 @@ public sealed partial class MainForm : Form
         _data = data;
 
         // 홈 화면이 떠 있으면 실측값으로 다시 그림 (작업 중이 아닐 때만)
-        if ((_current == "홈" || _current == SimpleHome) && _cts is null)
+        if ((_current == Home || _current == SimpleHome) && _cts is null)
             ShowPage(_current);
     }
 

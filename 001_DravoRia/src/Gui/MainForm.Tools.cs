@@ -132,7 +132,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// These titles have their own navigation pages, so they are left out of the tools page cards.
     /// </summary>
-    private static readonly HashSet<string> MainPages = new() { "점검·조치", "증상으로 찾기", "도움말", "백업·복구" };
+    private static readonly HashSet<string> MainPages = new() { RemedyPage, SymptomPage, HelpPage, SafetyPage };
 
     // 0 = 해결됨, 1 = 그대로(서버 관리자 문의), 2 = 나중에 확인
     private Task AskUserResultAsync(Ctx c, SymptomSession s)
@@ -172,7 +172,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private string[] NavPages() => _simple
         ? [SimpleHome, RemedyPage, SymptomPage, SafetyPage, ReportPage, HelpPage]
-        : ["홈", RemedyPage, SymptomPage, SafetyPage, ReportPage, ToolsPage, HelpPage];
+        : [Home, RemedyPage, SymptomPage, SafetyPage, ReportPage, ToolsPage, HelpPage];
 
     /// <summary>
     /// The cases are checked in order. Pages not listed here take their icon from IconFor.
@@ -180,7 +180,7 @@ public sealed partial class MainForm : Form
     private string NavIcon(string page) => page switch
     {
         SimpleHome => "★",
-        "홈" => "⌂",
+        Home => "⌂",
         ReportPage => "▤",
         ToolsPage => "⚒",
         _ => IconFor(page)
