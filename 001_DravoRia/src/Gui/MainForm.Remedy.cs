@@ -171,7 +171,7 @@ public sealed partial class MainForm : Form
     };
 
     /// <summary>간편 모드 [점검하고 고치기]의 단계 — 점검과 분석. 나머지 단계는 MainForm.GuiSteps.cs.</summary>
-    private sealed partial class GuiSteps(MainForm ech, Ctx eci)
+    private sealed partial class GuiSteps(MainForm form, Ctx ctx)
     {
         private FixPlan? _plan;
         private List<int>? _chosen;
@@ -182,21 +182,21 @@ public sealed partial class MainForm : Form
 
         public async Task<DiagnoseInfo> DiagnoseAsync(CancellationToken ct)
         {
-            eci.Echo("점검 중... (시스템은 바꾸지 않습니다)");
-            var report = await ech.Engine(eci).DiagnoseAsync(ct);
-            ech.StartRemedy(report.Results, eci);
-            var session = ech.CurrentRemedy();
-            var (auto, total, _) = session is null ? (0, 0, 0) : AutoCoverage.Rate(session, ech.BackupReady());
+            ctx.Echo("점검 중... (시스템은 바꾸지 않습니다)");
+            var report = await form.Engine(ctx).DiagnoseAsync(ct);
+            form.StartRemedy(report.Results, ctx);
+            var session = form.CurrentRemedy();
+            var (auto, total, _) = session is null ? (0, 0, 0) : AutoCoverage.Rate(session, form.BackupReady());
             return new DiagnoseInfo(report.Results.Score, session?.Items.Count ?? 0, auto, total - auto);
         }
 
         public async Task<string> AnalyzeAsync(CancellationToken ct)
         {
             // 실시간 감시와 같은 길로 최근 하루를 한 번 본다 — 여기서 새로 생긴 경고만 판정 단계에서 묻는다.
-            var before = ech.Ai(eci).Incidents().Select(i => i.Id).ToHashSet();
-            await ech.Sec(eci, "watch-once", "1440");
-            _new = ech.Ai(eci).Incidents().Where(i => !before.Contains(i.Id)).ToList();
-            var session = ech.CurrentRemedy();
+            var before = form.Ai(ctx).Incidents().Select(i => i.Id).ToHashSet();
+            await form.Sec(ctx, "watch-once", "1440");
+            _new = form.Ai(ctx).Incidents().Where(i => !before.Contains(i.Id)).ToList();
+            var session = form.CurrentRemedy();
             var verdict = session is null ? "점검 기록 없음" : Remedy.Conclusion(session);
             return _new.Any() ? $"{verdict} · 새 보안 경고 {_new.Count()}건" : verdict;
         }
