@@ -52,10 +52,10 @@ public sealed partial class MainForm : Form
     /// <summary>대상 항목 중 아직 실행하지 않은 자동 조치로 계획을 만든다. 없으면 null.</summary>
     private FixPlan? AutoPlan(RemedySession s, string? key = null)
     {
-        var ex = Remedy.Executed(s);
+        var executed = Remedy.Executed(s);
         var fixes = s.Items.Where(i => i.Kind == RemedyKind.Auto && i.Fix != null && i.State == RemedyState.Open
             && (key == null || i.Key == key)).Select(i => i.Fix!.Value).Distinct()
-            .Where(k => !ex.Contains("fix:" + k)).OrderBy(k => FixCatalog.All[k].Order).ToList();
+            .Where(k => !executed.Contains("fix:" + k)).OrderBy(k => FixCatalog.All[k].Order).ToList();
         if (fixes.Count == 0) return null;
         var plan = new FixPlan { Created = _clock.Now.ToString("yyyy-MM-dd HH:mm"),
             Version = AgentPaths.AppVersion, Score = s.ScoreBefore };

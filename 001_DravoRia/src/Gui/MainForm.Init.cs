@@ -99,10 +99,10 @@ public sealed partial class MainForm : Form
             {
                 if (!c.Confirm("서명된 업데이트 공지를 확인한 뒤 배포 파일을 받아 크기·SHA-256 을 확인합니다.\n(RC 시험본에서는 받기·검증까지만 하고 적용하지 않습니다)\n\n받을까요?"))
                 { c.Echo("취소했습니다."); return; }
-                // A null key file stops here without downloading.
-                var keyFile = Approver(c);
-                if (keyFile != null)
-                    await new UpdateClient(_paths, new SystemClock(), c.DryRun, c.Echo).RunAsync(["update", "download", "--approve", keyFile]);
+                // A null approver stops here without downloading.
+                var who = Approver(c);
+                if (who != null)
+                    await new UpdateClient(_paths, new SystemClock(), c.DryRun, c.Echo).RunAsync(["update", "download", "--approve", who]);
             }),
             ("앱 업데이트 확인·설치", AppUpdatesAsync),
             ("Windows 업데이트 확인·설치", WinUpdateAsync),

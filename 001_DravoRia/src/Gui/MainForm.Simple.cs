@@ -117,17 +117,17 @@ public sealed partial class MainForm
                                                   : "위험·주의 항목이 없습니다. 이 상태를 유지하세요.",
                 18, 52, 900, 24, Mute, F(10f), AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
         int ty = 50;
-        foreach (var (lv, a, b) in todoItems)
+        foreach (var (level, title, detail) in todoItems)
         {
-            var bad = lv == "위험";
+            var bad = level == "위험";
             todo.Controls.Add(new Label
             {
-                Text = lv, AutoSize = false, Size = new Size(48, 24), TextAlign = ContentAlignment.MiddleCenter,
+                Text = level, AutoSize = false, Size = new Size(48, 24), TextAlign = ContentAlignment.MiddleCenter,
                 Location = new Point(18, ty + 4), Font = F(8.5f, FontStyle.Bold),
                 ForeColor = bad ? Red : Amber, BackColor = bad ? Color.FromArgb(253, 236, 235) : Color.FromArgb(255, 243, 223)
             });
-            todo.Controls.Add(Lbl(a, 78, ty, 880, 22, Ink, F(10f, FontStyle.Bold), AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
-            todo.Controls.Add(Lbl(b, 78, ty + 22, 880, 20, Mute, F(9f), AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
+            todo.Controls.Add(Lbl(title, 78, ty, 880, 22, Ink, F(10f, FontStyle.Bold), AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
+            todo.Controls.Add(Lbl(detail, 78, ty + 22, 880, 20, Mute, F(9f), AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
             ty += 46;
         }
         twoRow.Controls.Add(todo);
@@ -163,11 +163,11 @@ public sealed partial class MainForm
                 _actions.Add(chip); steps.Controls.Add(chip);
             }
             sCard.Controls.Add(steps);
-            int done_steps = last is null ? 0 : last.Steps.Count(x => x.State == StepState.실패);
+            int failedSteps = last is null ? 0 : last.Steps.Count(x => x.State == StepState.실패);
             sCard.Controls.Add(Lbl(session is null ? "아직 점검하지 않았습니다. 위의 [점검하고 고치기]를 누르세요."
                 : (FollowUp.Todo(session).Count > 0
                     ? $"자동 처리율 {AutoCoverage.Rate(session, backupOk).Item3}% · ⑥ 미조치를 누르거나 아래 [남은 할 일 이어서 하기]로 하나씩 처리하세요."
-                      + (done_steps > 0 ? $" (마지막 실행에서 실패한 단계 {done_steps}개 — 작업 기록 참고)" : "")
+                      + (failedSteps > 0 ? $" (마지막 실행에서 실패한 단계 {failedSteps}개 — 작업 기록 참고)" : "")
                     : "남은 할 일이 없습니다. 조치한 것은 [다시 점검]으로 해결을 확인하세요."),
                 18, 88, 900, 20, Mute, F(8.5f), AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
             void Reflow()

@@ -78,14 +78,14 @@ public sealed partial class MainForm : Form
         ("학습 요약 미리보기", c => Ai(c).LearnAsync(new[] { "ai", "learn" })),
         ("학습 요약 동의·철회", async c =>
         {
-            var off = Choose("익명 학습 요약 보내기 (선택 사항)\n\n"
+            var choice = Choose("익명 학습 요약 보내기 (선택 사항)\n\n"
                              + Zennerix.Core.AI.LearnSummaries.ConsentDoc.Text, new[] { "동의함", "동의 철회" });
-            if (off is null) { c.Echo("취소했습니다."); return; }
+            if (choice is null) { c.Echo("취소했습니다."); return; }
             var who = Approver(c);
-            // off holds the picked index. 0 is "동의함" and sends the consent approval; 1 is "동의 철회"
+            // choice holds the picked index. 0 is "동의함" and sends the consent approval; 1 is "동의 철회"
             // and sends consent off.
             if (who is not null)
-                await Ai(c).LearnAsync(off == 0
+                await Ai(c).LearnAsync(choice == 0
                     ? new[] { "ai", "learn", "consent", "--approve", who }
                     : new[] { "ai", "learn", "consent", "off", "--approve", who });
         }),
