@@ -29,7 +29,7 @@ public sealed partial class MainForm : Form
     readonly List<Button> _actions = new();
     readonly HashSet<Button> _locked = new();
     readonly ToolTip _lockTip = new() { AutoPopDelay = 15000 };
-    readonly List<(string Section, string Group, (string Item, Func<Ctx, Task> Action)[] Items)> _sections = new();
+    readonly List<(string Section, string Icon, (string Item, Func<Ctx, Task> Action)[] Items)> _sections = new();
     readonly Panel _content = new() { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Bg };
     readonly Label _pageTitle = new() { AutoSize = true, Font = new Font("Malgun Gothic", 16f, FontStyle.Bold), ForeColor = Ink, Location = new Point(24, 12) };
     readonly Label _pageSub = new() { AutoSize = true, ForeColor = Mute, Location = new Point(26, 44) };

@@ -121,7 +121,7 @@ public sealed partial class MainForm : Form
         return Task.CompletedTask;
     }
 
-    private FlowLayoutPanel ConnectGuideCard((string Section, string Blurb, (string Title, Func<Ctx, Task> Run)[] Actions) section)
+    private FlowLayoutPanel ConnectGuideCard((string Section, string Icon, (string Title, Func<Ctx, Task> Run)[] Actions) section)
     {
         var st = RemoteState.Load(RemoteAgent.StateFile(_paths));
         var steps = ConnectGuide.Steps(ConnectGuide.From(st,

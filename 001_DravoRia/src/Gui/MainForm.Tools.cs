@@ -231,7 +231,7 @@ public sealed partial class MainForm : Form
             foreach (var s in items)
             {
                 Card card = new() { Width = 310, Height = 150, Margin = new Padding(0, 0, 16, 16) };
-                card.Controls.Add(CardTitle(s.Group + "  " + s.Section, 16, 12));
+                card.Controls.Add(CardTitle(s.Icon + "  " + s.Section, 16, 12));
                 // Lists at most three action names. For example, five actions give "A · B · C 외
                 // 2개".
                 var desc = string.Join(" · ", s.Items.Take(3).Select(a => a.Item)) +
