@@ -114,8 +114,7 @@ public static class ActionSigning
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportSubjectPublicKeyInfo(spki, out _);
             // The length counts UTF-16 code units, so a label must be 1 to 40 units.
-            var nameLen = name.Length;
-            if (nameLen is <= 0 or > 40) return null;
+            if (name.Length is <= 0 or > 40) return null;
 
             return (name, spki);
         }
