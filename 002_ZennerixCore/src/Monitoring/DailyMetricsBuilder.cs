@@ -26,8 +26,7 @@ public static class DailyMetricsBuilder
         // Converts bytes to GiB: 536870912000 bytes gives 500.
         Add("sys.free_gb", i.FreeBytes is long b ? b / 1024.0 / 1024 / 1024 : null);
 
-        var cpu = Avg(i.Samples24h.Select(s => s.Cpu));
-        Add("cpu.avg", cpu);
+        Add("cpu.avg", Avg(i.Samples24h.Select(s => s.Cpu)));
         Add("mem.avg", Avg(i.Samples24h.Select(s => s.Mem)));
         // Max over an empty nullable sequence is null, so a day without memory samples writes no
         // mem.max row.
