@@ -72,8 +72,8 @@ public static class AgentUpdatePackage
         // come after this block.
         using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
         {
-            using (var ms2 = zip.CreateEntry(ManifestName, System.IO.Compression.CompressionLevel.Optimal).Open())
-                ms2.Write(JsonSerializer.SerializeToUtf8Bytes(manifest, Json));
+            using (var stream = zip.CreateEntry(ManifestName, System.IO.Compression.CompressionLevel.Optimal).Open())
+                stream.Write(JsonSerializer.SerializeToUtf8Bytes(manifest, Json));
             foreach (var f in files)
                 System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, f.FullName, f.Name, System.IO.Compression.CompressionLevel.Optimal);
         }

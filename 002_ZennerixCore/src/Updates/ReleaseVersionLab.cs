@@ -50,8 +50,8 @@ public static class ReleaseVersionLab
             string version = doc.RootElement.GetProperty("Version").GetString() ?? "";
             // Runs before the gate so a malformed version throws and becomes VERSION_ERROR.
             var candidate = Initial(version);
-            var base1 = gate.Evaluate(root, copy, signature, publicKey, version, audit);
-            if (!base1.Approved) return new(false, base1.Reason, null);
+            var approval = gate.Evaluate(root, copy, signature, publicKey, version, audit);
+            if (!approval.Approved) return new(false, approval.Reason, null);
             // A version equal to the minimum passes. A version equal to the current one fails as
             // NOT_NEWER.
             if (candidate.Sequence < minSeq) return new(false, "BELOW_MINIMUM", null);
