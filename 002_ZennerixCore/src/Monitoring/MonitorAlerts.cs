@@ -101,14 +101,14 @@ public static class MonitorRules
         st.BusyStreak = s.DiskBusy is { } busy && busy >= o.BusyLimit ? st.BusyStreak + 1 : 0;
         // Integer minutes, rounded down. Streak 5 at 60 seconds gives 5; Streak 3 at 30 seconds
         // gives 1, not 1.5.
-        int Min = o.Streak * o.IntervalSeconds / 60;
+        int minutes = o.Streak * o.IntervalSeconds / 60;
 
         if (st.CpuStreak >= o.Streak) Send("CPU",  o.CooldownHours, "CPU 과부하",
-            $"CPU 사용률이 {Min}분 넘게 {o.CpuLimit}% 이상입니다. 많이 쓰는 프로그램: {topConsumers("Cpu")}");
+            $"CPU 사용률이 {minutes}분 넘게 {o.CpuLimit}% 이상입니다. 많이 쓰는 프로그램: {topConsumers("Cpu")}");
         if (st.MemStreak >= o.Streak) Send("MEM",  o.CooldownHours, "메모리 부족",
-            $"메모리 사용률이 {Min}분 넘게 {o.MemLimit}% 이상입니다. 많이 쓰는 프로그램: {topConsumers("Mem")}");
+            $"메모리 사용률이 {minutes}분 넘게 {o.MemLimit}% 이상입니다. 많이 쓰는 프로그램: {topConsumers("Mem")}");
         if (st.BusyStreak >= o.Streak) Send("BUSY", o.CooldownHours, "디스크 과부하",
-            $"디스크 사용률이 {Min}분 넘게 {o.BusyLimit}% 이상입니다. 체감 속도가 느려질 수 있습니다.");
+            $"디스크 사용률이 {minutes}분 넘게 {o.BusyLimit}% 이상입니다. 체감 속도가 느려질 수 있습니다.");
 
         // 디스크 여유 — 지속 판단 없음, 쿨다운 24시간.
         if (s.FreePct is { } free && free < o.FreeLimit)
@@ -136,14 +136,14 @@ public static class MonitorRules
     /// <summary>디스크 오류 경고 본문 — 이벤트의 디스크별 건수와 현재 연결 여부로 판정. (key, per, title, text).</summary>
     public static (string Key, double Per, string Title, string Text) DiskErrorAlert(CriticalEvents ev)
     {
-        // Count per disk number, keyed in ascending order. Dnp and goneNote index this map, so
+        // Count per disk number, keyed in ascending order. DiskCounts and goneNote index this map, so
         // they may only be passed its keys.
         var counts = (ev.ErrorDisks ?? Array.Empty<int>()).GroupBy(n => n).OrderBy(g => g.Key)
                                                           .ToDictionary(g => g.Key, g => g.Count());
         var present = ev.PresentDisks;
-        string Dno(int n) => present != null && present.TryGetValue(n, out var dl) && dl.Length > 0
+        string DiskLabel(int n) => present != null && present.TryGetValue(n, out var dl) && dl.Length > 0
             ? $"디스크 {n} ({dl})" : $"디스크 {n}";
-        string Dnp(IEnumerable<int> ds) => string.Join(", ", ds.Select(n => $"{Dno(n)} {counts[n]}건"));
+        string DiskCounts(IEnumerable<int> ds) => string.Join(", ", ds.Select(n => $"{DiskLabel(n)} {counts[n]}건"));
         // When presence is unknown, no disk counts as gone.
         var gone = present == null ? new List<int>() : counts.Keys.Where(n => !present.ContainsKey(n)).ToList();
         string goneNote = gone.Count > 0
@@ -161,7 +161,7 @@ public static class MonitorRules
             if (ev.DelayedWriteFailures > 0) evidence.Add($"지연된 쓰기 실패 {ev.DelayedWriteFailures}건");
             // 백업 드라이브 문제면 지금 연결된 다른 디스크의 오류도 함께 알린다.
             var cur = counts.Keys.Where(n => n != ev.BackupDisk && (present == null || present.ContainsKey(n))).ToList();
-            string also = cur.Count > 0 ? " 다른 디스크 오류도 있습니다: " + Dnp(cur) + "." : "";
+            string also = cur.Count > 0 ? " 다른 디스크 오류도 있습니다: " + DiskCounts(cur) + "." : "";
             return ("BACKUPDRIVE", 1, "백업 드라이브 연결 문제",
                 $"백업 드라이브({ev.BackupLetter}:)에서 {string.Join(", ", evidence)}이 기록됐습니다. " +
                 $"연결이 순간 끊겼을 수 있습니다. 케이블과 포트(본체의 USB 3 포트에 직접)를 확인하고, " +
@@ -174,11 +174,11 @@ public static class MonitorRules
             // cooldown keeps these reports from blocking a real DISKERR.
             if (stillThere.Count == 0)
                 return ("DISKGONE", 24, "디스크 기록 (지금은 없는 디스크)",
-                    "지금 연결돼 있지 않은 " + Dnp(counts.Keys) +
+                    "지금 연결돼 있지 않은 " + DiskCounts(counts.Keys) +
                     "의 읽기·쓰기 오류가 기록됐습니다. 시스템 이미지 백업이 잠깐 연결하는 임시 가상 디스크나 " +
                     "빼낸 USB 장치에서 생기는 경우가 많습니다. 반복되면 확인하세요.");
             return ("DISKERR", 1, "디스크 오류",
-                Dnp(stillThere) + "의 읽기·쓰기 오류가 기록됐습니다. 중요한 파일을 백업하고 전체 점검을 실행하세요." + goneNote);
+                DiskCounts(stillThere) + "의 읽기·쓰기 오류가 기록됐습니다. 중요한 파일을 백업하고 전체 점검을 실행하세요." + goneNote);
         }
         // Used when there are no per-disk numbers or presence is unknown, so only the total
         // ev.DiskErrors can be reported.
