@@ -22,7 +22,7 @@ public sealed class AgentService(ILogger<AgentService> log, IOptions<AgentOption
     internal TimeSpan PackFirst { get; init; } = TimeSpan.FromMinutes(10);
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
-        // Phase 11 isolated validation only. The explicit environment gate
+        // Isolated validation only. The explicit environment gate
         // also requires a fully qualified Validation_Phase11_ path other than the default data directory.
         var isolatedBaseDir = Environment.GetEnvironmentVariable("ZENNERIX_PHASE11_ISOLATED_AGENT_BASEDIR");
         // Isolation needs both variables to hold these exact case-sensitive values. The directory
@@ -151,7 +151,7 @@ public sealed class AgentService(ILogger<AgentService> log, IOptions<AgentOption
         }
     }
 
-    /// <summary>Phase 11 one-minute recovery heartbeat in isolated validation mode only.</summary>
+    /// <summary>One-minute recovery heartbeat in isolated validation mode only.</summary>
     private async Task RunIsolatedRecoveryLoopAsync(AgentPaths paths, CancellationToken ct) {
         // The do-while runs the first tick at once, then once a minute.
         using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));

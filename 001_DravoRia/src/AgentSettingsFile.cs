@@ -5,7 +5,7 @@ using DravoRia.Platform;
 namespace DravoRia;
 
 /// <summary>
-/// WorkAgent의 AgentOptions를 읽습니다 — appsettings.json(README §39).
+/// WorkAgent의 AgentOptions를 읽습니다 — appsettings.json.
 /// </summary>
 internal static class AgentSettingsFile
 {

@@ -168,7 +168,7 @@ namespace DravoRia
                 return 0;
             });
 
-            // 사고 챕터 연계 — 되돌린 변경과 관련된 열린 사고의 조치 이력에 남김
+            // 사고 연계 — 되돌린 변경과 관련된 열린 사고의 조치 이력에 남김
             if (!_dryRun)
                 foreach (var r in results.Where(r => r.Ok))
                     IncidentRecorder.Update(_paths, f =>

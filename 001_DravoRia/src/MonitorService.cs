@@ -78,14 +78,14 @@ public sealed class MonitorService : BackgroundService
                 var now = _clock.Now;
                 var sample = collector.Sample(now);
                 log.WriteSample(sample, paths.SystemLetter);
-                // 보강 (17.4) — Defender 가 꺼졌는지는 확인할 차례인 측정에서만 본다.
+                // 보강 — Defender 가 꺼졌는지는 확인할 차례인 측정에서만 본다.
                 // 확인하지 않은 측정은 null 로 넘긴다.
                 var evts = collector.EventsSince(state.LastEventCheck, now);
                 var avOff = MonitorRules.ShouldCheckAntivirus(state.Tick + 1, _opt)
                     ? collector.DefenderOffWithoutOtherAv() : null;
                 var alerts = MonitorRules.Evaluate(state, sample, evts, avOff, _opt,
                     paths.SystemDrive, collector.TopConsumers);
-                IncidentRecorder.Tick(paths, now);  // 만료된 모니터 조치 검증(장애 기록 26.1)
+                IncidentRecorder.Tick(paths, now);  // 만료된 모니터 조치 검증
                 foreach (var a in alerts)
                 {
                     log.WriteAlert(now, a);
@@ -107,7 +107,7 @@ public sealed class MonitorService : BackgroundService
                 // Only reached if nothing above threw. A failed measurement leaves the previous
                 // saved state on disk.
                 state.Save(stateFile);
-                // 장애 감시 — 매 측정 (40).
+                // 장애 감시 — 매 측정.
                 if (_health.Enabled)
                 {
                     // Tick % 6 == 1 is about every 30 minutes only at a 300-second interval. At 30
@@ -130,7 +130,7 @@ public sealed class MonitorService : BackgroundService
                         UserNotifier.Show("Zennerix " + a.Severity + ": " + a.Title, a.Text + inc?.NoticeSuffix, 60);
                     }
                     healthState.Save(healthFile);
-                    // 자동 복구 — 설정 켬 + 무료판 활성일 때 (40.7 + 21.1).
+                    // 자동 복구 — 설정 켬 + 무료판 활성일 때.
                     var fix = AutoFixConfig.Load(AutoFixFile(paths));
                     // DryRun is replaced by the effective value first, so the lock check and
                     // ChangeExecutor below both see the same mode.
@@ -156,16 +156,16 @@ public sealed class MonitorService : BackgroundService
                         var results = new List<MonitorAlert>(dec.Alerts);
                         foreach (var act in dec.Run)
                         {
-                            fixState.Record(act.Key, now);  // 실행 직전에 표시 (측정이 겹쳐도 한 번만 — 21.1)
+                            fixState.Record(act.Key, now);  // 실행 직전에 표시 (측정이 겹쳐도 한 번만)
                             // Saved to disk before the await, so an action that throws or is cut
                             // off by shutdown still counts as done and is not started again on the
                             // next measurement.
                             fixState.Save(Path.Combine(paths.LogDir, "autofix_state.json"));
                             var res = await runner.RunAsync(act, stoppingToken).ConfigureAwait(false);
-                            IncidentRecorder.AutoFix(paths, now, act, res);  // 결과 기록(장애 기록 26.1)
+                            IncidentRecorder.AutoFix(paths, now, act, res);  // 결과 기록
                             results.Add(res);
                         }
-                        // 유지보수 (24.3) — 실행할 조치가 없어도 돌린다
+                        // 유지보수 — 실행할 조치가 없어도 돌린다
                         try
                         {
                             results.AddRange(await MaintenanceRunner.TickAsync(
@@ -187,7 +187,7 @@ public sealed class MonitorService : BackgroundService
                         }
                     }
                 }
-                // 일별 수치 (18) — 기록할 때가 되었으면 남긴다
+                // 일별 수치 — 기록할 때가 되었으면 남긴다
                 try
                 {
                     if (DailyMetricsCollector.CollectIfDue(paths, now, _health.Services, out var mnote))
@@ -200,14 +200,14 @@ public sealed class MonitorService : BackgroundService
                 // 원격 감시 — 결과가 없으면 기록하지 않음
                 var remote = await RemoteAgent.TickAsync(paths, _clock, stoppingToken).ConfigureAwait(false);
                 if (remote != null) _log.LogInformation("원격 서버 {Result}", remote);
-                // 보안 신호 감시 — 매 측정 (상용급마감 31)
+                // 보안 신호 감시 — 매 측정
                 if (_sec.Enabled)
                 {
                     var sig = SecurityCollector.Collect(secState.LastCheck);
                     foreach (var a in SecurityRules.Evaluate(secState, sig, _sec, now))
                     {
                         log.WriteAlert(now, a);
-                        IncidentRecorder.Alert(paths, now, a);  // 조치 결과 연결 — 장애 기록 26.2
+                        IncidentRecorder.Alert(paths, now, a);  // 조치 결과 연결
                         _log.LogWarning("보안 알림 [{Title}] {Text}", a.Title, a.Text);
                         UserNotifier.Show("Zennerix 보안: " + a.Title, a.Text, 60);
                     }
@@ -219,7 +219,7 @@ public sealed class MonitorService : BackgroundService
                     // The monthly report check below sits outside the ServerManaged test, so it
                     // runs daily on server-managed PCs too.
                     lastReportDay = now.Date;
-                    // 서버가 관리하는 PC는 여기서 갱신 안내를 보내지 않음 (27.8).
+                    // 서버가 관리하는 PC는 여기서 갱신 안내를 보내지 않음.
                     if (!FreeLicense.ServerManaged(paths))
                     {
                         // 갱신 요청을 보냈으면 답신을 확인
@@ -232,14 +232,14 @@ public sealed class MonitorService : BackgroundService
                             if (reply != null) UserNotifier.Show("Zennerix 무료판 갱신", reply, 60);
                         }
                         var st = FreeLicense.Status(paths, now);
-                        // 22.1A — 관리 창이 열려 있지 않아도 만료되었거나 갱신일이 가까우면 알린다.
+                        // 관리 창이 열려 있지 않아도 만료되었거나 갱신일이 가까우면 알린다.
                         if (!st.Active || st.RenewSoon)
                         {
                             UserNotifier.Show("Zennerix 무료판 갱신",
                                 st.Text + "\nZennerix 창 > 무료판 갱신에서 보낼 내용을 확인하고 갱신하세요.", 60);
                         }
                     }
-                        // 월간 보고서 (24.4) — 만들 때가 되었으면 만든다
+                        // 월간 보고서 — 만들 때가 되었으면 만든다
                         var monthly = new AgentEngine(paths, _clock, false, _ => { }).EnsureMonthlyReport(now);
                         if (monthly != null) _log.LogInformation("월간 보고서를 만들었습니다: {File}", monthly);
                 }

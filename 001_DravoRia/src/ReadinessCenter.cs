@@ -97,7 +97,7 @@ public static class ReadinessCenter
         return (items, file);
     }
 
-    // ── 하루 1번 짧은 줄(PLAN 10.3): 로그온 한 번에 산정이 겹치지 않도록 캐시 ──
+    // ── 하루 1번 짧은 줄: 로그온 한 번에 산정이 겹치지 않도록 캐시 ──
     private static string SummaryFile(AgentPaths paths) => Path.Combine(paths.LogDir, "보험준비도_요약.txt");
 
     /// <summary>로그온 요약용 한 줄. 24시간 안의 것이 있으면 그대로 돌려 준다.</summary>
@@ -156,7 +156,7 @@ public static class ReadinessCenter
         or System.Text.Json.JsonException) { return null; } }
 
     // OpenSubKey 는 핸들을 잡는다. 준비도는 자주 도는 일이라 닫지 않으면 새
-    // RegistryKey(메모리·핸들)가 돌 때마다 남는다(speed-perf.md §5).
+    // RegistryKey(메모리·핸들)가 돌 때마다 남는다.
     private static int? Dword(string key, string name)
     {
         // Only a REG_DWORD value (boxed int) counts. A missing key or another value type gives

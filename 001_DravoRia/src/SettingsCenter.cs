@@ -11,7 +11,7 @@ using DravoRia.Platform;
 namespace DravoRia;
 
 /// <summary>
-/// 설정 센터 — 기사가 화면에서 고르면 적용됩니다(README §37).
+/// 설정 센터 — 기사가 화면에서 고르면 적용됩니다.
 /// 배경이나 코드에서 바꾼 설정이면 서버가 기사님께 여쭈어보고(원격 제안), 답이 올 때만
 /// 바뀝니다 — "몰래 바꾸지 않습니다". 모든 변경은 감사 경로를 거치고, 직전 설정으로 되돌림이
 /// 한 칸 깊이 보관됩니다.
@@ -37,7 +37,7 @@ internal sealed class SettingsCenter(AgentPaths p, IClock clock, Action<string> 
             BackupConfig.Load(BackupFile), Schedule());
     }
 
-    /// <summary>지금의 정기 점검 — WorkAgent의 설정 파일(README §39)에서 읽습니다.</summary>
+    /// <summary>지금의 정기 점검 — WorkAgent의 설정 파일에서 읽습니다.</summary>
     public ScanSchedule Schedule() => ScheduleOf(_p);
 
     public static ScanSchedule ScheduleOf(AgentPaths p)
@@ -133,7 +133,7 @@ internal sealed class SettingsCenter(AgentPaths p, IClock clock, Action<string> 
     private ChangeExecutor Exec()
         => new(new CsvChangeLog(_p.ChangeLogFile, _clock), false);
 
-    // ───────────────────────────────────────────────── 원격 제안(README §37.4)
+    // ───────────────────────────────────────────────── 원격 제안
 
     /// <summary>기사님께 여쭤 볼 제안.</summary>
     public sealed record Proposal(string Id, string Preset, string By, DateTime CreatedUtc,
