@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace DravoRia;
 
 /// <summary>
-/// 자동 백업 서비스 (v0.25) — SYSTEM 으로 상시 돌면서 한 시간마다 자동 백업
+/// 자동 백업 서비스 — SYSTEM 으로 상시 돌면서 한 시간마다 자동 백업
 /// 조건을 확인한다. 알림은 로그인한 사용자 화면에 띄운다.
 /// </summary>
 public sealed class BackupService : BackgroundService

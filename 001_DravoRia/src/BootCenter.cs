@@ -6,7 +6,7 @@ using Zennerix.Core.Safety;
 namespace DravoRia;
 
 /// <summary>
-/// 부팅 도우미 (v0.26) — 창의 <c>[부팅 도우미]</c> 와 <c>boot</c> 명령.
+/// 부팅 도우미 — 창의 <c>[부팅 도우미]</c> 와 <c>boot</c> 명령.
 /// 목록 = 켜져 있는 시작 프로그램 + 지난 부팅 때 느렸던 항목 이름 +
 /// 끄면 안 되는 보안 제품 예외.
 ///

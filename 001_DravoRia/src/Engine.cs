@@ -55,7 +55,7 @@ public sealed class AgentEngine
         Progress?.Invoke(92, "판정·보고서 저장");
         var now = _clock.Now;
 
-        // v0.17.9 — 고장 조짐 감지(FailurePredict). 일별 건강 요약만 읽는다. 실패해도 점검
+        // 고장 조짐 감지(FailurePredict). 일별 건강 요약만 읽는다. 실패해도 점검
         // 전체는 막지 않는다.
         try
         {
@@ -70,7 +70,7 @@ public sealed class AgentEngine
         }
 
         Progress?.Invoke(93, "변경 추적: PC 구성 비교");
-        // v0.17.19 — 변경 추적.
+        // 변경 추적.
         // 점검에 딸린 부가 검사: 실패해도 점검 전체는 막지 않는다.
         try
         {
@@ -85,7 +85,7 @@ public sealed class AgentEngine
             _echo("  - 변경 추적 실패: " + ex.Message);
         }
 
-        // v0.17.20 — 오늘의 용의자(기준점 이후 변경 + 열린 사고).
+        // 오늘의 용의자(기준점 이후 변경 + 열린 사고).
         try
         {
             var jou = ChangeCenter.Read(_paths);
@@ -104,17 +104,17 @@ public sealed class AgentEngine
         // The comparison must load the latest history before this run is saved; otherwise results
         // would be compared with themselves.
         var cmp = Comparison.Create(hist.LoadLatest(), results);
-        hist.Save(results, now, AgentPaths.AppVersion); // v0.17.9 — 프로그램 버전을 이력에 남긴다
+        hist.Save(results, now, AgentPaths.AppVersion); // 프로그램 버전을 이력에 남긴다
 
         // These read the freshly evaluated results, so they must run after evaluation and before
         // the report is built.
-        IncidentRecorder.Checks(_paths, now, results.Items); // v0.17.14 — 조치 요청 확인의 해소 판독(와치독)
-        ChangeCenter.VerifyRequests(_paths, results.Items, now); // v0.17.21 — 이번 점검 결과로 요청 해소 판독
+        IncidentRecorder.Checks(_paths, now, results.Items); // 조치 요청 확인의 해소 판독(와치독)
+        ChangeCenter.VerifyRequests(_paths, results.Items, now); // 이번 점검 결과로 요청 해소 판독
 
         var report = Path.Combine(_paths.ReportDir, $"점검보고서_{now:yyyyMMdd_HHmm}.html");
         // The encoding writes a BOM ahead of the HTML.
         await File.WriteAllTextAsync(report,
-            HtmlReport.Build(results, cmp, snap.ComputerName, now, AgentPaths.AppVersion), // v0.17.9 버전 인자
+            HtmlReport.Build(results, cmp, snap.ComputerName, now, AgentPaths.AppVersion), // 버전 인자
             new System.Text.UTF8Encoding(true), ct).ConfigureAwait(false);
 
         var plan = FixPlanBuilder.Build(results, _paths.SystemLetter, now, AgentPaths.AppVersion);
@@ -135,13 +135,13 @@ public sealed class AgentEngine
         var summary = Core.Reporting.MonthlyReport.Build(from, scores,
             Path.Combine(_paths.LogDir, "monitor_alerts.csv"), _paths.ChangeLogFile,
             Environment.MachineName, _clock.Now, AgentPaths.AppVersion,
-            new MonitorLog(_paths.LogDir).AppProblemFile(from)); // v0.17.11 프로그램 문제 이력
+            new MonitorLog(_paths.LogDir).AppProblemFile(from)); // 프로그램 문제 이력
         var path = Path.Combine(_paths.ReportDir, Core.Reporting.MonthlyReport.FileName(from));
         File.WriteAllText(path, summary, new System.Text.UTF8Encoding(true));
         return path;
     }
 
-    /// <summary>지난달 월간 보고서가 없으면(그리고 재료가 있으면) 만든다(v0.17.14). 만든 경우에만 경로, 아니면 null.</summary>
+    /// <summary>지난달 월간 보고서가 없으면(그리고 재료가 있으면) 만든다. 만든 경우에만 경로, 아니면 null.</summary>
     public string? EnsureMonthlyReport(DateTime now)
     {
         // The previous month's first day; AddMonths crosses the year, so any January date gives
@@ -159,7 +159,7 @@ public sealed class AgentEngine
         CancellationToken ct, bool keepPendingPlan = false)
     {
         _paths.Ensure();
-        // 무료는 수정 조치 불가 — 실제 실행은 잠금(v0.13.0). 점검/보고서는 그대로 쓴다.
+        // 무료는 수정 조치 불가 — 실제 실행은 잠금. 점검/보고서는 그대로 쓴다.
         if (!_dryRun) { var lk = FreeLicense.Locked(_paths, _clock.Now); if (lk != null) return new PlanRunResult(plan, false, 0, lk); }
         var changeLog = new CsvChangeLog(_paths.ChangeLogFile, _clock);
         var exec = new ChangeExecutor(changeLog, _dryRun, _echo);
