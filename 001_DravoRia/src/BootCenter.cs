@@ -39,9 +39,8 @@ public sealed class BootCenter
         var slow = SlowBootNames();
         var prods = AiSecurityCollector.AvProducts();
         // A null product list is passed on as an empty name list.
-        var protect = BootHelper.Classify(startup, slow,
-            (IEnumerable<string>?)prods?.Select(p => p.Name) ?? System.Array.Empty<string>());
-        return protect;
+        return BootHelper.Classify(startup, slow,
+            prods?.Select(p => p.Name) ?? System.Array.Empty<string>());
     }
 
     /// <summary>후보 화면 출력.</summary>

@@ -95,8 +95,7 @@ namespace DravoRia
             {
                 // Copies each event before normalizing At, so the collector's instance is not
                 // modified.
-                var x = e with { At = e.At.Kind == DateTimeKind.Utc ? e.At : e.At.ToUniversalTime() };
-                return x;
+                return e with { At = e.At.Kind == DateTimeKind.Utc ? e.At : e.At.ToUniversalTime() };
             }).ToList();
             // Collection runs before the lock, so the mutex is held only while the scan result is
             // merged into the file.

@@ -86,8 +86,7 @@ public sealed class RealtimeSecurityService : BackgroundService
                         _log.LogWarning("보안 사건 {Id} [{Level}] {Titles} · 감지 지연 {Delay:0}초",
                             inc.Id, inc.Level, string.Join(", ", inc.Signals.Select(s => s.Title).Distinct()), delay);
                         // 알림 여부는 사건 수준별 대상이 정한다.
-                        bool notify = SecurityAi.Audience(inc.Level).Notify;
-                        if (notify)
+                        if (SecurityAi.Audience(inc.Level).Notify)
                         {
                             var (t, b) = JudgePrompt.Alert(inc, inc.State == SecState.조치완료);
                             UserNotifier.Show(t, b, 60);
