@@ -90,7 +90,7 @@ public sealed class AgentEngine
         {
             var jou = ChangeCenter.Read(_paths);
             var incs = IncidentRecorder.Read(_paths);
-            snap.ChangeSuspects = ChangeReport.Lines(jou, incs, DateTime.UtcNow, 40);
+            snap.ChangeSuspects = ChangeReport.Lines(jou, incs, DateTime.UtcNow, ChangeReport.MaxLines);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
         {

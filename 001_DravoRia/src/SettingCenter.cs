@@ -1110,13 +1110,13 @@ public sealed partial class SettingCenter
                     // Every file counts toward the 50,000 limit, small ones included.
                     if (++count > 50000) break;     // 폴더 하나가 스캔을 끌고 가지 않도록
                     // 524,288,000 = 500 × 1024 × 1024 bytes.
-                    if (f.Length >= 524288000L) scanned.Add(new BigFile(f.FullName, f.Length, f.LastWriteTimeUtc, name));
+                    if (f.Length >= SpaceHelper.BigFileBytes) scanned.Add(new BigFile(f.FullName, f.Length, f.LastWriteTimeUtc, name));
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* 읽지 못한 폴더는 건너뜀 */ }
         }
         // Files older than 30 days at nowUtc are the ones classified for moving.
-        return SpaceHelper.ClassifyBigFiles(scanned, nowUtc, 524288000L, 30);
+        return SpaceHelper.ClassifyBigFiles(scanned, nowUtc, SpaceHelper.BigFileBytes, SpaceHelper.OldDays);
     }
 
     /// <summary>드라이브 여유(고정 디스크만 — 외장·USB는 빠질 수 있어 대상으로 삼지 않는다).</summary>
@@ -1145,9 +1145,9 @@ public sealed partial class SettingCenter
         // An explicit target must be fixed, not the system drive, and have need + 1 GiB free.
         // Example: two 600 MiB files need 1,200 MiB + 1,024 MiB free.
         var letter = target is char t
-            ? drives.FirstOrDefault(d => d.Letter == char.ToUpperInvariant(t) && d.Fixed && !d.System && d.FreeBytes >= need + 1073741824L)?.Letter
+            ? drives.FirstOrDefault(d => d.Letter == char.ToUpperInvariant(t) && d.Fixed && !d.System && d.FreeBytes >= need + SpaceHelper.MarginBytes)?.Letter
             : SpaceHelper.PickTarget(drives, need);
-        if (letter is not char dest0) { _w("옮길 곳이 없습니다: 시스템 드라이브가 아닌 고정 디스크에 " + SpaceHelper.Size(need + 1073741824L) + " 이상 여유가 필요합니다. 외장 드라이브·USB 는 빠질 수 있어 고르지 않습니다."); return 0; }
+        if (letter is not char dest0) { _w("옮길 곳이 없습니다: 시스템 드라이브가 아닌 고정 디스크에 " + SpaceHelper.Size(need + SpaceHelper.MarginBytes) + " 이상 여유가 필요합니다. 외장 드라이브·USB 는 빠질 수 있어 고르지 않습니다."); return 0; }
         var n = 0;
         foreach (var f in moving)
         {
