@@ -142,9 +142,9 @@ namespace DravoRia
             }
             var executor = new ChangeExecutor(new CsvChangeLog(_paths.ChangeLogFile, _clock), _dryRun, _echo);
             var adapter = new WindowsRevertActions(executor, _paths);
-            var plan = new WindowsRestorePoints(executor, _paths);
+            var restore = new WindowsRestorePoints(executor, _paths);
             using var mutex = new MutexLock();
-            var revert = new RevertExecutor(adapter, plan, mutex, executor, _clock);
+            var revert = new RevertExecutor(adapter, restore, mutex, executor, _clock);
             Progress?.Invoke(null, "되돌리기 준비 (지금 구성 읽는 중)");
             var cur = ConfigCollector.Collect(UtcNow);
             var file = Read(_paths);

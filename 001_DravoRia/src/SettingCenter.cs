@@ -219,13 +219,13 @@ public sealed partial class SettingCenter
         { _w("회사 정책으로 ASR 이 관리되고 있어 바꾸지 않습니다 (IT 담당자에게 문의)."); return 0; }
         // Current modes are read once before the loop. A rule that appears twice in picks is
         // compared against the initial value both times.
-        var now = AsrModes() ?? new Dictionary<string, int>();
+        var current = AsrModes() ?? new Dictionary<string, int>();
         var n = 0;
         foreach (var (rule, mode) in picks)
         {
             // A null prev means Defender had no entry for the rule. PrevText stores that so the
             // revert removes the entry instead of setting a mode.
-            var prev = now.TryGetValue(rule.Id, out var c) ? AsrHelper.ToMode(c) : null;
+            var prev = current.TryGetValue(rule.Id, out var c) ? AsrHelper.ToMode(c) : null;
             if (prev == mode) { _w("  " + rule.Name + ": 이미 " + AsrHelper.ModeText(mode)); continue; }
             // The change is recorded and counted only when the executor reports success and this
             // is not a dry run, so a dry run returns 0.
@@ -654,11 +654,11 @@ public sealed partial class SettingCenter
 
     public async Task<bool> UacApplyAsync(string by, CancellationToken ct)
     {
-        var now = ReadUac();
-        if (!SettingHelper.UacNeedsFix(now["EnableLUA"], now["ConsentPromptBehaviorAdmin"]))
+        var current = ReadUac();
+        if (!SettingHelper.UacNeedsFix(current["EnableLUA"], current["ConsentPromptBehaviorAdmin"]))
         { _w("UAC 가 이미 켜져 있고 알림 단계도 정상입니다 — 바꿀 필요가 없습니다."); return false; }
         // Prev is captured before any write so the revert can restore or delete each value.
-        var prev = SettingHelper.UacPrev(now);
+        var prev = SettingHelper.UacPrev(current);
         var ok = await Exec().RunAsync("사용자 계정 컨트롤 기본값으로 (이전: " + prev + ") · 승인 " + by, ct =>
         {
             using var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", true)
@@ -904,9 +904,9 @@ public sealed partial class SettingCenter
                 if (ch.Prev != "off") return (true, "원래 상태를 확인하지 못해 켜 둔 그대로 둠 (안전 쪽)");
                 // Current settings are read fresh so the other recovery fields keep their present
                 // values and only quick recovery is turned off.
-                var now = (await Native.RunReadOnlyAsync("reagentc.exe", "/getrecoverysettings", ct).ConfigureAwait(false)).Text;
-                if (SettingHelper.QmrXml(now, false) is null) return (false, "복구 설정 형식을 알 수 없어 되돌리지 않음 — 설정 > 시스템 > 복구에서 직접 끄세요");
-                var ok3 = await QmrSetAsync(now, false, "빠른 컴퓨터 복구 되돌리기 (원래 꺼져 있었음) · 승인 " + by, ct).ConfigureAwait(false);
+                var current = (await Native.RunReadOnlyAsync("reagentc.exe", "/getrecoverysettings", ct).ConfigureAwait(false)).Text;
+                if (SettingHelper.QmrXml(current, false) is null) return (false, "복구 설정 형식을 알 수 없어 되돌리지 않음 — 설정 > 시스템 > 복구에서 직접 끄세요");
+                var ok3 = await QmrSetAsync(current, false, "빠른 컴퓨터 복구 되돌리기 (원래 꺼져 있었음) · 승인 " + by, ct).ConfigureAwait(false);
                 return (ok3, "원래대로 끔");
             case "load":
                 // 닫은 프로그램은 되돌릴 수 있다 — 기록된 실행 파일을 다시 연다
@@ -1169,19 +1169,19 @@ public sealed partial class SettingCenter
     public static List<(string Name, string Exe, long Bytes, List<string> Dirs, bool Open)> BrowserCaches()
     {
         // Browser paths from SpaceHelper.Browsers are relative to the user profile root.
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var list = new List<(string, string, long, List<string>, bool)>();
         foreach (var (name, path, exe) in SpaceHelper.Browsers)
         {
-            var userData = Path.Combine(local, path);
+            var userData = Path.Combine(home, path);
             if (!Directory.Exists(userData)) continue;
             var dirs = new List<string>();
             long bytes = 0;
             try
             {
                 foreach (var prof in Directory.GetDirectories(userData).Where(d => SpaceHelper.IsProfileDir(Path.GetFileName(d))))
-                    foreach (var cacheRel in SpaceHelper.CacheDirs.Select(x => Path.Combine(prof, x)).Where(Directory.Exists))
-                    { dirs.Add(cacheRel); bytes += Size(cacheRel); }
+                    foreach (var cacheDir in SpaceHelper.CacheDirs.Select(x => Path.Combine(prof, x)).Where(Directory.Exists))
+                    { dirs.Add(cacheDir); bytes += Size(cacheDir); }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* 발견 실패 = 비울 게 없는 것으로 조용히 남음 */ }
             // A browser counts as open if any process with that name is running.
