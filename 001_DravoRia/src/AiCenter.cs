@@ -242,8 +242,8 @@ public sealed partial class AiCenter
                 }
             case "install":
                 {
-                    var chk = a.Length > 3 ? a[3] : "";
-                    string json = Path.Combine(chk, "pack.json"), sig = Path.Combine(chk, "pack.sig");
+                    var dir = a.Length > 3 ? a[3] : "";
+                    string json = Path.Combine(dir, "pack.json"), sig = Path.Combine(dir, "pack.sig");
                     if (!File.Exists(json) || !File.Exists(sig)) { _w("사용법: ai pack install <pack.json·pack.sig 가 있는 폴더> --approve 이름"); return 2; }
                     byte[] body = File.ReadAllBytes(json), blob = File.ReadAllBytes(sig);
                     // Verification happens before the approval check. An invalid pack is rejected

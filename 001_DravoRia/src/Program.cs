@@ -488,11 +488,11 @@ internal class Program
 
                 case "admin-sign":
                 {
-                    var exe = args.Skip(1).FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
-                    if (exe is null) { Console.Write("서명 요청(MTRQ1.)을 붙여 넣으세요: "); exe = Console.ReadLine(); }
+                    var request = args.Skip(1).FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
+                    if (request is null) { Console.Write("서명 요청(MTRQ1.)을 붙여 넣으세요: "); request = Console.ReadLine(); }
                     // When input ends, ReadLine returns null and an empty request is passed. A
                     // null result from AdminSign gives exit 1.
-                    return DravoRia.Commands.AdminSign(exe ?? "", q => Confirm("서명할까요?"), Console.WriteLine) is null ? 1 : 0;
+                    return DravoRia.Commands.AdminSign(request ?? "", q => Confirm("서명할까요?"), Console.WriteLine) is null ? 1 : 0;
                 }
 
                 case "remote":
@@ -812,38 +812,38 @@ internal class Program
                     // 부팅 빠르게 하기 — 시작 프로그램 목록 / 추천 끄기 / 되돌리기.
                     var argsList = args.Skip(1).Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal)
                         && args[i] != "--approve").ToArray();
-                    string sub16 = argsList.FirstOrDefault() ?? "list";
+                    string sub = argsList.FirstOrDefault() ?? "list";
                     var center = new DravoRia.BootCenter(paths, clock, dryRun, Console.WriteLine);
-                    if (sub16 == "list") { center.Print(center.Candidates()); return 0; }
-                    if (sub16 == "status") { center.Status(); return 0; }
+                    if (sub == "list") { center.Print(center.Candidates()); return 0; }
+                    if (sub == "status") { center.Status(); return 0; }
 
-                    int oi16 = Array.IndexOf(args, "--approve");
-                    string approve16 = oi16 >= 0 && oi16 + 1 < args.Length ? args[oi16 + 1] : "";
+                    int oi = Array.IndexOf(args, "--approve");
+                    string approve = oi >= 0 && oi + 1 < args.Length ? args[oi + 1] : "";
                     // Approval is checked only for apply and revert. Any other subcommand falls
                     // through to the usage text.
-                    if ((sub16 == "apply" || sub16 == "revert") && string.IsNullOrWhiteSpace(approve16))
+                    if ((sub == "apply" || sub == "revert") && string.IsNullOrWhiteSpace(approve))
                     {
                         Console.WriteLine("바꾸려면 --approve 이름 을 붙이세요 (변경 기록에 남음).");
                         return 4;
                     }
-                    if (sub16 == "apply")
+                    if (sub == "apply")
                     {
                         var all = center.Candidates();
                         var pick = Zennerix.Core.Changes.BootHelper.Pick(all, argsList.ElementAtOrDefault(1) ?? "추천");
                         Console.WriteLine($"끌 항목 {pick.Count}개: " + string.Join(", ", pick.Select(p => p.Entry.Name)));
-                        int off = await center.ApplyAsync(pick, approve16, CancellationToken.None);
+                        int off = await center.ApplyAsync(pick, approve, CancellationToken.None);
                         // The result counts as success when at least one entry was turned off, in
                         // dry run, or when nothing matched the pick.
                         return off > 0 || dryRun || pick.Count == 0 ? 0 : 1;
                     }
-                    if (sub16 == "revert")
+                    if (sub == "revert")
                     {
                         // With "all", the pick is null, which reverts everything. Tokens that are
                         // not numbers become -1, which matches no entry.
                         var pick = (argsList.ElementAtOrDefault(1) ?? "all") == "all" ? null :
                             argsList.ElementAtOrDefault(1)!.Split(',', StringSplitOptions.RemoveEmptyEntries)
                                 .Select(x => int.TryParse(x.Trim(), out var n) ? n : -1).ToHashSet();
-                        int back = await center.RevertAsync(pick, approve16, CancellationToken.None);
+                        int back = await center.RevertAsync(pick, approve, CancellationToken.None);
                         return back > 0 || dryRun ? 0 : 1;
                     }
                     Console.WriteLine("사용법: boot [list|status] | boot apply <추천|번호,번호> --approve 이름 | boot revert <all|번호,번호> --approve 이름");

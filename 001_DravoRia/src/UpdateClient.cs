@@ -139,8 +139,8 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
     public async Task<int> RunAsync(string[] args)
     {
         var sub = args.Length > 1 ? args[1] : "check";
-        var ai = Array.IndexOf(args, "--approve");
-        var by = ai >= 0 && ai + 1 < args.Length ? args[ai + 1] : null;
+        var idx = Array.IndexOf(args, "--approve");
+        var by = idx >= 0 && idx + 1 < args.Length ? args[idx + 1] : null;
         var st = Load();
         switch (sub)
         {
@@ -617,13 +617,13 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
         }
     }
 
-    /// <summary>주기 확인. 하루 한 번(또는 <paramref name="now0"/>) 공지를 확인하고, 자동 업그레이드가 켜져 있으면
+    /// <summary>주기 확인. 하루 한 번(또는 <paramref name="force"/>) 공지를 확인하고, 자동 업그레이드가 켜져 있으면
     /// 유지보수 시간대에 내려받기·적용까지 한다. 할 일이 없으면 빈 문자열.</summary>
-    public async Task<string> TickAsync(bool now0 = false)
+    public async Task<string> TickAsync(bool force = false)
     {
         var st = Load();
         var now = _clock.Now.ToUniversalTime();
-        if (now0) st.LastCheckUtc = null;
+        if (force) st.LastCheckUtc = null;
         JudgeLastAuto(st, now);
         var auto = st.AutoBy.Length > 0;
         // A check is due when none is recorded, when 24 hours have passed, or when the last check
@@ -634,7 +634,7 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
         // maintenance window is open. Otherwise it waits 30 minutes after the last apply, unless
         // forced.
         var retry = auto && st.Offered.Length > 0 && MaintenanceRules.InWindow(AutoHours(), _clock.Now)
-                    && (st.LastApplyUtc is null || now0 || now - st.LastApplyUtc.Value >= TimeSpan.FromMinutes(30));
+                    && (st.LastApplyUtc is null || force || now - st.LastApplyUtc.Value >= TimeSpan.FromMinutes(30));
         if (!due && !retry) return "";
 
         var (f, d, note) = await CheckAsync().ConfigureAwait(false);
@@ -644,7 +644,7 @@ public sealed class UpdateClient(AgentPaths p, SystemClock clock, bool dryRun, A
         Save(st);
         if (!auto || f is null || d is null || !d.Go) return note;
         // Outside the window installation is deferred, unless the tick was forced.
-        if (!now0 && !MaintenanceRules.InWindow(AutoHours(), _clock.Now))
+        if (!force && !MaintenanceRules.InWindow(AutoHours(), _clock.Now))
             return note + " · 자동 업그레이드: 유지보수 시간대(" + AutoHours() + ")에 설치";
 
         var decision = AutoUpdatePolicy.Decide(f,
