@@ -33,7 +33,7 @@ public sealed partial class SettingCenter
         {
             // Only the first MSFT_MpPreference instance is read, because the method returns from
             // inside the loop.
-            using var q = new ManagementObjectSearcher("root\\Microsoft\\Windows\\Defender",
+            using var q = new ManagementObjectSearcher(MpNs,
                 "SELECT AttackSurfaceReductionRules_Ids, AttackSurfaceReductionRules_Actions FROM MSFT_MpPreference");
             foreach (ManagementObject mo in q.Get())
             {
@@ -244,7 +244,7 @@ public sealed partial class SettingCenter
     /// <summary>Defender 규칙 설정 — MSFT_MpPreference.Add (Add-MpPreference 와 동일 WMI 경로).</summary>
     static void SetAsr(string id, AsrMode mode)
     {
-        using var cls = new ManagementClass("root\\Microsoft\\Windows\\Defender", "MSFT_MpPreference", null);
+        using var cls = new ManagementClass(MpNs, "MSFT_MpPreference", null);
         using var input = cls.GetMethodParameters("Add");
         // Single-element arrays, so only this rule's id and action are sent.
         input["AttackSurfaceReductionRules_Ids"] = new[] { id };
@@ -260,7 +260,7 @@ public sealed partial class SettingCenter
     static void RemoveAsr(string id)
     {
         // Used on revert when the rule had no entry before it was changed.
-        using var cls = new ManagementClass("root\\Microsoft\\Windows\\Defender", "MSFT_MpPreference", null);
+        using var cls = new ManagementClass(MpNs, "MSFT_MpPreference", null);
         using var input = cls.GetMethodParameters("Remove");
         input["AttackSurfaceReductionRules_Ids"] = new[] { id };
         using var r = cls.InvokeMethod("Remove", input, null);
@@ -305,7 +305,7 @@ public sealed partial class SettingCenter
     {
         try
         {
-            using var q = new ManagementObjectSearcher("root\\Microsoft\\Windows\\Defender",
+            using var q = new ManagementObjectSearcher(MpNs,
                 "SELECT EnableControlledFolderAccess FROM MSFT_MpPreference");
             foreach (ManagementObject mo in q.Get())
                 using (mo)
@@ -411,7 +411,7 @@ public sealed partial class SettingCenter
 
     static void SetCfa(CfaMode mode)
     {
-        using var cls = new ManagementClass("root\\Microsoft\\Windows\\Defender", "MSFT_MpPreference", null);
+        using var cls = new ManagementClass(MpNs, "MSFT_MpPreference", null);
         using var input = cls.GetMethodParameters("Set");
         // Set changes only this one preference, so folder and app lists are untouched.
         input["EnableControlledFolderAccess"] = (byte)mode;
@@ -986,7 +986,7 @@ public sealed partial class SettingCenter
         // Example: "프로세스:a.exe" becomes ("ExclusionProcess", "a.exe"). The slice lengths 5 and 4
         // equal the character counts of the two prefixes.
         var (prop,value)=ExclusionProp(entry);
-        using var cls=new ManagementClass("root\\Microsoft\\Windows\\Defender","MSFT_MpPreference",null);
+        using var cls=new ManagementClass(MpNs,"MSFT_MpPreference",null);
         using var input=cls.GetMethodParameters(method);
         input[prop]=new[]{value};
         using var r=cls.InvokeMethod(method,input,null);
