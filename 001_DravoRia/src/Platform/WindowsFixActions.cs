@@ -68,9 +68,9 @@ public sealed class WindowsFixActions : IFixActions
             {
                 // wuauserv and bits are stopped before files in Download are deleted and restarted
                 // in the finally, with bits first.
-                await StopServicesAsync(["wuauserv", "bits"], c).ConfigureAwait(false);
                 try
                 {
+                    await StopServicesAsync(["wuauserv", "bits"], c).ConfigureAwait(false);
                     // Files that are locked or denied are left in place and do not fail the step.
                     if (Directory.Exists(download))
                         foreach (var f in SafePaths.EnumerateFilesNoLinks(download))
@@ -231,10 +231,10 @@ public sealed class WindowsFixActions : IFixActions
             {
                 string[] svcs = ["wuauserv", "bits", "cryptsvc"];
                 // The services restart in the finally, in reverse stop order, so they come back
-                // even when the check or a move throws.
-                await StopServicesAsync(svcs, c).ConfigureAwait(false);
+                // even when the stop, the check or a move throws or is cancelled.
                 try
                 {
+                    await StopServicesAsync(svcs, c).ConfigureAwait(false);
                     // StopServicesAsync swallows its wait timeout, so the stop is confirmed here
                     // before any folder is moved while wuauserv could still hold it.
                     using (var wu = new ServiceController("wuauserv"))
@@ -552,9 +552,9 @@ public sealed class WindowsFixActions : IFixActions
         var ok = await _exec.RunAsync($"인쇄 스풀러 멈춤 → 대기 문서 삭제({spool}) → 다시 시작",
             async c =>
             {
-                await StopServicesAsync(["Spooler"], c).ConfigureAwait(false);
                 try
                 {
+                    await StopServicesAsync(["Spooler"], c).ConfigureAwait(false);
                     // Spooler is stopped first so queued files are not held open. Only .spl and
                     // .shd files are deleted, and removed counts successful deletes only.
                     if (Directory.Exists(spool))
